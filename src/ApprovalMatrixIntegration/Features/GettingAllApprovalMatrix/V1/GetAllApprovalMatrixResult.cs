@@ -1,0 +1,10 @@
+using BuildingBlocks.Core.CQRS;
+using MediatR;
+
+namespace CustomSharedLib.ApprovalMatrixIntegration.Features.GettingAllApprovalMatrix.V1;
+
+/// <summary>
+/// Carries the mapped records as one list. The list is empty when no record matches.
+/// </summary>
+public record GetAllApprovalMatrixResult
+(List<ApprovalMatrixResult> Items);

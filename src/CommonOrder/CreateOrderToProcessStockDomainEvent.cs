@@ -1,0 +1,10 @@
+using BuildingBlocks.Core.Event;
+using BuildingBlocks.ServiceContracts.IntegrationEvents.SanedWarehouse;
+
+namespace CustomSharedLib.CommonOrder;
+
+/// <summary>
+/// The event is both the integration event and an IDomainEvent, so the same payload works on either
+/// path.
+/// </summary>
+public record CreateOrderToProcessStockDomainEvent : CreateOrderToProcessStockIntegrationEvent, IDomainEvent;

@@ -1,0 +1,11 @@
+using BuildingBlocks.Core.Model;
+
+namespace CustomSharedLib.Configurations
+{
+    /// <summary>
+    /// Base aggregate model
+    /// </summary>
+    public abstract record CustomParentModel : Aggregate<Guid>
+    {
+    }
+}

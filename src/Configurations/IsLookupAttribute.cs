@@ -1,0 +1,20 @@
+namespace CustomSharedLib.Configurations
+{
+    public class IsLookupAttribute : Attribute
+    {
+        private readonly bool isPrimary;
+        private readonly string fieldLookupText;
+        public bool IsPrimary => isPrimary;
+
+        public string FieldLookupText => fieldLookupText;
+
+        /// <summary>
+        /// fieldTextInLookup may be left out, in which case FieldLookupText is null.
+        /// </summary>
+        public IsLookupAttribute(bool isPrimary, string fieldTextInLookup = null)
+        {
+            this.isPrimary = isPrimary;
+            fieldLookupText = fieldTextInLookup;
+        }
+    }
+}

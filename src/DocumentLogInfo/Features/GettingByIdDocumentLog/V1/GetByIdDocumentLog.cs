@@ -1,0 +1,91 @@
+using BuildingBlocks.Core.Exception.Types;
+using BuildingBlocks.EFCore;
+using CustomSharedLib.DocumentLogInfo.Contract;
+using CustomSharedLib.DocumentLogInfo.Data;
+using CustomSharedLib.DocumentLogInfo.Mappers;
+using CustomSharedLib.DocumentLogInfo.Models;
+using FluentValidation;
+using Mapster;
+using MapsterMapper;
+using Microsoft.EntityFrameworkCore;
+
+namespace CustomSharedLib.DocumentLogInfo.Features.GettingByIdDocumentLog.V1
+{
+    public record GetByIdDocumentLog(Guid Id) : IQuery<DocumentLogResult>;
+    public class GetByIdDocumentLogValidator : AbstractValidator<GetByIdDocumentLog>
+    {
+        public GetByIdDocumentLogValidator()
+        {
+            RuleFor(x => x.Id).NotNull().WithMessage("Id is required!");
+
+        }
+    }
+    /// <summary>
+    /// Loads one document log header, then its detail rows, JSON payloads and line entries as
+    /// separate queries on DocumentLogId.
+    /// </summary>
+    public class GetByIdDocumentLogHandler
+        : IQueryHandler<GetByIdDocumentLog, DocumentLogResult>
+    {
+        private readonly IMapper _mapper;
+        private readonly IDbContext _context;
+        private readonly ILogger<GetByIdDocumentLogHandler> _logger;
+
+        public GetByIdDocumentLogHandler(IDbContext context, ILogger<GetByIdDocumentLogHandler> logger, IMapper mapper)
+        {
+            _context = context;
+            _logger = logger;
+            _mapper = mapper;
+        }
+
+        public async Task<DocumentLogResult> Handle(GetByIdDocumentLog request, CancellationToken cancellationToken)
+        {
+            // The header is loaded first, so the three child queries run only when the log exists.
+            var TracingLogResult
+                        = await _context.Set<DocumentLogs>()
+                            .AsNoTracking()
+                            .Where(x => x.Id == request.Id)
+                            .FirstOrDefaultAsync();
+
+
+            _logger.LogInformation("{0}", TracingLogResult);
+            if (TracingLogResult != null)
+            {
+                // The mapper call sits in the final Select, so EF Core runs it in memory on each
+                // row after reading. A log with no children gives empty lists, not null.
+                var GetTracingLogDetails
+                    = _context.Set<DocumentLogDetails>()
+                          .AsNoTracking()
+                          .Where(x => x.DocumentLogId == request.Id)
+                          .Select(f => _mapper.Map<DocumentLogDetailsResult>(f)).ToList();
+
+                var GetTracingLogDetailsJsons
+                    = _context.Set<DocumentLogDetailsJson>()
+                            .AsNoTracking()
+                            .Where(x => x.DocumentLogId == request.Id)
+                            .Select(f => _mapper.Map<DocumentLogDetailsJsonResult>(f)).ToList();
+
+                var GetTracingLogLine
+                    = _context.Set<DocumentLogLines>()
+                            .AsNoTracking()
+                            .Where(x => x.DocumentLogId == request.Id)
+                            .Select(f => _mapper.Map<DocumentLogLineResult>(f)).ToList();
+
+// Any child lists the mapper puts on the result are overwritten by the lists loaded above.
+var mapTracingLogResult=                _mapper.Map<DocumentLogResult>(TracingLogResult);
+                mapTracingLogResult.DocumentLogDetails = GetTracingLogDetails;
+                mapTracingLogResult.DocumentLogDetailsJsons = GetTracingLogDetailsJsons;
+                mapTracingLogResult.DocumentLogLines = GetTracingLogLine;
+
+                return mapTracingLogResult;
+            }
+            else
+            {
+                // A missing id raises NotFoundException instead of returning null.
+                throw new NotFoundException($"در ساختار لاگ سند   با شماره وارد شده {request.Id}، پیدا نشد.");
+            }
+        }
+
+
+    }
+}

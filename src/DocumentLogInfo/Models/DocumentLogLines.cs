@@ -1,0 +1,26 @@
+namespace CustomSharedLib.DocumentLogInfo.Models;
+
+using System.ComponentModel.DataAnnotations.Schema;
+
+[Table("tblDocumentLogLines")]
+public record DocumentLogLines : Aggregate<Guid>
+{
+    /// <summary>
+    /// Links each line to its parent DocumentLogs entry.
+    /// </summary>
+    public Guid DocumentLogId { get; set; }
+
+    public string? DocumentLineId { get; set; }
+
+    [MaxLength(255)] public string? LogDescription { get; set; }
+
+    public ICollection<DocumentLogLineDetails> DocumentLogLineDetails { get; set; }
+    public ICollection<DocumentLogLineDetailsJson> DocumentLogLineDetailsJson { get; set; }
+
+    public DocumentLogLines()
+    {
+        // Both collections start empty rather than null, so children can be added straight away.
+        DocumentLogLineDetails = new HashSet<DocumentLogLineDetails>();
+        DocumentLogLineDetailsJson = new HashSet<DocumentLogLineDetailsJson>();
+    }
+}

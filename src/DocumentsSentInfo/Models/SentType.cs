@@ -1,0 +1,11 @@
+namespace CustomSharedLib.DocumentsSentInfo.Models;
+
+/// <summary>
+/// Channel used to send a document.
+/// </summary>
+public enum SentType
+{
+    EMAIL,
+    SMS,
+    OTHER
+}

@@ -1,0 +1,7 @@
+using Mapster;
+
+namespace DynamicFieldsInfo.Mappers;
+
+public partial class CommonOrderMapping : IRegister
+{
+}

@@ -1,0 +1,11 @@
+using CustomSharedLib.DocumentsSentInfo.Models;
+using CustomSharedLib.Extensions;
+
+namespace CustomSharedLib.Ef.EfConfig;
+
+/// <summary>
+/// Only the base mapping applies; there is no relationship configuration in this class.
+/// </summary>
+public class CustomEfConfigDocumentsSentHistory : CustomBaseEfConfig<DocumentsSentHistory>
+{
+}

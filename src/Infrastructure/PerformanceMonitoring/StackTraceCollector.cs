@@ -1,0 +1,58 @@
+using Microsoft.Diagnostics.Runtime;
+using Microsoft.Extensions.Logging;
+using System.Diagnostics;
+
+namespace CustomSharedLib.Infrastructure.PerformanceMonitoring;
+
+/// <summary>
+/// Reads all managed threads of this process through ClrMD, unlike DumpCurrentStackTrace, which
+/// sees only the calling thread.
+/// </summary>
+public class StackTraceCollector
+{
+    private readonly ILogger<StackTraceCollector> _logger;
+
+    public StackTraceCollector(ILogger<StackTraceCollector> logger)
+    {
+        _logger = logger;
+    }
+
+    public void DumpManagedStacks()
+    {
+        int pid = Process.GetCurrentProcess().Id;
+        try
+        {
+            // Attaches to its own process without suspending it, so stacks may change while they
+            // are read.
+            using (DataTarget dt = DataTarget.AttachToProcess(pid, suspend: false))
+            {
+                var clrVersions = dt.ClrVersions;
+                // Uses only the first runtime loaded; an empty list throws and ends up in the
+                // catch block.
+                var runtime = clrVersions[0].CreateRuntime();
+
+                _logger.LogWarning("======== Managed Thread Stack Traces ========");
+
+                foreach (ClrThread thread in runtime.Threads.Where(t => t.IsAlive))
+                {
+                    _logger.LogWarning("Thread #{ThreadId} - {ThreadState}", thread.ManagedThreadId, thread.State);
+
+                    foreach (ClrStackFrame frame in thread.EnumerateStackTrace())
+                    {
+                        // One warning is written per frame, which can produce a lot of log output
+                        // with many threads.
+                        _logger.LogWarning("   {0}", frame.ToString());
+                    }
+
+                    _logger.LogWarning("---------------------------------------------");
+                }
+
+                _logger.LogWarning("======== End of Stack Trace Dump ========");
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to dump managed stack traces.");
+        }
+    }
+}
