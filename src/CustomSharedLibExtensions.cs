@@ -1,13 +1,9 @@
-using App.Cached.Lib.ConfigsInfo.Features;
 using App.Grpc.Protobuf.Common.v1.DTO;
-using App.Grpc.Protobuf.Common.v1.Service;
 using Ardalis.GuardClauses;
 using BuildingBlocks.Core;
 using BuildingBlocks.EFCore;
 using BuildingBlocks.EventBus.Extensions;
 using BuildingBlocks.Exceptions.Exceptions;
-using BuildingBlocks.PagedList;
-using BuildingBlocks.Validation;
 using CustomSharedLib.ApprovalMatrixIntegration;
 using CustomSharedLib.CommonOrder;
 using CustomSharedLib.CommonOrder.Features;
@@ -16,23 +12,18 @@ using CustomSharedLib.DocumentFileInfo.Features;
 using CustomSharedLib.DocumentLogInfo.Contract;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Contracts;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts;
-using CustomSharedLib.DynamicFieldInfo.DynamicFieldsInfo.GrpcServices;
 using CustomSharedLib.DynamicFieldsInfo.GrpcServices;
 using CustomSharedLib.Enums;
-using CustomSharedLib.Features;
 using CustomSharedLib.GrpcServices;
 using CustomSharedLib.GrpcServices.V1;
 using CustomSharedLib.Infrastructure.ConnectionPooling;
 using CustomSharedLib.Interceptors;
 using CustomSharedLib.LookupConfigs;
-using CustomSharedLib.Models;
 using CustomSharedLib.ModuleParameterInfo.Contracts;
 using CustomSharedLib.ModuleParameterInfo.Features;
 using CustomSharedLib.OrdersHasApproval.Contracts;
 using CustomSharedLib.OrdersHasApproval.Dtos;
-using CustomSharedLib.RequestTemplateInfo.Features;
 using CustomSharedLib.WarningIgnoreInfo.Contracts;
-using CustomSharedLib.WarningIgnoreInfo.GrpcServices;
 using Google.Protobuf;
 using Google.Protobuf.Collections;
 using MapsterMapper;
@@ -309,7 +300,7 @@ namespace CustomSharedLib
             return result;
         }
 
-        public static bool isValidFieldCond<TEntity>(TEntity record, string cond)
+        public static bool isValidFieldCond<TEntity>(this TEntity record, string cond)
             where TEntity : class
         {
             if (string.IsNullOrWhiteSpace(cond))

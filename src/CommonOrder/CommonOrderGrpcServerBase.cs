@@ -3,15 +3,11 @@ using System.Data;
 using Ardalis.GuardClauses;
 using BuildingBlocks.Core;
 using BuildingBlocks.Exceptions;
-using BuildingBlocks.Extensions;
-using BuildingBlocks.Helpers;
 using BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations;
 using BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations.Enums;
-using BuildingBlocks.Utilities;
 using CustomSharedLib.ApprovalMatrixIntegration;
 using CustomSharedLib.Configurations;
 using CustomSharedLib.DomainEvents;
-using CustomSharedLib.Entities;
 using CustomSharedLib.Enums;
 using CustomSharedLib.Extensions;
 using CustomSharedLib.OrdersHasApproval;
@@ -29,15 +25,8 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using NPOI.SS.Formula.Functions;
 using Newtonsoft.Json;
-using SharedApp.Grpc.Protobuf.Sys.v2;
-using Finbuckle.MultiTenant;
-using SOLBEVIA.Csharp.Helpers.EntityFramework;
-using EllaTix.Common.Protos.Helpers;
 using System.Linq.Expressions;
-using EllaTix.Common.Protos.DTO;
 using CustomSharedLib.Helpers;
-using BuildingBlocks.Caching;
-using CustomSharedLib.Contracts;
 using BuildingBlocks;
 
 namespace CustomSharedLib.CommonOrder;
@@ -547,7 +536,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
         return res;
     }
 
-    public async Task<(App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderResDtoMessage Output, bool requireSendCommon2ApprovalMatrix, object ExtraInformation2ApprovalMatrix)> ChangeState(App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonChangeOrderStateRequest r, ServerCallContext context, bool saveChanges = true, bool escapeSendingToApprovalMatrix = false, Dictionary<string, string> eventExtraFields = null)
+    public async Task<(App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderResDtoMessage, bool, object)> ChangeState(App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonChangeOrderStateRequest r, ServerCallContext context = null, bool saveChanges = true, bool escapeSendingToApprovalMatrix = false, Dictionary<string, string> eventExtraFields = null)
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderResDtoMessage()
         {

@@ -3,7 +3,6 @@ using BuildingBlocks.Core;
 using BuildingBlocks.Core.CQRS;
 using BuildingBlocks.Exceptions;
 using BuildingBlocks.ServiceContracts.EfHelpers;
-using BuildingBlocks.ServiceContracts.Orders.Dtos;
 using CustomSharedLib.DocumentLogInfo.Contract;
 using CustomSharedLib.OrdersHasApproval;
 using CustomSharedLib.OrdersHasApproval.Contracts;
@@ -85,13 +84,9 @@ namespace CustomSharedLib.CommonOrder
 
                  // Log Opertaion Record 
                 await _saveDocumentLogs.RecordAdded<TEntity, TItem>(
-                        recordId: entry.Id,
-                        orderNo: entry.FullNo,
-                        entry,
-                        actorId: "",
-                        actorName: "",
-                        clientApp: null,
-                        ip: null
+                        entry.Id,
+                        entry.FullNo,
+                        entry
                   );
 
 
@@ -122,14 +117,10 @@ namespace CustomSharedLib.CommonOrder
           
             // Log Opertaion Record 
             await _saveDocumentLogs.RecordUpdated<TEntity, TItem>(
-                recordId: entry.Id,
-                orderNo: entry.FullNo,
-                entityBefore: clonedRecord,
-                entityAfter: otherEntity,
-                actorId: "",
-                actorName: "",
-                clientApp: null,
-                ip: null
+                entry.Id,
+                entry.FullNo,
+                clonedRecord,
+                otherEntity
           );
 
 

@@ -1,5 +1,5 @@
 using BuildingBlocks.Core.Event;
-using BuildingBlocks.ServiceContracts.IntegrationEvents.SanedWarehouse;
+using BuildingBlocks.ServiceContracts.IntegrationEvents.LordezoWarehouse;
 
 namespace CustomSharedLib.CommonOrder;
 

@@ -1,5 +1,4 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
-using CustomSharedLib.CommonOrder.Models;
 using CustomSharedLib.OrdersHasApproval;
 using CustomSharedLib.OrdersHasApproval.Dtos;
 namespace CustomSharedLib.CommonOrder;

@@ -28,7 +28,7 @@ public interface ICommonOrderGrpcServerHandling<TOrder, TItem>
     /// object to the response.
     /// </summary>
     Task<(CommonOrderResDtoMessage, bool, object)> ChangeState(CommonChangeOrderStateRequest r,
-        ServerCallContext context, bool saveChanges = true,
+        ServerCallContext context = null, bool saveChanges = true,
         bool escapeSendingToApprovalMatrix = false, Dictionary<string, string> eventExtraFields = null);
     Task<CommonOrderResDtoMessage> GetById(CommonActionByIdReqDto r, ServerCallContext context);
     /// <summary>

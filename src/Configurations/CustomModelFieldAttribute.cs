@@ -68,5 +68,27 @@ namespace CustomSharedLib.Configurations
         {
             this.TrackChanges = trackChanges;
         }
+
+        public bool IsLocked { get; set; }
+        public bool IsProtected { get; set; }
+        public string ExtraCss { get; set; }
+        public string RenderVisitableExpression { get; set; }
+
+        /// <summary>
+        /// Editable sets Add and Edit, disabled sets ReadOnly and required sets RequiredWhen.
+        /// </summary>
+        public CustomModelFieldAttribute(EnumDataTypes datatype, string? editable, string? disabled, string? visible, string? required, string? isLocked, bool isProtected)
+            : this(datatype, editable, editable, disabled, null, visible, required)
+        {
+            this.IsLocked = bool.TryParse(isLocked, out var locked) && locked;
+            this.IsProtected = isProtected;
+        }
+
+        public CustomModelFieldAttribute(string extraCss, string renderVisitableExpression, EnumDataTypes enumDataType = EnumDataTypes.Text)
+            : this(enumDataType)
+        {
+            this.ExtraCss = extraCss;
+            this.RenderVisitableExpression = renderVisitableExpression;
+        }
     }
 }

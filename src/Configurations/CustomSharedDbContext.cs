@@ -184,7 +184,7 @@ namespace CustomSharedLib.Configurations
 
 
         // 取得下一個單號
-        public virtual async Task<(string, string)> GetOrderNoWithSeries<TOrder>(TOrder order, string datePropName = "OrderDate", string noPropName = "OrderNo",
+        public virtual async Task<(string orderNo, string orderNoSeries)> GetOrderNoWithSeries<TOrder>(TOrder order, string datePropName = "OrderDate", string noPropName = "OrderNo",
             int? TheYear = null, string Series = null, string orderType = null, IServiceProvider _sp=null) where TOrder : class
 
         {

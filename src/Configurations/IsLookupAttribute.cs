@@ -11,8 +11,11 @@ namespace CustomSharedLib.Configurations
         /// <summary>
         /// fieldTextInLookup may be left out, in which case FieldLookupText is null.
         /// </summary>
-        public IsLookupAttribute(bool isPrimary, string fieldTextInLookup = null)
+        public bool IsFilter { get; }
+
+        public IsLookupAttribute(bool isPrimary = false, string fieldTextInLookup = null, bool isFilter = false)
         {
+            IsFilter = isFilter;
             this.isPrimary = isPrimary;
             fieldLookupText = fieldTextInLookup;
         }

@@ -1,10 +1,8 @@
-using BuildingBlocks.Core.Common;
 using BuildingBlocks.Core.Event;
 using BuildingBlocks.Core.Model;
 using BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations;
 using BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations.Enums;
 using CustomSharedLib.Constants;
-using CustomSharedLib.Models;
 using CustomSharedLib.OrdersHasApproval;
 using CustomSharedLib.OrdersHasApproval.Dtos;
 using CustomSharedLib.OrdersHasApproval.Models;

@@ -17,7 +17,7 @@ public static class CustomExtensions
     /// </summary>
     public static string ModuleParametersExceptionPrefix { get; set; } = "Setting validation:\n";
     public static string ModuleParametersExceptionSuffix { get; set; } = ",Please Contact System admin";
-    public static bool IsValidEmail(string email)
+    public static bool IsValidEmail(this string email)
     {
         if (string.IsNullOrWhiteSpace(email))
             return false;
@@ -69,7 +69,7 @@ public static class CustomExtensions
         return match.Groups[1].Value + domainName;
     }
 
-    public static bool IsValidCurrency(string currency)
+    public static bool IsValidCurrency(this string currency)
     {
         if (string.IsNullOrWhiteSpace(currency))
             return false;

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations.Schema;
-using BuildingBlocks.Abstractions.Domain;
 
 namespace CustomSharedLib.Extensions;
 

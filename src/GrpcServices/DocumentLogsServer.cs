@@ -1,10 +1,8 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
 using App.Grpc.Protobuf.CustomSharedLib.v1;
 using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
-using BuildingBlocks.Context;
 using BuildingBlocks.Exceptions;
 using CustomSharedLib.DocumentLogInfo.Contract;
-using CustomSharedLib.Extentions;
 using Grpc.Core;
 using MapsterMapper;
 using MediatR;

@@ -1,9 +1,5 @@
 using BuildingBlocks.Exceptions;
 using CustomSharedLib.OrdersHasApproval.Dtos;
-using CustomSharedLib.OrdersHasApproval.Entities;
-using CustomSharedLib.OrdersHasApproval.Services.Interfaces;
-using CustomSharedLib.OrdersHasApproval.Utility;
-using CustomSharedLib.OrdersHasApproval.Utility.HttpServices.Interface;
 using Grpc.Core;
 using MapsterMapper;
 using MediatR;
@@ -17,7 +13,6 @@ using System.Threading.Tasks;
 using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using CustomSharedLib.Enums;
-using CustomSharedLib.OrdersHasApproval.Features.ApprovalOrders.CancellingOrder.V1;
 using App.Grpc.Protobuf.CustomSharedLib.v1;
 
 namespace CustomSharedLib.GrpcServices;

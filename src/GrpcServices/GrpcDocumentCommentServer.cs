@@ -6,8 +6,6 @@ using CustomSharedLib.DocumentCommentInfo.Features.DeletingDocumentComment.V1;
 using CustomSharedLib.DocumentCommentInfo.Features.GettingAllDocumentComments.V1;
 using CustomSharedLib.DocumentCommentInfo.Features.GettingPageDocumentComments.V1;
 using CustomSharedLib.DocumentCommentInfo.Features.CreatingDocumentComment.V1;
-using CustomSharedLib.DocumentCommentInfo.Features.UpdatingDocumentComment.V1;
-using CustomSharedLib.DocumentCommentInfo.Features.GettingDocumentComment.V1;
 using Grpc.Core;
 using MapsterMapper;
 using MediatR;

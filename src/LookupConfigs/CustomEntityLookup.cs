@@ -269,9 +269,9 @@ namespace CustomSharedLib.LookupConfigs
         public async Task<GetPageCustomLookupResult> GetCustomLookupByDocCode(string docCode,
             ILogger? _logger,
             List<string>? Ids,
-            string? search,
-            IDictionary<string, CommonPropFilterItemDto>? filters,
-            IDictionary<string, CommonPropOrderValue>? orders,
+            string? search = null,
+            IDictionary<string, CommonPropFilterItemDto>? filters = null,
+            IDictionary<string, CommonPropOrderValue>? orders = null,
             int? pageIndex = 0, int? pageSize = 0)
         {
             // Entity types tagged with DocCodeAttribute are checked first, and only then those

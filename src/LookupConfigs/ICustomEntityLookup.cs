@@ -16,8 +16,8 @@ public interface ICustomEntityLookup
     /// <summary>
     /// pageIndex and pageSize default to zero rather than null.
     /// </summary>
-    Task<GetPageCustomLookupResult> GetCustomLookupByDocCode(string docCode, ILogger _logger, List<string> Ids, string search,
-        IDictionary<string, CommonPropFilterItemDto> filters, IDictionary<string, CommonPropOrderValue> orders, int? pageIndex = 0, int? pageSize = 0);
+    Task<GetPageCustomLookupResult> GetCustomLookupByDocCode(string docCode, ILogger _logger, List<string> Ids, string search = null,
+        IDictionary<string, CommonPropFilterItemDto> filters = null, IDictionary<string, CommonPropOrderValue> orders = null, int? pageIndex = 0, int? pageSize = 0);
 
     /// <summary>
     /// Returns IQueryable, so filters, ordering and search stay composable until enumerated; search

@@ -1,6 +1,5 @@
 using CustomSharedLib.Configurations;
 using CustomSharedLib.OrdersHasApproval.Models;
-using CustomSharedLib.Shared;
 using BuildingBlocks.ServiceContracts.AttrsHelpers;
 using BuildingBlocks.ServiceContracts.IntegrationEvents.CustomSharedLib.Abstractions;
 using Microsoft.EntityFrameworkCore;

@@ -2,7 +2,6 @@ using BuildingBlocks.Core.Model;
 using BuildingBlocks.Exceptions;
 using CustomSharedLib.Configurations;
 using CustomSharedLib.OrdersHasApproval.Contracts;
-using Finbuckle.MultiTenant;
 using System.ComponentModel.DataAnnotations;
 
 namespace CustomSharedLib.OrdersHasApproval

@@ -1,5 +1,4 @@
 using CustomSharedLib.ModuleParameterInfo.Features;
-using CustomSharedLib.ModuleParameterInfo.Features.ModuleParameterConfigInfo.GettingModuleParameterConfigList.V1;
 using CustomSharedLib.ModuleParameterInfo.Models;
 
 namespace CustomSharedLib.Services;

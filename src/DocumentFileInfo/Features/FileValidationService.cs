@@ -67,7 +67,7 @@ public record FileValidationService : IFileValidationService
         }
     }
 
-    public async Task<(bool result, bool isReleased, string reason, int filesCount)> ValidateMoveFiles<TSource>(Guid SourceRecordId)
+    public async Task<(bool MoveAction, bool allowToMoveWithoutChieldFile, string sourceFileName, int approvalStatus)> ValidateMoveFiles<TSource>(Guid SourceRecordId)
         where TSource : HasApproval
     {
         var rcrd = await _context.Set<TSource>().FirstOrDefaultAsync(f => f.Id == SourceRecordId);

@@ -1,7 +1,6 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.EFCore;
 using CustomSharedLib.Configurations;
-using CustomSharedLib.DocumentLogInfo.Contracts;
 using CustomSharedLib.DocumentLogInfo.Models;
 using Mapster;
 using MapsterMapper;

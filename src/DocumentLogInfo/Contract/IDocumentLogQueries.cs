@@ -1,5 +1,4 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
-using CustomSharedLib.DocumentLogInfo.Features.GetPageDocumentLogRecords.V1;
 using CustomSharedLib.DocumentLogInfo.Models;
 namespace CustomSharedLib.DocumentLogInfo.Contract;
 

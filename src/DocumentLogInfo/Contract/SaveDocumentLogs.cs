@@ -1,7 +1,6 @@
 using BuildingBlocks.EFCore;
 using CustomSharedLib.Configurations;
 using CustomSharedLib.DocumentDictionaryInfo.Models;
-using CustomSharedLib.DocumentLogInfo.Contracts;
 using CustomSharedLib.DocumentLogInfo.Models;
 using Mapster;
 using MapsterMapper;

@@ -1,5 +1,7 @@
 namespace CustomSharedLib.DocumentLogInfo.Features;
 
+using BuildingBlocks.ServiceContracts.MapperExtensions;
+
 using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
 
 public class DocumentLogMapping : IRegister

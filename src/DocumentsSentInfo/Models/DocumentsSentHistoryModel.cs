@@ -31,5 +31,3 @@ public record DocumentsSentHistory : Aggregate<Guid>
     public string Notes { get; set; }
 }
 
-public enum SentType
-{ Email, SMS, Web, GRPC }

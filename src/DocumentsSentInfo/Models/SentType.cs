@@ -7,5 +7,7 @@ public enum SentType
 {
     EMAIL,
     SMS,
-    OTHER
+    OTHER,
+    Web,
+    GRPC
 }

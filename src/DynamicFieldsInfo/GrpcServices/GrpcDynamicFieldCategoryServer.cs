@@ -74,7 +74,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 {
                     // The exception details may come back null. When they do, only the raw
                     // exception message reaches the caller, under the key "ex".
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     // CorrelationId and TenantId are read from request metadata. If a header is
                     // absent the value is logged as null, and the call itself is unaffected.
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "Add", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
@@ -139,7 +139,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "Update", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {
@@ -191,7 +191,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "Delete", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {
@@ -245,7 +245,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "GetAll", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {
@@ -298,7 +298,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "GetById", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {
@@ -349,7 +349,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "GetPage", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {
@@ -408,7 +408,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "LookupGetPage", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {
@@ -464,7 +464,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "LookupGetAll", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {
@@ -516,7 +516,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "GetAllByIds", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {
@@ -570,7 +570,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "LookupGetAllByIds", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {
@@ -626,7 +626,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 catch (Exception ex)
                 {
-                    var detailEx = Extensions.GetExceptionDetails(ex);
+                    var detailEx = ex.GetExceptionDetails();
                     _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), this.GetType().Name, "LookupGetById", context.RequestHeaders.GetValue("TenantId") ?.ToString(), detailEx, ex.StackTrace);
                     if (detailEx != null)
                     {

@@ -605,7 +605,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 // The ids are passed as strings, exactly as received. No Guid check happens at
                 // this layer.
-                var command = new GetAllDynamicFields(ids: r.Ids.ToList()) { grpcReq = null };
+                var command = new GetAllDynamicFields(Ids: r.Ids.ToList()) { grpcReq = null };
                 var data = await _mediator.Send(command);
                 res.Data = new DynamicFieldListResDto();
                 data.Items.ForEach(item =>
@@ -660,7 +660,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             res.Status = 200;
             try
             {
-                var command = new GetAllDynamicFields(ids: r.Ids.ToList()) { grpcReq = null };
+                var command = new GetAllDynamicFields(Ids: r.Ids.ToList()) { grpcReq = null };
                 var data = await _mediator.Send(command);
                 res.Data = new CommonLookupListResDto();
                 data.Items.ForEach(item =>

@@ -2,7 +2,6 @@ using App.Grpc.Protobuf.Common.v1.DTO;
 using App.Grpc.Protobuf.CustomSharedLib.v1;
 using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
 using BuildingBlocks.Exceptions;
-using CustomSharedLib.Extentions;
 using CustomSharedLib.WarningIgnoreInfo.Features.AddingWarningIgnore.V1;
 using Grpc.Core;
 using MapsterMapper;

@@ -4,4 +4,7 @@ namespace DynamicFieldsInfo.Mappers;
 
 public partial class CommonOrderMapping : IRegister
 {
+    public void Register(TypeAdapterConfig config)
+    {
+    }
 }

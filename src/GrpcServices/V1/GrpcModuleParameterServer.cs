@@ -1,6 +1,5 @@
 using App.Grpc.Protobuf.Common.v1;
 using App.Grpc.Protobuf.Common.v1.DTO;
-using BuildingBlocks.Abstractions.Domain.ValueObjects;
 using BuildingBlocks.Exceptions;
 using BuildingBlocks.Exceptions.Exceptions;
 using CustomSharedLib.ModuleParameterInfo.Features.GettingAllModuleParameters.V1;
@@ -188,7 +187,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
         try
         {
 
-            var query = new GetByIdModuleParameter(WithOptions: r.WithOptions,ParamId: r.ParamId);
+            var query = new GetByIdModuleParameter(r.ParamId, r.WithOptions);
 
             var queryResult = await _mediator.Send(query);
 

@@ -2,7 +2,6 @@ using Ardalis.GuardClauses;
 using BuildingBlocks.EFCore;
 using BuildingBlocks.LordezoTenants;
 using BuildingBlocks.Web;
-using Finbuckle.MultiTenant.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

@@ -3,7 +3,6 @@ using BuildingBlocks.LordezoTenants;
 using BuildingBlocks.LordezoTenants.Models;
 using BuildingBlocks.Web;
 using CustomSharedLib.DocumentDictionaryInfo.Models;
-using Finbuckle.MultiTenant.Abstractions;
 using MapsterMapper;
 using Microsoft.Diagnostics.Runtime;
 using Microsoft.EntityFrameworkCore;

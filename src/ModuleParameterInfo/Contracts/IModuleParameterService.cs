@@ -1,7 +1,6 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
 using CustomSharedLib.ModuleParameterInfo.Enums;
 using CustomSharedLib.ModuleParameterInfo.Features;
-using CustomSharedLib.ModuleParameterInfo.Features.ModuleParameterConfigInfo.GettingModuleParameterConfigList.V1;
 using CustomSharedLib.ModuleParameterInfo.Models;
 
 namespace CustomSharedLib.ModuleParameterInfo.Contracts;

@@ -11,5 +11,5 @@ namespace CustomSharedLib.ModuleParameterInfo.Features;
 /// </summary>
 public interface IModuleParameterValidation
 {
-    Task<(ModuleParameters, bool)> AddValidation(AddModuleParameter r, CancellationToken cancellationToken);
+    Task<(ModuleParameters moduleParameters, bool ValidationErrorResult)> AddValidation(AddModuleParameter r, CancellationToken cancellationToken);
 }

@@ -1,7 +1,6 @@
 namespace CustomSharedLib.ModuleParameterInfo.Features;
 
 using AddingModuleParameter.V1;
-using BuildingBlocks.Core.Const;
 using BuildingBlocks.EFCore;
 using BuildingBlocks.Exceptions;
 using CustomSharedLib.ModuleParameterInfo.Enums;
@@ -17,7 +16,7 @@ public class ModuleParameterValidation(IDbContext context) : IModuleParameterVal
 {
     private readonly IDbContext _context = context;
 
-    public async Task<(ModuleParameters entry, bool isNew)> AddValidation(AddModuleParameter r, CancellationToken cancellationToken)
+    public async Task<(ModuleParameters moduleParameters, bool ValidationErrorResult)> AddValidation(AddModuleParameter r, CancellationToken cancellationToken)
     {
         if (r == null)
             throw new ValidationException("request is empty");

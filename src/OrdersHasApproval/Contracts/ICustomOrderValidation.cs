@@ -1,10 +1,8 @@
 using System.ComponentModel.DataAnnotations;
 using BuildingBlocks.EFCore;
 using CustomSharedLib.CommonOrder;
-using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features.DynamicFieldConfigInfo.GettingDynamicFieldConfigByDocumentId.V1;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features.GettingAllDynamicFields.V1;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features.GettingPageDynamicFields.V1;
-using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features.GettingRecordDynamicFieldValues.V1;
 using CustomSharedLib.Enums;
 using CustomSharedLib.Extensions;
 

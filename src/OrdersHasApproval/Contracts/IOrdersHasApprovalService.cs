@@ -1,6 +1,4 @@
 using System.Threading.Tasks;
-using CustomSharedLib.OrdersHasApproval.Applications.UpdatingOrder.V1;
-using CustomSharedLib.OrdersHasApproval.Applications.UpdatingOrderHeader.V1;
 using CustomSharedLib.OrdersHasApproval.Models;
 
 

@@ -1,29 +1,15 @@
 using Ardalis.GuardClauses;
-using BuildingBlocks.Core.Extensions;
 using BuildingBlocks.EFCore;
 using BuildingBlocks.Exceptions;
 using CustomSharedLib.Configurations;
 using CustomSharedLib.CommonOrder;
 using CustomSharedLib.CommonOrder.Features;
-using CustomSharedLib.CommonOrderSeriesInfo.Contracts;
-using CustomSharedLib.CommonOrderSeriesInfo.Models;
-using CustomSharedLib.DocumentDictionaryInfo.Enums;
 using CustomSharedLib.DocumentDictionaryInfo.Models;
-using CustomSharedLib.DocumentMaxNoInfo.Config;
-using CustomSharedLib.DocumentMaxNoInfo.Contracts;
 using CustomSharedLib.DocumentMaxNoInfo.Models;
-using CustomSharedLib.Entries.Dtos;
 using CustomSharedLib.Extensions;
-using CustomSharedLib.Items.Dtos;
 using CustomSharedLib.LookupConfigs;
-using CustomSharedLib.OrdersHasApproval.AccessControl;
 using CustomSharedLib.OrdersHasApproval.Dtos;
 using CustomSharedLib.OrdersHasApproval.Models;
-using CustomSharedLib.OrdersHasApproval.OrderApproval.Features;
-using CustomSharedLib.PriceLists.Contracts;
-using CustomSharedLib.Reports.LookupByApi.Models;
-using CustomSharedLib.Warehouses.Contracts;
-using CustomSharedLib.Warehouses.Features.MovingReasons;
 using CustomSharedLib.WarningIgnoreInfo.Contracts;
 using MapsterMapper;
 using Microsoft.EntityFrameworkCore;
@@ -1070,7 +1056,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                         {
                             if (record.isValidFieldCond(field.Item2.RequiredWhen))
                             {
-                                if (fieldValue == null || fieldValue.ToString().IsNullOrEmpty())
+                                if (fieldValue == null || string.IsNullOrEmpty(fieldValue.ToString()))
                                 {
                                     throw new ValidationException($"Field ({field.Item1.Name}) is required", 400);
                                 }

@@ -49,7 +49,7 @@ public record OrdersHasApprovalService : IOrdersHasApprovalService
     /// the record is already in that state. It returns true with the modified tracked entity after
     /// logging. An invalid move throws ValidationException.
     /// </summary>
-    public async Task<(bool IsChanged, TEntity result)> ChangeOrderState<TEntity>(Guid Id, string StateId, string RecordFlag, string text, string? docCode = null, bool canReleasedDirectly = false, bool canApproveDirectly = false)
+    public async Task<(bool saveChanges, TEntity order)> ChangeOrderState<TEntity>(Guid Id, string StateId, string RecordFlag, string text, string? docCode = null, bool canReleasedDirectly = false, bool canApproveDirectly = false)
         where TEntity : HasApproval
     {
         TEntity? exist = await _context.GetEntityByIdAsync<TEntity>(Id);
@@ -369,7 +369,7 @@ public record OrdersHasApprovalService : IOrdersHasApprovalService
         }
         // The old name comes from the snapshot and the new name from the modified entity. No save
         // on _context happens in this method itself.
-        await _saveDocumentLogs.RecordStateChanged(Id: exist.Id, RecordFlag: RecordFlag, exist, oldStateName: d.StateId, newStateName: exist.StateId, DocumentPath: "", "", DocCode: docCode);
+        await _saveDocumentLogs.RecordStateChanged<TEntity, object>(exist.Id, RecordFlag, exist, d.StateId, exist.StateId, "", "", docCode);
 
         return (IsChanged: true, result: exist);
     }

@@ -1,6 +1,4 @@
-using CustomSharedLib.OrdersOrdHeaders.Dtos;
 using System.ComponentModel.DataAnnotations.Schema;
-using CustomSharedLib.Models.Common;
 using CustomSharedLib.OrdersHasApproval.Dtos;
 
 namespace CustomSharedLib.OrdersHasApproval.Dtos;

@@ -5,6 +5,5 @@ namespace CustomSharedLib.OrdersHasApproval.Dtos;
 /// Adds no members; it only gives the approval result a name for order state responses.
 /// </summary>
 public record OrderStateResultDto<TEntity> : HasApprovalResult<TEntity>
-where TEntity : class 
 {
 }

@@ -1,4 +1,3 @@
-using CustomSharedLib.WarningIgnoreInfo.GettingIgnoreWarning.V1;
 using Ardalis.GuardClauses;
 using Microsoft.AspNetCore.Http;
 using CustomSharedLib.ModuleParameterInfo.Enums;

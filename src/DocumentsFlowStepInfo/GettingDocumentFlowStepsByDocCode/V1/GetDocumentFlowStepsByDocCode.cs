@@ -1,3 +1,5 @@
+using CustomSharedLib.DocumentsFlowStepInfo.Features;
+
 namespace CustomSharedLib.DocumentsFlowStepInfo.GettingDocumentFlowStepsByDocCode.V1;
 
 public record GetDocumentFlowStepsByDocCode(string docCode) : IQuery<DocumentFlowStepslistResult>;

@@ -1,15 +1,11 @@
 using Ardalis.GuardClauses;
 using BuildingBlocks.EFCore;
 using BuildingBlocks.Exceptions;
-using BuildingBlocks.ServiceProvider;
-using BuildingBlocks.ServiceProvider.Contracts;
-using BuildingBlocks.ServiceSupport;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Features;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Features.AddingDynamicFieldCategory.V1;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Features.UpdatingDynamicFieldCategory.V1;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Models;
 using CustomSharedLib.DynamicFieldInfo.Models;
-using CustomSharedLib.Repositories;
 using System;
 using System.Collections.Generic;
 using System.Linq;

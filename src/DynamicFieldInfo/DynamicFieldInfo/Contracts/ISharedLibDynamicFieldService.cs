@@ -1,6 +1,5 @@
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features.AddingDynamicField.V1;
-using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features.DynamicFieldConfigInfo.GettingDynamicFieldConfigList.V1;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features.UpdatingDynamicField.V1;
 using CustomSharedLib.DynamicFieldInfo.Models;
 using CustomSharedLib.ModuleParameterInfo.Enums;
@@ -35,7 +34,7 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts;
     /// RecordId is nullable, so fields can be read for a document without a record; the list then
     /// carries field definitions with values.
     /// </summary>
-    Task<List<DynamicFieldWithValueResult>> GetDocumentDynamicFieldWithValues(CommonGetAllReqDto grpcReq, int DocumentId, Guid? RecordId, List<string> Ids);
+    Task<List<DynamicFieldWithValueResult>> GetDocumentDynamicFieldWithValues(CommonGetAllReqDto grpcReq, int DocumentId, Guid? RecordId, List<string> Ids = null);
 
     /// <summary>
     /// Values are keyed by both DocumentId and RecordId, so the same record Guid under another

@@ -12,8 +12,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using NotFoundException = BuildingBlocks.Exceptions.NotFoundException;
-using ValidationException = BuildingBlocks.Exceptions.ValidationException;
 
 namespace CustomSharedLib.ApprovalMatrixIntegration.Features.AddingApprovalMatrix.V1;
 

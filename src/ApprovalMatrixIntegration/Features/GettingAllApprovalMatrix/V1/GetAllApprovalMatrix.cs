@@ -11,4 +11,4 @@ public record GetAllApprovalMatrix : CQRS.IQuery<GetAllApprovalMatrixResult>
 /// <summary>
 /// Unlike the page query, this returns items without page information.
 /// </summary>
-public record GetAllApprovalMatrixResult(List<ApprovalMatrixResult> Items);
+public partial record GetAllApprovalMatrixResult;

@@ -1,10 +1,8 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
-using App.Grpc.Protobuf.Common.v1.Query;
 using BuildingBlocks.Core.CQRS;
 using BuildingBlocks.EFCore;
 using BuildingBlocks.ServiceContracts.ModuleContract;
 using CustomSharedLib.ApprovalMatrixIntegration.Models;
-using CustomSharedLib.Protos.Insurance;
 using FluentValidation;
 using Google.Protobuf.Collections;
 using MapsterMapper;

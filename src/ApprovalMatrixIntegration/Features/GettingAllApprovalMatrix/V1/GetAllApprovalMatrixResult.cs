@@ -6,5 +6,5 @@ namespace CustomSharedLib.ApprovalMatrixIntegration.Features.GettingAllApprovalM
 /// <summary>
 /// Carries the mapped records as one list. The list is empty when no record matches.
 /// </summary>
-public record GetAllApprovalMatrixResult
+public partial record GetAllApprovalMatrixResult
 (List<ApprovalMatrixResult> Items);

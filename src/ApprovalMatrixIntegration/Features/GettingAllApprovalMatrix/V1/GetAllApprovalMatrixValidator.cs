@@ -1,6 +1,4 @@
-using App.Grpc.Protobuf.Common.v1.Query;
 using CustomSharedLib.ApprovalMatrixIntegration.Models;
-using CustomSharedLib.Protos.Insurance;
 using FluentValidation;
 
 namespace CustomSharedLib.ApprovalMatrixIntegration.Features.GettingAllApprovalMatrix.V1;

@@ -5,7 +5,6 @@ using BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations.Enums;
 using CustomSharedLib.Enums;
 using CustomSharedLib.OrdersHasApproval;
 using CustomSharedLib.OrdersHasApproval.Dtos;
-using CustomSharedLib.OrdersHasApproval.Features.InitiateApproval.V2;
 using CustomSharedLib.OrdersHasApproval.Models;
 using FluentValidation;
 using MapsterMapper;

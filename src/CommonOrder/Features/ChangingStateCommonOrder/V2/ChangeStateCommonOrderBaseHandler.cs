@@ -1,26 +1,16 @@
 using Ardalis.GuardClauses;
 using BuildingBlocks.Core.CQRS;
 using BuildingBlocks.Core.Event;
-using BuildingBlocks.Core.Extensions;
 using BuildingBlocks.Core.Model;
-using BuildingBlocks.Core.Utilities;
 using BuildingBlocks.Exceptions;
 using BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations;
 using BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations.Enums;
 using CustomSharedLib.ApprovalMatrixIntegration;
 using CustomSharedLib.ApprovalMatrixIntegration.Features;
 using CustomSharedLib.Configurations;
-using CustomSharedLib.Consts;
-using CustomSharedLib.Consts.StaticDatas;
-using CustomSharedLib.Consts.StaticDatas.Classes;
-using CustomSharedLib.Consts.StaticDatas.Fk.FkActions;
-using CustomSharedLib.Consts.StaticDatas.Fk.FkOrders;
 using CustomSharedLib.DomainEvents;
-using CustomSharedLib.DomainEvents.CommonOrder;
-using CustomSharedLib.DomainEvents.Orders;
 using CustomSharedLib.Enums;
 using CustomSharedLib.Extensions;
-using CustomSharedLib.IdsHandling.Services.IdGenerator;
 using CustomSharedLib.OrdersHasApproval;
 using CustomSharedLib.OrdersHasApproval.Contracts;
 using CustomSharedLib.OrdersHasApproval.Dtos;
@@ -94,8 +84,8 @@ public abstract class ChangeStateCommonOrderBaseHandler<TEntity, TItem, TOrder>
         await beforeChangeState(r);
 
         var changeStateResult = await _ordersHasApprovalService.ChangeOrderState<TEntity>(
-            Id, r.stateId, entry.FullNo, canReleasedDirectly: r.canReleasedDirectly);
-        var stateChanged = changeStateResult.result;
+            Id, r.stateId, entry.FullNo, r.text, canReleasedDirectly: r.canReleasedDirectly);
+        var stateChanged = changeStateResult.saveChanges;
         await afterChangeState(r);
         var trackedEntry = entry;
         var orderDto = _mapper.Map<CommonOrderResult<TEntity>>(entry);
@@ -226,7 +216,7 @@ public abstract class ChangeStateCommonOrderBaseHandler<TEntity, TItem, TOrder>
             var exchangeRate = entry.ExchangeRate;
             if (exchangeRate <= 0)
                 exchangeRate = 1;
-            var amount = (entry.TotalAmount ?? 0) / exchangeRate;
+            var amount = (double)(entry.TotalAmount ?? 0) / exchangeRate;
             // An existing ApprovalInstanceId is reused, so sending the same order again keeps the
             // same approval instance; a new id is created only the first time.
             if (entry.ApprovalInstanceId == null)
@@ -236,7 +226,7 @@ public abstract class ChangeStateCommonOrderBaseHandler<TEntity, TItem, TOrder>
 
             var evt = await _approvalMatrixHelper.GetEvent<TEntity, ApprovalTemplateDto>(approvalTemplateDto,
                             entry.ApprovalInstanceId, amount, "",
-                            entry.IsReturnOrder ?? false, true, userId: "",approveDefId);
+                            entry.IsReturnOrder ?? false, true, urlPart: "", approvalDefinitionId: approveDefId);
 
             if (evt is not null)
             {

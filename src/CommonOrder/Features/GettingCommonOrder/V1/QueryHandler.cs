@@ -1,4 +1,3 @@
-using App.Grpc.Protobuf.Common.v1.CommonEnums;
 using BuildingBlocks.Core.CQRS;
 using BuildingBlocks.Exceptions;
 using CustomSharedLib.Configurations;

@@ -4,7 +4,6 @@ using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
 
 using BuildingBlocks.Core.CQRS;
 using BuildingBlocks.Core.Event;
-using BuildingBlocks.Exception;
 
 using CustomSharedLib.Enums;
 using CustomSharedLib.OrdersHasApproval;

@@ -3,20 +3,13 @@ using BuildingBlocks.Core.CQRS;
 using BuildingBlocks.Core.Event;
 using BuildingBlocks.Core.Model;
 using BuildingBlocks.EFCore;
-using BuildingBlocks.Utilitys;
-using CustomSharedLib.CommonOrder.ExtraFields.GetExtraField.V1;
 using CustomSharedLib.DocumentLogInfo.Contract;
-using CustomSharedLib.Domain.Order.UpdateOrderShipment.V1;
-using CustomSharedLib.Dtos.State;
 using CustomSharedLib.DomainEvents;
 using CustomSharedLib.Enums;
 using CustomSharedLib.Extensions;
-using CustomSharedLib.Interfaces;
 using CustomSharedLib.OrdersHasApproval;
 using CustomSharedLib.OrdersHasApproval.Contracts;
 using CustomSharedLib.OrdersHasApproval.Dtos;
-using CustomSharedLib.SeedWork;
-using Dtos.CRM.Order.Share.Features.SaveOrder.V1;
 using FluentValidation;
 using MapsterMapper;
 using Microsoft.Extensions.DependencyInjection;
@@ -344,7 +337,7 @@ namespace CustomSharedLib.CommonOrder.Features.SavingCommonOrder.V1
         {
             return await Task.Run<List<IDomainEvent>?>(() =>
             {
-                return null;
+                return (List<IDomainEvent>?)null;
             });
         }
     }

@@ -1,9 +1,5 @@
-using ServiceContracts.DocumentsComments.Fakes;
-using DocumentCommentInfo.Protos.V2;
 using App.Grpc.Protobuf.Common.v1.DTO;
-using BuildingBlocks.ServiceContracts.Helpers;
 using Google.Protobuf.Collections;
-using DocumentCommentInfo.Services;
 
 namespace CustomSharedLib.DocumentCommentInfo.Features.CreatingDocumentComment.V1;
 

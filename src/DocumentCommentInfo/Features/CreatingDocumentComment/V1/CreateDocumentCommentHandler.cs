@@ -1,7 +1,6 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
 using CustomSharedLib.DocumentDictionaryInfo.Models;
 using CustomSharedLib.DocumentsCommentInfo.Models;
-using DocumentCommentInfo.Protos.V2;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 

@@ -1,7 +1,6 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.ServiceContracts.EfHelpers;
 using CustomSharedLib.DocumentsCommentInfo.Models;
-using DocumentCommentInfo.Protos.V2;
 using Microsoft.EntityFrameworkCore;
 
 namespace CustomSharedLib.DocumentCommentInfo.Features.GettingAllDocumentComments.V1;

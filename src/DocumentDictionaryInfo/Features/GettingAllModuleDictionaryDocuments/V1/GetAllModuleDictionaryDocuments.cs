@@ -8,7 +8,7 @@ namespace CustomSharedLib.DocumentDictionaryInfo.Features.GettingAllModuleDictio
 /// <summary>
 /// grpcReq is not a positional parameter, so it stays null unless assigned.
 /// </summary>
-public record GetAllModuleDictionaryDocuments(List<string> Ids, bool isForLookup = true) : IQuery<List<DictionaryDocumentResult>>
+public record GetAllModuleDictionaryDocuments(List<string> Ids = null, bool isForLookup = true, bool isNoTracking = true) : IQuery<List<DictionaryDocumentResult>>
 {
     public CommonGetAllReqDto? grpcReq { get; set; }
 }

@@ -13,7 +13,6 @@ using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System;
-using ValidationException = BuildingBlocks.Exceptions.ValidationException;
 
 
 namespace CustomSharedLib.DocumentFileInfo.Features.CreatingDocumentFile.V1;

@@ -6,7 +6,6 @@ using App.Grpc.Protobuf.Common.v1.DTO;
 using Ardalis.GuardClauses;
 using BuildingBlocks.Core.CQRS;
 using BuildingBlocks.EFCore;
-using CustomSharedLib.DocumentFileInfo.Dtos;
 using CustomSharedLib.DocumentFileInfo.Models;
 using FluentValidation;
 using Microsoft.EntityFrameworkCore;

@@ -4,7 +4,6 @@ using BuildingBlocks.EFCore;
 using BuildingBlocks.ServiceContracts.EfHelpers;
 using BuildingBlocks.ServiceContracts.ModuleContract;
 using BuildingBlocks.Web;
-using CustomSharedLib.DocumentFileInfo.Dtos;
 using CustomSharedLib.DocumentFileInfo.Models;
 using FluentValidation;
 using Google.Protobuf.Collections;

@@ -1,8 +1,5 @@
-using BuildingBlocks.Core.Exception.Types;
 using BuildingBlocks.EFCore;
 using CustomSharedLib.DocumentLogInfo.Contract;
-using CustomSharedLib.DocumentLogInfo.Data;
-using CustomSharedLib.DocumentLogInfo.Mappers;
 using CustomSharedLib.DocumentLogInfo.Models;
 using FluentValidation;
 using Mapster;
@@ -74,7 +71,7 @@ namespace CustomSharedLib.DocumentLogInfo.Features.GettingByIdDocumentLog.V1
 // Any child lists the mapper puts on the result are overwritten by the lists loaded above.
 var mapTracingLogResult=                _mapper.Map<DocumentLogResult>(TracingLogResult);
                 mapTracingLogResult.DocumentLogDetails = GetTracingLogDetails;
-                mapTracingLogResult.DocumentLogDetailsJsons = GetTracingLogDetailsJsons;
+                mapTracingLogResult.DocumentLogDetailsJson = GetTracingLogDetailsJsons;
                 mapTracingLogResult.DocumentLogLines = GetTracingLogLine;
 
                 return mapTracingLogResult;

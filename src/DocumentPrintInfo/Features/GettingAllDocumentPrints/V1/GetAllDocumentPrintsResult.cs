@@ -1,3 +1,5 @@
+using BuildingBlocks.ServiceContracts.EfHelpers;
+using CustomSharedLib.DocumentPrintInfo.Models;
 using Ardalis.GuardClauses;
 using Google.Protobuf.Collections;
 

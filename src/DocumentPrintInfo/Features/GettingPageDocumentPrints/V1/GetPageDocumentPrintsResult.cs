@@ -1,3 +1,5 @@
+using BuildingBlocks.ServiceContracts.EfHelpers;
+using CustomSharedLib.DocumentPrintInfo.Models;
 using Google.Protobuf.Collections;
 
 namespace CustomSharedLib.DocumentPrintInfo.Features.GettingPageDocumentPrints.V1;

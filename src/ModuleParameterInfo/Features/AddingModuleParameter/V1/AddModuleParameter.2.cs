@@ -12,7 +12,7 @@ using static Ardalis.GuardClauses.Guard;
 
 namespace CustomSharedLib.ModuleParameterInfo.Features.AddingModuleParameter.V1;
 
-public record AddModuleParameter(
+public partial record AddModuleParameter(
     string CategoryName,
     string Datatype,
     string ParamId,

@@ -1,3 +1,4 @@
+using CustomSharedLib.Extensions;
 using BuildingBlocks.Core.CQRS;
 
 namespace CustomSharedLib.ModuleParameterInfo.Features.SettingValueModuleParameter.V1;
@@ -62,7 +63,7 @@ public class SetValueModuleParameterHandler(IDbContext context, ILogger<SetValue
                             if (!bool.TryParse(item.TheValue, out bool boolValue))
                                 throw new ValidationException( $"The Value of Parameter ({exists.ParamText}) is invalid format  ");
 
-                            revision.TheValue! = item.TheValue;
+                            revision.TheValue = item.TheValue;
 
                             break;
 
@@ -71,7 +72,7 @@ public class SetValueModuleParameterHandler(IDbContext context, ILogger<SetValue
                             // Numeric.
                             if (!int.TryParse(item.TheValue, out int intValue))
                                 throw new ValidationException( $"The Value of Parameter ({exists.ParamText}) is invalid format  " );
-                            revision.TheValue! = item.TheValue;
+                            revision.TheValue = item.TheValue;
 
                             break;
 
@@ -81,14 +82,14 @@ public class SetValueModuleParameterHandler(IDbContext context, ILogger<SetValue
                             // a normalized date.
                             if (!DateTime.TryParse(item.TheValue, out DateTime d1))
                                 throw new ValidationException( $"The Value of Parameter ({exists.ParamText}) is invalid format  " );
-                            revision.TheValue! = item.TheValue;
+                            revision.TheValue = item.TheValue;
 
                             break;
 
                         case "Numeric":
                         if (!Double.TryParse(item.TheValue, out double d2))
                             throw new ValidationException( $"The Value of Parameter ({exists.ParamText}) is invalid format  ");
-                        revision.TheValue! = item.TheValue;
+                        revision.TheValue = item.TheValue;
                         
                         break;
 
@@ -96,14 +97,14 @@ public class SetValueModuleParameterHandler(IDbContext context, ILogger<SetValue
                             // Only absolute URIs pass, so a relative path such as "/docs" fails.
                             if (!Uri.TryCreate(item.TheValue, UriKind.Absolute, out Uri d3))
                                 throw new ValidationException( $"The Value of Field ({exists.ParamText}) is invalid format  ");
-                            revision.TheValue! = item.TheValue;
+                            revision.TheValue = item.TheValue;
                         
                         break;
                         
                         case "Email":
                             if (!item.TheValue.IsValidEmail())
                                 throw new ValidationException( $"The Value of Field ({exists.ParamText}) is invalid format  ");
-                            revision.TheValue! = item.TheValue;
+                            revision.TheValue = item.TheValue;
                      
                         break;
 
@@ -139,7 +140,7 @@ public class SetValueModuleParameterHandler(IDbContext context, ILogger<SetValue
 
                                 else if (!string.IsNullOrEmpty(exists.LookupSource))
                                 {
-                                    revision.TheValue! = item.TheValue;
+                                    revision.TheValue = item.TheValue;
                                 }
                                 else if(exists.Datatype == "CheckboxList")
                                 {
@@ -155,11 +156,11 @@ public class SetValueModuleParameterHandler(IDbContext context, ILogger<SetValue
 
                             }
 
-                            revision.TheValue! = item.TheValue;
+                            revision.TheValue = item.TheValue;
                         break;
                         // Unrecognized datatypes are stored without any format check.
                         default:
-                            revision.TheValue! = item.TheValue;
+                            revision.TheValue = item.TheValue;
                         break;
                                         
                     }

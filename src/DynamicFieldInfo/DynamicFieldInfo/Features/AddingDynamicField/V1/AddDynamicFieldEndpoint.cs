@@ -1,9 +1,6 @@
 using BuildingBlocks.ServiceContracts.ModuleContract;
 using BuildingBlocks.Web;
 using FluentValidation;
-using EllaTix.Common.Protos.DTO;
-using EllaTix.CustomSharedLib.SharedLib.Crud.V1;
-using EllaTix.CustomSharedLib.SharedLib.ServiceLayouts.V1;
 using MediatR;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using ValidationException = BuildingBlocks.Exceptions.ValidationException;
 
 namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features.DeletingRecordDynamicFieldValues.V1;
 /// <summary>

@@ -1,4 +1,3 @@
-using App.Grpc.Protobuf.Common.v1.Client;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.Web;
 using CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts;
@@ -9,7 +8,7 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Features.GettingPage
 /// <summary>
 /// Ids limits which fields are listed. Both Ids and grpcReq arrive in the JSON body.
 /// </summary>
-public record GetPageDynamicFields(List<string> Ids, string search = "") : IQuery<GetPageDynamicFieldsResult>
+public record GetPageDynamicFields(List<string> Ids = null, string search = "") : IQuery<GetPageDynamicFieldsResult>
 {
     /// <summary>
     /// Paging arguments are handed to the service unchanged.

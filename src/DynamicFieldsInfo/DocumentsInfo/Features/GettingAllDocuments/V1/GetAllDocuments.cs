@@ -3,7 +3,7 @@ using BuildingBlocks.Core.CQRS;
 
 namespace DynamicFieldsInfo.DocumentsInfo.Features.GettingAllDocuments.V1;
 
-public record GetAllDocuments( List<string> Ids, string search = "" )
+public record GetAllDocuments( List<string> Ids = null, string search = "" )
 	: IQuery<GetAllDocumentsResult>
 {
 	/// <summary>
