@@ -5,7 +5,9 @@ using BuildingBlocks.EventBus;
 using BuildingBlocks.Web;
 using CustomSharedLib;
 using CustomSharedLib.Configurations;
+using BuildingBlocks.LordezoTenants;
 using CustomSharedLib.DocumentDictionaryInfo.Models;
+using CustomSharedLib.Extensions;
 using CustomSharedLib.Infrastructure.ConnectionPooling;
 using FluentValidation;
 using Host;
@@ -31,6 +33,13 @@ builder.Services.AddInProcessEventBus();
 builder.Services.AddControllers().AddApplicationPart(library);
 
 builder.Services.AddCustomSharedLib("x");
+
+// Performance monitoring, when the settings turn it on; the tenants come from the "Tenants" list.
+if (builder.Configuration.GetValue<bool>("PerformanceMonitoring:Enabled"))
+{
+    builder.Services.AddPerformanceOptimizations(builder.Configuration);
+    builder.Services.AddScoped<ILordezoTenantsService, ConfiguredTenantsService>();
+}
 
 var app = builder.Build();
 

@@ -22,9 +22,6 @@ public static class PerformanceOptimizationExtensions
         // Add memory cache
         services.AddMemoryCache(options =>
         {
-            // With SizeLimit set, every cache entry must declare a Size or the cache throws when
-            // it is added; the limit counts size units, not entries.
-            options.SizeLimit = 1000;
             // When over the limit, a quarter of the entries are evicted in one pass.
             options.CompactionPercentage = 0.25;
             options.ExpirationScanFrequency = TimeSpan.FromMinutes(5);

@@ -1,6 +1,8 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics.Tracing;
 using System.Threading.Tasks;
 
 namespace CustomSharedLib.Infrastructure.ConnectionPooling;
@@ -16,16 +18,44 @@ public class ConnectionPoolMonitor : IConnectionPoolMonitor
         _serviceProvider = serviceProvider;
     }
 
+    /// <summary>
+    /// SqlClient publishes its pool counters on its event source; a listener keeps the latest value
+    /// of each, and a counter not published yet reads as 0.
+    /// </summary>
+    private static readonly SqlClientCounterListener _counters = new();
+
     public async Task<ConnectionPoolStats> GetStatsAsync()
     {
+        int pooled = _counters.Get("number-of-pooled-connections");
+        int nonPooled = _counters.Get("number-of-non-pooled-connections");
         return new ConnectionPoolStats
         {
-            ActiveConnections = 0,
-            IdleConnections = 0,
-            TotalConnections = 0,
-            PooledConnections = 0,
-            NonPooledConnections = 0
+            ActiveConnections = _counters.Get("number-of-active-connections"),
+            IdleConnections = _counters.Get("number-of-free-connections"),
+            TotalConnections = pooled + nonPooled,
+            PooledConnections = pooled,
+            NonPooledConnections = nonPooled
         };
+    }
+
+    private sealed class SqlClientCounterListener : EventListener
+    {
+        private readonly ConcurrentDictionary<string, double> _values = new();
+
+        public int Get(string name) => _values.TryGetValue(name, out var value) ? (int)value : 0;
+
+        protected override void OnEventSourceCreated(EventSource eventSource)
+        {
+            if (eventSource.Name == "Microsoft.Data.SqlClient.EventSource")
+                EnableEvents(eventSource, EventLevel.Informational, EventKeywords.All,
+                    new Dictionary<string, string> { ["EventCounterIntervalSec"] = "1" });
+        }
+
+        protected override void OnEventWritten(EventWrittenEventArgs eventData)
+        {
+            if (eventData.EventName != "EventCounters" || eventData.Payload?[0] is not IDictionary<string, object> counter) return;
+            _values[(string)counter["Name"]] = Convert.ToDouble(counter.TryGetValue("Mean", out var mean) ? mean : counter["Increment"]);
+        }
     }
 
     /// <summary>

@@ -7,6 +7,9 @@ namespace CustomSharedLib.Infrastructure.ConnectionPooling;
 
 public static class ConnectionPoolMonitoringExtensions
 {
+    // Held here so the timer is not collected while the application runs.
+    private static Timer _timer;
+
     public static IServiceCollection AddConnectionPoolMonitoring(this IServiceCollection services)
     {
         services.AddSingleton<IConnectionPoolMonitor, ConnectionPoolMonitor>();
@@ -21,7 +24,7 @@ public static class ConnectionPoolMonitoringExtensions
         var monitor = app.ApplicationServices.GetRequiredService<IConnectionPoolMonitor>();
 
         // Log connection pool stats every 5 minutes
-        var timer = new Timer(async _ =>
+        _timer = new Timer(async _ =>
         {
             // The first run starts at once (TimeSpan.Zero), then repeats every five minutes.
             await monitor.LogConnectionPoolStatsAsync();

@@ -25,7 +25,6 @@ public class PerformanceMonitoringService : BackgroundService
     private readonly ILogger<PerformanceMonitoringService> _logger;
     private readonly PerformanceMonitoringOptions _options;
     private readonly IServiceProvider _serviceProvider;
-    private readonly IMapper _mapper;
     private readonly PerformanceCounter? _cpuCounter;
     private readonly PerformanceCounter? _memoryCounter;
     private readonly Process _currentProcess;
@@ -40,13 +39,12 @@ public class PerformanceMonitoringService : BackgroundService
     /// lower-cased identifier to build its host name.
     /// </summary>
     public static string RequestHostDomain = string.Empty;
-    public PerformanceMonitoringService(ILogger<PerformanceMonitoringService> logger, IOptions<PerformanceMonitoringOptions> options, IServiceProvider serviceProvider, IMapper mapper)
+    public PerformanceMonitoringService(ILogger<PerformanceMonitoringService> logger, IOptions<PerformanceMonitoringOptions> options, IServiceProvider serviceProvider)
     {
         _logger = logger;
         _options = options.Value;
         _serviceProvider = serviceProvider;
         _currentProcess = Process.GetCurrentProcess();
-        _mapper = mapper;
         // Initialize performance counters for Windows
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {

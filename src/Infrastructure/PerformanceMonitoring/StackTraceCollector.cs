@@ -1,6 +1,7 @@
 using Microsoft.Diagnostics.Runtime;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 
 namespace CustomSharedLib.Infrastructure.PerformanceMonitoring;
 
@@ -22,14 +23,17 @@ public class StackTraceCollector
         int pid = Process.GetCurrentProcess().Id;
         try
         {
-            // Attaches to its own process without suspending it, so stacks may change while they
-            // are read.
-            using (DataTarget dt = DataTarget.AttachToProcess(pid, suspend: false))
+            // ClrMD can't attach to its own process, so it reads a snapshot of it; the stacks are
+            // those at the moment of the snapshot.
+            using (DataTarget dt = DataTarget.CreateSnapshotAndAttach(pid))
             {
                 var clrVersions = dt.ClrVersions;
                 // Uses only the first runtime loaded; an empty list throws and ends up in the
-                // catch block.
-                var runtime = clrVersions[0].CreateRuntime();
+                // catch block. The snapshot is of this process, so the DAC beside this process's
+                // own runtime is the matching one.
+                var dac = Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(),
+                    RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "mscordaccore.dll" : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? "libmscordaccore.dylib" : "libmscordaccore.so");
+                var runtime = clrVersions[0].CreateRuntime(dac, ignoreMismatch: true);
 
                 _logger.LogWarning("======== Managed Thread Stack Traces ========");
 

@@ -1,0 +1,138 @@
+using System.Collections.Concurrent;
+using CustomSharedLib.Configurations;
+using CustomSharedLib.Extensions;
+using CustomSharedLib.Infrastructure.PerformanceMonitoring;
+using CustomSharedLib.TimePeriodsManagement;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using NPOI.XSSF.UserModel;
+
+namespace CustomSharedLib.Tests;
+
+/// <summary>Keeps every log line written, for tests that check what a service logged.</summary>
+public class ListLoggerProvider : ILoggerProvider
+{
+    public ConcurrentQueue<string> Lines { get; } = new();
+    public ILogger CreateLogger(string categoryName) => new ListLogger(this);
+    public void Dispose() { }
+
+    private class ListLogger(ListLoggerProvider provider) : ILogger
+    {
+        public IDisposable BeginScope<TState>(TState state) => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+            => provider.Lines.Enqueue(formatter(state, exception) + (exception == null ? "" : " | " + exception.Message));
+    }
+}
+
+public class MonitoredHostFixture : HostFixture
+{
+    public ListLoggerProvider Logs { get; } = new();
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("PerformanceMonitoring:Enabled", "true");
+        builder.ConfigureLogging(l => l.AddProvider(Logs));
+    }
+}
+
+public class InfraTests : IClassFixture<MonitoredHostFixture>
+{
+    private readonly MonitoredHostFixture _host;
+
+    public InfraTests(MonitoredHostFixture host) => _host = host;
+
+    private record ExportRow(string Name, int Count, double Amount, bool Active);
+
+    [Fact]
+    public async Task Excel_export_writes_the_records_to_the_named_sheet()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        try
+        {
+            await ExcelService.ExportDataToExcelAsync(path, "Rows", new List<ExportRow> { new("a", 1, 2.5, true), new("b", 2, 3, false) }, default);
+
+            using var stream = File.OpenRead(path);
+            var sheet = new XSSFWorkbook(stream).GetSheet("Rows");
+            Assert.Equal("Name", sheet.GetRow(0).GetCell(0).StringCellValue);
+            Assert.Equal("b", sheet.GetRow(2).GetCell(0).StringCellValue);
+            Assert.Equal(2, sheet.GetRow(2).GetCell(1).NumericCellValue);
+            Assert.Equal(2.5, sheet.GetRow(1).GetCell(2).NumericCellValue);
+            Assert.True(sheet.GetRow(1).GetCell(3).BooleanCellValue);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Theory]
+    [InlineData(EnumTimeBuckets.day, "2024-02-27", "2024-03-01", 4, "2024-02-27", "2024-02-28")]
+    [InlineData(EnumTimeBuckets.month, "2023-11-15", "2024-02-10", 4, "2023-11-01", "2023-12-01")]
+    [InlineData(EnumTimeBuckets.quarter, "2024-02-10", "2024-08-01", 3, "2024-01-01", "2024-04-01")]
+    [InlineData(EnumTimeBuckets.year, "2022-06-01", "2024-01-01", 3, "2022-01-01", "2023-01-01")]
+    public void Time_periods_split_the_range_by_bucket(EnumTimeBuckets bucket, string start, string end, int count, string firstStart, string secondStart)
+    {
+        var periods = TimePeriodsHelper.getPeriods(DateTime.Parse(start), DateTime.Parse(end), bucket);
+
+        Assert.Equal(count, periods.Count);
+        Assert.Equal(DateTime.Parse(firstStart), periods[0].PeriodStartDate);
+        Assert.Equal(DateTime.Parse(secondStart), periods[1].PeriodStartDate);
+        Assert.True(periods[0].PeriodEndDate < periods[1].PeriodStartDate);
+    }
+
+    [Fact]
+    public void Week_periods_start_on_the_first_day_of_the_week_and_last_seven_days()
+    {
+        var periods = TimePeriodsHelper.getPeriods(new DateTime(2024, 3, 6), new DateTime(2024, 3, 20), EnumTimeBuckets.week);
+
+        Assert.All(periods, p => Assert.Equal(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek, p.PeriodStartDate.DayOfWeek));
+        Assert.All(periods, p => Assert.Equal(6, (p.PeriodEndDate - p.PeriodStartDate).Days));
+        Assert.True(periods[0].PeriodStartDate <= new DateTime(2024, 3, 6) && periods[^1].PeriodEndDate >= new DateTime(2024, 3, 20));
+    }
+
+    [Fact]
+    public async Task Performance_monitoring_logs_metrics_per_tenant_and_leaves_the_host_services_working()
+    {
+        Assert.Contains(_host.Services.GetServices<IHostedService>(), s => s is PerformanceMonitoringService);
+        for (var i = 0; i < 100 && !_host.Logs.Lines.Any(l => l.StartsWith("Performance Metrics:")); i++)
+            await Task.Delay(100);
+        Assert.Contains(_host.Logs.Lines, l => l.StartsWith("Performance Metrics:") && l.Contains("Threads:"));
+        Assert.DoesNotContain(_host.Logs.Lines, l => l.StartsWith("Failed to collect database metrics"));
+
+        _host.Services.GetRequiredService<IMemoryCache>().Set("host-key", 1);
+        _host.Services.GetRequiredService<IPerformanceMetricsCollector>();
+        await _host.InScope(sp => Task.FromResult(sp.GetRequiredService<IQueryOptimizationService>()));
+    }
+
+    [Fact]
+    public async Task Simple_monitor_logs_memory_threads_and_gc()
+    {
+        var logs = new ListLoggerProvider();
+        using var factory = LoggerFactory.Create(b => b.AddProvider(logs));
+        using var monitor = new SimplePerformanceMonitor(factory.CreateLogger<SimplePerformanceMonitor>(), Options.Create(new SimplePerformanceOptions()));
+
+        await monitor.StartAsync(default);
+        for (var i = 0; i < 50 && logs.Lines.Count < 2; i++)
+            await Task.Delay(100);
+        await monitor.StopAsync(default);
+
+        Assert.Contains(logs.Lines, l => l.Contains("Memory") && l.Contains("Threads"));
+    }
+
+    [Fact]
+    public void Stack_trace_collector_logs_the_managed_threads()
+    {
+        var logs = new ListLoggerProvider();
+        using var factory = LoggerFactory.Create(b => b.AddProvider(logs));
+
+        new StackTraceCollector(factory.CreateLogger<StackTraceCollector>()).DumpManagedStacks();
+
+        Assert.True(logs.Lines.Any(l => l.StartsWith("Thread #")), string.Join("\n", logs.Lines));
+    }
+}
