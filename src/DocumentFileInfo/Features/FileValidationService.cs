@@ -18,17 +18,17 @@ public record FileValidationService : IFileValidationService
 {
     private readonly IDbContext _context;
     private readonly MapsterMapper.IMapper _mapper;
+    private readonly IDocumentFileService _documentFileService;
 
-    public FileValidationService(IDbContext context, MapsterMapper.IMapper mapper)
+    public FileValidationService(IDbContext context, MapsterMapper.IMapper mapper, IDocumentFileService documentFileService)
     {
         _context = context;
         _mapper = mapper;
+        _documentFileService = documentFileService;
     }
     public async Task ValidateEditRecordFile(string DocCode, Guid RecordId)
     {
-        await Task.Run(() =>
-        {
-        });
+        await _documentFileService.ValidateEditRecordFile(DocCode, RecordId);
     }
 
 

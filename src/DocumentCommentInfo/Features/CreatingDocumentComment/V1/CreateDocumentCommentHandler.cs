@@ -47,6 +47,7 @@ public class CreateDocumentCommentHandler
         // A null notes value is stored as an empty string.
         var resEntry = new DocumentsComments()
         {
+            Id = request.Id,
             DocCode = request.docCode,
             Comment = request.comment,
             RecordId = request.recordId,

@@ -115,6 +115,7 @@ public class CreateDocumentFileHandler : ICommandHandler<CreateDocumentFile, Doc
         // nothing is saved here.
         var newDocFile = (await _context.Set<DocumentsFiles>().AddAsync(new DocumentsFiles
         {
+            Id = request.Id,
             DocCode = request.docCode,
             FileName = request.fileName,
             FileUrl = request.fileUrl,

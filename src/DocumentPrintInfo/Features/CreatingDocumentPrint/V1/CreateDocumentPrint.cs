@@ -67,6 +67,7 @@ namespace CustomSharedLib.DocumentPrintInfo.Features.CreatingDocumentPrint.V1;
 
             var documentPrint = new CustomSharedLib.DocumentPrintInfo.Models.DocumentsPrints()
             {
+                Id = request.Id,
                 DocCode = request.docCode,
                 PrintsCount = request.printsCount > 0 ? request.printsCount.HasValue ? request.printsCount.Value : 1 : 1,
                 RecordId = request.recordId,
