@@ -158,6 +158,10 @@ namespace CustomSharedLib.DocumentDictionaryInfo.Features.GettingAllModuleDictio
                     Description = c.lst.DocDesc,
                     Description_ar = d?.Description_ar ?? c.lst.DocDesc_ar,
                     AllowDynamicFields = d?.AllowDynamicFields,
+                    HasApprovalMatrix = d?.HasApprovalMatrix,
+                    CanRecurring = d?.CanRecurring,
+                    AllowAttachments = d?.AllowAttachments,
+                    AllowComments = d?.AllowComments,
                     IsEnabled = d?.IsEnabled
                 });
 
