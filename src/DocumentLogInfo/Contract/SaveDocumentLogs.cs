@@ -48,6 +48,45 @@ public class SaveDocumentLogs : ISaveDocumentLogs
             PrevStatus = OldStatus,
             NewStatus = NewStatus
         };
+        // An update also keeps each changed property with its old and new value.
+        if (logType == EnumDocumentLogType.Update)
+        {
+            foreach (var prop in GetAlteredProperties(oldObject, newObject, logType) ?? new())
+            {
+                documentLog.DocumentLogDetails.Add(new DocumentLogDetails()
+                {
+                    Id = Guid.NewGuid(),
+                    DocumentLogId = documentLog.Id,
+                    PropertyName = prop.Key,
+                    PrevValue = prop.Value.PreviousValue?.ToString(),
+                    NewValue = prop.Value.NewValue?.ToString()
+                });
+            }
+        }
+        // Each given line is kept with the properties that differ between its old and new object.
+        foreach (var line in lines ?? new())
+        {
+            var logLine = new DocumentLogLines()
+            {
+                Id = Guid.NewGuid(),
+                DocumentLogId = documentLog.Id,
+                DocumentLineId = line.DocumentLineId,
+                LogDescription = line.LogDescription
+            };
+            foreach (var prop in GetAlteredProperties(line.OldObject, line.NewObject, logType) ?? new())
+            {
+                logLine.DocumentLogLineDetails.Add(new DocumentLogLineDetails()
+                {
+                    Id = Guid.NewGuid(),
+                    DocumentLogId = documentLog.Id,
+                    DocumentLogLineId = logLine.Id,
+                    PropertyName = prop.Key,
+                    PrevValue = prop.Value.PreviousValue?.ToString(),
+                    NewValue = prop.Value.NewValue?.ToString()
+                });
+            }
+            documentLog.DocumentLogLines.Add(logLine);
+        }
         await _context.Set<DocumentLogs>().AddAsync(documentLog);
 
     }
