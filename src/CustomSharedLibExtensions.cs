@@ -68,6 +68,11 @@ namespace CustomSharedLib
             services.AddScoped<ICustomOrderValidation, OderValidation>();
             services.AddScoped<ICommonOrder, CommonOrderHandling>();
             services.AddScoped<IDocumentLogQueries, DocumentLogQueries>();
+            // The host's MediatR scan also registers the stored-procedure log page handler
+            // (GetPageDocumentLogs.2.cs), so the pieces it takes must resolve.
+            services.AddScoped<IDocumentLogManager, DocumentLogManager>();
+            services.AddScoped<ApiClientExtension.DataBase.SQLServer.ExecuteCommand.GetDataBaseService>();
+            services.AddScoped<DocumentLogInfo.Mappers.DocumentLogMansper>();
             services.AddScoped<ICommonOrderSpecificFields, CommonOrderSpecificFields>();
             services.AddScoped(typeof(ICommonOrderGrpcServerHandling<,>), typeof(CommonOrderGrpcServerBase<,>));
 

@@ -3,6 +3,10 @@ using App.Grpc.Protobuf.CustomSharedLib.v1;
 using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
 using BuildingBlocks.Exceptions;
 using CustomSharedLib.DocumentLogInfo.Contract;
+using CustomSharedLib.DocumentLogInfo.Features;
+using CustomSharedLib.DocumentLogInfo.Features.GettingByIdDocumentLog.V1;
+using CustomSharedLib.DocumentLogInfo.Features.GettingPageDocumentLogs.V1;
+using Google.Protobuf.Collections;
 using Grpc.Core;
 using MapsterMapper;
 using MediatR;
@@ -13,8 +17,8 @@ using Newtonsoft.Json;
 namespace CustomSharedLib.GrpcServices;
 #nullable enable
 /// <summary>
-/// gRPC service for document change history; only GetRecordLogs does any work, and the other
-/// base-schema calls return an empty 200 response.
+/// gRPC service for document change history: GetRecordLogs reads through IDocumentLogQueries, and
+/// the base-schema calls through the page and by-id log queries.
 /// </summary>
 public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
 {
@@ -40,64 +44,184 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
     #region base schema
 
     /// <summary>
-    /// Stub: returns 200 with no data whatever the request is.
+    /// Every log of one record: the page query given the all-records request of GetCommonPageReq.
     /// </summary>
-    public override Task<DocumentRecordLogListResDtoMessage> GetAll(CommonGetAllReqDto r, ServerCallContext context)
+    public override async Task<DocumentRecordLogListResDtoMessage> GetAll(CommonGetAllReqDto r, ServerCallContext context)
     {
-        return Task.FromResult(
-            new DocumentRecordLogListResDtoMessage { Status = StatusCodes.Status200OK }
-        );
+        var res = new DocumentRecordLogListResDtoMessage { Status = StatusCodes.Status200OK };
+        try
+        {
+            var result = await _mediator.Send(PageQuery(r.Filters, r.Search, r.GetCommonPageReq()));
+            res.Data = new DocumentRecordLogListResDto();
+            result.Items.ForEach(item => res.Data.Items.Add(_mapper.Map<DocumentRecordLogResponse>(item)));
+        }
+        catch (Exception ex)
+        {
+            (res.Status, res.Title) = Fail(ex, context, nameof(GetAll), res.Errors);
+        }
+        return res;
     }
 
-    public override Task<DocumentRecordLogResDtoMessage> GetById(CommonActionByIdReqDto r, ServerCallContext context)
+    /// <summary>
+    /// One log with its changed properties.
+    /// </summary>
+    public override async Task<DocumentRecordLogResDtoMessage> GetById(CommonActionByIdReqDto r, ServerCallContext context)
     {
-        return Task.FromResult(
-            new DocumentRecordLogResDtoMessage { Status = StatusCodes.Status200OK }
-        );
+        var res = new DocumentRecordLogResDtoMessage { Status = StatusCodes.Status200OK };
+        try
+        {
+            res.Data = _mapper.Map<DocumentRecordLogResponse>(await _mediator.Send(new GetByIdDocumentLog(ParseId(r.Id))));
+        }
+        catch (Exception ex)
+        {
+            (res.Status, res.Title) = Fail(ex, context, nameof(GetById), res.Errors);
+        }
+        return res;
     }
 
-    public override Task<DocumentRecordLogPageResDtoMessage> GetPage(CommonGetPageReqDto r, ServerCallContext context)
+    public override async Task<DocumentRecordLogPageResDtoMessage> GetPage(CommonGetPageReqDto r, ServerCallContext context)
     {
-        return Task.FromResult(
-            new DocumentRecordLogPageResDtoMessage { Status = StatusCodes.Status200OK }
-        );
+        var res = new DocumentRecordLogPageResDtoMessage { Status = StatusCodes.Status200OK };
+        try
+        {
+            var result = await _mediator.Send(PageQuery(r.Filters, r.Search, r));
+            res.Data = new DocumentRecordLogPageResDto { PageInfo = result.PageInfo };
+            result.Items.ForEach(item => res.Data.Items.Add(_mapper.Map<DocumentRecordLogResponse>(item)));
+        }
+        catch (Exception ex)
+        {
+            (res.Status, res.Title) = Fail(ex, context, nameof(GetPage), res.Errors);
+        }
+        return res;
     }
 
-    public override Task<CommonLookupPageResDtoMessage> LookupGetPage(CommonGetPageReqDto r, ServerCallContext context)
+    public override async Task<CommonLookupPageResDtoMessage> LookupGetPage(CommonGetPageReqDto r, ServerCallContext context)
     {
-        return Task.FromResult(
-            new CommonLookupPageResDtoMessage { Status = StatusCodes.Status200OK }
-        );
+        var res = new CommonLookupPageResDtoMessage { Status = StatusCodes.Status200OK };
+        try
+        {
+            var result = await _mediator.Send(PageQuery(r.Filters, r.Search, r));
+            res.Data = new CommonLookupPageResDto { PageInfo = result.PageInfo };
+            result.Items.ForEach(item => res.Data.Items.Add(Lookup(item)));
+        }
+        catch (Exception ex)
+        {
+            (res.Status, res.Title) = Fail(ex, context, nameof(LookupGetPage), res.Errors);
+        }
+        return res;
     }
 
-    public override Task<CommonLookupListResDtoMessage> LookupGetAll(CommonGetAllReqDto r, ServerCallContext context)
+    public override async Task<CommonLookupListResDtoMessage> LookupGetAll(CommonGetAllReqDto r, ServerCallContext context)
     {
-        return Task.FromResult(
-            new CommonLookupListResDtoMessage { Status = StatusCodes.Status200OK }
-        );
+        var res = new CommonLookupListResDtoMessage { Status = StatusCodes.Status200OK };
+        try
+        {
+            var result = await _mediator.Send(PageQuery(r.Filters, r.Search, r.GetCommonPageReq()));
+            res.Data = new CommonLookupListResDto();
+            result.Items.ForEach(item => res.Data.Items.Add(Lookup(item)));
+        }
+        catch (Exception ex)
+        {
+            (res.Status, res.Title) = Fail(ex, context, nameof(LookupGetAll), res.Errors);
+        }
+        return res;
     }
 
-    public override Task<DocumentRecordLogListResDtoMessage> GetAllByIds(CommonActionByIdsReqDto r,
+    /// <summary>
+    /// The logs of the given ids, read one by one; an unknown id fails the call.
+    /// </summary>
+    public override async Task<DocumentRecordLogListResDtoMessage> GetAllByIds(CommonActionByIdsReqDto r,
         ServerCallContext context)
     {
-        return Task.FromResult(
-            new DocumentRecordLogListResDtoMessage { Status = StatusCodes.Status200OK }
-        );
+        var res = new DocumentRecordLogListResDtoMessage { Status = StatusCodes.Status200OK };
+        try
+        {
+            res.Data = new DocumentRecordLogListResDto();
+            foreach (var id in r.Ids)
+                res.Data.Items.Add(_mapper.Map<DocumentRecordLogResponse>(await _mediator.Send(new GetByIdDocumentLog(ParseId(id)))));
+        }
+        catch (Exception ex)
+        {
+            (res.Status, res.Title) = Fail(ex, context, nameof(GetAllByIds), res.Errors);
+        }
+        return res;
     }
 
-    public override Task<CommonLookupListResDtoMessage> LookupGetAllByIds(CommonActionByIdsReqDto r,
+    public override async Task<CommonLookupListResDtoMessage> LookupGetAllByIds(CommonActionByIdsReqDto r,
         ServerCallContext context)
     {
-        return Task.FromResult(
-            new CommonLookupListResDtoMessage { Status = StatusCodes.Status200OK }
-        );
+        var res = new CommonLookupListResDtoMessage { Status = StatusCodes.Status200OK };
+        try
+        {
+            res.Data = new CommonLookupListResDto();
+            foreach (var id in r.Ids)
+                res.Data.Items.Add(Lookup(await _mediator.Send(new GetByIdDocumentLog(ParseId(id)))));
+        }
+        catch (Exception ex)
+        {
+            (res.Status, res.Title) = Fail(ex, context, nameof(LookupGetAllByIds), res.Errors);
+        }
+        return res;
     }
 
-    public override Task<CommonLookupResDtoMessage> LookupGetById(CommonActionByIdReqDto r, ServerCallContext context)
+    public override async Task<CommonLookupResDtoMessage> LookupGetById(CommonActionByIdReqDto r, ServerCallContext context)
     {
-        return Task.FromResult(
-            new CommonLookupResDtoMessage { Status = StatusCodes.Status200OK }
-        );
+        var res = new CommonLookupResDtoMessage { Status = StatusCodes.Status200OK };
+        try
+        {
+            res.Data = Lookup(await _mediator.Send(new GetByIdDocumentLog(ParseId(r.Id))));
+        }
+        catch (Exception ex)
+        {
+            (res.Status, res.Title) = Fail(ex, context, nameof(LookupGetById), res.Errors);
+        }
+        return res;
+    }
+
+    /// <summary>
+    /// docCode (required) and recordId come from the filter map, as in the file and comment
+    /// services; the page query itself refuses a missing recordId.
+    /// </summary>
+    private static GetPageDocumentLogs PageQuery(MapField<string, CommonPropFilterItemDto> filters, string search, CommonGetPageReqDto grpcReq)
+    {
+        filters.TryGetValue("docCode", out var docCode);
+        if (string.IsNullOrEmpty(docCode?.Value))
+            throw new ValidationException("docCode must be given in filters!", 400);
+        filters.TryGetValue("recordId", out var recordId);
+        return new GetPageDocumentLogs(docCode.Value, recordId?.Value.ToGuidOrNull(), search) { grpcReq = grpcReq };
+    }
+
+    private static Guid ParseId(string id) =>
+        Guid.TryParse(id, out var guid) ? guid : throw new ValidationException("Id is invalid format " + id, 400);
+
+    /// <summary>
+    /// Text is the log description, or the log type when there is none.
+    /// </summary>
+    private static CommonLookupResDto Lookup(DocumentLogResult log) =>
+        new() { Id = log.Id.ToString(), Text = log.LogDescription ?? log.LogType.ToString() };
+
+    /// <summary>
+    /// Logs the failure and fills Errors as GetRecordLogs does; returns the reply's status and
+    /// title, which stay 200 and empty when the exception has no details.
+    /// </summary>
+    private (int, string) Fail(Exception ex, ServerCallContext context, string action, MapField<string, string> errors)
+    {
+        var exd = ex.GetExceptionDetails();
+        _logger.LogWarning(
+            "CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}",
+            context.RequestHeaders.GetValue("CorrelationId"), GetType().Name, action,
+            context.RequestHeaders.GetValue("TenantId")?.ToString(), exd, ex.StackTrace);
+        if (exd == null)
+        {
+            errors.Add("ex", ex.Message);
+            return (StatusCodes.Status200OK, "");
+        }
+        if (exd.Errors != null)
+            JsonConvert.DeserializeObject<Dictionary<string, string[]>>(JsonConvert.SerializeObject(exd.Errors))
+                ?.ToList().ForEach(f => errors.Add(f.Key, string.Join(", ", f.Value)));
+        else
+            errors.Add(exd.Title, exd.Detail);
+        return (exd.StatusCode, exd.Title ?? "");
     }
 
     #endregion

@@ -47,17 +47,16 @@ public record DocumentLogQueries : IDocumentLogQueries
         
         // The document code is compared without regard to case. All matching entries are loaded,
         // so the total below counts every entry, not just one page.
-        var logs = await _context.Set<DocumentLogs>().Where(f => (string.IsNullOrEmpty(docCode) ? true : f.DocCode.Equals(docCode, StringComparison.InvariantCultureIgnoreCase)) && f.RecordId == recordId).ToListAsync();
+        var logs = await _context.Set<DocumentLogs>().Where(f => (string.IsNullOrEmpty(docCode) ? true : f.DocCode.ToLower() == docCode.ToLower()) && f.RecordId == recordId).ToListAsync();
 
         if (logs.Any())
         {
             // This is counted before paging, so the page info describes the full result set.
             var totalItems = logs.Count();
     
-            // For example, page 3 with size 10 skips 20 entries and takes up to 10.
-            logs = logs.Skip((pageIndex1 - 1) * pageSize1).Take(pageSize1).ToList();
-            // Entries on the returned page are ordered by CreatedAt.
-            logs = logs.OrderBy(f => f.CreatedAt).ToList();
+            // Entries are ordered by CreatedAt before paging. For example, page 3 with size 10
+            // skips 20 entries and takes up to 10.
+            logs = logs.OrderBy(f => f.CreatedAt).Skip((pageIndex1 - 1) * pageSize1).Take(pageSize1).ToList();
             foreach (var item in logs)
             {
                 var res = new DocumentLogRecordResult()

@@ -19,7 +19,7 @@ namespace CustomSharedLib.DocumentLogInfo.Features.GettingByIdDocumentLog.V1
     }
     /// <summary>
     /// Loads one document log header, then its detail rows, JSON payloads and line entries as
-    /// separate queries on DocumentLogId.
+    /// separate queries on DocumentLogId; each line comes with its own detail rows.
     /// </summary>
     public class GetByIdDocumentLogHandler
         : IQueryHandler<GetByIdDocumentLog, DocumentLogResult>
@@ -65,6 +65,8 @@ namespace CustomSharedLib.DocumentLogInfo.Features.GettingByIdDocumentLog.V1
                 var GetTracingLogLine
                     = _context.Set<DocumentLogLines>()
                             .AsNoTracking()
+                            .Include(x => x.DocumentLogLineDetails)
+                            .Include(x => x.DocumentLogLineDetailsJson)
                             .Where(x => x.DocumentLogId == request.Id)
                             .Select(f => _mapper.Map<DocumentLogLineResult>(f)).ToList();
 

@@ -12,8 +12,14 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Distributed;
 using System.Data;
 
-namespace CustomSharedLib.DocumentLogInfo.Features.GettingPageDocumentLogs.V1
+namespace CustomSharedLib.DocumentLogInfo.Features.GettingPageDocumentLogs.V1.SqlFacade
 {
+    /// <summary>
+    /// The page of logs and its paging data as the stored procedure gives them; the EF version in
+    /// the parent namespace is the one the endpoint sends.
+    /// </summary>
+    public record GetPageDocumentLogsResult(List<DocumentLogResult> Items, PageInfoResDto PageInfo);
+
     /// <summary>
     /// دریافت صفحه بندی شده لاگ های سند
     /// </summary>

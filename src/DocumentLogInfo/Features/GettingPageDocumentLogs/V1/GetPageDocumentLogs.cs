@@ -34,6 +34,8 @@ public class GetPageDocumentLogsHandler
         logger.LogInformation("QueryHandler {Query}, Request {Request}", nameof(GetPageDocumentLogs), request);
         var pageSize = request.grpcReq?.PageSize ?? 0;
         var pageIndex = request.grpcReq?.PageIndex ?? 0;
+        // A page size not sent becomes 10.
+        pageSize = pageSize == 0 ? 10 : pageSize;
         // A page index of zero or below is treated as the first page.
         int _pageIndex = pageIndex > 0 ? pageIndex : 1;
 
@@ -56,6 +58,9 @@ public class GetPageDocumentLogsHandler
 
         // Counted after filters but before paging, so the total covers every matching entry.
         int totalItems = await ret.CountAsync();
+        // -1 is the all-records request of GetCommonPageReq: one page holding every entry.
+        if (pageSize < 0)
+            pageSize = Math.Max(totalItems, 1);
 
         // Pages are 1-based: page 3 at size 20 skips 40 rows and takes 20.
         var items = await ret.Skip((_pageIndex - 1) * pageSize)
