@@ -1,8 +1,7 @@
 namespace CustomSharedLib.DocumentsFlowStepInfo.Features;
 
 /// <summary>
-/// Result of the flow-step query. CurrentDocumentId echoes the requested record and is zero when
-/// none was given.
+/// Result of the flow-step query. CurrentDocumentId is the Id of the doc code's Documents row.
 /// </summary>
 public record DocumentFlowStepslistResult
 {
