@@ -208,8 +208,9 @@ public record ApprovalMatrixHelper : IApprovalMatrixHelper
 
             string host = CurrentTenantExtension.GetTenantHostDomain(_sp, currentTenantAndUserProvider);
             var options = currentTenantAndUserProvider.GetHttpContextAccessor();
-            // The scheme follows the current request: https for an https request, otherwise http.
-            string httpPart = options != null && options.HttpContext.Request.IsHttps ? "https" : "http";
+            // The scheme follows the current request: https for an https request, otherwise (also
+            // outside a request) http.
+            string httpPart = options?.HttpContext != null && options.HttpContext.Request.IsHttps ? "https" : "http";
 
             string url = models.Url.Replace("{{host}}", host)
               .Replace("{{id}}", entry.Id)
@@ -319,5 +320,17 @@ public record ApprovalMatrixHelper : IApprovalMatrixHelper
     {EnumOrderSourceModel.CreditNote.ToString(),"{{host}}/receivable/credit-note/edit/{{id}}"},
     {EnumOrderSourceModel.ShippingReceipt.ToString(),"{{host}}/warehouse/purchase-receipts/show/{{urlPart}}/edit/{{id}}"},
     {EnumOrderSourceModel.TransferReceipt.ToString(),"{{host}}/warehouse/transfer-receipt/edit/{{id}}"},
+
+    // The names AddApprovalMatrix's switch uses, on the pages of their counterparts above.
+    {EnumOrderSourceModel.PurchaseOrder.ToString(), "{{host}}/purchase/orders/edit/{{id}}"},
+    {EnumOrderSourceModel.ServicePurchaseOrder.ToString(), "{{host}}/purchase/orders/edit/{{id}}"},
+    {EnumOrderSourceModel.PurchaseInvoice.ToString(), "{{host}}/purchase/orders/edit/{{id}}"},
+    {EnumOrderSourceModel.PurchaseReturn.ToString(),"{{host}}/purchase/orders/edit/{{id}}?orderType=return"},
+    {EnumOrderSourceModel.SalesQuotation.ToString(),"{{host}}/sale/sales-quotation/edit/{{id}}" },
+    {EnumOrderSourceModel.SalesOrder.ToString(),"{{host}}/sale/sales-order/edit/{{id}}" },
+    {EnumOrderSourceModel.InventoryAdjustment.ToString(),"{{host}}/warehouse/adjustments/edit/{{id}}"},
+    {EnumOrderSourceModel.InventoryCycleCount.ToString(),"{{host}}/warehouse/cycle-counting/edit/{{id}}"},
+    {EnumOrderSourceModel.InventoryTransfer.ToString(),"{{host}}/warehouse/warehouse-transfer/edit/{{id}}" },
+    {EnumOrderSourceModel.ConsumptionRequest.ToString(),"{{host}}/warehouse/consumable-request/edit/{{id}}" },
   };
 }
