@@ -33,6 +33,7 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System;
@@ -60,6 +61,7 @@ namespace CustomSharedLib
 
             services.AddScoped<IModuleParameterValidation, ModuleParameterValidation>();
             services.AddScoped<IModuleParameterService, ModuleParameterService>();
+            services.TryAddScoped<IModuleSettingsValidator, ModuleSettingsValidator>();
 
             services.AddScoped<IFileValidationService, FileValidationService>();
             services.AddScoped<IWarningIgnoreService, WarningIgnoreService>();

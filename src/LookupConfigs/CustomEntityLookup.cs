@@ -132,6 +132,18 @@ namespace CustomSharedLib.LookupConfigs
                 }
             }
 
+            // Given ids keep only the rows with one of them; an id that does not convert to the Id
+            // type matches no row.
+            if (ids != null && ids.Any())
+            {
+                var converter = System.ComponentModel.TypeDescriptor.GetConverter(idType);
+                var idCondition = ids.Where(f => f != null && converter.IsValid(f))
+                    .Select(f => (Expression)Expression.Equal(Expression.Property(parameter, "Id"), Expression.Constant(converter.ConvertFromInvariantString(f), idType)))
+                    .DefaultIfEmpty(Expression.Constant(false))
+                    .Aggregate(Expression.OrElse);
+                whereExpression = whereExpression == null ? idCondition : Expression.AndAlso(whereExpression, idCondition);
+            }
+
             if (whereExpression != null)
             {
                 var lambda = Expression.Lambda(whereExpression, parameter);

@@ -324,7 +324,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             var queryResult = await _mediator.Send(query);
             // Data is filled only when the handler result has no Error; otherwise the response
             // keeps status 200 with empty Data and no errors.
-            if (queryResult != null && ((IBaseMessageResult)queryResult).Error == null)
+            if (queryResult != null && (queryResult as IBaseMessageResult)?.Error == null)
             {
                 res.Data = _mapper.Map<ModuleParameterResponseV1>(queryResult);
                 if (queryResult.CustomFields != null)

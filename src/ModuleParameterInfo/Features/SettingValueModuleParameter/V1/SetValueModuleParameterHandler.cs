@@ -121,7 +121,7 @@ public class SetValueModuleParameterHandler(IDbContext context, ILogger<SetValue
                             if(exists.OptionSourceDocType != null)
                             {
                                 if(_moduleParameterService
-                                        .GetParamOptionFromSourceDocType(_mapper.Map<ModuleParameterResult>(exists), true
+                                        .GetParamOptionFromSourceDocType(_mapper.Map<ModuleParameterResult>(exists) with { TheValue = item.TheValue }, true
                                         ) == null)
                                     throw new ValidationException( $"The Value of Parameter ({exists.ParamText}) is invalid  " );
 
