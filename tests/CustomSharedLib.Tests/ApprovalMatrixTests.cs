@@ -107,12 +107,16 @@ public class ApprovalMatrixTests : IClassFixture<HostFixture>
         Assert.Equal(400, unknownModel.Status);
         Assert.Contains("CreditNote", unknownModel.Errors["ModelName"]);
         Assert.Equal(400, (await Grpc.AddAsync(AddReq("ProductionOrder", "neg", -1))).Status);
+        var stored = (await Grpc.GetAllAsync(new CommonGetAllReqDto())).Data.Items.Single();
+        Assert.Equal(400, (await Grpc.UpdateAsync(new UpdateApprovalMatrixReqDto { Id = stored.Id, Amount = -1 })).Status);
+        Assert.Equal(10, (await Grpc.GetByIdAsync(new CommonActionByIdReqDto { Id = stored.Id })).Data.Amount);
 
         var missing = Guid.NewGuid().ToString();
         var update = await Grpc.UpdateAsync(new UpdateApprovalMatrixReqDto { Id = missing, Amount = 1 });
         Assert.Equal((400, "ServiceDomainException"), (update.Status, update.Title));
         Assert.Contains(missing, update.Errors["Id"]);
-        Assert.Equal((404, "NotFoundException"), ((await Grpc.GetByIdAsync(new CommonActionByIdReqDto { Id = missing })).Status, (await Grpc.GetByIdAsync(new CommonActionByIdReqDto { Id = missing })).Title));
+        var read = await Grpc.GetByIdAsync(new CommonActionByIdReqDto { Id = missing });
+        Assert.Equal((404, "NotFoundException"), (read.Status, read.Title));
         Assert.Equal(400, (await Grpc.DeleteAsync(new CommonActionByIdReqDto { Id = missing })).Status);
         Assert.Equal(400, (await Grpc.GetByIdAsync(new CommonActionByIdReqDto { Id = "not-a-guid" })).Status);
         Assert.Equal(1, await Count());
@@ -196,7 +200,7 @@ public class ApprovalMatrixTests : IClassFixture<HostFixture>
         var orderId = await _host.InScope(async sp =>
         {
             var db = sp.GetRequiredService<HostDbContext>();
-            var order = new SalesOrder { Id = Guid.NewGuid(), OrderNo = "1", SeriesId = "S", Series = "S", PaymentTermsId = "", DeliveryTermsId = "", CustomerId = "c", OrderDate = DateTime.UtcNow, IsConfirmed = true, SentToApprove = true, ApprovalInstanceId = instance };
+            var order = new SalesOrder { Id = Guid.NewGuid(), OrderNo = "1", SeriesId = "S", Series = "S", PaymentTermsId = "", DeliveryTermsId = "", CustomerId = "c", OrderDate = DateTime.UtcNow, IsReturnOrder = false, IsConfirmed = true, SentToApprove = true, ApprovalInstanceId = instance };
             db.Add(order);
             await db.SaveChangesAsync();
             return order.Id;
@@ -206,6 +210,14 @@ public class ApprovalMatrixTests : IClassFixture<HostFixture>
         {
             await sp.GetRequiredService<IApprovalMatrixHelper>().ApproveRecord<SalesOrder, SalesOrderLine>(EnumOrderModule.Sales, EnumOrderMovementTypes.SO,
                 CustomTransactionStatus.Approved.ToString(), instance, thenRelease);
+            return 0;
+        });
+
+        // An instance no order carries is left alone.
+        await _host.InScope(async sp =>
+        {
+            await sp.GetRequiredService<IApprovalMatrixHelper>().ApproveRecord<SalesOrder, SalesOrderLine>(EnumOrderModule.Sales, EnumOrderMovementTypes.SO,
+                CustomTransactionStatus.Approved.ToString(), "unknown");
             return 0;
         });
 

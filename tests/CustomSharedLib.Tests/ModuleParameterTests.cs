@@ -207,7 +207,7 @@ public class ModuleParameterTests : IClassFixture<HostFixture>
             return 0;
         });
         Assert.False((await _host.InScope(sp => sp.GetRequiredService<IModuleParameterService>().GetByParamIdModuleParameter("rate"))).CanChange);
-        await _host.InScope(sp => sp.GetRequiredService<IModuleParameterService>().ChangeParameterState("rate", true).ContinueWith(_ => 0));
+        await _host.InScope(async sp => { await sp.GetRequiredService<IModuleParameterService>().ChangeParameterState("rate", true); return 0; });
     }
 
     [Fact]
