@@ -195,15 +195,17 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Contracts
                 // For lookups, categories with DocumentId 0 are added to every result as shared
                 // entries.
                 var commonData = await _context.Set<DynamicFieldCategories>().Where(f => f.DocumentId == 0).ToListAsync();
-                // Distinct uses the record's value equality, so a shared category already returned
-                // by the filter appears only once.
+                // DistinctBy compares Ids, so a shared category already returned by the filter
+                // appears only once.
                 query = query.Concat(_mapper.Map<List<DynamicFieldCategories>>(commonData))
-                             .Distinct()
+                             .DistinctBy(c => c.Id)
                              .ToList();
             }
 
             // The total includes the merged shared categories.
             var totalPageCount = query.Count();
+            // Without a page size (0, or -1 for all records) the page holds every item.
+            if (pageSize <= 0) pageSize = Math.Max(totalPageCount, 1);
             // For example, page 3 with page size 10 skips 20 items.
             var data = query.Skip((pageIndex - 1) * pageSize)
                             .Take(pageSize)
@@ -238,7 +240,7 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Contracts
             if (isLookup)
             {
                 var commonData = await _context.Set<DynamicFieldCategories>().Where(f => f.DocumentId == 0).ToListAsync();
-                docs = docs.Concat(_mapper.Map<List<DynamicFieldCategories>>(commonData)).Distinct().ToList();
+                docs = docs.Concat(_mapper.Map<List<DynamicFieldCategories>>(commonData)).DistinctBy(c => c.Id).ToList();
             }
 
             return docs;

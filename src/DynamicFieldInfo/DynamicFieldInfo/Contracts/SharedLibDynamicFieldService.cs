@@ -519,6 +519,8 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                 .ApplyOrders<DynamicFields, Guid>(grpcReq?.Orders ?? new MapField<string, CommonPropOrderValue>(), _logger);
   
             int totalCount = await query.CountAsync();
+            // Without a page size (0, or -1 for all records) the page holds every item.
+            if (pageSize <= 0) pageSize = Math.Max(totalCount, 1);
             // Paging uses the order from ApplyOrders. The sort by category and field sort number
             // further down only reorders the items within this page.
             var items = await query.Skip((pageIndex - 1) * pageSize).Take(pageSize).ToListAsync();
