@@ -377,9 +377,9 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                     throw new Exceptions.ValidationException("FieldLabel is unavailable ");
                 }
             }
-            // A changed sort number must be free within the field's category and document. Both
-            // are the values after the merge.
-            if (exists.SortNo != entryObj.SortNo)
+            // A changed sort number, or a move to another category, needs the sort number free
+            // within the field's category and document. Both are the values after the merge.
+            if (exists.SortNo != entryObj.SortNo || exists.DynamicFieldCategoryId != entryObj.DynamicFieldCategoryId)
             {
                 var exists2 = await _context.Set<DynamicFields>().AnyAsync(f => f.SortNo == entryObj.SortNo && f.DocumentId == entryObj.DocumentId && f.
                 DynamicFieldCategoryId == entryObj.DynamicFieldCategoryId
