@@ -76,6 +76,8 @@ public class SetRecordDynamicFieldValuesHandler : IQueryHandler<SetRecordDynamic
         var items = await _dynamicField.SetRecordDynamicFieldValues(documentId,request.RecordId,request.Fields);
         // Passing a default token means the request's cancellation does not cancel this save.
         await _context.SaveChangesAsync(default(CancellationToken));
+        // The service only stages the values, so the saved values are read back with their fields.
+        items = await _dynamicField.GetDocumentDynamicFieldWithValues(null, documentId, request.RecordId, null);
         return new GetAllDynamicFieldWithValuesResult(items);
     }
 }

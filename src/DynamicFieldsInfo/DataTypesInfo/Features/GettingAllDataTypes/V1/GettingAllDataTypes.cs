@@ -93,6 +93,10 @@ public class GetAllDataTypesHandler
             });
         }
 
+        // Ids and search narrow the list after the positions are given.
+        if (request.Ids != null) dataTypeResults = dataTypeResults.Where(d => request.Ids.Contains(d.Id.ToString())).ToList();
+        if (!string.IsNullOrEmpty(request.search)) dataTypeResults = dataTypeResults.Where(d => d.Datatype.Contains(request.search, StringComparison.OrdinalIgnoreCase)).ToList();
+
         await Task.Run(() => {});
 
         return new GetAllDataTypesResult(dataTypeResults);

@@ -42,7 +42,9 @@ public class GetAllDocumentsHandler
         // set. With no grpcReq, FiltersV3 gets null and the other filters and orders get empty
         // lists.
         var documents = _context.Set<CustomSharedLib.DocumentDictionaryInfo.Models.Documents>()
-            .Where(f => f.AllowDynamicFields == true && f.IsEnabled == true)
+            .Where(f => f.AllowDynamicFields == true && f.IsEnabled == true
+                        && (request.Ids == null || request.Ids.Contains(f.Id.ToString()))
+                        && (string.IsNullOrEmpty(request.search) || f.DocCode.ToLower().Contains(request.search.ToLower())))
              .ApplyFilters(request.grpcReq?.FiltersV3)
              .ApplyFilters(request.grpcReq?.Filters ?? [], _logger)
             .ApplyOrders(request.grpcReq?.Orders ?? [], _logger).ToList();
