@@ -4,6 +4,7 @@ using BuildingBlocks.EventBus.Abstractions;
 using BuildingBlocks.EventBus.Attr;
 using BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations;
 using CustomSharedLib;
+using CustomSharedLib.ConsumeEvents.Models;
 using CustomSharedLib.WarningIgnoreInfo.Models;
 using MediatR;
 using Microsoft.Extensions.Logging;
@@ -38,12 +39,17 @@ namespace CustomSharedLib.ConsumeEvents
                         // Only warnings whose ModelName equals this module's name are stored;
                         // others are acknowledged with no effect.
                         if (@event.ModelName == CustomSharedLibExtensions.ModuleName){
-                            // Each message gets a fresh Id and UTC timestamp, so a redelivered
-                            // event is stored as another row.
+                            // A redelivered event (same EventId, recorded in ConsumedEvents) is
+                            // not stored again.
+                            if (await _context.Set<ConsumedEvents>().AnyAsync(f => f.eventId == @event.EventId.ToString()))
+                            {
+                                return;
+                            }
                             WarningIgnores wrngIgn = new WarningIgnores() { Id = Guid.NewGuid(), ModelName = @event.ModelName, TheValue = @event.TheValue, TransactionId = @event.TransactionId, CreatedAt = DateTime.UtcNow };
 
                             await _context.Set<WarningIgnores>().AddAsync(wrngIgn);
-                            await _context.SaveChangesAsync();
+                            // Save stores the ignore and the consumed event together.
+                            await ConsumedEvents.Save(new ConsumedEvents() { Id = Guid.NewGuid(), eventId = @event.EventId.ToString(), recordId = wrngIgn.Id.ToString(), flag = "warningignore" }, _context);
                         }
 
                         return;

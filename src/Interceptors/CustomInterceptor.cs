@@ -6,8 +6,8 @@ using System.Diagnostics;
 namespace CustomSharedLib.Interceptors
 {
     /// <summary>
-    /// Times each unary call, and logs a warning when the response, read as an ApiResponse, has a
-    /// Status of 300 or more.
+    /// Times each unary call and logs it with its request and response, and logs a warning when
+    /// the response, read as an ApiResponse, has a Status of 300 or more.
     /// </summary>
     public class CustomLoggingInterceptor : Interceptor
     {
@@ -25,8 +25,8 @@ namespace CustomSharedLib.Interceptors
                 var response = await continuation(request, context);
                 activity.Stop();
 
-                _logger.LogInformation("Performance Monitor Method {MethodName} took {Elapsed}ms",
-                    context.Method,activity.Duration.TotalMilliseconds);
+                _logger.LogInformation("Performance Monitor Method {MethodName} took {Elapsed}ms\nrequest:{request}\nresponse:{response}",
+                    context.Method,activity.Duration.TotalMilliseconds, request, response);
 
                 if(response is not null)
                 {

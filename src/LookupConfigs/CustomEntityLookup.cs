@@ -29,8 +29,8 @@ namespace CustomSharedLib.LookupConfigs
         }
         /// <summary>
         /// With isForLookup false, every DocCode-tagged entity type is listed. With true, only
-        /// types having at least one IsLookup property are listed. Para1 holds Desc_en and Para2
-        /// holds Desc_ar, or null without a DocDescriptionAttribute.
+        /// types having at least one IsLookup property are listed. DocDesc holds Desc_en and
+        /// DocDesc_ar holds Desc_ar, or null without a DocDescriptionAttribute.
         /// </summary>
         public Task<List<DictionaryDocumentLookupResult>> GetAllDocumentsCanLookup(bool isForLookup = true)
         {
@@ -40,18 +40,17 @@ namespace CustomSharedLib.LookupConfigs
                 )
                 .Select(entityType => new
                 {
-                    ModelName = entityType.ClrType.GetCustomAttribute<DocCodeAttribute>().Name,
-                    Para1 = entityType.ClrType.GetCustomAttributes<DocDescriptionAttribute>().Any()
+                    DocCode = entityType.ClrType.GetCustomAttribute<DocCodeAttribute>().Name,
+                    DocDesc = entityType.ClrType.GetCustomAttributes<DocDescriptionAttribute>().Any()
                         ? entityType.ClrType.GetCustomAttribute<DocDescriptionAttribute>().Desc_en
                         : null,
-                    Para2 = entityType.ClrType.GetCustomAttributes<DocDescriptionAttribute>().Any()
+                    DocDesc_ar = entityType.ClrType.GetCustomAttributes<DocDescriptionAttribute>().Any()
                         ? entityType.ClrType.GetCustomAttribute<DocDescriptionAttribute>().Desc_ar
                         : null,
                     CanLookup = entityType.ClrType.GetProperties().Any(prp => prp.GetCustomAttributes<IsLookupAttribute>().Any())
                 }
                 )
                 .Where(f => isForLookup ? f.CanLookup : true);
-            data.Select(f => _mapper.Map<DictionaryDocumentLookupResult>(f)).ToList();
             return Task.FromResult(data.Select(f => _mapper.Map<DictionaryDocumentLookupResult>(f)).ToList());
         }
 
@@ -329,7 +328,9 @@ namespace CustomSharedLib.LookupConfigs
                     // its Id filled.
                     properties2.Add(prop.Name, new IsLookupAttribute(true));
                 }
-                if (prop.GetCustomAttribute<SearchableAttribute>() != null)
+                // Only columns of the model can be searched in the database, so a Searchable
+                // property that is not mapped (e.g. a computed one) is left out of the search.
+                if (prop.GetCustomAttribute<SearchableAttribute>() != null && _context.Model.FindEntityType(EntityModel)?.FindProperty(prop.Name) != null)
                 {
                     searchableProps.Add(prop.Name);
                 }

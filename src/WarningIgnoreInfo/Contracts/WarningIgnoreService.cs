@@ -65,7 +65,7 @@ public class WarningIgnoreService : IWarningIgnoreService
             Errors = new Dictionary<string, string[]>
             {
                 { "Message", new[] { exMessage } },
-                { "WarningBody", new[] { data.ToString() } }
+                { "WarningBody", new[] { jsonWarningResult } }
             }
         };
     }

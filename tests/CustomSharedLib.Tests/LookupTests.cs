@@ -1,0 +1,85 @@
+using System.Text.Json;
+using App.Grpc.Protobuf.Common.v1.DTO;
+using App.Grpc.Protobuf.CustomSharedLib.v1;
+using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
+using CustomSharedLib.LookupConfigs;
+using Host;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace CustomSharedLib.Tests;
+
+public class LookupTests : IClassFixture<HostFixture>
+{
+    private readonly HostFixture _host;
+    private static readonly Guid[] Orders = [Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()];
+    private GrpcCustomLookup.GrpcCustomLookupClient Client => _host.Grpc<GrpcCustomLookup.GrpcCustomLookupClient>();
+
+    public LookupTests(HostFixture host)
+    {
+        _host = host;
+        _host.InScope(async sp =>
+        {
+            var context = sp.GetRequiredService<HostDbContext>();
+            if (context.Set<SalesOrder>().Any()) return 0;
+            var numbers = new[] { ("0001", "USD"), ("0002", "EUR"), ("0100", "USD") };
+            for (var i = 0; i < numbers.Length; i++)
+                context.Set<SalesOrder>().Add(new SalesOrder
+                {
+                    Id = Orders[i], SeriesId = "s", Series = "SO-", OrderNo = numbers[i].Item1, CurrencyId = numbers[i].Item2,
+                    PaymentTermsId = "p", DeliveryTermsId = "d", OrderDate = new DateTime(2024, 1, i + 1, 0, 0, 0, DateTimeKind.Utc), CustomFields = new()
+                });
+            return await context.SaveChangesAsync();
+        }).GetAwaiter().GetResult();
+    }
+
+    [Fact]
+    public async Task Lookup_by_doc_code_orders_pages_and_returns_id_text_and_lookup_values_over_grpc()
+    {
+        var res = await Client.LookupByDocCodeAsync(new LookupByDocCodeRequest
+        {
+            DocCode = "SALESORDER", GrpcReq = new CommonGetPageReqDto { PageIndex = 1, PageSize = 2, Orders = { ["OrderNo"] = CommonPropOrderValue.Desc } }
+        });
+        Assert.Equal(200, res.Status);
+        Assert.Equal((3, 2), (res.Data.PageInfo.TotalItems, res.Data.PageInfo.TotalPages));
+        Assert.Equal(new[] { "SO-0100", "SO-0002" }, res.Data.Items.Select(i => i.Text));
+        var first = res.Data.Items[0];
+        Assert.Equal(Orders[2].ToString(), first.Id);
+        Assert.Equal(("SO-", "0100", "USD"), (first.Kv["Series"], first.Kv["OrderNo"], first.Kv["CurrencyId"]));
+    }
+
+    [Fact]
+    public async Task Lookup_by_doc_code_searches_the_searchable_fields_over_http()
+    {
+        var res = await _host.Post<JsonElement>("LookupByDocCodePage", new { docCode = "SALESORDER", grpcReq = new { search = "0002" } }, HttpMethod.Get);
+        var item = Assert.Single(res.GetProperty("items").EnumerateArray());
+        Assert.Equal(Orders[1].ToString(), item.GetProperty("id").GetString());
+        Assert.Equal("SO-0002", item.GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public async Task Lookup_filters_and_rejects_an_unknown_doc_code()
+    {
+        var filtered = await Client.LookupByDocCodeAsync(new LookupByDocCodeRequest
+        {
+            DocCode = "SALESORDER", GrpcReq = new CommonGetPageReqDto { Filters = { ["CurrencyId"] = new CommonPropFilterItemDto { Value = "EUR" } } }
+        });
+        Assert.Equal(Orders[1].ToString(), Assert.Single(filtered.Data.Items).Id);
+
+        var unknown = await Client.LookupByDocCodeAsync(new LookupByDocCodeRequest { DocCode = "NOPE" });
+        Assert.Equal(400, unknown.Status);
+        Assert.Contains("Invalid DocCode:NOPE", string.Join(" ", unknown.Errors.Values));
+    }
+
+    [Fact]
+    public async Task The_same_lookup_serves_order_validation_and_the_dictionary()
+    {
+        var lookup = await _host.InScope(sp => sp.GetRequiredService<ICustomEntityLookup>()
+            .GetCustomLookupByDocCode("SALESORDER", NullLogger.Instance, [Orders[0].ToString()]));
+        Assert.Contains(lookup.Items, i => i.Id == Orders[0].ToString());
+
+        var documents = await _host.InScope(sp => sp.GetRequiredService<ICustomEntityLookup>().GetAllDocumentsCanLookup());
+        Assert.Contains(documents, d => d.DocCode == "SALESORDER");
+        Assert.All(documents, d => Assert.NotNull(d.DocCode));
+    }
+}
