@@ -28,7 +28,9 @@ builder.Services.AddScoped<IMapper, ServiceMapper>();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<ICurrentTenantAndUserProvider, CurrentTenantAndUserProvider>();
 builder.Services.AddInProcessEventBus();
-builder.Services.AddControllers().AddApplicationPart(library);
+// The library reads protobuf requests (get-only Filters/Orders maps) from JSON bodies: fill them in place.
+builder.Services.AddControllers().AddApplicationPart(library)
+    .AddJsonOptions(o => o.JsonSerializerOptions.PreferredObjectCreationHandling = System.Text.Json.Serialization.JsonObjectCreationHandling.Populate);
 
 builder.Services.AddCustomSharedLib("x");
 

@@ -55,6 +55,13 @@ public class LookupTests : IClassFixture<HostFixture>
         var item = Assert.Single(res.GetProperty("items").EnumerateArray());
         Assert.Equal(Orders[1].ToString(), item.GetProperty("id").GetString());
         Assert.Equal("SO-0002", item.GetProperty("text").GetString());
+
+        var page = await _host.Post<JsonElement>("LookupByDocCodePage", new
+        {
+            docCode = "SALESORDER", grpcReq = new { pageIndex = 1, pageSize = 1, filters = new { CurrencyId = new { value = "USD" } }, orders = new { OrderNo = 1 } }
+        }, HttpMethod.Get);
+        Assert.Equal(Orders[2].ToString(), Assert.Single(page.GetProperty("items").EnumerateArray()).GetProperty("id").GetString());
+        Assert.Equal(2, page.GetProperty("pageInfo").GetProperty("totalItems").GetInt32());
     }
 
     [Fact]
