@@ -51,7 +51,6 @@ namespace CustomSharedLib.LookupConfigs
                 }
                 )
                 .Where(f => isForLookup ? f.CanLookup : true);
-            data.Select(f => _mapper.Map<DictionaryDocumentLookupResult>(f)).ToList();
             return Task.FromResult(data.Select(f => _mapper.Map<DictionaryDocumentLookupResult>(f)).ToList());
         }
 
@@ -341,7 +340,9 @@ namespace CustomSharedLib.LookupConfigs
                     // its Id filled.
                     properties2.Add(prop.Name, new IsLookupAttribute(true));
                 }
-                if (prop.GetCustomAttribute<SearchableAttribute>() != null)
+                // Only columns of the model can be searched in the database, so a Searchable
+                // property that is not mapped (e.g. a computed one) is left out of the search.
+                if (prop.GetCustomAttribute<SearchableAttribute>() != null && _context.Model.FindEntityType(EntityModel)?.FindProperty(prop.Name) != null)
                 {
                     searchableProps.Add(prop.Name);
                 }

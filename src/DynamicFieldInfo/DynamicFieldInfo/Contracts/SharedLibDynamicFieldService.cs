@@ -377,9 +377,9 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                     throw new Exceptions.ValidationException("FieldLabel is unavailable ");
                 }
             }
-            // A changed sort number must be free within the field's category and document. Both
-            // are the values after the merge.
-            if (exists.SortNo != entryObj.SortNo)
+            // A changed sort number, or a move to another category, needs the sort number free
+            // within the field's category and document. Both are the values after the merge.
+            if (exists.SortNo != entryObj.SortNo || exists.DynamicFieldCategoryId != entryObj.DynamicFieldCategoryId)
             {
                 var exists2 = await _context.Set<DynamicFields>().AnyAsync(f => f.SortNo == entryObj.SortNo && f.DocumentId == entryObj.DocumentId && f.
                 DynamicFieldCategoryId == entryObj.DynamicFieldCategoryId
@@ -519,6 +519,8 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                 .ApplyOrders<DynamicFields, Guid>(grpcReq?.Orders ?? new MapField<string, CommonPropOrderValue>(), _logger);
   
             int totalCount = await query.CountAsync();
+            // Without a page size (0, or -1 for all records) the page holds every item.
+            if (pageSize <= 0) pageSize = Math.Max(totalCount, 1);
             // Paging uses the order from ApplyOrders. The sort by category and field sort number
             // further down only reorders the items within this page.
             var items = await query.Skip((pageIndex - 1) * pageSize).Take(pageSize).ToListAsync();
