@@ -92,7 +92,7 @@ namespace CustomSharedLib.CommonOrder
 
                 // The add path returns here, mapped from the tracked entity. The update path below
                 // needs orderDto.CommonReq.Id to have a value, because .Value throws otherwise.
-                return _mapper.Map<CommonOrderResult<TEntity>>(entry);
+                return _mapper.Map<CommonOrderResult<TEntity>>(entry) with { Items = orderAdd.itemsResult };
             }
 
             //validate update and get order obj
@@ -127,7 +127,7 @@ namespace CustomSharedLib.CommonOrder
 
             // Maps from the validated input rather than the tracked entity, so values that
             // SetValues did not copy (navigations, for example) come from the input.
-            return _mapper.Map<CommonOrderResult<TEntity>>(otherEntity);
+            return _mapper.Map<CommonOrderResult<TEntity>>(otherEntity) with { Items = editedOrder.itemsResult };
    }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using CustomSharedLib.OrdersHasApproval;
+using CustomSharedLib.OrdersHasApproval.Dtos;
 using Mapster;
 
 namespace DynamicFieldsInfo.Mappers;
@@ -6,5 +8,22 @@ public partial class CommonOrderMapping : IRegister
 {
     public void Register(TypeAdapterConfig config)
     {
+        // Any order header mapped to an order result: the amount, return and recurrence details
+        // come from the flat columns of the header.
+        config.When((src, dest, mapType) => typeof(OrderWithAmountHeaderBase).IsAssignableFrom(src) && IsGenericOf(dest, typeof(CustomSharedOrderHeaderWithAmountResult<>)))
+            .Map(nameof(CustomSharedOrderHeaderWithAmountResult<OrderWithAmountHeaderBase>.AmountDetails), (OrderWithAmountHeaderBase s) => s.Adapt<CustomSharedOrderAmountResult>())
+            .Map(nameof(CustomSharedOrderHeaderWithAmountResult<OrderWithAmountHeaderBase>.ReturnDetails), (OrderWithAmountHeaderBase s) => s.Adapt<CustomSharedOrderReturnResult>())
+            .Map(nameof(CustomSharedOrderHeaderWithAmountResult<OrderWithAmountHeaderBase>.RecursionDetails), (OrderWithAmountHeaderBase s) => s.Adapt<CustomSharedOrderRecurrsionResult>());
+
+        // Any order line mapped to a line result: the amount details come from the flat columns of the line.
+        config.When((src, dest, mapType) => typeof(OrderLineWithAmountBase).IsAssignableFrom(src) && typeof(CustomSharedOrderLineWithAmountResult).IsAssignableFrom(dest))
+            .Map(nameof(CustomSharedOrderLineWithAmountResult.AmountDetails), (OrderLineWithAmountBase s) => s.Adapt<CustomSharedOrderLineAmountResult>());
+    }
+
+    private static bool IsGenericOf(Type type, Type openGeneric)
+    {
+        for (var t = type; t != null; t = t.BaseType)
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == openGeneric) return true;
+        return false;
     }
 }

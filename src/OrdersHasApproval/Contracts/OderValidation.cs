@@ -246,10 +246,8 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     addedEntryies.Add(entry);
                 }
             }
-            var returnedEntries = new List<TItem>();
-
             //save items
-            await SaveItems<TOrder, TItem>(newItems.Concat(editItems ?? new List<CustomSharedEditOrderItemWithAmountDto>()).ToList(), order, ordrTypeDetails, orderType);
+            var returnedEntries = await SaveItems<TOrder, TItem>(newItems.Concat(editItems ?? new List<CustomSharedEditOrderItemWithAmountDto>()).ToList(), order, ordrTypeDetails, orderType);
             //delete item/items
             if (deletedIds != null && deletedIds.Count > 0)
             {
@@ -274,8 +272,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             {
                 unEditedItems.AddRange(entries);
             }
-            // get new added
-            unEditedItems.AddRange(addedEntryies);
+            // get new added and edited
             unEditedItems.AddRange(returnedEntries);
             return (order, unEditedItems);
         }
