@@ -27,6 +27,8 @@ using NPOI.SS.Formula.Functions;
 using Newtonsoft.Json;
 using System.Linq.Expressions;
 using CustomSharedLib.Helpers;
+using CustomSharedLib.DocumentLogInfo.Contract;
+using System.Reflection;
 using BuildingBlocks;
 
 namespace CustomSharedLib.CommonOrder;
@@ -37,7 +39,8 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     ICommonOrder commonOrder,
     IEventDispatcher eventDispatcher,
     IApprovalMatrixHelper approvalMatrixHelper,
-    ICustomCommonQueryHelper queryHelper
+    ICustomCommonQueryHelper queryHelper,
+    IDocumentLogQueries documentLogQueries
 )
     : ICommonOrderGrpcServerHandling<TOrder, TItem>
     where TOrder : OrderWithAmountHeaderBase
@@ -51,6 +54,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     private readonly IEventDispatcher _dispatcher = eventDispatcher;
     private readonly IApprovalMatrixHelper _approvalMatrixHelper = approvalMatrixHelper;
     private readonly ICustomCommonQueryHelper _queryHelper = queryHelper;
+    private readonly IDocumentLogQueries _documentLogQueries = documentLogQueries;
 
     public EnumOrderMovementTypes OrderMovementType { get; set; }
     public EnumOrderModule OrderModule { get; set; }
@@ -490,9 +494,6 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
         return res;
     }
 
-    /// <summary>
-    /// The Ids parameter is not passed to getQry; this method pages over the filtered set only.
-    /// </summary>
     public async Task<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderPageResDtoMessage> GetPage(App.Grpc.Protobuf.Common.v1.DTO.CommonGetPageReqDto r, ServerCallContext context, List<string>? Ids = null)
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderPageResDtoMessage()
@@ -501,7 +502,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
         };
         res.Data = new();
 
-        var result = await getQry(r);
+        var result = await getQry(r, false, Ids);
 
         if (result != null)
         {
@@ -653,14 +654,20 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
         return res;
     }
     /// <summary>
-    /// This returns an empty 200 response; no log data is loaded.
+    /// The change log of one order, read under the order type's doc code.
     /// </summary>
-    public Task<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DocumentRecordLogPageResDtoMessage> GetDocumentRecordLogs(App.Grpc.Protobuf.CustomSharedLib.v1.DTO.GetDocumentRecordLogRequest r, ServerCallContext context)
+    public async Task<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DocumentRecordLogPageResDtoMessage> GetDocumentRecordLogs(App.Grpc.Protobuf.CustomSharedLib.v1.DTO.GetDocumentRecordLogRequest r, ServerCallContext context)
     {
-        return Task.FromResult(new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DocumentRecordLogPageResDtoMessage()
+        var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DocumentRecordLogPageResDtoMessage()
         {
             Status = (int)StatusCodes.Status200OK
-        });
+        };
+        if (!Guid.TryParse(r.RecordId, out Guid Id))
+            throw new ValidationException($"Id is invalid format {r.RecordId}", (int)StatusCodes.Status400BadRequest);
+        var logs = await _documentLogQueries.getRecordLogs<TOrder>(typeof(TOrder).GetCustomAttribute<DocCodeAttribute>()?.Name, Id, r.PageReq);
+        res.Data = new() { PageInfo = logs.PageInfo };
+        res.Data.Items.AddRange(logs.Items.Select(f => _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DocumentRecordLogResponse>(f)));
+        return res;
     }
 
     public async Task SaveChangesAsync()

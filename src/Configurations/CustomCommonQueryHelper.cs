@@ -136,11 +136,11 @@ public record CustomCommonQueryHelper : ICustomCommonQueryHelper
             // lookupContext, gets none.
             if (IsLookup && lookupContextObj != null && lookupContextObj.route != CustomLookupRouteType.Get)
             {
-                grpcReq!.Filters.Add(IsDeleted_Key, new CommonPropFilterItemDto { Value = "true", ConOp = CommonCondOpValue.Eq });
+                grpcReq!.Filters.Add(IsDeleted_Key, new CommonPropFilterItemDto { Value = "false", ConOp = CommonCondOpValue.Eq });
             }
             else if (!IsLookup)
             {
-                grpcReq!.Filters.Add(IsDeleted_Key, new CommonPropFilterItemDto { Value = "true", ConOp = CommonCondOpValue.Eq });
+                grpcReq!.Filters.Add(IsDeleted_Key, new CommonPropFilterItemDto { Value = "false", ConOp = CommonCondOpValue.Eq });
             }
         }
 
@@ -150,7 +150,7 @@ public record CustomCommonQueryHelper : ICustomCommonQueryHelper
             //=== Set addtional condition for query
             if (IsLookup && lookupContextObj != null && lookupContextObj.route != CustomLookupRouteType.Get)
             {
-                grpcReq!.Filters.Add(IsEnabled_Key, new CommonPropFilterItemDto { Value = "false", ConOp = CommonCondOpValue.Eq });
+                grpcReq!.Filters.Add(IsEnabled_Key, new CommonPropFilterItemDto { Value = "true", ConOp = CommonCondOpValue.Eq });
             }
         }
 
@@ -254,11 +254,11 @@ public record CustomCommonQueryHelper : ICustomCommonQueryHelper
             //Column Filter Dynamic
             if (IsLookup && lookupContextObj != null && lookupContextObj.route != CustomLookupRouteType.Get)
             {
-                grpcReq!.Filters.Add(IsDeleted_Key, new CommonPropFilterItemDto { Value = "true", ConOp = CommonCondOpValue.Eq });
+                grpcReq!.Filters.Add(IsDeleted_Key, new CommonPropFilterItemDto { Value = "false", ConOp = CommonCondOpValue.Eq });
             }
             else if (!IsLookup)
             {
-                grpcReq!.Filters.Add(IsDeleted_Key, new CommonPropFilterItemDto { Value = "true", ConOp = CommonCondOpValue.Eq });
+                grpcReq!.Filters.Add(IsDeleted_Key, new CommonPropFilterItemDto { Value = "false", ConOp = CommonCondOpValue.Eq });
             }
         }
 
@@ -269,7 +269,7 @@ public record CustomCommonQueryHelper : ICustomCommonQueryHelper
             //=== Set addtional condition for query
             if (IsLookup && lookupContextObj != null && lookupContextObj.route != CustomLookupRouteType.Get)
             {
-                grpcReq!.Filters.Add(IsEnabled_Key, new CommonPropFilterItemDto { Value = "false", ConOp = CommonCondOpValue.Eq });
+                grpcReq!.Filters.Add(IsEnabled_Key, new CommonPropFilterItemDto { Value = "true", ConOp = CommonCondOpValue.Eq });
             }
         }
 

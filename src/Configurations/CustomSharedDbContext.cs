@@ -44,7 +44,7 @@ namespace CustomSharedLib.Configurations
             var entity = this.Set<T>().Local.FirstOrDefault(f => f.Id == guidId);
             if (entity != null) return entity;
 
-            return await _entityById<T>().Invoke(this, (Guid)id);
+            return await _entityById<T>().Invoke(this, guidId);
         }
 
         // 回傳符合條件的實體清單
@@ -116,10 +116,9 @@ namespace CustomSharedLib.Configurations
 
             var docCode = typeof(T).Name;
 
-            // The counter key is the predicate's expression text plus the type name, hashed; two
-            // predicates that print the same text share one counter even if their captured values
-            // differ.
-            string sentHash = GenerateParameterHash((cond?.ToString() ?? "") + docCode);
+            // The counter key is the predicate's expression text, with its captured values, plus the
+            // type name, hashed; so each order (or each day) keeps its own counter.
+            string sentHash = GenerateParameterHash((cond == null ? "" : new CapturedValues().Visit(cond).ToString()) + docCode);
 
             var k = $"{docCode}:{sentHash}";
 
@@ -148,7 +147,7 @@ namespace CustomSharedLib.Configurations
                 if (this.Set<T>().Any(cond ?? (f => true)))
                 {
 
-                    var lineNo = this.Set<T>().Where(cond ?? (f => true))
+                    var lineNo = this.Set<T>().Where(cond ?? (f => true)).AsEnumerable()
                         .Select(f => long.Parse(GetProperty(f, propName))).Max();
 
                     if (currentNo < lineNo) currentNo = lineNo;
@@ -158,7 +157,7 @@ namespace CustomSharedLib.Configurations
 
             // Records the number being handed out so the next call starts from it instead of
             // rescanning the entities.
-            await this.SaveDocumentsMaxNoAsync(new DocumentsMaxNo()
+            await this.SaveDocumentsMaxNoAsync(docCodes.OrderByDescending(f => f.MaxNo).FirstOrDefault() ?? new DocumentsMaxNo()
             {
                 DocCode = docCode,
                 Series = k,
@@ -220,9 +219,9 @@ namespace CustomSharedLib.Configurations
                 {
                     // Raises the stored maximum when the order already carries a higher number,
                     // such as one typed in by hand.
-                    if (long.Parse(propInfo2.GetValue(order).ToString()) > _No)
+                    if (long.TryParse(propInfo2.GetValue(order)?.ToString(), out var orderNo) && orderNo > _No)
                     {
-                        last.MaxNo = long.Parse(propInfo2.GetValue(order).ToString());
+                        last.MaxNo = orderNo;
                     }
                 }
 
@@ -234,7 +233,7 @@ namespace CustomSharedLib.Configurations
                 this.Add<DocumentsMaxNo>(new DocumentsMaxNo()
                 {
                     Id = Guid.NewGuid(),
-                    MaxNo = propInfo2 != null ? long.Parse(propInfo2.GetValue(order).ToString()) : 0,
+                    MaxNo = long.TryParse(propInfo2?.GetValue(order)?.ToString(), out var orderNo) ? orderNo : 0,
                     DocCode = docCode,
                     Series = docSeries,
                     TheYear = TheYear,
@@ -250,7 +249,7 @@ namespace CustomSharedLib.Configurations
 
             // Without a date property the current local time sets the date part and the same-day
             // filter.
-            DateTime searchDateTime = propInfo != null ? DateTime.Parse(propInfo.GetValue(order).ToString()) : DateTime.Now;
+            DateTime searchDateTime = propInfo != null ? (DateTime)propInfo.GetValue(order) : DateTime.Now;
 
             var dateStr = Series;
             int Length = 6;
@@ -263,15 +262,19 @@ namespace CustomSharedLib.Configurations
 
             }
 
-            // The predicate calls reflection and DateTime.Parse, so EF Core cannot translate it to
-            // SQL; the database branch of GetCurrentLineNoAsync depends on client evaluation for
-            // it.
-            _No = await this.GetCurrentLineNoAsync<TOrder>(f =>
-                        propInfo != null ? (DateTime.Parse(propInfo.GetValue(f).ToString()).Date == searchDateTime.Date) : true);
+            // The same-day filter as a date range on the date column, which EF Core translates to SQL.
+            Expression<Func<TOrder, bool>> sameDay = f => true;
+            if (propInfo != null)
+            {
+                var f = Expression.Parameter(typeof(TOrder), "f");
+                var date = Expression.Property(f, datePropName);
+                sameDay = Expression.Lambda<Func<TOrder, bool>>(Expression.AndAlso(
+                    Expression.GreaterThanOrEqual(date, Expression.Constant(searchDateTime.Date, date.Type)),
+                    Expression.LessThan(date, Expression.Constant(searchDateTime.Date.AddDays(1), date.Type))), f);
+            }
+            _No = await this.GetCurrentLineNoAsync<TOrder>(sameDay);
 
-            // Adds one to the value from GetCurrentLineNoAsync, which is itself already one above
-            // the stored maximum.
-            var _NoStr = (_No + 1).ToString().Trim();
+            var _NoStr = _No.ToString().Trim();
 
             // With a service provider given, the number from GetCurrentLineNoAsync is used as it
             // stands, without the extra increment.
@@ -288,7 +291,7 @@ namespace CustomSharedLib.Configurations
 
             // Looks up by the record's Id; a new record with a default Id matches no row and is
             // added instead.
-            var old = await this.Set<DocumentsMaxNo>().Where(x => x.Id == record.Id).FirstOrDefaultAsync();
+            var old = this.Set<DocumentsMaxNo>().Local.FirstOrDefault(x => x.Id == record.Id) ?? await this.Set<DocumentsMaxNo>().Where(x => x.Id == record.Id).FirstOrDefaultAsync();
             if (old != null)
             {
 
@@ -353,6 +356,20 @@ namespace CustomSharedLib.Configurations
 
             }
 
+        }
+
+        /// <summary>
+        /// Replaces the members read from captured variables with their values.
+        /// </summary>
+        private class CapturedValues : ExpressionVisitor
+        {
+            protected override Expression VisitMember(MemberExpression node)
+            {
+                var inner = Visit(node.Expression);
+                if (inner is ConstantExpression c && c.Value != null)
+                    return Expression.Constant(node.Member is FieldInfo f ? f.GetValue(c.Value) : ((PropertyInfo)node.Member).GetValue(c.Value), node.Type);
+                return node.Update(inner);
+            }
         }
 
         /// <summary>

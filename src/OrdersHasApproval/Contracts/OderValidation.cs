@@ -778,6 +778,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             {
                 if (AmountDetails != null)
                 {
+                    var storedCurrencyId = entry.CurrencyId;
                     entry.CurrencyId = AmountDetails.CurrencyId ?? entry.CurrencyId;
                     entry.CurrencyCode = AmountDetails.CurrencyCode ?? entry.CurrencyCode;
                     entry.SubTotal = AmountDetails.SubTotal ?? entry.SubTotal;
@@ -787,7 +788,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     // the order date itself.
                     entry.DueDate = entry.OrderDate.Date.AddDays(entry.PaymentTermNumberOfDays ?? 0);
 
-                    if (IsAdd || entry.CurrencyId != (AmountDetails.CurrencyId ?? ""))
+                    if (IsAdd || storedCurrencyId != (AmountDetails.CurrencyId ?? ""))
                     {
                         entry.ExchangeRate = AmountDetails.ExchangeRate ?? entry.ExchangeRate;
                     }
