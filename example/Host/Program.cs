@@ -31,6 +31,7 @@ builder.Services.AddInProcessEventBus();
 builder.Services.AddControllers().AddApplicationPart(library);
 
 builder.Services.AddCustomSharedLib("x");
+builder.Services.AddSampleOrderCommands();
 
 var app = builder.Build();
 

@@ -66,11 +66,10 @@ namespace CustomSharedLib.CommonOrder
                     if (orderMovementType == EnumOrderMovementTypes.PO || orderMovementType == EnumOrderMovementTypes.ReturnPO)
                     {
                         // The code and source type follow the order's return flag, not the
-                        // movement type. A PO movement on a return order yields "ReturnPO".
-                        // IsReturnOrder must have a value here, because .Value throws when it is
-                        // null.
-                        processStockEvent.OrderDocCode = entity.ReturnDetails.IsReturnOrder.Value ? "ReturnPO" : "PO";
-                        processStockEvent.SourceType = entity.ReturnDetails.IsReturnOrder.Value ? EnumOrderSourceModel.ReturnPO : EnumOrderSourceModel.PO;
+                        // movement type. A PO movement on a return order yields "ReturnPO"; an
+                        // unset flag counts as a normal order.
+                        processStockEvent.OrderDocCode = entity.ReturnDetails?.IsReturnOrder == true ? "ReturnPO" : "PO";
+                        processStockEvent.SourceType = entity.ReturnDetails?.IsReturnOrder == true ? EnumOrderSourceModel.ReturnPO : EnumOrderSourceModel.PO;
                         processStockEvent.PartyId = entity.SupplierId;
                         processStockEvent.WarehousingOrderType = entity.ReturnDetails.IsReturnOrder.GetValueOrDefault() ? EnumWarehousingOrderType.WarehouseReturn : EnumWarehousingOrderType.WarehouseIntegration;
 
@@ -81,8 +80,8 @@ namespace CustomSharedLib.CommonOrder
                     processStockEvent.PartyType = EnumOrderPartyType.Supplier;
                     if (orderMovementType == EnumOrderMovementTypes.SO || orderMovementType == EnumOrderMovementTypes.ReturnSO)
                     {
-                        processStockEvent.OrderDocCode = entity.ReturnDetails.IsReturnOrder.Value ? "ReturnSalesOrder" : "SalesOrder";
-                        processStockEvent.SourceType = entity.ReturnDetails.IsReturnOrder.Value ? EnumOrderSourceModel.ReturnSO : EnumOrderSourceModel.SO;
+                        processStockEvent.OrderDocCode = entity.ReturnDetails?.IsReturnOrder == true ? "ReturnSalesOrder" : "SalesOrder";
+                        processStockEvent.SourceType = entity.ReturnDetails?.IsReturnOrder == true ? EnumOrderSourceModel.ReturnSO : EnumOrderSourceModel.SO;
                         processStockEvent.PartyId = entity.CustomerId;
                         processStockEvent.WarehousingOrderType = entity.ReturnDetails.IsReturnOrder.GetValueOrDefault() ? EnumWarehousingOrderType.CustomerReturn : EnumWarehousingOrderType.Delivery;
                     }
@@ -129,10 +128,9 @@ namespace CustomSharedLib.CommonOrder
                     processStockEvent.PartyType = EnumOrderPartyType.Customer;
                     if (orderMovementType == EnumOrderMovementTypes.PO || orderMovementType == EnumOrderMovementTypes.ReturnPO)
                     {
-                        // Same rule as the result overload: IsReturnOrder must be non-null, since
-                        // .Value throws otherwise.
-                        processStockEvent.OrderDocCode = entity.IsReturnOrder.Value ? "ReturnPO" : "PO";
-                        processStockEvent.SourceType = entity.IsReturnOrder.Value ? EnumOrderSourceModel.ReturnPO : EnumOrderSourceModel.PO;
+                        // Same rule as the result overload: an unset IsReturnOrder counts as false.
+                        processStockEvent.OrderDocCode = entity.IsReturnOrder == true ? "ReturnPO" : "PO";
+                        processStockEvent.SourceType = entity.IsReturnOrder == true ? EnumOrderSourceModel.ReturnPO : EnumOrderSourceModel.PO;
                         processStockEvent.WarehousingOrderType = entity.IsReturnOrder.GetValueOrDefault() ? EnumWarehousingOrderType.WarehouseReturn : EnumWarehousingOrderType.WarehouseIntegration;
 
                     }
@@ -142,8 +140,8 @@ namespace CustomSharedLib.CommonOrder
                     processStockEvent.PartyType = EnumOrderPartyType.Supplier;
                     if (orderMovementType == EnumOrderMovementTypes.SO || orderMovementType == EnumOrderMovementTypes.ReturnSO)
                     {
-                        processStockEvent.OrderDocCode = entity.IsReturnOrder.Value ? "ReturnSalesOrder" : "SalesOrder";
-                        processStockEvent.SourceType = entity.IsReturnOrder.Value ? EnumOrderSourceModel.ReturnSO : EnumOrderSourceModel.SO;
+                        processStockEvent.OrderDocCode = entity.IsReturnOrder == true ? "ReturnSalesOrder" : "SalesOrder";
+                        processStockEvent.SourceType = entity.IsReturnOrder == true ? EnumOrderSourceModel.ReturnSO : EnumOrderSourceModel.SO;
                         processStockEvent.WarehousingOrderType = entity.IsReturnOrder.GetValueOrDefault() ? EnumWarehousingOrderType.CustomerReturn : EnumWarehousingOrderType.Delivery;
                     }
                 }

@@ -85,7 +85,7 @@ public record ChangeStateCommonOrderDomainEvent : CommonOrderChangeStateIntegrat
                 result.operationRecordState = EnumOperationState.Draft;
                 break;
             }
-            case "UnderApproving":
+            case "Under Approving":
             {
                 result.operationRecordState = EnumOperationState.UnderApproving;
                 break;
@@ -168,7 +168,7 @@ public record ChangeStateCommonOrderDomainEvent : CommonOrderChangeStateIntegrat
                 result.operationRecordState = EnumOperationState.Draft;
                 break;
             }
-            case "UnderApproving":
+            case "Under Approving":
             {
                 result.operationRecordState = EnumOperationState.UnderApproving;
                 break;

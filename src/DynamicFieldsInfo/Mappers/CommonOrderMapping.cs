@@ -1,5 +1,8 @@
 using CustomSharedLib.OrdersHasApproval;
 using CustomSharedLib.OrdersHasApproval.Dtos;
+using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
+using BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations;
+using BuildingBlocks.ServiceContracts.IntegrationEvents.LordezoWarehouse;
 using Mapster;
 
 namespace DynamicFieldsInfo.Mappers;
@@ -18,6 +21,16 @@ public partial class CommonOrderMapping : IRegister
         // Any order line mapped to a line result: the amount details come from the flat columns of the line.
         config.When((src, dest, mapType) => typeof(OrderLineWithAmountBase).IsAssignableFrom(src) && typeof(CustomSharedOrderLineWithAmountResult).IsAssignableFrom(dest))
             .Map(nameof(CustomSharedOrderLineWithAmountResult.AmountDetails), (OrderLineWithAmountBase s) => s.Adapt<CustomSharedOrderLineAmountResult>());
+
+        // The lines carried by the order events.
+        config.NewConfig<CommonOrderLineResponse, OrderOperationItemIntegrationDto>()
+            .Map(d => d.OrderItemId, s => s.Id)
+            .Map(d => d.Price, s => s.AmountDetails.Price);
+        config.NewConfig<CustomSharedOrderLineWithAmountResult, OrderOperationItemIntegrationDto>()
+            .Map(d => d.OrderItemId, s => s.Id)
+            .Map(d => d.Price, s => (double?)s.AmountDetails.Price);
+        config.NewConfig<CustomSharedOrderLineWithAmountResult, OrderToProcessItemIntegrationDto>()
+            .Map(d => d.SourceOrderItemId, s => s.Id);
     }
 
     private static bool IsGenericOf(Type type, Type openGeneric)

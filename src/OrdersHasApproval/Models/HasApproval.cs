@@ -334,7 +334,6 @@ public record HasApproval : CustomParentModel, IAbstractionOrderHasApproval
     /// <summary>
     /// Not persisted, so the permission has to be set again on each loaded instance.
     /// </summary>
-    [NotMapped]
     [CustomModelField(datatype: EnumDataTypes.Bool
         , editable: null
         , disabled: null

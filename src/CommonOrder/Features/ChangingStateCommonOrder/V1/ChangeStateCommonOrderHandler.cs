@@ -41,8 +41,10 @@ public class ChangeStateCommonOrderHandler<TOrder, TOrderItem>(
         // stock branch below.
         var isUnderApproving = request.CommonReq.StateId.Equals2(CustomTransactionStatus.Released.ToString());
 
-        // Item2 gates both branches below and Item3 carries the data mapped into the stock event.
-        var result = await handleBase.ChangeState(request.CommonReq);
+        // Item2 gates both branches below and Item3 carries the data mapped into the stock event,
+        // built for the request's order type. Nothing is saved before the settings check.
+        handleBase.OrderMovementType = request.orderType;
+        var result = await handleBase.ChangeState(request.CommonReq, saveChanges: false);
 
         // Runs after the state change, using the order id from the response; the forced Value
         // throws if that id does not parse as a Guid.

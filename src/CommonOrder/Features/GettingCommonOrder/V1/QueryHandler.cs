@@ -25,6 +25,7 @@ public class GetCommonOrderHandler<TEntity>(
     public async Task<CustomCommonQueryPageResult<CommonOrderResult<TEntity>>> Handle(GetCommonOrder<TEntity> r, CancellationToken cancellationToken)
     {
         logger.LogInformation("QueryHandler {Query}, Request {Request}", nameof(GetCommonOrder<TEntity>), r);
+        r.grpcReq ??= new();
         bool GetHistory = false;
         // A missing History filter leaves GetHistory false, so only open orders are returned; a
         // value bool.TryParse rejects throws instead of falling back.
