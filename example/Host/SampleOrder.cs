@@ -2,6 +2,7 @@
 using CustomSharedLib.Configurations;
 using System.ComponentModel.DataAnnotations.Schema;
 using CustomSharedLib.OrdersHasApproval;
+using CustomSharedLib.Enums;
 
 namespace Host;
 
@@ -10,6 +11,13 @@ namespace Host;
 public record SalesOrder : OrderWithAmountHeaderBase
 {
     public string CustomerId { get; set; }
+
+    // Specific fields, set from the request's specific fields; the previous order is looked up among the sales orders.
+    [CustomModelField(IsSpecificField = true)]
+    public string CustomerPo { get; set; }
+
+    [CustomModelField(EnumDataTypes.Guid, sourceDocCode: "SALESORDER", IsSpecificField = true)]
+    public Guid? PreviousOrderId { get; set; }
 }
 
 [Table("tblSalesOrderLines")]

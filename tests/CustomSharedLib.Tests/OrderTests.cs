@@ -90,6 +90,44 @@ public class OrderTests : IClassFixture<HostFixture>
         }
     }
 
+    [Fact]
+    public async Task Specific_fields_are_set_on_header_and_lines_and_looked_up()
+    {
+        var first = (await Orders.AddAsync(NewOrder((1, 10)))).Data;
+        var r = NewOrder((1, 10));
+        r.SpecificFields.Add(new Dictionary<string, string> { ["CustomerPo"] = "PO-7", ["PreviousOrderId"] = first.Id });
+        r.Items[0].CommonReq.SpecificFields.Add("ItemGroupId", "G1");
+        var added = (await Orders.AddAsync(r)).Data;
+
+        var (order, line) = await _host.InScope(async sp =>
+        {
+            var db = sp.GetRequiredService<CustomSharedDbContext>();
+            return (await db.GetEntityByIdAsync<SalesOrder>(added.Id), (await db.GetEntitiesAsync<SalesOrderLine>(l => l.OrderId == Guid.Parse(added.Id))).Single());
+        });
+        Assert.Equal("PO-7", order.CustomerPo);
+        Assert.Equal(Guid.Parse(first.Id), order.PreviousOrderId);
+        Assert.Equal("G1", line.ItemGroupId);
+
+        r.SpecificFields["PreviousOrderId"] = Guid.NewGuid().ToString();
+        Assert.Contains("PreviousOrderId) is invalid value", await Fails(() => Orders.AddAsync(r).ResponseAsync));
+        r.SpecificFields["PreviousOrderId"] = "not-a-guid";
+        Assert.Contains("invalid format", await Fails(() => Orders.AddAsync(r).ResponseAsync));
+    }
+
+    [Fact]
+    public async Task Update_takes_a_new_exchange_rate_only_with_a_new_currency()
+    {
+        var added = (await Orders.AddAsync(NewOrder((1, 10)))).Data;
+        Task<CommonOrderResDtoMessage> Edit(string currency, double rate) => Orders.UpdateAsync(new CommonEditOrderRequest
+        {
+            Id = added.Id, AmountDetails = new CommonOrderAmountDto { CurrencyId = currency, ExchangeRate = rate }
+        }).ResponseAsync;
+
+        Assert.Equal(1, (await Edit("USD", 3)).Data.AmountDetails.ExchangeRate);
+        var eur = (await Edit("EUR", 0.5)).Data.AmountDetails;
+        Assert.Equal(("EUR", 0.5), (eur.CurrencyId, eur.ExchangeRate.Value));
+    }
+
     public static TheoryData<string, Action<CommonEditOrderRequest>> Invalid => new()
     {
         { "future date", r => r.CommonReq.OrderDate = DateTime.UtcNow.AddDays(2).ToString("o") },

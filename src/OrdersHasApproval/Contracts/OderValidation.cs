@@ -463,7 +463,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                             throw new ValidationException($"Invalid quantity ({entry.Qty})", 400);
                         }
                     }
-                    await setDynamicFieldsV2<TItem>(entry, IsNew, r.SpecificFields); //should be set before validation
+                    await setDynamicFieldsV2<TItem>(entry, IsNew, r.SpecificFields ?? r.CommonReq.SpecificFields); //should be set before validation
                     entry.Validate();
                     // New lines are added to the context here, which lets the next new line in the
                     // loop see them when its line number is worked out.
