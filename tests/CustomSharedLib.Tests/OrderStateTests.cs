@@ -167,32 +167,43 @@ public class OrderStateTests : IClassFixture<HostFixture>
         Assert.Null(none.SourceOrderId);
     }
 
-    [Fact]
-    public async Task V1_change_state_command_releases_and_dispatches_the_stock_event_with_the_party_code()
+    private Task EnsureApprovalMatrix() => _host.InScope(async sp =>
     {
+        var db = sp.GetRequiredService<CustomSharedDbContext>();
+        if (!await db.Set<ApprovalModels>().AnyAsync(m => m.DocCode == "SALESORDER"))
+            db.Add(new ApprovalModels("x", "SalesOrder", "SALESORDER", "def-9", "Order {{orderNo}}", "Please approve {{orderNo}}", "http://erp/{{id}}", 1000, ""));
+        return await db.SaveChangesAsync();
+    });
+
+    [Fact]
+    public async Task V1_change_state_command_mails_the_approval_request_and_dispatches_the_stock_event_on_release()
+    {
+        await EnsureApprovalMatrix();
         var order = await Add();
-        foreach (var state in new[] { "Confirmed", "Under Approving", "Approved" }) await Move(order.Id, state);
+        await Move(order.Id, "Confirmed");
+        Task<CommonOrderResDtoMessage> Send(string state) => _host.InScope(sp => sp.GetRequiredService<IMediator>().Send(new ChangStateCommonOrder<SalesOrder, SalesOrderLine>(EnumOrderMovementTypes.SO,
+            new CommonChangeOrderStateRequest { Id = order.Id, StateId = state }, null, (partyId, _) => Task.FromResult("C-001"))));
 
-        var res = await _host.InScope(sp => sp.GetRequiredService<IMediator>().Send(new ChangStateCommonOrder<SalesOrder, SalesOrderLine>(EnumOrderMovementTypes.SO,
-            new CommonChangeOrderStateRequest { Id = order.Id, StateId = "Released" }, null, (partyId, _) => Task.FromResult("C-001"))));
+        await Send("Under Approving");
+        var request = Assert.Single(Published<RequestForApprovalInstanceCreatedIntegrationEvent>(e => e.Id == Guid.Parse(order.Id)));
+        Assert.Contains($"Order No    : {order.FullNo}", request.Details);
+        Assert.Contains("Local Amount: 25", request.Details);
 
+        await Move(order.Id, "Approved");
+        var res = await Send("Released");
         Assert.Equal("Released", res.Data.StateId);
         Assert.Equal("Pending Delivery", (await Orders.GetByIdAsync(new() { Id = order.Id })).Data.State);
         var stock = Assert.Single(Published<CreateOrderToProcessStockIntegrationEvent>(e => e.SourceOrderId == order.Id));
         Assert.Equal("C-001", stock.PartyCode);
+        Assert.Equal(25m, stock.TotalAmount);
         Assert.Equal(2, stock.Items.Count);
     }
 
     [Fact]
     public async Task V2_change_state_command_sends_the_order_for_approval_and_raises_its_events()
     {
+        await EnsureApprovalMatrix();
         var order = await Add();
-        await _host.InScope(async sp =>
-        {
-            var db = sp.GetRequiredService<CustomSharedDbContext>();
-            db.Add(new ApprovalModels("x", "SalesOrder", "SALESORDER", "def-9", "Order {{orderNo}}", "Please approve {{orderNo}}", "http://erp/{{id}}", 1000, ""));
-            return await db.SaveChangesAsync();
-        });
         var mediator = (IServiceProvider sp) => sp.GetRequiredService<IMediator>();
 
         await _host.InScope(sp => mediator(sp).Send(new ChangeSalesOrderState(order.Id, "Confirmed")));
