@@ -174,7 +174,8 @@ namespace BuildingBlocks.ServiceContracts.MapperExtensions
         {
             config.Default.IgnoreNullValues(true);
             config.Default.UseDestinationValue(m => m.SetterModifier == AccessModifier.None && m.Type.IsGenericType
-                && (m.Type.GetGenericTypeDefinition() == typeof(Google.Protobuf.Collections.RepeatedField<>)));
+                && (m.Type.GetGenericTypeDefinition() == typeof(Google.Protobuf.Collections.RepeatedField<>)
+                    || m.Type.GetGenericTypeDefinition() == typeof(Google.Protobuf.Collections.MapField<,>)));
             config.NewConfig<string, Guid>().MapWith(s => string.IsNullOrEmpty(s) ? Guid.Empty : Guid.Parse(s));
             config.NewConfig<string, Guid?>().MapWith(s => string.IsNullOrEmpty(s) ? null : Guid.Parse(s));
             config.NewConfig<Guid, string>().MapWith(g => g.ToString());

@@ -71,7 +71,10 @@ public class OrderTests : IClassFixture<HostFixture>
     [Fact]
     public async Task Update_edits_adds_and_removes_lines_and_returns_the_saved_order()
     {
-        var added = (await Orders.AddAsync(NewOrder((2, 10), (1, 5)))).Data;
+        var request = NewOrder((2, 10), (1, 5));
+        request.CommonReq.CustomFields.Add("Color", "red");
+        request.Items[0].CommonReq.ItemCode = "IT-1";
+        var added = (await Orders.AddAsync(request)).Data;
         var update = new CommonEditOrderRequest { Id = added.Id, CommonReq = new EditOrderHeaderRequest { Notes = "edited" } };
         update.Items.Add(new CommonEditOrderItemRequest { CommonReq = new EditOrderItemRequest { Id = added.Items[0].Id, Qty = 3 }, AmountDetails = new CommonOrderLineAmountDto { Price = 10 } });
         update.Items.Add(Line(4, 2));
@@ -81,6 +84,8 @@ public class OrderTests : IClassFixture<HostFixture>
         var read = (await Orders.GetByIdAsync(new CommonActionByIdReqDto { Id = added.Id })).Data;
 
         Assert.Equal("edited", updated.Notes);
+        Assert.Equal("red", read.CustomFields["Color"]);
+        Assert.Equal("IT-1", read.Items.Single(i => i.LineNo == 1).ItemCode);
         Assert.Equal(added.OrderNo, updated.OrderNo);
         foreach (var order in new[] { updated, read })
         {

@@ -22,6 +22,12 @@ public partial class CommonOrderMapping : IRegister
         config.When((src, dest, mapType) => typeof(OrderLineWithAmountBase).IsAssignableFrom(src) && typeof(CustomSharedOrderLineWithAmountResult).IsAssignableFrom(dest))
             .Map(nameof(CustomSharedOrderLineWithAmountResult.AmountDetails), (OrderLineWithAmountBase s) => s.Adapt<CustomSharedOrderLineAmountResult>());
 
+        // An empty custom-field map in a request means none were sent, so an edit keeps the stored ones.
+        config.NewConfig<EditOrderHeaderRequest, CustomSharedEditOrderDtoV2>()
+            .Map(d => d.CustomFields, s => s.CustomFields.Count > 0 ? s.CustomFields : null);
+        config.NewConfig<EditOrderItemRequest, CustomSharedEditOrderItemDto>()
+            .Map(d => d.CustomFields, s => s.CustomFields.Count > 0 ? s.CustomFields : null);
+
         // The lines carried by the order events.
         config.NewConfig<CommonOrderLineResponse, OrderOperationItemIntegrationDto>()
             .Map(d => d.OrderItemId, s => s.Id)
