@@ -35,6 +35,7 @@ builder.Services.AddControllers().AddApplicationPart(library)
     .AddJsonOptions(o => o.JsonSerializerOptions.PreferredObjectCreationHandling = System.Text.Json.Serialization.JsonObjectCreationHandling.Populate);
 
 builder.Services.AddCustomSharedLib("x");
+builder.Services.AddSampleOrderCommands();
 
 // Performance monitoring, when the settings turn it on; the tenants come from the "Tenants" list.
 if (builder.Configuration.GetValue<bool>("PerformanceMonitoring:Enabled"))

@@ -246,10 +246,8 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     addedEntryies.Add(entry);
                 }
             }
-            var returnedEntries = new List<TItem>();
-
             //save items
-            await SaveItems<TOrder, TItem>(newItems.Concat(editItems ?? new List<CustomSharedEditOrderItemWithAmountDto>()).ToList(), order, ordrTypeDetails, orderType);
+            var returnedEntries = await SaveItems<TOrder, TItem>(newItems.Concat(editItems ?? new List<CustomSharedEditOrderItemWithAmountDto>()).ToList(), order, ordrTypeDetails, orderType);
             //delete item/items
             if (deletedIds != null && deletedIds.Count > 0)
             {
@@ -274,8 +272,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             {
                 unEditedItems.AddRange(entries);
             }
-            // get new added
-            unEditedItems.AddRange(addedEntryies);
+            // get new added and edited
             unEditedItems.AddRange(returnedEntries);
             return (order, unEditedItems);
         }
@@ -466,7 +463,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                             throw new ValidationException($"Invalid quantity ({entry.Qty})", 400);
                         }
                     }
-                    await setDynamicFieldsV2<TItem>(entry, IsNew, r.SpecificFields); //should be set before validation
+                    await setDynamicFieldsV2<TItem>(entry, IsNew, r.SpecificFields ?? r.CommonReq.SpecificFields); //should be set before validation
                     entry.Validate();
                     // New lines are added to the context here, which lets the next new line in the
                     // loop see them when its line number is worked out.
@@ -781,6 +778,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             {
                 if (AmountDetails != null)
                 {
+                    var storedCurrencyId = entry.CurrencyId;
                     entry.CurrencyId = AmountDetails.CurrencyId ?? entry.CurrencyId;
                     entry.CurrencyCode = AmountDetails.CurrencyCode ?? entry.CurrencyCode;
                     entry.SubTotal = AmountDetails.SubTotal ?? entry.SubTotal;
@@ -790,7 +788,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     // the order date itself.
                     entry.DueDate = entry.OrderDate.Date.AddDays(entry.PaymentTermNumberOfDays ?? 0);
 
-                    if (IsAdd || entry.CurrencyId != (AmountDetails.CurrencyId ?? ""))
+                    if (IsAdd || storedCurrencyId != (AmountDetails.CurrencyId ?? ""))
                     {
                         entry.ExchangeRate = AmountDetails.ExchangeRate ?? entry.ExchangeRate;
                     }
