@@ -13,7 +13,6 @@ using CustomSharedLib.OrdersHasApproval;
 using CustomSharedLib.OrdersHasApproval.Dtos;
 using MapsterMapper;
 using MediatR;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Host;
 
@@ -34,21 +33,12 @@ public record ChangeSalesOrderState : ChangeStateCommonOrderBase<SalesOrder, Sal
 public class ChangeSalesOrderStateHandler(CustomSharedDbContext context, ILogger<ChangeStateCommonOrderBaseHandler<SalesOrder, SalesOrderLine, ChangeSalesOrderState>> logger, IMapper mapper, IServiceProvider sp)
     : ChangeStateCommonOrderBaseHandler<SalesOrder, SalesOrderLine, ChangeSalesOrderState>(context, logger, mapper, sp);
 
-/// <summary>Accepts every operation: the sample order has no module settings to check.</summary>
-public class SampleModuleSettingsValidator : IModuleSettingsValidator
-{
-    public Task ValidateAsync<TEntity>(EnumOperationType operationType, Guid recordId, IDbContext context, object settings) where TEntity : OrderWithAmountHeaderBase
-        => Task.CompletedTask;
-}
-
 public static class SampleOrderCommands
 {
     public static IServiceCollection AddSampleOrderCommands(this IServiceCollection services)
     {
         services.AddTransient<IRequestHandler<ChangStateCommonOrder<SalesOrder, SalesOrderLine>, CommonOrderResDtoMessage>, ChangeStateCommonOrderHandler<SalesOrder, SalesOrderLine>>();
         services.AddTransient<IRequestHandler<GetCommonOrder<SalesOrder>, CustomCommonQueryPageResult<CommonOrderResult<SalesOrder>>>, GetCommonOrderHandler<SalesOrder>>();
-        // Only until the library registers its own default.
-        services.TryAddScoped<IModuleSettingsValidator, SampleModuleSettingsValidator>();
         return services;
     }
 }
