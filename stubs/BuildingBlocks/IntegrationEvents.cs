@@ -45,18 +45,9 @@ namespace BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations
         public double? Price { get; set; }
     }
 
-    public record OrderOperationIntegrationEvent : IntegrationEvent
+    /// <summary>The members the order events share; a derived event's public copy constructor hands on to this record's.</summary>
+    public abstract record OrderEventMembers : IntegrationEvent
     {
-        public OrderOperationIntegrationEvent() { }
-        public OrderOperationIntegrationEvent(OrderOperationIntegrationEvent original) : base(original)
-        {
-            orderModule = original.orderModule; orderModel = original.orderModel; movementType = original.movementType;
-            operationType = original.operationType; operationRecordState = original.operationRecordState;
-            operationRecordId = original.operationRecordId; operationRecordNo = original.operationRecordNo;
-            TotalAmount = original.TotalAmount; CurrencyId = original.CurrencyId; CorrelationalId = original.CorrelationalId;
-            SubCorrelationalIds = original.SubCorrelationalIds; extraFields = original.extraFields; items = original.items; OrderDate = original.OrderDate;
-        }
-
         public EnumOrderModule orderModule { get; set; }
         public EnumOrderSourceModel orderModel { get; set; }
         public EnumOrderMovementType movementType { get; set; }
@@ -70,34 +61,20 @@ namespace BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations
         public List<Guid> SubCorrelationalIds { get; set; }
         public Dictionary<string, string> extraFields { get; set; }
         public List<OrderOperationItemIntegrationDto> items { get; set; }
+    }
+
+    public record OrderOperationIntegrationEvent : OrderEventMembers
+    {
+        public OrderOperationIntegrationEvent() { }
+        public OrderOperationIntegrationEvent(OrderOperationIntegrationEvent original) : base(original) => OrderDate = original.OrderDate;
+
         public DateTime? OrderDate { get; set; }
     }
 
-    public record CommonOrderChangeStateIntegrationEvent : IntegrationEvent
+    public record CommonOrderChangeStateIntegrationEvent : OrderEventMembers
     {
         public CommonOrderChangeStateIntegrationEvent() { }
-        public CommonOrderChangeStateIntegrationEvent(CommonOrderChangeStateIntegrationEvent original) : base(original)
-        {
-            orderModule = original.orderModule; orderModel = original.orderModel; movementType = original.movementType;
-            operationType = original.operationType; operationRecordState = original.operationRecordState;
-            operationRecordId = original.operationRecordId; operationRecordNo = original.operationRecordNo;
-            TotalAmount = original.TotalAmount; CurrencyId = original.CurrencyId; CorrelationalId = original.CorrelationalId;
-            SubCorrelationalIds = original.SubCorrelationalIds; extraFields = original.extraFields; items = original.items;
-        }
-
-        public EnumOrderModule orderModule { get; set; }
-        public EnumOrderSourceModel orderModel { get; set; }
-        public EnumOrderMovementType movementType { get; set; }
-        public EnumOperationType operationType { get; set; }
-        public EnumOperationState operationRecordState { get; set; }
-        public string operationRecordId { get; set; }
-        public string operationRecordNo { get; set; }
-        public decimal? TotalAmount { get; set; }
-        public string CurrencyId { get; set; }
-        public string CorrelationalId { get; set; }
-        public List<Guid> SubCorrelationalIds { get; set; }
-        public Dictionary<string, string> extraFields { get; set; }
-        public List<OrderOperationItemIntegrationDto> items { get; set; }
+        public CommonOrderChangeStateIntegrationEvent(CommonOrderChangeStateIntegrationEvent original) : base(original) { }
     }
 
     public record WarningIgnoreIntegrationEvent : IntegrationEvent
@@ -121,22 +98,9 @@ namespace BuildingBlocks.ServiceContracts.IntegrationEvents.LordezoWarehouse
         public double? Qty { get; set; }
     }
 
-    public record CreateOrderToProcessStockIntegrationEvent : IntegrationEvent
+    /// <summary>The members of the stock event; the event's public copy constructor hands on to this record's.</summary>
+    public abstract record StockOrderMembers : IntegrationEvent
     {
-        public CreateOrderToProcessStockIntegrationEvent() { }
-        public CreateOrderToProcessStockIntegrationEvent(CreateOrderToProcessStockIntegrationEvent original) : base(original)
-        {
-            CorrelationalId = original.CorrelationalId; SourceModule = original.SourceModule; SourceType = original.SourceType;
-            PartyType = original.PartyType; WarehousingOrderType = original.WarehousingOrderType; OrderDocCode = original.OrderDocCode;
-            PartyId = original.PartyId; PartyCode = original.PartyCode; PartyReference = original.PartyReference;
-            SourceOrderDate = original.SourceOrderDate; SourceSeriesId = original.SourceSeriesId; SourceSeries = original.SourceSeries;
-            SourceOrderNo = original.SourceOrderNo; SourceOrderId = original.SourceOrderId; CurrencyId = original.CurrencyId;
-            DeliveryTermsId = original.DeliveryTermsId; PaymentTermsId = original.PaymentTermsId; ExchangeRate = original.ExchangeRate;
-            TotalAmount = original.TotalAmount; SubTotal = original.SubTotal; TaxTotal = original.TaxTotal; DiscountTotal = original.DiscountTotal;
-            DiscountPercent = original.DiscountPercent; IsPercentageDiscount = original.IsPercentageDiscount;
-            DiscountAsOrderLevel = original.DiscountAsOrderLevel; DueDate = original.DueDate; ScheduleDate = original.ScheduleDate; Items = original.Items;
-        }
-
         public string CorrelationalId { get; set; }
         public EnumOrderModule SourceModule { get; set; }
         public EnumOrderSourceModel SourceType { get; set; }
@@ -165,6 +129,12 @@ namespace BuildingBlocks.ServiceContracts.IntegrationEvents.LordezoWarehouse
         public DateTime? DueDate { get; set; }
         public DateTime? ScheduleDate { get; set; }
         public List<OrderToProcessItemIntegrationDto> Items { get; set; }
+    }
+
+    public record CreateOrderToProcessStockIntegrationEvent : StockOrderMembers
+    {
+        public CreateOrderToProcessStockIntegrationEvent() { }
+        public CreateOrderToProcessStockIntegrationEvent(CreateOrderToProcessStockIntegrationEvent original) : base(original) { }
     }
 }
 
