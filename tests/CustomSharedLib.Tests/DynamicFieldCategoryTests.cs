@@ -18,8 +18,7 @@ public class DynamicFieldCategoryTests : IClassFixture<HostFixture>
 
     public DynamicFieldCategoryTests(HostFixture host) => _host = host;
 
-    private Task<int> SalesOrderDocumentId() => _host.InScope(sp => sp.GetRequiredService<HostDbContext>()
-        .Set<Documents>().Where(d => d.DocCode == "SALESORDER").Select(d => d.Id).FirstAsync());
+    private Task<int> SalesOrderDocumentId() => _host.DocumentId("SALESORDER");
 
     [Fact]
     public async Task Category_is_added_updated_read_listed_and_deleted_over_grpc()

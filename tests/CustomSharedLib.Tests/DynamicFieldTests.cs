@@ -22,8 +22,7 @@ public class DynamicFieldTests : IClassFixture<HostFixture>
 
     public DynamicFieldTests(HostFixture host) => _host = host;
 
-    private Task<int> SalesOrderDocumentId() => _host.InScope(sp => sp.GetRequiredService<HostDbContext>()
-        .Set<Documents>().Where(d => d.DocCode == "SALESORDER").Select(d => d.Id).FirstAsync());
+    private Task<int> SalesOrderDocumentId() => _host.DocumentId("SALESORDER");
 
     private async Task<(int DocId, string CategoryId)> Category(string name, bool enabled = true, int documentId = -1)
     {

@@ -17,8 +17,7 @@ public class DynamicFieldValueTests : IClassFixture<HostFixture>
 
     public DynamicFieldValueTests(HostFixture host) => _host = host;
 
-    private Task<int> DocumentId(string docCode) => _host.InScope(sp => sp.GetRequiredService<HostDbContext>()
-        .Set<Documents>().Where(d => d.DocCode == docCode).Select(d => d.Id).FirstAsync());
+    private Task<int> DocumentId(string docCode) => _host.DocumentId(docCode);
 
     /// <summary>A category of the document and one field of the given data type (options "a" and "b" for lists).</summary>
     private async Task<string> Field(string label, string datatype, bool required = false, string docCode = "SALESORDER")

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using Grpc.Net.Client;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 
@@ -40,6 +41,10 @@ public class HostFixture : WebApplicationFactory<Program>
         using var scope = Services.CreateScope();
         return await action(scope.ServiceProvider);
     }
+
+    /// <summary>The id of the Documents row of a doc code.</summary>
+    public Task<int> DocumentId(string docCode) => InScope(sp => sp.GetRequiredService<Host.HostDbContext>()
+        .Set<CustomSharedLib.DocumentDictionaryInfo.Models.Documents>().Where(d => d.DocCode == docCode).Select(d => d.Id).FirstAsync());
 
     protected override void Dispose(bool disposing)
     {
