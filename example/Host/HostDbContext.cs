@@ -22,5 +22,7 @@ public class HostDbContext : CustomSharedDbContext
             v => JsonConvert.SerializeObject(v), s => JsonConvert.DeserializeObject<Dictionary<string, string>>(s)));
         modelBuilder.Entity<SalesOrderLine>(b => b.Property(f => f.CustomFields).HasConversion(
             v => JsonConvert.SerializeObject(v), s => JsonConvert.DeserializeObject<Dictionary<string, string>>(s)));
+        // The lines belong to their order: a deleted order takes its lines.
+        modelBuilder.Entity<SalesOrderLine>().HasOne<SalesOrder>().WithMany().HasForeignKey(f => f.OrderId).OnDelete(DeleteBehavior.Cascade);
     }
 }

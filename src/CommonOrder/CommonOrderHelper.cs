@@ -35,6 +35,8 @@ namespace CustomSharedLib.CommonOrder
                 processStockEvent = _mapper.Map<CreateOrderToProcessStockDomainEvent>(entity
 
                   );
+                // Set after mapping, because Map returns a new object.
+                processStockEvent.SourceModule = orderModule;
                 // Falls back to the order Id as a string when no correlational id was carried.
                 processStockEvent.CorrelationalId = entity.CorrelationalId ?? entity.Id.ToString();
                 processStockEvent.SourceOrderDate = entity.OrderDate;

@@ -37,7 +37,12 @@ public class OrderStateTests : IClassFixture<HostFixture>
 
     private SampleOrderGrpc.SampleOrderGrpcClient Orders => _host.Grpc<SampleOrderGrpc.SampleOrderGrpcClient>();
 
-    private async Task<Order> Add() => (await Orders.AddAsync(OrderTests.NewOrder((2, 10), (1, 5)))).Data;
+    // The host sends an order for approval on Under Approving: the matrix has a row for its amount.
+    private async Task<Order> Add()
+    {
+        await EnsureApprovalMatrix();
+        return (await Orders.AddAsync(OrderTests.NewOrder((2, 10), (1, 5)))).Data;
+    }
 
     private async Task<Order> Move(string id, string state, string text = "")
         => (await Orders.ChangeStateAsync(new CommonChangeOrderStateRequest { Id = id, StateId = state, OtherText = text })).Data;
@@ -171,30 +176,29 @@ public class OrderStateTests : IClassFixture<HostFixture>
     {
         var db = sp.GetRequiredService<CustomSharedDbContext>();
         if (!await db.Set<ApprovalModels>().AnyAsync(m => m.DocCode == "SALESORDER"))
+        {
             db.Add(new ApprovalModels("x", "SalesOrder", "SALESORDER", "def-9", "Order {{orderNo}}", "Please approve {{orderNo}}", "http://erp/{{id}}", 1000, ""));
+            db.Add(new ApprovalModels("x", "SalesOrder", "SALESORDER", "def-small", "Order {{orderNo}}", "Please approve {{orderNo}}", "http://erp/{{id}}", 20, ""));
+        }
         return await db.SaveChangesAsync();
     });
 
     [Fact]
-    public async Task V1_change_state_command_mails_the_approval_request_and_dispatches_the_stock_event_on_release()
+    public async Task Host_change_state_sends_the_approval_request_for_the_amount_and_the_stock_event_on_release()
     {
-        await EnsureApprovalMatrix();
         var order = await Add();
         await Move(order.Id, "Confirmed");
-        Task<CommonOrderResDtoMessage> Send(string state) => _host.InScope(sp => sp.GetRequiredService<IMediator>().Send(new ChangStateCommonOrder<SalesOrder, SalesOrderLine>(EnumOrderMovementTypes.SO,
-            new CommonChangeOrderStateRequest { Id = order.Id, StateId = state }, null, (partyId, _) => Task.FromResult("C-001"))));
-
-        await Send("Under Approving");
+        await Move(order.Id, "Under Approving");
         var request = Assert.Single(Published<RequestForApprovalInstanceCreatedIntegrationEvent>(e => e.Id == Guid.Parse(order.Id)));
+        Assert.Equal("def-9", request.ApprovalDefinitionId);
         Assert.Contains($"Order No    : {order.FullNo}", request.Details);
         Assert.Contains("Local Amount: 25", request.Details);
 
         await Move(order.Id, "Approved");
-        var res = await Send("Released");
-        Assert.Equal("Released", res.Data.StateId);
+        Assert.Equal("Released", (await Move(order.Id, "Released")).StateId);
         Assert.Equal("Pending Delivery", (await Orders.GetByIdAsync(new() { Id = order.Id })).Data.State);
         var stock = Assert.Single(Published<CreateOrderToProcessStockIntegrationEvent>(e => e.SourceOrderId == order.Id));
-        Assert.Equal("C-001", stock.PartyCode);
+        Assert.Equal(BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations.Enums.EnumOrderModule.Sales, stock.SourceModule);
         Assert.Equal(25m, stock.TotalAmount);
         Assert.Equal(2, stock.Items.Count);
     }

@@ -6,6 +6,7 @@ using CustomSharedLib.Configurations;
 using Grpc.Core;
 using Host;
 using Host.Grpc;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CustomSharedLib.Tests;
@@ -169,7 +170,7 @@ public class OrderTests : IClassFixture<HostFixture>
     }
 
     [Fact]
-    public async Task Delete_removes_a_draft_and_refuses_a_confirmed_order()
+    public async Task Delete_removes_a_draft_with_its_lines_and_refuses_a_confirmed_order()
     {
         var draft = (await Orders.AddAsync(NewOrder((1, 10)))).Data;
         var confirmedReq = NewOrder((1, 10));
@@ -178,6 +179,7 @@ public class OrderTests : IClassFixture<HostFixture>
 
         Assert.Equal(200, (await Orders.DeleteAsync(new CommonActionByIdReqDto { Id = draft.Id })).Status);
         Assert.Contains("Invalid Record Id", await Fails(() => Orders.GetByIdAsync(new CommonActionByIdReqDto { Id = draft.Id }).ResponseAsync));
+        Assert.False(await _host.InScope(sp => sp.GetRequiredService<CustomSharedDbContext>().Set<SalesOrderLine>().AnyAsync(l => l.OrderId == Guid.Parse(draft.Id))));
         Assert.Contains("Only draft", await Fails(() => Orders.DeleteAsync(new CommonActionByIdReqDto { Id = confirmed.Id }).ResponseAsync));
     }
 
