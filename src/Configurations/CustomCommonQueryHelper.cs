@@ -282,6 +282,12 @@ public record CustomCommonQueryHelper : ICustomCommonQueryHelper
         .ApplyFilters<TEntity, TId>(grpcReq?.Filters ?? new(), _logger)
         .ApplyOrders<TEntity, TId>(grpcReq?.Orders ?? new(), _logger);
 
+        //Filter Cutomized
+        if (filter != null)
+        {
+            query = query.Where(filter);
+        }
+
         if (!String.IsNullOrEmpty(FilterSearch))
         {
             // With a search term, the count is taken after FilterEntities, so it matches the rows

@@ -262,9 +262,10 @@ namespace CustomSharedLib.Configurations
 
             }
 
-            // The same-day filter as a date range on the date column, which EF Core translates to SQL.
+            // The same-day filter as a date range on the date column, which EF Core translates to SQL;
+            // a series prefix carries no date, so its numbers run on across days.
             Expression<Func<TOrder, bool>> sameDay = f => true;
-            if (propInfo != null)
+            if (propInfo != null && string.IsNullOrWhiteSpace(Series))
             {
                 var f = Expression.Parameter(typeof(TOrder), "f");
                 var date = Expression.Property(f, datePropName);

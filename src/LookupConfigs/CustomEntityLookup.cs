@@ -209,6 +209,9 @@ namespace CustomSharedLib.LookupConfigs
             {
                 foreach (var kvp in lstProp)
                 {
+                    // As in the lookup, a Searchable property that is not a column of the model is left out of the search.
+                    if (_context.Model.FindEntityType(typeof(TList))?.FindProperty(kvp.Name) == null)
+                        continue;
                     var fieldName = kvp.Name;
                     var searchValue = search;
                     var field = Expression.Property(parameter, fieldName);

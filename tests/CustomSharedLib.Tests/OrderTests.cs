@@ -97,7 +97,7 @@ public class OrderTests : IClassFixture<HostFixture>
     }
 
     [Fact]
-    public async Task Specific_fields_are_set_on_header_and_lines_and_looked_up()
+    public async Task Specific_fields_are_set_on_header_and_lines_looked_up_and_returned()
     {
         var first = (await Orders.AddAsync(NewOrder((1, 10)))).Data;
         var r = NewOrder((1, 10));
@@ -113,6 +113,8 @@ public class OrderTests : IClassFixture<HostFixture>
         Assert.Equal("PO-7", order.CustomerPo);
         Assert.Equal(Guid.Parse(first.Id), order.PreviousOrderId);
         Assert.Equal("G1", line.ItemGroupId);
+        var read = (await Orders.GetByIdAsync(new CommonActionByIdReqDto { Id = added.Id })).Data.SpecificFields;
+        Assert.Equal(("PO-7", first.Id), (read["CustomerPo"], read["PreviousOrderId"]));
 
         r.SpecificFields["PreviousOrderId"] = Guid.NewGuid().ToString();
         Assert.Contains("PreviousOrderId) is invalid value", await Fails(() => Orders.AddAsync(r).ResponseAsync));
@@ -198,6 +200,7 @@ public class OrderTests : IClassFixture<HostFixture>
         var page = (await Orders.GetPageAsync(new CommonGetPageReqDto { PageIndex = 1, PageSize = 1 })).Data;
         Assert.Single(page.Items);
         Assert.True(page.PageInfo.TotalItems >= 2);
+        Assert.Equal([b.Id], (await Orders.GetPageAsync(new CommonGetPageReqDto { PageIndex = 1, PageSize = 10, Search = b.OrderNo })).Data.Items.Select(o => o.Id));
         Assert.Single((await Orders.LookupGetPageAsync(new CommonGetPageReqDto { PageIndex = 1, PageSize = 1 })).Data.Items);
         var kanban = (await Orders.GetPageKanbanAsync(new CommonGetPageReqDto { PageIndex = 1, PageSize = 50 })).Data;
         Assert.Equal(5, kanban.PageInfo.PageSize);
@@ -223,7 +226,7 @@ public class OrderTests : IClassFixture<HostFixture>
     }
 
     [Fact]
-    public async Task Order_and_line_numbers_are_the_next_per_doc_code_day_and_order()
+    public async Task Order_and_line_numbers_are_the_next_per_doc_code_day_series_and_order()
     {
         var today = DateTime.UtcNow.Date;
         var (n1, n2, n3, lines) = await _host.InScope(async sp =>
@@ -231,7 +234,7 @@ public class OrderTests : IClassFixture<HostFixture>
             var db = sp.GetRequiredService<CustomSharedDbContext>();
             var n1 = await db.GetOrderNoWithSeries(new SalesOrder { OrderDate = today });
             var n2 = await db.GetOrderNo(new SalesOrder { OrderDate = today });
-            var n3 = await db.GetOrderNo(new SalesOrder { OrderDate = today.AddDays(-1) }, Series: "A");
+            var n3 = (await db.GetOrderNo(new SalesOrder { OrderDate = today.AddDays(-1) }, Series: "A"), await db.GetOrderNo(new SalesOrder { OrderDate = today.AddDays(-2) }, Series: "A"));
             var a = Guid.NewGuid();
             var lines = new[] { await db.GetCurrentLineNoAsync<SalesOrderLine>(f => f.OrderId == a), await db.GetCurrentLineNoAsync<SalesOrderLine>(f => f.OrderId == a) };
             await db.SaveChangesAsync();
@@ -239,7 +242,7 @@ public class OrderTests : IClassFixture<HostFixture>
         });
         Assert.Equal(($"{today:yyMMdd}-1", $"{today:yyMMdd}"), n1);
         Assert.Equal($"{today:yyMMdd}-2", n2);
-        Assert.Equal("A-1", n3);
+        Assert.Equal(("A-1", "A-2"), n3);
         Assert.Equal([1L, 2L], lines);
 
         var (next, otherOrder) = await _host.InScope(async sp =>
@@ -289,14 +292,14 @@ public class OrderTests : IClassFixture<HostFixture>
             var lookup = new CommonGetPageReqDto { Context = { ["lookupContext"] = "{\"route\":1}" } };
             return (await q.GetAsync<ApprovalModels>(lookup, true, null, f => f.DocCode == "Q"),
                 await q.GetAsync<ApprovalModels, ApprovalModels>(new CommonGetPageReqDto { PageIndex = 1, PageSize = 1 }, false, null, f => f.DocCode == "Q"),
-                await q.GetCountAsync<ApprovalModels, Guid>(new CommonGetPageReqDto(), false, null, f => f.DocCode == "Q"),
+                await q.GetCountAsync<ApprovalModels, Guid>(new CommonGetPageReqDto(), false, null, f => f.DocCode == "Q" && f.IsEnabled),
                 await q.GetAsyncV2<SalesOrder, Guid>(new CommonGetPageReqDto(), false, null));
         });
         Assert.Equal(["on"], enabledOnly.Items.Select(m => m.ApprovalDefinitionId));
         Assert.Single(all.Items);
         Assert.Equal(2, all.PageInfo.TotalItems);
         Assert.Equal(2, all.PageInfo.TotalPages);
-        Assert.Equal(2, count);
+        Assert.Equal(1, count);
         Assert.NotNull(orders);
     }
 }

@@ -1,3 +1,4 @@
+using CustomSharedLib;
 using CustomSharedLib.OrdersHasApproval;
 using CustomSharedLib.OrdersHasApproval.Dtos;
 using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
@@ -16,7 +17,8 @@ public partial class CommonOrderMapping : IRegister
         config.When((src, dest, mapType) => typeof(OrderWithAmountHeaderBase).IsAssignableFrom(src) && IsGenericOf(dest, typeof(CustomSharedOrderHeaderWithAmountResult<>)))
             .Map(nameof(CustomSharedOrderHeaderWithAmountResult<OrderWithAmountHeaderBase>.AmountDetails), (OrderWithAmountHeaderBase s) => s.Adapt<CustomSharedOrderAmountResult>())
             .Map(nameof(CustomSharedOrderHeaderWithAmountResult<OrderWithAmountHeaderBase>.ReturnDetails), (OrderWithAmountHeaderBase s) => s.Adapt<CustomSharedOrderReturnResult>())
-            .Map(nameof(CustomSharedOrderHeaderWithAmountResult<OrderWithAmountHeaderBase>.RecursionDetails), (OrderWithAmountHeaderBase s) => s.Adapt<CustomSharedOrderRecurrsionResult>());
+            .Map(nameof(CustomSharedOrderHeaderWithAmountResult<OrderWithAmountHeaderBase>.RecursionDetails), (OrderWithAmountHeaderBase s) => s.Adapt<CustomSharedOrderRecurrsionResult>())
+            .Map(nameof(CustomSharedOrderHeaderWithAmountResult<OrderWithAmountHeaderBase>.SpecificFields), (OrderWithAmountHeaderBase s) => SpecificFieldValues(s));
 
         // Any order line mapped to a line result: the amount details come from the flat columns of the line.
         config.When((src, dest, mapType) => typeof(OrderLineWithAmountBase).IsAssignableFrom(src) && typeof(CustomSharedOrderLineWithAmountResult).IsAssignableFrom(dest))
@@ -38,6 +40,11 @@ public partial class CommonOrderMapping : IRegister
         config.NewConfig<CustomSharedOrderLineWithAmountResult, OrderToProcessItemIntegrationDto>()
             .Map(d => d.SourceOrderItemId, s => s.Id);
     }
+
+    // The specific-field values declared on the order's own type.
+    private static Dictionary<string, string> SpecificFieldValues(OrderWithAmountHeaderBase order)
+        => (Dictionary<string, string>)typeof(CustomSharedLibExtensions).GetMethod(nameof(CustomSharedLibExtensions.GetDeclaredPropertiesValues))!
+            .MakeGenericMethod(order.GetType()).Invoke(null, new object[] { order });
 
     private static bool IsGenericOf(Type type, Type openGeneric)
     {
