@@ -113,14 +113,17 @@ namespace CustomSharedLib.CommonOrder
             // and keeps its key and tracking. Nothing is written until SaveChangesAsync is called.
             _context.Set<TEntity>().Entry(entry).CurrentValues.SetValues(otherEntity);
 
-            var otherItemsList = new List<SaveDocumentLogLineRequest<TItem>>();
+            // Each edited line of this order is logged with its stored values and its new ones.
+            var otherItemsList = _context.Set<TItem>().Local.Where(i => i.OrderId == entry.Id && _context.Set<TItem>().Entry(i).State == EntityState.Modified)
+                .Select(i => new SaveDocumentLogLineRequest<TItem> { DocumentLineId = i.Id.ToString(), OldObject = (TItem)_context.Set<TItem>().Entry(i).OriginalValues.ToObject(), NewObject = i }).ToList();
           
             // Log Opertaion Record 
             await _saveDocumentLogs.RecordUpdated<TEntity, TItem>(
                 entry.Id,
                 entry.FullNo,
                 clonedRecord,
-                otherEntity
+                otherEntity,
+                lines: otherItemsList
           );
 
 

@@ -49,8 +49,8 @@ namespace CustomSharedLib.Configurations
 
             int newRowIndex = sheet.LastRowNum + 1;
 
-            // The header goes in row 0 for a new file, or when LastRowNum + 1 is 0.
-            if (newRowIndex == 0 || !fileExists)
+            // The header goes in row 0 for a new file, or for a sheet that has no rows yet.
+            if (sheet.PhysicalNumberOfRows == 0 || !fileExists)
             {
                 var headerRow = sheet.CreateRow(0);
                 for (int j = 0; j < properties.Length; j++)

@@ -322,9 +322,9 @@ namespace CustomSharedLib.LookupConfigs
             if (hasIsEnabled)
             {
                 // The enabled-only filter is added only when the caller passed a filters
-                // dictionary. With null filters, disabled rows are returned too. If the caller's
-                // dictionary already holds "IsEnabled", Dictionary.Add throws.
-                filters?.Add("IsEnabled", new CommonPropFilterItemDto { Value = "true" });
+                // dictionary. With null filters, disabled rows are returned too. A caller's own
+                // "IsEnabled" filter is kept.
+                filters?.TryAdd("IsEnabled", new CommonPropFilterItemDto { Value = "true" });
             }
 
             foreach (var prop in properties)

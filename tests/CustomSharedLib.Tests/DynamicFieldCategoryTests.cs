@@ -124,4 +124,15 @@ public class DynamicFieldCategoryTests : IClassFixture<HostFixture>
         var byIds = await Client.LookupGetAllByIdsAsync(new CommonActionByIdsReqDto { Ids = { own } });
         Assert.Equal(new[] { own, shared }.OrderBy(i => i), byIds.Data.Items.Select(i => i.Id).OrderBy(i => i));
     }
+
+    [Fact]
+    public async Task Search_finds_the_category_by_name()
+    {
+        var id = (await Client.AddAsync(new CreateDynamicFieldCategoryRequest { CategoryName = "Sizes", IsEnabled = true, DocumentId = await SalesOrderDocumentId() })).Data.Id;
+
+        Assert.Equal(id, Assert.Single((await Client.LookupGetAllAsync(new CommonGetAllReqDto { Search = "Sizes" })).Data.Items).Id);
+        Assert.Equal(id, Assert.Single((await Client.LookupGetPageAsync(new CommonGetPageReqDto { Search = "Sizes" })).Data.Items).Id);
+        var all = await _host.Post<JsonElement>("GetAllDynamicFieldCategories", new { search = "Sizes" }, HttpMethod.Get);
+        Assert.Equal(id, Assert.Single(all.GetProperty("items").EnumerateArray()).GetProperty("id").GetString());
+    }
 }

@@ -71,6 +71,26 @@ public class InfraTests : IClassFixture<MonitoredHostFixture>
         }
     }
 
+    [Fact]
+    public async Task Excel_export_gives_a_new_sheet_of_an_existing_file_its_header()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        try
+        {
+            await ExcelService.ExportDataToExcelAsync(path, "Rows", new List<ExportRow> { new("a", 1, 2.5, true) }, default);
+            await ExcelService.ExportDataToExcelAsync(path, "More", new List<ExportRow> { new("b", 2, 3, false) }, default);
+
+            using var stream = File.OpenRead(path);
+            var sheet = new XSSFWorkbook(stream).GetSheet("More");
+            Assert.Equal("Name", sheet.GetRow(0).GetCell(0).StringCellValue);
+            Assert.Equal("b", sheet.GetRow(1).GetCell(0).StringCellValue);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
     [Theory]
     [InlineData(EnumTimeBuckets.day, "2024-02-27", "2024-03-01", 4, "2024-02-27", "2024-02-28")]
     [InlineData(EnumTimeBuckets.month, "2023-11-15", "2024-02-10", 4, "2023-11-01", "2023-12-01")]

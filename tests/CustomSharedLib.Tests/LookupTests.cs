@@ -79,6 +79,22 @@ public class LookupTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task Lookup_honours_the_callers_own_IsEnabled_filter()
+    {
+        var categories = _host.Grpc<GrpcDynamicFieldCategory.GrpcDynamicFieldCategoryClient>();
+        var docId = await _host.DocumentId("SALESORDER");
+        var off = (await categories.AddAsync(new CreateDynamicFieldCategoryRequest { CategoryName = "L-Off", DocumentId = docId })).Data.Id;
+        await categories.AddAsync(new CreateDynamicFieldCategoryRequest { CategoryName = "L-On", IsEnabled = true, DocumentId = docId });
+
+        var res = await Client.LookupByDocCodeAsync(new LookupByDocCodeRequest
+        {
+            DocCode = "DynamicFieldCategories", GrpcReq = new CommonGetPageReqDto { Filters = { ["IsEnabled"] = new CommonPropFilterItemDto { Value = "false" } } }
+        });
+        Assert.Equal(200, res.Status);
+        Assert.Equal(off, Assert.Single(res.Data.Items).Id);
+    }
+
+    [Fact]
     public async Task The_same_lookup_serves_order_validation_and_the_dictionary()
     {
         var lookup = await _host.InScope(sp => sp.GetRequiredService<ICustomEntityLookup>()

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using App.Grpc.Protobuf.CustomSharedLib.v1;
 using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
@@ -218,6 +219,22 @@ public class OrderTests : IClassFixture<HostFixture>
         var logs = await Orders.GetDocumentRecordLogsAsync(new GetDocumentRecordLogRequest { RecordId = added.Id });
         Assert.Equal(2, logs.Data.PageInfo.TotalItems);
         Assert.Equal(2, logs.Data.Items.Count);
+    }
+
+    [Fact]
+    public async Task Update_logs_the_changed_lines()
+    {
+        var added = (await Orders.AddAsync(NewOrder((2, 10)))).Data;
+        var update = new CommonEditOrderRequest { Id = added.Id, CommonReq = new EditOrderHeaderRequest() };
+        update.Items.Add(new CommonEditOrderItemRequest { CommonReq = new EditOrderItemRequest { Id = added.Items[0].Id, Qty = 3 } });
+        Assert.Equal(200, (await Orders.UpdateAsync(update)).Status);
+
+        var page = await _host.Post<JsonElement>("GetPageDocumentLogs", new { docCode = "SALESORDER", recordId = added.Id }, HttpMethod.Get);
+        var updateId = page.GetProperty("items").EnumerateArray().Single(i => i.GetProperty("logDescription").GetString() == "Record Updated").GetProperty("id").GetGuid();
+        var log = await _host.Post<JsonElement>("GetByIdDocumentLog", new { id = updateId }, HttpMethod.Get);
+        var line = Assert.Single(log.GetProperty("documentLogLines").EnumerateArray());
+        var qty = Assert.Single(line.GetProperty("documentLogLineDetails").EnumerateArray(), d => d.GetProperty("propertyName").GetString() == "Qty");
+        Assert.Equal(("2", "3"), (qty.GetProperty("prevValue").GetString(), qty.GetProperty("newValue").GetString()));
     }
 
     [Fact]

@@ -184,7 +184,7 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Contracts
             // When Ids is given it replaces the search, and search matches the exact category
             // name. Everything is loaded before paging, so paging runs in memory.
             var query = await _context.Set<DynamicFieldCategories>()
-                .Where(x => Ids != null ? Ids.Contains(x.Id.ToString()) : string.IsNullOrEmpty(search) || x.CategoryName.ToString() == search)
+                .Where(x => Ids != null ? Ids.Contains(x.Id.ToString()) : string.IsNullOrEmpty(search) || x.CategoryName == search)
                 .ApplyFilters(grpcReq?.FiltersV3)
                 .ApplyFilters(grpcReq?.Filters??new(), _logger)
                 .ApplyOrders(grpcReq?.Orders ?? new(), _logger)
@@ -231,7 +231,7 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Contracts
                                                                                                 , List<string> Ids, string search = "", bool isLookup = false)
         {
             var query = await _context.Set<DynamicFieldCategories>()
-                                        .Where(x => Ids != null ? Ids.Contains(x.Id.ToString()) : string.IsNullOrEmpty(search) || x.CategoryName.ToString() == search)
+                                        .Where(x => Ids != null ? Ids.Contains(x.Id.ToString()) : string.IsNullOrEmpty(search) || x.CategoryName == search)
                                         .ApplyFilters(grpcReq?.FiltersV3)
                                         .ApplyFilters(grpcReq?.Filters ?? new(), _logger)
                                         .ApplyOrders(grpcReq?.Orders ?? new(), _logger)
