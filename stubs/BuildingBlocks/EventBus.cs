@@ -1,6 +1,7 @@
 // Stand-in for the maker's private framework's message bus (BuildingBlocks.EventBus) and its event dispatcher:
 // domain events are mapped to integration events by every registered IEventMapper, kept in Published, and handed
-// to the in-process IIntegrationEventHandler<T> consumers instead of going to other services.
+// to the in-process IIntegrationEventHandler<T> consumers instead of going to other services; beside the save step, the
+// request validation step of BuildingBlocks.Validation.
 using System.Collections.Concurrent;
 using System.Reflection;
 using BuildingBlocks.Core;
@@ -140,13 +141,32 @@ namespace BuildingBlocks.EventBus
 
     public static class EventBusExtensions
     {
-        /// <summary>The dispatcher, the in-process bus and the save-after-command pipeline behaviour.</summary>
+        /// <summary>The dispatcher, the in-process bus and the validate-before and save-after pipeline behaviours.</summary>
         public static IServiceCollection AddInProcessEventBus(this IServiceCollection services)
         {
             services.AddSingleton<InProcessBus>();
             services.AddScoped<IEventDispatcher, EventDispatcher>();
+            services.AddTransient(typeof(IPipelineBehavior<,>), typeof(BuildingBlocks.Validation.ValidationBehavior<,>));
             services.AddTransient(typeof(IPipelineBehavior<,>), typeof(SaveChangesBehavior<,>));
             return services;
+        }
+    }
+}
+
+namespace BuildingBlocks.Validation
+{
+    /// <summary>Before a request's handler (BuildingBlocks.Validation): run its registered validators, throw the library's ValidationException on failures.</summary>
+    public class ValidationBehavior<TRequest, TResponse>(IEnumerable<FluentValidation.IValidator<TRequest>> validators) : IPipelineBehavior<TRequest, TResponse> where TRequest : notnull
+    {
+        public async Task<TResponse> Handle(TRequest request, RequestHandlerDelegate<TResponse> next, CancellationToken cancellationToken)
+        {
+            var failures = new List<FluentValidation.Results.ValidationFailure>();
+            foreach (var validator in validators)
+                failures.AddRange((await validator.ValidateAsync(request, cancellationToken)).Errors);
+            if (failures.Count > 0)
+                throw new BuildingBlocks.Exceptions.ValidationException(string.Join("; ", failures.Select(f => f.ErrorMessage)))
+                    { Errors = failures.GroupBy(f => f.PropertyName).ToDictionary(g => g.Key, g => g.Select(f => f.ErrorMessage).ToArray()) };
+            return await next();
         }
     }
 }

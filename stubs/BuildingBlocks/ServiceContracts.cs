@@ -176,6 +176,7 @@ namespace BuildingBlocks.ServiceContracts.MapperExtensions
             config.Default.UseDestinationValue(m => m.SetterModifier == AccessModifier.None && m.Type.IsGenericType
                 && (m.Type.GetGenericTypeDefinition() == typeof(Google.Protobuf.Collections.RepeatedField<>)
                     || m.Type.GetGenericTypeDefinition() == typeof(Google.Protobuf.Collections.MapField<,>)));
+            config.ForDestinationType<ModuleParameterResponseV1>().Ignore(d => d.CustomFields); // the library's servers copy these by hand
             config.NewConfig<string, Guid>().MapWith(s => string.IsNullOrEmpty(s) ? Guid.Empty : Guid.Parse(s));
             config.NewConfig<string, Guid?>().MapWith(s => string.IsNullOrEmpty(s) ? null : Guid.Parse(s));
             config.NewConfig<Guid, string>().MapWith(g => g.ToString());

@@ -76,4 +76,13 @@ public class DocumentCommentTests : IClassFixture<HostFixture>
         Assert.Equal(400, (await Grpc.GetPageAsync(new CommonGetPageReqDto())).Status);
         Assert.Equal(404, (await Grpc.DeleteAsync(new CommonActionByIdReqDto { Id = Guid.NewGuid().ToString() })).Status);
     }
+
+    [Fact]
+    public async Task Grpc_refuses_an_empty_comment()
+    {
+        var recordId = Guid.NewGuid();
+        var refused = await Grpc.AddAsync(new CreateDocumentCommentRequest { DocCode = "SALESORDER", RecordId = recordId.ToString(), Comment = "" });
+        Assert.Equal((400, "ValidationException"), (refused.Status, refused.Title));
+        Assert.Empty((await Grpc.GetAllAsync(AllReq("SALESORDER", recordId))).Data.Items);
+    }
 }

@@ -18,7 +18,7 @@ public class DocumentFileTests : IClassFixture<HostFixture>
 
     public DocumentFileTests(HostFixture host) => _host = host;
 
-    private static CreateDocumentFileRequest File(Guid recordId, string name, string md5 = "") => new()
+    private static CreateDocumentFileRequest File(Guid recordId, string name, string md5 = null) => new()
     {
         DocCode = "SALESORDER", RecordId = recordId.ToString(), FileName = name, FileUrl = "http://f/" + name, FileType = "pdf", FileSizeKB = 3, MD5 = md5
     };
@@ -82,6 +82,23 @@ public class DocumentFileTests : IClassFixture<HostFixture>
         var again = await Grpc.AddAsync(File(recordId, "y.pdf", "same"));
         Assert.Equal(400, again.Status);
         Assert.Contains("Duplicated", string.Join(" ", again.Errors.Values));
+    }
+
+    [Fact]
+    public async Task Two_files_without_an_md5_are_both_stored_on_a_record()
+    {
+        var recordId = await AddOrder();
+        Assert.Equal((200, 200), ((await Grpc.AddAsync(File(recordId, "n1.pdf"))).Status, (await Grpc.AddAsync(File(recordId, "n2.pdf"))).Status));
+        Assert.Equal(2, await FileCount(recordId));
+    }
+
+    [Fact]
+    public async Task Grpc_refuses_an_empty_file_name()
+    {
+        var recordId = await AddOrder();
+        var refused = await Grpc.AddAsync(File(recordId, ""));
+        Assert.Equal((400, "ValidationException"), (refused.Status, refused.Title));
+        Assert.Equal(0, await FileCount(recordId));
     }
 
     [Theory]

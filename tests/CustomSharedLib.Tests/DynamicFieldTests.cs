@@ -72,6 +72,28 @@ public class DynamicFieldTests : IClassFixture<HostFixture>
         Assert.Equal(400, (await Client.GetByIdAsync(new CommonActionByIdReqDto { Id = id })).Status);
     }
 
+    private async Task<DynamicFieldResponse> AddWithOptions(string label, params string[] keys)
+    {
+        var (_, categoryId) = await Category(label + "-Cat");
+        var request = new CreateDynamicFieldRequest { DocCode = "SALESORDER", DynamicFieldCategoryId = categoryId, FieldLabel = label, Datatype = "DropdownList", IsEnabled = true };
+        request.Options.AddRange(keys.Select(k => new EditDynamicFieldOptionsRequest { OptionKey = k, OptionValue = k.ToUpper() }));
+        return (await Client.AddAsync(request)).Data;
+    }
+
+    [Fact]
+    public async Task Add_answers_each_option_once_over_grpc() =>
+        Assert.Equal(new[] { "g", "r" }, (await AddWithOptions("A-Colour", "r", "g")).Options.Select(o => o.OptionKey).Order());
+
+    [Fact]
+    public async Task An_option_sent_with_only_a_new_value_keeps_its_key_over_grpc()
+    {
+        var added = await AddWithOptions("K-Colour", "g");
+        var update = new UpdateDynamicFieldRequest { Id = added.Id, Options = { new EditDynamicFieldOptionsRequest { Id = added.Options[0].Id, OptionValue = "Lime" } } };
+        Assert.Equal(200, (await Client.UpdateAsync(update)).Status);
+        var option = (await Client.GetByIdAsync(new CommonActionByIdReqDto { Id = added.Id })).Data.Options.Single();
+        Assert.Equal(("g", "Lime"), (option.OptionKey, option.OptionValue));
+    }
+
     [Fact]
     public async Task Field_is_added_updated_listed_and_deleted_over_http()
     {

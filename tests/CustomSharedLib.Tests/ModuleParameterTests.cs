@@ -94,6 +94,20 @@ public class ModuleParameterTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task A_parameter_with_custom_fields_is_read_and_set_over_grpc()
+    {
+        var stored = await Seed();
+        await _host.Post<JsonElement>("UpdateModuleParameter", new { id = stored["site"].Id, theValue = "https://example.org/a", customFields = new Dictionary<string, string> { ["Unit"] = "%" } }, HttpMethod.Put);
+
+        var byId = await Grpc.GetByIdAsync(new CommonActionByIdReqDto { Id = stored["site"].Id.ToString() });
+        var byParamId = await Grpc.GetByParamIdModuleParameterAsync(new GetByParamIdModuleParameterRequestV1 { ParamId = "site" });
+        var set = await Grpc.SetValuesAsync(Values(("site", "https://example.org/b")));
+        foreach (var read in new[] { byId, byParamId, set })
+            Assert.Equal((200, "%", 1), (read.Status, read.Data.CustomFields["Unit"], read.Data.CustomFields.Count));
+        Assert.Equal("https://example.org/b", set.Data.TheValue);
+    }
+
+    [Fact]
     public async Task Parameters_are_listed_read_set_and_updated_over_http()
     {
         var stored = await Seed();
@@ -238,6 +252,15 @@ public class ModuleParameterTests : IClassFixture<HostFixture>
         Assert.False(altered.CanChange);
         Assert.False((await _host.InScope(sp => sp.GetRequiredService<IModuleParameterService>().GetByParamIdModuleParameter("motto"))).CanChange);
         await Assert.ThrowsAsync<BuildingBlocks.Exceptions.ServiceDomainException>(() => _host.InScope(sp => sp.GetRequiredService<IMediator>().Send(new AlterModuleParameter("nope", true))));
+    }
+
+    [Fact]
+    public async Task AddModuleParameter_refuses_empty_category_name_param_id_and_text()
+    {
+        var refused = await Assert.ThrowsAsync<BuildingBlocks.Exceptions.ValidationException>(() => _host.InScope(sp => sp.GetRequiredService<IMediator>().Send(
+            new AddModuleParameter("", "Text", "", "", "", "", null, null, null, null, 1, 1, null, null, ParameterLevel.User, null, null, null))));
+        Assert.Equal(new[] { "CategoryName", "ParamId", "ParamText" }, refused.Errors.Keys.Order());
+        Assert.False(await _host.InScope(sp => sp.GetRequiredService<HostDbContext>().Set<ModuleParameters>().AnyAsync(f => f.ParamId == "")));
     }
 
     [Fact]

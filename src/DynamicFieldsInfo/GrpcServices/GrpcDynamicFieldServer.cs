@@ -78,8 +78,8 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 // target. A null result leaves no options to copy.
                 res.Data = _mapper.Map<DynamicFieldResponse>(data);
 
-                // Options are mapped one at a time and appended to the protobuf repeated field.
-                // Unlike Update and GetById, this method does not clear the list first.
+                // As in Update and GetById, the list is cleared before the options are appended one at a time.
+                res.Data.Options.Clear();
                 data?.Options?.ToList().ForEach(item =>
                 {
                     var dto = _mapper.Map<DynamicFieldOptionsResponse>(item);
