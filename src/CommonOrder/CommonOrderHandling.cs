@@ -114,8 +114,8 @@ namespace CustomSharedLib.CommonOrder
             _context.Set<TEntity>().Entry(entry).CurrentValues.SetValues(otherEntity);
 
             // Each edited line of this order is logged with its stored values and its new ones.
-            var otherItemsList = _context.Set<TItem>().Local.Where(i => i.OrderId == entry.Id && _context.Set<TItem>().Entry(i).State == EntityState.Modified)
-                .Select(i => new SaveDocumentLogLineRequest<TItem> { DocumentLineId = i.Id.ToString(), OldObject = (TItem)_context.Set<TItem>().Entry(i).OriginalValues.ToObject(), NewObject = i }).ToList();
+            var otherItemsList = _context.Set<TItem>().Local.Where(i => i.OrderId == entry.Id).Select(i => _context.Set<TItem>().Entry(i)).Where(e => e.State == EntityState.Modified)
+                .Select(e => new SaveDocumentLogLineRequest<TItem> { DocumentLineId = e.Entity.Id.ToString(), OldObject = (TItem)e.OriginalValues.ToObject(), NewObject = e.Entity }).ToList();
           
             // Log Opertaion Record 
             await _saveDocumentLogs.RecordUpdated<TEntity, TItem>(

@@ -205,12 +205,13 @@ namespace CustomSharedLib.LookupConfigs
             var parameter = Expression.Parameter(typeof(TList), "x");
             Expression? whereExpression = null;
             var lstProp = typeof(TList).GetDeclaredPropertiesByAttribute<SearchableAttribute>();
+            // As in the lookup, a Searchable property that is not a column of the model is left out of the search.
+            var entityType = _context.Model.FindEntityType(typeof(TList));
             if (lstProp != null)
             {
                 foreach (var kvp in lstProp)
                 {
-                    // As in the lookup, a Searchable property that is not a column of the model is left out of the search.
-                    if (_context.Model.FindEntityType(typeof(TList))?.FindProperty(kvp.Name) == null)
+                    if (entityType?.FindProperty(kvp.Name) == null)
                         continue;
                     var fieldName = kvp.Name;
                     var searchValue = search;

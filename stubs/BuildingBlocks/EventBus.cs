@@ -155,6 +155,8 @@ namespace BuildingBlocks.EventBus
 
 namespace BuildingBlocks.Validation
 {
+    using BuildingBlocks.Exceptions;
+
     /// <summary>Before a request's handler (BuildingBlocks.Validation): run its registered validators, throw the library's ValidationException on failures.</summary>
     public class ValidationBehavior<TRequest, TResponse>(IEnumerable<FluentValidation.IValidator<TRequest>> validators) : IPipelineBehavior<TRequest, TResponse> where TRequest : notnull
     {
@@ -165,7 +167,7 @@ namespace BuildingBlocks.Validation
                 failures.AddRange((await validator.ValidateAsync(request, cancellationToken)).Errors);
             if (failures.Count > 0)
                 throw new BuildingBlocks.Exceptions.ValidationException(string.Join("; ", failures.Select(f => f.ErrorMessage)))
-                    { Errors = failures.GroupBy(f => f.PropertyName).ToDictionary(g => g.Key, g => g.Select(f => f.ErrorMessage).ToArray()) };
+                    { Errors = failures.ByProperty() };
             return await next();
         }
     }

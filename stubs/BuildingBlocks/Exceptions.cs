@@ -70,13 +70,16 @@ namespace BuildingBlocks.Exceptions
                         StatusCode = 400,
                         Title = nameof(ValidationException),
                         Detail = fv.Message ?? "",
-                        Errors = fv.Errors.GroupBy(e => e.PropertyName ?? "")
-                            .ToDictionary(g => g.Key, g => g.Select(e => e.ErrorMessage).ToArray())
+                        Errors = fv.Errors.ByProperty()
                     };
                 default:
                     return new ExceptionDetails { StatusCode = 500, Title = ex.GetType().Name, Detail = ex.Message ?? "" };
             }
         }
+
+        /// <summary>FluentValidation failures as error messages by property name.</summary>
+        public static Dictionary<string, string[]> ByProperty(this IEnumerable<FluentValidation.Results.ValidationFailure> failures)
+            => failures.GroupBy(e => e.PropertyName ?? "").ToDictionary(g => g.Key, g => g.Select(e => e.ErrorMessage).ToArray());
     }
 
     public static class CommonConstants

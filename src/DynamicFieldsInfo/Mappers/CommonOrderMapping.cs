@@ -41,10 +41,12 @@ public partial class CommonOrderMapping : IRegister
             .Map(d => d.SourceOrderItemId, s => s.Id);
     }
 
+    private static readonly System.Reflection.MethodInfo DeclaredPropertiesValues =
+        typeof(CustomSharedLibExtensions).GetMethod(nameof(CustomSharedLibExtensions.GetDeclaredPropertiesValues))!;
+
     // The specific-field values declared on the order's own type.
     private static Dictionary<string, string> SpecificFieldValues(OrderWithAmountHeaderBase order)
-        => (Dictionary<string, string>)typeof(CustomSharedLibExtensions).GetMethod(nameof(CustomSharedLibExtensions.GetDeclaredPropertiesValues))!
-            .MakeGenericMethod(order.GetType()).Invoke(null, new object[] { order });
+        => (Dictionary<string, string>)DeclaredPropertiesValues.MakeGenericMethod(order.GetType()).Invoke(null, new object[] { order });
 
     private static bool IsGenericOf(Type type, Type openGeneric)
     {
