@@ -37,7 +37,7 @@ namespace CustomSharedLib.Extensions
         /// </summary>
         public async Task<PerformanceMetricsDto> CollectMetricsAsync()
         {
-            var process = Process.GetCurrentProcess();
+            using var process = Process.GetCurrentProcess();
             var metrics = new PerformanceMetricsDto
             {
                 Timestamp = DateTime.UtcNow,

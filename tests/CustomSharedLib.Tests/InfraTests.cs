@@ -4,6 +4,7 @@ using CustomSharedLib.Extensions;
 using CustomSharedLib.Infrastructure.PerformanceMonitoring;
 using CustomSharedLib.TimePeriodsManagement;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -37,6 +38,7 @@ public class MonitoredHostFixture : HostFixture
     {
         base.ConfigureWebHost(builder);
         builder.UseSetting("PerformanceMonitoring:Enabled", "true");
+        builder.UseSetting("PerformanceMonitoring:MonitoringInterval", "00:00:00.200");
         builder.ConfigureLogging(l => l.AddProvider(Logs));
     }
 }
@@ -130,6 +132,29 @@ public class InfraTests : IClassFixture<MonitoredHostFixture>
         await _host.InScope(sp => Task.FromResult(sp.GetRequiredService<IQueryOptimizationService>()));
     }
 
+    /// <summary>Waits for a log line that matches, after the first <paramref name="skip"/> lines.</summary>
+    internal static async Task<string> WaitForLine(ListLoggerProvider logs, int skip, Func<string, bool> match)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            var line = logs.Lines.Skip(skip).FirstOrDefault(match);
+            if (line != null) return line;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("no such log line:\n" + string.Join("\n", logs.Lines));
+    }
+
+    internal static int Threads(string line) => int.Parse(System.Text.RegularExpressions.Regex.Match(line, @"Threads: (\d+)").Groups[1].Value);
+
+    /// <summary>Starts threads that wait until the returned event is set; set it before the test ends.</summary>
+    internal static ManualResetEventSlim BlockThreads(int count)
+    {
+        var release = new ManualResetEventSlim();
+        for (var i = 0; i < count; i++)
+            new Thread(() => release.Wait()) { IsBackground = true }.Start();
+        return release;
+    }
+
     [Fact]
     public async Task Simple_monitor_logs_memory_threads_and_gc()
     {
@@ -146,6 +171,23 @@ public class InfraTests : IClassFixture<MonitoredHostFixture>
     }
 
     [Fact]
+    public async Task Simple_monitor_reads_the_current_thread_count_on_each_pass()
+    {
+        var logs = new ListLoggerProvider();
+        using var factory = LoggerFactory.Create(b => b.AddProvider(logs));
+        using var monitor = new SimplePerformanceMonitor(factory.CreateLogger<SimplePerformanceMonitor>(), Options.Create(new SimplePerformanceOptions { MonitoringInterval = TimeSpan.FromMilliseconds(100) }));
+
+        await monitor.StartAsync(default);
+        var first = Threads(await WaitForLine(logs, 0, l => l.Contains("Threads:")));
+        var release = BlockThreads(30);
+        var later = Threads(await WaitForLine(logs, logs.Lines.Count, l => l.Contains("Threads:")));
+        release.Set();
+        await monitor.StopAsync(default);
+
+        Assert.True(later > first + 20, $"{first} -> {later}");
+    }
+
+    [Fact]
     public void Stack_trace_collector_logs_the_managed_threads()
     {
         var logs = new ListLoggerProvider();
@@ -154,5 +196,32 @@ public class InfraTests : IClassFixture<MonitoredHostFixture>
         new StackTraceCollector(factory.CreateLogger<StackTraceCollector>()).DumpManagedStacks();
 
         Assert.True(logs.Lines.Any(l => l.StartsWith("Thread #")), string.Join("\n", logs.Lines));
+    }
+}
+
+/// <summary>A monitored host of its own: its database check is made to fail for a while.</summary>
+public class PerformanceAlertTests : IClassFixture<MonitoredHostFixture>
+{
+    private readonly MonitoredHostFixture _host;
+
+    public PerformanceAlertTests(MonitoredHostFixture host) => _host = host;
+
+    [Fact]
+    public async Task Performance_monitoring_reads_current_process_figures_and_alerts_on_a_failed_database_check()
+    {
+        _ = _host.Services;
+        var first = InfraTests.Threads(await InfraTests.WaitForLine(_host.Logs, 0, l => l.StartsWith("Performance Metrics:")));
+        var release = InfraTests.BlockThreads(30);
+        try
+        {
+            await _host.InScope(sp => sp.GetRequiredService<Host.HostDbContext>().Database.ExecuteSqlRawAsync("ALTER TABLE \"tblDocuments\" RENAME TO \"tblDocuments_off\""));
+            var skip = _host.Logs.Lines.Count;
+            await InfraTests.WaitForLine(_host.Logs, skip, l => l.StartsWith("Performance Alert: Database check failed"));
+            Assert.True(InfraTests.Threads(await InfraTests.WaitForLine(_host.Logs, skip, l => l.StartsWith("Performance Metrics:"))) > first + 20);
+        }
+        finally
+        {
+            release.Set();
+        }
     }
 }

@@ -182,7 +182,7 @@ public static class DatabaseConnectionPoolingExtensions
             builder["MultipleActiveResultSets"] = "true";
 
         if (!builder.ContainsKey("TrustServerCertificate"))
-            builder["TrustServerCertificate"] = "true";
+            builder["TrustServerCertificate"] = "false";
 
         if (!builder.ContainsKey("Packet Size"))
             builder["Packet Size"] = "8192";

@@ -52,7 +52,7 @@ public static class CrossPlatformSystemMonitor
     private static async Task<float> GetCpuUsageWindowsAsync()
     {
         // Measures this process only, not the whole machine as the Linux branch does.
-        var proc = Process.GetCurrentProcess();
+        using var proc = Process.GetCurrentProcess();
         var startTime = DateTime.UtcNow;
         var startCpuUsage = proc.TotalProcessorTime;
 
@@ -70,10 +70,30 @@ public static class CrossPlatformSystemMonitor
         return (float)cpuUsageTotal;
     }
 
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MemoryStatusEx
+    {
+        public uint dwLength;
+        public uint dwMemoryLoad;
+        public ulong ullTotalPhys;
+        public ulong ullAvailPhys;
+        public ulong ullTotalPageFile;
+        public ulong ullAvailPageFile;
+        public ulong ullTotalVirtual;
+        public ulong ullAvailVirtual;
+        public ulong ullAvailExtendedVirtual;
+    }
+
+    [DllImport("kernel32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx buffer);
+
     private static float GetAvailableMemoryWindows()
     {
-        // Returns this process's working set, not the system's free memory.
-        return (float)Environment.WorkingSet / 1024 /1024; // MB
+        // The system's available physical memory.
+        var status = new MemoryStatusEx { dwLength = (uint)Marshal.SizeOf<MemoryStatusEx>() };
+        GlobalMemoryStatusEx(ref status);
+        return (float)status.ullAvailPhys / 1024 /1024; // MB
     }
     #endregion
 

@@ -171,6 +171,7 @@ public class PerformanceMonitoringService : BackgroundService
     {
         // Process, GC, CPU and memory values are process-wide; only DatabaseMetrics depends on the
         // tenant scope.
+        _currentProcess.Refresh();
         var metrics = new PerformanceMetricsDto
         {
             Timestamp = DateTime.UtcNow,
@@ -286,6 +287,10 @@ public class PerformanceMonitoringService : BackgroundService
         if (metrics.DatabaseMetrics?.ConnectionTestMs > _options.DatabaseHealthThresholdMs)
         {
             alerts.Add($"Slow database response: {metrics.DatabaseMetrics.ConnectionTestMs}ms");
+        }
+        else if (metrics.DatabaseMetrics?.ConnectionTestMs < 0)
+        {
+            alerts.Add($"Database check failed: {metrics.DatabaseMetrics.ErrorMessage}");
         }
 
         // GC pressure alerts

@@ -60,6 +60,7 @@ public class SimplePerformanceMonitor : BackgroundService
         try
         {
             // Memory metrics - Current usage
+            _currentProcess.Refresh();
             var workingSetMB = _currentProcess.WorkingSet64 / 1024 / 1024;
             var privateMemoryMB = _currentProcess.PrivateMemorySize64 / 1024 / 1024;
 

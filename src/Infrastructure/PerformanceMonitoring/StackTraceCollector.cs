@@ -20,7 +20,7 @@ public class StackTraceCollector
 
     public void DumpManagedStacks()
     {
-        int pid = Process.GetCurrentProcess().Id;
+        int pid = Environment.ProcessId;
         try
         {
             // ClrMD can't attach to its own process, so it reads a snapshot of it; the stacks are
