@@ -44,6 +44,25 @@ public class ChangeLogTests : IClassFixture<HostFixture>
         return id;
     }
 
+    [Fact]
+    public async Task A_saved_log_still_finds_its_details_and_lines()
+    {
+        var id = Guid.NewGuid();
+        var line = new SaveDocumentLogLineRequest<SalesOrderLine> { DocumentLineId = "1", OldObject = new SalesOrderLine { Qty = 1 }, NewObject = new SalesOrderLine { Qty = 5 } };
+        var log = await _host.InScope(async sp =>
+        {
+            await sp.GetRequiredService<ISaveDocumentLogs>().RecordUpdated<SalesOrder, SalesOrderLine>(id, "SO-7", Order(id, "c1"), Order(id, "c2"), lines: [line]);
+            var context = sp.GetRequiredService<HostDbContext>();
+            await context.SaveChangesAsync();
+            return context.ChangeTracker.Entries<CustomSharedLib.DocumentLogInfo.Models.DocumentLogs>().Single().Entity;
+        });
+        var lineDetails = log.DocumentLogLines.Single().DocumentLogLineDetails;
+        Assert.NotEmpty(log.DocumentLogDetails);
+        Assert.All(log.DocumentLogDetails, d => Assert.True(log.DocumentLogDetails.Contains(d)));
+        Assert.All(log.DocumentLogLines, l => Assert.True(log.DocumentLogLines.Contains(l)));
+        Assert.All(lineDetails, d => Assert.True(lineDetails.Contains(d)));
+    }
+
     [Theory]
     [InlineData("SALESORDER")]
     [InlineData("salesorder")]

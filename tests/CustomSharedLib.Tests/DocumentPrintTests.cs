@@ -31,6 +31,21 @@ public class DocumentPrintTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task Prints_are_searched_by_their_notes()
+    {
+        var recordId = Guid.NewGuid();
+        await Grpc.AddAsync(new CreateDocumentPrintRequest { DocCode = "SALESORDER", RecordId = recordId.ToString(), Notes = "for the customer" });
+        await Grpc.AddAsync(new CreateDocumentPrintRequest { DocCode = "SALESORDER", RecordId = recordId.ToString(), Notes = "archive copy" });
+
+        var all = AllReq("SALESORDER", recordId);
+        all.Search = "customer";
+        Assert.Equal("for the customer", Assert.Single((await Grpc.GetAllAsync(all)).Data.Items).Notes);
+        var page = PageReq("SALESORDER", recordId);
+        page.Search = "archive";
+        Assert.Equal("archive copy", Assert.Single((await Grpc.GetPageAsync(page)).Data.Items).Notes);
+    }
+
+    [Fact]
     public async Task Prints_are_created_with_the_given_id_listed_and_paged_over_http()
     {
         var id = Guid.NewGuid();

@@ -19,8 +19,9 @@ public record DocumentLogLines : Aggregate<Guid>
 
     public DocumentLogLines()
     {
-        // Both collections start empty rather than null, so children can be added straight away.
-        DocumentLogLineDetails = new HashSet<DocumentLogLineDetails>();
-        DocumentLogLineDetailsJson = new HashSet<DocumentLogLineDetailsJson>();
+        // Both collections start empty rather than null, so children can be added straight away;
+        // they track children by reference, as their record values change when saved.
+        DocumentLogLineDetails = new HashSet<DocumentLogLineDetails>(ReferenceEqualityComparer.Instance);
+        DocumentLogLineDetailsJson = new HashSet<DocumentLogLineDetailsJson>(ReferenceEqualityComparer.Instance);
     }
 }

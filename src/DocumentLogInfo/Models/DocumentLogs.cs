@@ -40,13 +40,13 @@ public record DocumentLogs : Aggregate<Guid>
     public ICollection<DocumentLogDetailsJson> DocumentLogDetailsJson { get; set; }
 
     /// <summary>
-    /// Child collections start empty, never null. Records compare by value, so the sets keep only
-    /// one of any children that compare equal.
+    /// Child collections start empty, never null. Records compare by value, and saving sets their
+    /// audit values, so the sets track children by reference.
     /// </summary>
     public DocumentLogs()
     {
-        DocumentLogDetails = new HashSet<DocumentLogDetails>();
-        DocumentLogLines = new HashSet<DocumentLogLines>();
-        DocumentLogDetailsJson = new HashSet<DocumentLogDetailsJson>();
+        DocumentLogDetails = new HashSet<DocumentLogDetails>(ReferenceEqualityComparer.Instance);
+        DocumentLogLines = new HashSet<DocumentLogLines>(ReferenceEqualityComparer.Instance);
+        DocumentLogDetailsJson = new HashSet<DocumentLogDetailsJson>(ReferenceEqualityComparer.Instance);
     }
 }

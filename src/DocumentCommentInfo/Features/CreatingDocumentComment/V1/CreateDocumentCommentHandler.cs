@@ -38,11 +38,11 @@ public class CreateDocumentCommentHandler
             sourceDocId = docResult.Id;
         }
 
-        // If a comment with request.Id is already stored, the create stops with a 404-coded
+        // If a comment with request.Id is already stored, the create stops with a 409-coded
         // exception.
         var resEntity = await _context.Set<DocumentsComments>().FindAsync(new object[] { request.Id }, cancellationToken);
         if (resEntity != null)
-            throw new NotFoundException("RECORD NOT FOUND " + request.Id, 404);
+            throw new ConflictException("RECORD ALREADY EXISTS " + request.Id);
 
         // A null notes value is stored as an empty string.
         var resEntry = new DocumentsComments()

@@ -108,7 +108,7 @@ public class CreateDocumentFileHandler : ICommandHandler<CreateDocumentFile, Doc
 
         if (await _context.Set<DocumentsFiles>().FindAsync(new object[] { request.Id }, cancellationToken) != null)
         {
-            throw new NotFoundException("RECORD NOT FOUND " + request.Id);
+            throw new ConflictException("RECORD ALREADY EXISTS " + request.Id);
         }
 
         // A missing notes value is stored as an empty string. AddAsync only tracks the new entity;

@@ -63,7 +63,7 @@ namespace CustomSharedLib.DocumentPrintInfo.Features.CreatingDocumentPrint.V1;
                 sourceDocId = document.Id;
 
             if (await context.Set<CustomSharedLib.DocumentPrintInfo.Models.DocumentsPrints>().FindAsync(new object[] { request.Id }, cancellationToken) is not null)
-                throw new NotFoundException($"RECORD NOT FOUND {request.Id}", 404);
+                throw new ConflictException($"RECORD ALREADY EXISTS {request.Id}");
 
             var documentPrint = new CustomSharedLib.DocumentPrintInfo.Models.DocumentsPrints()
             {

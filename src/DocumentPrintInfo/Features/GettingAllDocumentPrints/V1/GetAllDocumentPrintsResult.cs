@@ -57,7 +57,7 @@ public class GetAllDocumentPrintsHandler : IQueryHandler<GetAllDocumentPrints, G
                 // items via id to re-print
                 && (request.Ids != null ? request.Ids.Contains(x.Id.ToString()) :
                     ((request.recordId == null || request.recordId == Guid.Empty) || x.RecordId == request.recordId)
-                        && (string.IsNullOrEmpty(request.search) ||  x.DocCode.Contains(request.search))
+                        && (string.IsNullOrEmpty(request.search) ||  x.Notes.Contains(request.search))
                     )
                 )
                 .ApplyFilters( request.grpcReq?.FiltersV3 )

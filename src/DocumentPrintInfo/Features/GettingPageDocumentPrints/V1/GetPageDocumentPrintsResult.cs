@@ -51,7 +51,7 @@ public class GetPageDocumentPrintsHandler : IQueryHandler<GetPageDocumentPrints,
             .Where(x => x.DocCode == request.docCode
                         && ((request.recordId == null || request.recordId == Guid.Empty) ||
                             x.RecordId == request.recordId)
-                        && (string.IsNullOrEmpty(request.search) || x.DocCode.Contains(request.search!))
+                        && (string.IsNullOrEmpty(request.search) || x.Notes.Contains(request.search!))
             )
             .ApplyFilters( request.grpcReq?.FiltersV3 )
             .ApplyFilters( request.grpcReq?.Filters ?? new MapField<string, App.Grpc.Protobuf.Common.v1.DTO.CommonPropFilterItemDto>(),_logger)
