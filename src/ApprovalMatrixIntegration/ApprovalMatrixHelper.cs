@@ -63,9 +63,9 @@ public record ApprovalMatrixHelper : IApprovalMatrixHelper
         }
 
         // Thresholds 1000, 5000 and 20000 with an amount of 3200 select the 5000 row. An amount of
-        // exactly 5000 also selects it.
+        // exactly 5000 also selects it. A given definition id selects its own row instead.
         var models = allModels.Where(f =>
-          f.Amount >= mcAmount).FirstOrDefault();
+          string.IsNullOrEmpty(approvalDefinitionId) ? f.Amount >= mcAmount : f.ApprovalDefinitionId == approvalDefinitionId).FirstOrDefault();
 
         // Once any positive threshold exists, an amount above every threshold is rejected rather
         // than routed to the largest one.
@@ -184,18 +184,18 @@ public record ApprovalMatrixHelper : IApprovalMatrixHelper
         }
 
 
-        // No row covered the amount, so the lowest-threshold row is taken whatever the amount.
-        // After an unmatched definition id, modelsQuery is still filtered only by doc code, so the
-        // first row for it is used.
+        // No row covered the amount: the lowest-threshold row is taken only when every threshold
+        // is zero or less; a positive amount above a positive threshold is refused below. After an
+        // unmatched definition id, modelsQuery is still filtered only by doc code, so the first
+        // row for it is used.
         if (models == null)
         {
             if (mcAmount <= 0)
                 models = modelsQuery.FirstOrDefault();
             else
             {
-                if (modelsQuery.Count() > 1)
+                if (!string.IsNullOrEmpty(approvalDefinitionId) || !modelsQuery.Any(f => f.Amount > 0))
                     models = modelsQuery.FirstOrDefault();
-                models = modelsQuery.FirstOrDefault();
             }
         }
 
@@ -224,7 +224,7 @@ public record ApprovalMatrixHelper : IApprovalMatrixHelper
             // Set before serialization so the JSON payload carries the final url.
             entry.Url = url;
 
-            details = details.Replace("{{orderNo}}", entry.OrderNo).Replace("{{url}}", url);
+            details = details?.Replace("{{orderNo}}", entry.OrderNo).Replace("{{url}}", url);
 
             if (details != null)
                 return new CreateRequestForApprovalInstanceDomainEvent(entry.Id.ToGuidOrNull().Value, models.ApprovalDefinitionId,

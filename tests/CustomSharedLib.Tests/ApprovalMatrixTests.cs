@@ -172,9 +172,8 @@ public class ApprovalMatrixTests : IClassFixture<HostFixture>
 
         var chosen = await _host.InScope(sp => sp.GetRequiredService<IApprovalMatrixHelper>().GetEvent<SalesOrder, ApprovalTemplateDto>(template, "i", 800, approvalDefinitionId: "def-5000"));
         Assert.Equal("def-5000", chosen.ApprovalDefinitionId);
-        // Above every threshold GetEvent falls back to the lowest row.
-        var above = await _host.InScope(sp => sp.GetRequiredService<IApprovalMatrixHelper>().GetEvent<SalesOrder, ApprovalTemplateDto>(template, "i", 9000));
-        Assert.Equal("def-1000", above.ApprovalDefinitionId);
+        // Above every threshold GetEvent refuses the amount rather than taking the lowest row.
+        await Assert.ThrowsAsync<BuildingBlocks.Exceptions.ValidationException>(() => _host.InScope(sp => sp.GetRequiredService<IApprovalMatrixHelper>().GetEvent<SalesOrder, ApprovalTemplateDto>(template, "i", 9000, showWarning: false)));
 
         // No row for the doc code: false without a warning, a warning to confirm otherwise.
         await Matrix();

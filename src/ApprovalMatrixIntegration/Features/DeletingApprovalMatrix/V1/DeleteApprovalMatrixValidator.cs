@@ -11,7 +11,7 @@ public class DeleteApprovalMatrixValidator : AbstractValidator<DeleteApprovalMat
     {
 
         RuleFor(x => x.id)
-        .NotNull().WithMessage("Id is required!");
+        .NotEmpty().WithMessage("Id is required!");
 
     }
 }

@@ -7,7 +7,7 @@ public class GetByIdApprovalMatrixValidator : AbstractValidator<GetByIdApprovalM
     public GetByIdApprovalMatrixValidator()
     {
         // Runs in the endpoint before the query is sent to the mediator.
-        RuleFor(x => x.Id).NotNull().WithMessage("Id is required!");
+        RuleFor(x => x.Id).NotEmpty().WithMessage("Id is required!");
 
     }
 }

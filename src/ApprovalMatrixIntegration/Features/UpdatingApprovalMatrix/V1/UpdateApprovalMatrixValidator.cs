@@ -9,6 +9,6 @@ public class UpdateApprovalMatrixValidator : AbstractValidator<UpdateApprovalMat
 {
     public UpdateApprovalMatrixValidator()
     {
-        RuleFor(x => x.Id).NotNull().WithMessage("Id is required!");
+        RuleFor(x => x.Id).NotEmpty().WithMessage("Id is required!");
     }
 }
