@@ -28,7 +28,7 @@ public abstract record OrderLineBase : Aggregate<Guid>, IAbstractionOrderLine
     /// </summary>
     [Required]
     public double Qty { get; set; }
-    [Required][StringLength(255)]
+    [Required]
     public Guid UnitId { get; set; }
     public double UnitFactor { get; set; }
     public virtual Guid? WarehouseId { get; set; }

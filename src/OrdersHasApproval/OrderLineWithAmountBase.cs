@@ -9,7 +9,6 @@ public record OrderLineWithAmountBase : OrderLineBase, IAbstractionOrderLineWith
 {
     public virtual decimal Price { get; set; }
     public virtual decimal NetPrice { get; set; }
-    [StringLength(255)]
     public virtual Guid? PriceUnitId { get; set; }
     public virtual double? PriceUnitFactor { get; set; }
     public virtual decimal Amount { get; set; }
@@ -44,18 +43,18 @@ public record OrderLineWithAmountBase : OrderLineBase, IAbstractionOrderLineWith
 
         foreach (var property in properties)
         {
-            // Get the MaxLength attribute if it exists
-            var maxLengthAttribute = property.GetCustomAttribute<MaxLengthAttribute>();
+            // Get the MaxLength or StringLength attribute if it exists
+            var maxLength = property.GetCustomAttribute<MaxLengthAttribute>()?.Length ?? property.GetCustomAttribute<StringLengthAttribute>()?.MaximumLength;
 
-            if (maxLengthAttribute != null)
+            if (maxLength != null)
             {
                 var value = property.GetValue(this)?.ToString();
 
                 // validate the length
-                if (value != null && value.Length > maxLengthAttribute.Length)
+                if (value != null && value.Length > maxLength)
                 {
                     // Stops at the first property over its limit.
-                    throw new ValidationException($"Property {property.Name} exceeds maximum length of {maxLengthAttribute.Length}");
+                    throw new ValidationException($"Property {property.Name} exceeds maximum length of {maxLength}");
                 }
             }
         }

@@ -89,6 +89,23 @@ public class OrderStateTests : IClassFixture<HostFixture>
         Assert.All(events, e => Assert.Equal(2, e.items.Count));
     }
 
+    [Fact]
+    public async Task Draft_withdraws_a_sent_order_and_a_direct_release_clears_its_rejection()
+    {
+        var sent = await Add();
+        await Move(sent.Id, "Confirmed");
+        await Move(sent.Id, "Under Approving");
+        var draft = await Move(sent.Id, "Draft");
+        Assert.Equal(("Draft", false), (draft.StateId, draft.SentToApprove));
+        Assert.Equal("Confirmed", (await Move(sent.Id, "Confirmed")).StateId);
+
+        var rejected = await Add();
+        foreach (var state in new[] { "Confirmed", "Under Approving", "Rejected" }) await Move(rejected.Id, state);
+        await _host.InScope(sp => sp.GetRequiredService<IMediator>().Send(new ChangeSalesOrderState(rejected.Id, "Released", canReleasedDirectly: true)));
+        var released = (await Orders.GetByIdAsync(new() { Id = rejected.Id })).Data;
+        Assert.Equal(("Released", false), (released.StateId, released.IsRejected));
+    }
+
     [Theory]
     [InlineData("Approved", "not confirmed")]
     [InlineData("Released", "not approved")]

@@ -55,6 +55,15 @@ public class OrderTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public void Lines_pass_the_data_annotation_validator()
+    {
+        var line = new SalesOrderLine { ItemId = Guid.NewGuid(), UnitId = Guid.NewGuid(), Qty = 1, UnitFactor = 1 };
+        Assert.True(System.ComponentModel.DataAnnotations.Validator.TryValidateObject(line, new(line), null, true));
+        line.PriceUnitId = Guid.NewGuid();
+        Assert.True(System.ComponentModel.DataAnnotations.Validator.TryValidateObject(line, new(line), null, true));
+    }
+
+    [Fact]
     public async Task Add_numbers_the_order_and_returns_it_with_its_lines_and_amounts()
     {
         var first = await Orders.AddAsync(NewOrder((2, 10), (1, 5)));

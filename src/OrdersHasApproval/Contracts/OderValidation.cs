@@ -85,12 +85,14 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             {
                 // A Documents row with this document code must exist, or reading Id throws.
                 var documentId = await _context.Set<Documents>().Where(f => f.DocCode == typeof(TOrder).GetCustomAttribute<DocCodeAttribute>().Name).FirstOrDefaultAsync();
-                await _context.Set<DocumentsMaxNo>().AddAsync(new DocumentsMaxNo()
+                maxNoConfig = (await _context.Set<DocumentsMaxNo>().AddAsync(new DocumentsMaxNo()
                 {
                     DocCode = typeof(TOrder).GetCustomAttribute<DocCodeAttribute>().Name,
                     DocumentId = documentId.Id,
-                    MaxNo = _NoLen
-                });
+                    MaxNo = _NoLen,
+                    Series = docSeries,
+                    TheYear = order.OrderDate.Year
+                })).Entity;
                 // This save runs immediately, before the order itself is validated. A later
                 // validation failure does not undo it.
                 await _context.SaveChangesAsync();
@@ -117,7 +119,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                 maxNoConfig.MaxNo = _NoLen;
             }
             else
-            {//if it is the first time will be added
+            {//not reached: the first time, the row is added above
                 var documentId = await _context.Set<Documents>().Where(f => f.DocCode == typeof(TOrder).GetCustomAttribute<DocCodeAttribute>().Name).FirstOrDefaultAsync();
                 await _context.Set<DocumentsMaxNo>().AddAsync(new DocumentsMaxNo()
                 {
@@ -887,7 +889,10 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                                 throw new ValidationException("Invalid endRecurring Date", 400);
                             }
                         }
+                        entry.StartRecurring = startRecursionDate;
+                        entry.EndRecurring = endReccursionDate;
                     }
+                    entry.IsRecurring = RecursionDetails.IsRecurring ?? entry.IsRecurring ?? false;
                 }
             }
             else

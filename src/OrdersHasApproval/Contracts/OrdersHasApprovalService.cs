@@ -92,6 +92,7 @@ public record OrdersHasApprovalService : IOrdersHasApprovalService
                     exist.IsApproved = true;
                     exist.SentToApprove = true;
                     exist.IsConfirmed = true;
+                    exist.IsRejected = false;
                     exist.IsCancelled = false;
                     exist.IsClosed = false;
                     exist.CanUnApprove = false;
@@ -204,6 +205,7 @@ public record OrdersHasApprovalService : IOrdersHasApprovalService
                 }
                 exist.IsApproved = false;
                 exist.IsConfirmed = false;
+                exist.SentToApprove = false;
                 exist.IsRejected = false;
                 exist.IsCancelled = false;
                 exist.IsClosed = false;
