@@ -95,6 +95,25 @@ public class DynamicFieldTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task A_field_turned_into_a_manual_list_is_refused_without_options_over_grpc()
+    {
+        var (_, categoryId) = await Category("L-Cat");
+        async Task Refused(UpdateDynamicFieldRequest request)
+        {
+            var res = await Client.UpdateAsync(request);
+            Assert.Equal(400, res.Status);
+            Assert.Contains("Options is required", string.Join(" ", res.Errors.Values));
+        }
+        var text = await Client.AddAsync(new CreateDynamicFieldRequest { DocCode = "SALESORDER", DynamicFieldCategoryId = categoryId, FieldLabel = "L-Text", Datatype = "Text", IsEnabled = true });
+        await Refused(new UpdateDynamicFieldRequest { Id = text.Data.Id, Datatype = "CheckboxList" });
+        var lookup = await Client.AddAsync(new CreateDynamicFieldRequest
+        {
+            DocCode = "SALESORDER", DynamicFieldCategoryId = categoryId, FieldLabel = "L-Lookup", Datatype = "RadioButtonList", IsEnabled = true, OptionsFromLookup = true, LookupSource = "SALESORDER"
+        });
+        await Refused(new UpdateDynamicFieldRequest { Id = lookup.Data.Id, OptionsFromLookup = false });
+    }
+
+    [Fact]
     public async Task Field_is_added_updated_listed_and_deleted_over_http()
     {
         var (docId, categoryId) = await Category("H-Cat");

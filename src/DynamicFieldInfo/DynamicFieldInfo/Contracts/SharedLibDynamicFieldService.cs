@@ -152,11 +152,13 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
         /// <summary>
         /// Merges the incoming options with the stored ones. Items without an Id are new, items
         /// with an Id are updates, and DeletedIds are removed. It returns early when both lists are
-        /// empty, so the "options required" check below only runs when something changed.
+        /// empty and the field has stored options, so a field that has none (a text or lookup field
+        /// turned into a manual list) still meets the "options required" check below.
         /// </summary>
         public async Task handleDetails(DynamicFields record, List<EditDynamicFieldOptions>? lstItems, List<Guid>? DeletedIds, CancellationToken cancellationToken)
         {
-            if ((lstItems == null || lstItems.Count == 0) && (DeletedIds == null || DeletedIds.Count == 0))
+            if ((lstItems == null || lstItems.Count == 0) && (DeletedIds == null || DeletedIds.Count == 0)
+                && await _context.Set<DynamicFieldOptions>().AnyAsync(f => f.DynamicFieldId == record.Id, cancellationToken))
             {
                 return;
 
@@ -210,10 +212,10 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                 }
             }
             
-            // AllItems is the surviving options plus the new ones. A list field must end with at
-            // least one. For example, a field with 2 options, both deleted and none added, is
-            // rejected.
-            AllItems.AddRange(_mapper.Map<List<EditDynamicFieldOptions>>(addedItems));
+            // AllItems is the surviving options plus the new ones that AddNewItems inserts (those
+            // with a key and a value). A list field must end with at least one. For example, a
+            // field with 2 options, both deleted and none added, is rejected.
+            AllItems.AddRange(_mapper.Map<List<EditDynamicFieldOptions>>(addedItems.Where(f => !string.IsNullOrEmpty(f.OptionKey) && !string.IsNullOrEmpty(f.OptionValue)).ToList()));
 
             switch (record.Datatype)
             {
@@ -274,9 +276,9 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                         if (!string.IsNullOrEmpty(item.OptionKey) && !string.IsNullOrEmpty(item.OptionValue))
                         {
                             // Option keys must be unique within one field. The check runs against
-                            // the stored rows.
+                            // the stored rows and the other new options of the request.
                             var exists = await _context.Set<DynamicFieldOptions>().AsNoTracking().Where(x => x.DynamicFieldId == record.Id && x.OptionKey == item.OptionKey).FirstOrDefaultAsync(default);
-                            if (exists != null)
+                            if (exists != null || addedItems.Count(x => x.OptionKey == item.OptionKey) > 1)
                             {
                                 throw new Exceptions.ConflictException("Option Key(" + item.OptionKey + ") Already Exists");
                             }
