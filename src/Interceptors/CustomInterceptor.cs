@@ -31,9 +31,10 @@ namespace CustomSharedLib.Interceptors
                 if(response is not null)
                 {
                     // Reads the response's string form as JSON into ApiResponse. Only Status,
-                    // Errors and Data are used.
-                    ApiResponse? r = JsonConvert.DeserializeObject<ApiResponse>(response.ToString());
-                    if (r.Status > 299)
+                    // Errors and Data are used; a response of another shape is not read.
+                    ApiResponse? r = null;
+                    try { r = JsonConvert.DeserializeObject<ApiResponse>(response.ToString()); } catch (JsonException) { }
+                    if (r?.Status > 299)
                     {
                         _logger.LogWarning("CustomLoggingInterceptor:\nmsg:{ex}\ndetails:{details}\nrequest:{request}", r.Errors, r.Data, request);
                     }
@@ -41,10 +42,12 @@ namespace CustomSharedLib.Interceptors
               
                 return response;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not RpcException)
             {
-                // Any exception, from the handler or from the logging above, leaves as an
-                // RpcException with StatusCode.Internal and only the original message.
+                // An RpcException from the handler leaves as thrown, with its status and trailers.
+                // Any other exception is logged with its stack and leaves as an RpcException with
+                // StatusCode.Internal and only the original message.
+                _logger.LogError(ex, "CustomLoggingInterceptor:\nmethod:{method}\nrequest:{request}", context.Method, request);
                 throw new RpcException(new Status(StatusCode.Internal, ex.Message));
             }
         }

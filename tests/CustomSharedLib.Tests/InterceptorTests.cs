@@ -1,8 +1,12 @@
 using System.Collections.Concurrent;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using App.Grpc.Protobuf.CustomSharedLib.v1;
+using Grpc.Core;
+using Grpc.Health.V1;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Logging;
 
 namespace CustomSharedLib.Tests;
@@ -18,6 +22,18 @@ public class InterceptorTests : IClassFixture<InterceptorTests.LoggingHost>
         {
             base.ConfigureWebHost(builder);
             builder.ConfigureLogging(l => l.AddProvider(new Provider(Lines)));
+            // A host's own gRPC health service, whose replies are not ApiResponse-shaped.
+            builder.ConfigureServices(s => s.AddGrpcHealthChecks().AddCheck("up", () => HealthCheckResult.Healthy()).Services.AddTransient<IStartupFilter, MapHealth>());
+        }
+
+        private sealed class MapHealth : IStartupFilter
+        {
+            public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+            {
+                app.UseRouting();
+                app.UseEndpoints(e => e.MapGrpcHealthChecksService());
+                next(app);
+            };
         }
 
         public IEnumerable<string> InterceptorLines(string method) =>
@@ -55,5 +71,14 @@ public class InterceptorTests : IClassFixture<InterceptorTests.LoggingHost>
         var res = await _host.Grpc<GrpcDynamicFieldCategory.GrpcDynamicFieldCategoryClient>().GetByIdAsync(new CommonActionByIdReqDto { Id = "not-a-guid" });
         Assert.Equal(400, res.Status);
         Assert.Contains(_host.InterceptorLines("not-a-guid"), l => l.Contains("Warning") && l.Contains("Id is invalid format"));
+    }
+
+    [Fact]
+    public async Task Other_host_services_keep_their_replies_and_status_codes()
+    {
+        var health = _host.Grpc<Health.HealthClient>();
+        Assert.Equal(HealthCheckResponse.Types.ServingStatus.Serving, (await health.CheckAsync(new HealthCheckRequest())).Status);
+        var ex = await Assert.ThrowsAsync<RpcException>(() => health.CheckAsync(new HealthCheckRequest { Service = "unknown" }).ResponseAsync);
+        Assert.Equal(StatusCode.NotFound, ex.StatusCode);
     }
 }
