@@ -202,7 +202,7 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
 
     /// <summary>
     /// Logs the failure and fills Errors as GetRecordLogs does; returns the reply's status and
-    /// title, which stay 200 and empty when the exception has no details.
+    /// title, which are 500 and empty when the exception has no details.
     /// </summary>
     private (int, string) Fail(Exception ex, ServerCallContext context, string action, MapField<string, string> errors)
     {
@@ -214,7 +214,7 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
         if (exd == null)
         {
             errors.Add("ex", ex.Message);
-            return (StatusCodes.Status200OK, "");
+            return (StatusCodes.Status500InternalServerError, "");
         }
         if (exd.Errors != null)
             JsonConvert.DeserializeObject<Dictionary<string, string[]>>(JsonConvert.SerializeObject(exd.Errors))
@@ -290,7 +290,8 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
             else
             {
                 // With no exception details, only the message is returned under the key "ex", and
-                // the status stays 200.
+                // the status is 500.
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }

@@ -47,7 +47,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
         catch (Exception ex)
         {
             // exDetails can be null. In that case the raw exception message is returned under the
-            // key "ex" and Status stays at 200.
+            // key "ex" with Status 500.
             var exDetails = ex.GetExceptionDetails();
             // The correlation and tenant values come from request headers, so the log entry links
             // this warning to the caller's trace. The stack trace is logged but never sent back to
@@ -75,7 +75,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
                 }
                 else { res.Errors.Add(exDetails.Title, exDetails.Detail); }
             }
-            else { res.Errors.Add("ex", ex.Message); }
+            else { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
         return res;
     }
@@ -115,7 +115,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
                 }
                 else { res.Errors.Add(exDetails.Title, exDetails.Detail); }
             }
-            else { res.Errors.Add("ex", ex.Message); }
+            else { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
         return res;
     }
@@ -153,7 +153,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
                 }
                 else { res.Errors.Add(exDetails.Title, exDetails.Detail); }
             }
-            else { res.Errors.Add("ex", ex.Message); }
+            else { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
         return res;
     }
@@ -189,7 +189,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
                 }
                 else { res.Errors.Add(exDetails.Title, exDetails.Detail); }
             }
-            else { res.Errors.Add("ex", ex.Message); }
+            else { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
         return res;
     }
@@ -233,7 +233,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
                 }
                 else { res.Errors.Add(exDetails.Title, exDetails.Detail); }
             }
-            else { res.Errors.Add("ex", ex.Message); }
+            else { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
         return res;
     }
@@ -273,7 +273,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
                 }
                 else { res.Errors.Add(exDetails.Title, exDetails.Detail); }
             }
-            else { res.Errors.Add("ex", ex.Message); }
+            else { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
         return res;
     }
@@ -314,7 +314,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
                 }
                 else { res.Errors.Add(exDetails.Title, exDetails.Detail); }
             }
-            else { res.Errors.Add("ex", ex.Message); }
+            else { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
         return res;
     }

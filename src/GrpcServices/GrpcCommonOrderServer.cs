@@ -71,7 +71,7 @@ public class GrpcCommonOrderServer : CommonSharedOrderGrpc.CommonSharedOrderGrpc
                 }
                 else { res.Errors.Add(exDetails.Title, exDetails.Detail); }
             }
-            else { res.Errors.Add("ex", ex.Message); }
+            else { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
         // No awaited work is done here, so the reply is wrapped in a completed Task to satisfy the
         // asynchronous override.

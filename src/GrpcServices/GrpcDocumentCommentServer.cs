@@ -61,7 +61,7 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
         catch (Exception ex)
         {
             // The status, title and errors in the reply come from these details; when none are
-            // available, only the raw message goes out, under the key "ex", and Status stays 200.
+            // available, only the raw message goes out, under the key "ex", and Status is 500.
             var exDetails = ex.GetExceptionDetails();
             _logger.LogWarning("CorrelationId:{CorrelationId}, GrpcService:{GrpcService}, Action:{Action}, tenantid:{tenantid} Exception:{Exception} StackTrace:{StackTrace}", context.RequestHeaders.GetValue("CorrelationId"), nameof(GrpcDocumentCommentServer), nameof(Add), context.RequestHeaders.GetValue("TenantId")?.ToString(), exDetails, ex.StackTrace);
 
@@ -84,7 +84,10 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
                     res.Errors.Add(exDetails.Title, exDetails.Detail);
             }
             else
+            {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
+            }
         }
 
         return res;
@@ -153,7 +156,10 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
                     res.Errors.Add(exDetails.Title, exDetails.Detail);
             }
             else
+            {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
+            }
         }
 
         return res;
@@ -215,7 +221,10 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
                     res.Errors.Add(exDetails.Title, exDetails.Detail);
             }
             else
+            {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
+            }
         }
 
         return res;
@@ -259,7 +268,10 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
                     res.Errors.Add(exDetails.Title, exDetails.Detail);
             }
             else
+            {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
+            }
         }
 
         return res;

@@ -94,7 +94,10 @@ public class GrpcDocumentFlowStepsServer : App.Grpc.Protobuf.CustomSharedLib.v1.
                     res.Errors.Add(exDetails.Title, exDetails.Detail);
             }
             else
+            {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
+            }
         }
 
         return res;

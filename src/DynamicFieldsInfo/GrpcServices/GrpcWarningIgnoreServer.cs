@@ -52,7 +52,7 @@ public class GrpcWarningIgnoreServer : GrpcWarningIgnore.GrpcWarningIgnoreBase
                 context.RequestHeaders.GetValue("CorrelationId"), GetType().Name, nameof(Add),
                 context.RequestHeaders.GetValue("TenantId")?.ToString(), exd, ex.StackTrace);
             // With no exception details, the error is reported under the fixed key "ex" carrying
-            // the raw message, and the status stays 200.
+            // the raw message, with status 500.
             if (exd != null)
             {
                 res.Status = exd.StatusCode;
@@ -66,13 +66,14 @@ public class GrpcWarningIgnoreServer : GrpcWarningIgnore.GrpcWarningIgnoreBase
                 }
                 else
                 {
-                    // Title is used as the map key here, so a null Title would fail to add and
-                    // throw out of the catch block.
-                    res.Errors.Add(exd.Title, exd.Detail);
+                    // Title is used as the map key here; the map takes no null, so a missing Title
+                    // or Detail falls back to "ex" and the raw message.
+                    res.Errors.Add(exd.Title ?? "ex", exd.Detail ?? ex.Message);
                 }
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }

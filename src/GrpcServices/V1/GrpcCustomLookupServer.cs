@@ -78,8 +78,9 @@ namespace CustomSharedLib.GrpcServices.V1
                 }
                 else
                 {
-                    // Without exception details, Status stays 200 and only the raw message is
+                    // Without exception details, Status is 500 and only the raw message is
                     // returned under "ex".
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
 

@@ -92,8 +92,8 @@ public class GrpcDictionaryDocumentServer
             }
             else
             {
-                // Exceptions with no extracted details keep the status at 200, so callers must
-                // also check Errors.
+                // Exceptions with no extracted details give status 500 and the raw message.
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
@@ -152,6 +152,7 @@ public class GrpcDictionaryDocumentServer
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }

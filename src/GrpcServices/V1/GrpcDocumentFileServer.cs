@@ -87,6 +87,7 @@ public class GrpcDocumentFileServer
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
@@ -143,6 +144,7 @@ public class GrpcDocumentFileServer
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
@@ -226,6 +228,7 @@ public class GrpcDocumentFileServer
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
@@ -302,6 +305,7 @@ public class GrpcDocumentFileServer
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }

@@ -57,7 +57,7 @@ namespace CustomSharedLib.GrpcServices.V1
                         exDetail,
                         ex.StackTrace);
                 // When GetExceptionDetails yields nothing, only the exception message is returned
-                // under the key "ex" and Status stays 200.
+                // under the key "ex" and Status is 500.
                 if (exDetail is not null)
                 {
                     res.Status = exDetail.StatusCode;
@@ -77,6 +77,7 @@ namespace CustomSharedLib.GrpcServices.V1
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -151,6 +152,7 @@ namespace CustomSharedLib.GrpcServices.V1
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -221,6 +223,7 @@ namespace CustomSharedLib.GrpcServices.V1
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }

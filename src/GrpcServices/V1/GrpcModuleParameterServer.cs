@@ -32,8 +32,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
     public override async Task<ModuleParameterListResDtoMessageV1> GetAllModuleParameters(GetAllModuleParametersRequestV1 r, ServerCallContext context)
     {
-        // Status starts at 200 and stays there unless the catch block overwrites it from the
-        // exception details.
+        // Status starts at 200 and stays there unless the catch block overwrites it.
         var res = new ModuleParameterListResDtoMessageV1() { Status = 200 };
 
         try
@@ -82,6 +81,8 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             {
                 res.Status = exceptionDetails.StatusCode;
 
+                res.Title = exceptionDetails.Title;
+
                 if (exceptionDetails.Errors != null)
                 {
                     // A round trip through JSON turns whatever shape Errors has into field name to
@@ -107,6 +108,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
 
@@ -170,6 +172,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
@@ -233,6 +236,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
@@ -303,6 +307,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
@@ -323,13 +328,18 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
             var queryResult = await _mediator.Send(query);
             // Data is filled only when the handler result has no Error; otherwise the response
-            // keeps status 200 with empty Data and no errors.
+            // carries status 400 with the Error under "ex".
             if (queryResult != null && (queryResult as IBaseMessageResult)?.Error == null)
             {
                 res.Data = _mapper.Map<ModuleParameterResponseV1>(queryResult);
                 if (queryResult.CustomFields != null)
                     foreach (var r1 in queryResult.CustomFields)
                         res.Data.CustomFields.Add(r1.Key, r1.Value);
+            }
+            else if (queryResult != null)
+            {
+                res.Status = StatusCodes.Status400BadRequest;
+                res.Errors.Add("ex", ((IBaseMessageResult)queryResult).Error.ToString());
             }
 
 
@@ -371,6 +381,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
