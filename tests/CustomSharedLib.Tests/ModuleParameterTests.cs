@@ -117,8 +117,8 @@ public class ModuleParameterTests : IClassFixture<HostFixture>
         var color = await _host.Post<JsonElement>("GetByIdModuleParameter", new { id = "color" }, HttpMethod.Get);
         Assert.Equal(2, color.GetProperty("parameterOptions").GetArrayLength());
 
-        var set = await _host.Post<JsonElement>("SetValueModuleParameter", new { items = new[] { new { id = "tags", theValue = "a;z" } } }, HttpMethod.Put);
-        Assert.Equal("a;z", set.GetProperty("theValue").GetString());
+        var set = await _host.Post<JsonElement>("SetValueModuleParameter", new { items = new[] { new { id = "tags", theValue = "a;b" } } }, HttpMethod.Put);
+        Assert.Equal("a;b", set.GetProperty("theValue").GetString());
 
         var updated = await _host.Post<JsonElement>("UpdateModuleParameter", new { id = stored["site"].Id, theValue = "kept as sent", customFields = new { k = "v" } }, HttpMethod.Put);
         Assert.Equal("kept as sent", updated.GetProperty("theValue").GetString());

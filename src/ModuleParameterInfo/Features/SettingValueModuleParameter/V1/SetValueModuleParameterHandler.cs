@@ -145,10 +145,10 @@ public class SetValueModuleParameterHandler(IDbContext context, ILogger<SetValue
                                 else if(exists.Datatype == "CheckboxList")
                                 {
                                
-                                    // Keys are separated by ';', and "a;b" passes when at least
-                                    // one of "a" or "b" is an option key.
+                                    // Keys are separated by ';', and "a;b" passes only when both
+                                    // "a" and "b" are option keys.
                                     var values = item.TheValue.Split(';');
-                                    if(!options.Where(f => values.Contains(f.Key)).Any() )
+                                    if(values.Any(v => !options.Any(f => f.Key == v)))
                                         throw new ValidationException( $"The Value of Field ({exists.ParamText}) is not in list Options  " );
                                
                                 } else if(!options.Where(f => f.Key == item.TheValue).Any() )
