@@ -102,7 +102,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -157,7 +157,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -209,7 +209,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -264,7 +264,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -316,7 +316,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -367,7 +367,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -426,7 +426,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -481,7 +481,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -533,7 +533,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -587,7 +587,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;
@@ -644,7 +644,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                             res.Errors.Add(detailEx.Title, detailEx.Detail);
                     }
                     else
-                        res.Errors.Add("ex", ex.Message);
+                        { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
                 }
 
                 return res;

@@ -63,8 +63,8 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             catch (System.Exception ex)
             {
                 // When GetExceptionDetails yields details, its status code and messages replace
-                // the 200. When it yields null, Status stays 200 even though Errors holds the
-                // exception message under the key "ex".
+                // the 200. When it yields null, Status is 500 and Errors holds the exception
+                // message under the key "ex".
                 var exceptionDetails = ex.GetExceptionDetails();
                 // CorrelationId and TenantId are read from the incoming gRPC headers purely for
                 // the log entry; a missing header is logged as null and does not change the
@@ -101,6 +101,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -170,6 +171,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -231,6 +233,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -294,6 +297,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }

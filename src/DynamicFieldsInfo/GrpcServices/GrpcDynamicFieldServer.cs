@@ -132,6 +132,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 {
                     // Fallback for exceptions with no details. The message is sent back to the
                     // caller as-is.
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -223,6 +224,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -280,6 +282,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -337,6 +340,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -404,6 +408,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -461,6 +466,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -526,6 +532,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -586,6 +593,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -644,6 +652,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -702,6 +711,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -761,6 +771,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -823,6 +834,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -883,6 +895,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }
@@ -938,6 +951,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 }
                 else
                 {
+                    res.Status = StatusCodes.Status500InternalServerError;
                     res.Errors.Add("ex", ex.Message);
                 }
             }

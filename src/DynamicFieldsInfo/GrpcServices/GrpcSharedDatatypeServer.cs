@@ -71,7 +71,7 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
                err,
                ex.StackTrace);
             // A null err means the exception had no mapped details, so the raw message is returned
-            // under the key "ex" and the status stays 200.
+            // under the key "ex" with status 500.
             if (err is not null)
             {
                 // The status reported to the caller comes from the exception details, while the
@@ -90,7 +90,7 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
                     res.Errors.Add(err.Title, err.Detail);
             }
             else
-                res.Errors.Add("ex", ex.Message);
+                { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
 
         return res;
@@ -141,7 +141,7 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
                     res.Errors.Add(err.Title, err.Detail);
             }
             else
-                res.Errors.Add("ex", ex.Message);
+                { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
 
         return res;
@@ -188,7 +188,7 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
                     res.Errors.Add(err.Title, err.Detail);
             }
             else
-                res.Errors.Add("ex", ex.Message);
+                { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
 
         return res;
@@ -239,7 +239,7 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
                     res.Errors.Add(err.Title, err.Detail);
             }
             else
-                res.Errors.Add("ex", ex.Message);
+                { res.Status = StatusCodes.Status500InternalServerError; res.Errors.Add("ex", ex.Message); }
         }
 
         return res;
