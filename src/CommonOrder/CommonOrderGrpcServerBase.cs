@@ -103,7 +103,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
         var commonReq = _mapper.Map<CustomSharedEditOrderDtoV2>(r.CommonReq);
         // The header state arrives as text. Only the Confirmed name, compared through Equals2,
         // sets IsConfirmed; any other state leaves the mapped value as it is.
-        if (r.CommonReq.StateId.Equals2(CustomTransactionStatus.Confirmed.ToString()))
+        if ((r.CommonReq?.StateId).Equals2(CustomTransactionStatus.Confirmed.ToString()))
             commonReq.IsConfirmed = true;
         var amountReq = _mapper.Map<CustomSharedOrderAmountDto>(r.AmountDetails);
         var returnReq = _mapper.Map<CustomSharedOrderReturnDto>(r.ReturnDetails);
@@ -547,6 +547,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
             throw new ValidationException($"Id is invalid format ", (int)StatusCodes.Status400BadRequest);
 
         var result = await _commonOrdr.ChangeState<TOrder>(Id, r.StateId, r.OtherText);
+        _event = null;
         res.Data = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderHeaderResponse>(result.Item1);
         // Items are taken from the state-change result when the mapper left the list empty.
         // Otherwise they are reloaded and replace the mapped lines. A null from GetOrderItems is
@@ -580,8 +581,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
         }
         if (saveChanges) await _commonOrdr.SaveChangesAsync();
         // The third value is the stock-processing event built by sendProcessStockDomainEvent. It
-        // is set only when the state was changed to Released, so on any other call it holds
-        // whatever an earlier call on this instance left, or null if none did.
+        // is set only when the state was changed to Released; on any other call it is null.
         return (res, result.Item2, _event);
     }
 

@@ -64,7 +64,7 @@ namespace CustomSharedLib.CommonOrder
                 // keeps whatever the mapper produced.
                 if (orderModule == EnumOrderModule.Inventory)
                 {
-                    processStockEvent.PartyType = EnumOrderPartyType.Customer;
+                    processStockEvent.PartyType = EnumOrderPartyType.Supplier;
                     if (orderMovementType == EnumOrderMovementTypes.PO || orderMovementType == EnumOrderMovementTypes.ReturnPO)
                     {
                         // The code and source type follow the order's return flag, not the
@@ -79,7 +79,7 @@ namespace CustomSharedLib.CommonOrder
                 }
                 else if (orderModule == EnumOrderModule.Sales)
                 {
-                    processStockEvent.PartyType = EnumOrderPartyType.Supplier;
+                    processStockEvent.PartyType = EnumOrderPartyType.Customer;
                     if (orderMovementType == EnumOrderMovementTypes.SO || orderMovementType == EnumOrderMovementTypes.ReturnSO)
                     {
                         processStockEvent.OrderDocCode = entity.ReturnDetails?.IsReturnOrder == true ? "ReturnSalesOrder" : "SalesOrder";
@@ -127,7 +127,7 @@ namespace CustomSharedLib.CommonOrder
                 processStockEvent.SourceModule = orderModule;
                 if (orderModule == EnumOrderModule.Inventory)
                 {
-                    processStockEvent.PartyType = EnumOrderPartyType.Customer;
+                    processStockEvent.PartyType = EnumOrderPartyType.Supplier;
                     if (orderMovementType == EnumOrderMovementTypes.PO || orderMovementType == EnumOrderMovementTypes.ReturnPO)
                     {
                         // Same rule as the result overload: an unset IsReturnOrder counts as false.
@@ -139,7 +139,7 @@ namespace CustomSharedLib.CommonOrder
                 }
                 else if (orderModule == EnumOrderModule.Sales)
                 {
-                    processStockEvent.PartyType = EnumOrderPartyType.Supplier;
+                    processStockEvent.PartyType = EnumOrderPartyType.Customer;
                     if (orderMovementType == EnumOrderMovementTypes.SO || orderMovementType == EnumOrderMovementTypes.ReturnSO)
                     {
                         processStockEvent.OrderDocCode = entity.IsReturnOrder == true ? "ReturnSalesOrder" : "SalesOrder";

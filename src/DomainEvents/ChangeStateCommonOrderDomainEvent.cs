@@ -178,6 +178,11 @@ public record ChangeStateCommonOrderDomainEvent : CommonOrderChangeStateIntegrat
                 result.operationRecordState = EnumOperationState.Cancelled;
                 break;
             }
+            case "Closed":
+            {
+                result.operationRecordState = EnumOperationState.Closed;
+                break;
+            }
         }
 
         result.CorrelationalId = record.CorrelationalId ?? record.Id.ToString();

@@ -96,8 +96,7 @@ public record CommonOrderOperationDomainEvent() : OrderOperationIntegrationEvent
         return instance;
     }
     /// <summary>
-    /// Builds the event straight from the entity; it does not set OrderDate, and, unlike the
-    /// result-based overload, Closed is not mapped.
+    /// Builds the event straight from the entity; it does not set OrderDate.
     /// </summary>
     public static CommonOrderOperationDomainEvent GetDomainEvent<TEntity>(
         TEntity record,
@@ -145,6 +144,7 @@ public record CommonOrderOperationDomainEvent() : OrderOperationIntegrationEvent
             HasApprovalConst.StateId_Draft => EnumOperationState.Draft,
             HasApprovalConst.StateId_UnderApproving => EnumOperationState.UnderApproving,
             HasApprovalConst.StateId_Cancelled => EnumOperationState.Cancelled,
+            HasApprovalConst.StateId_Closed => EnumOperationState.Closed,
             _ => instance.operationRecordState,
         };
 
@@ -202,6 +202,7 @@ public record CommonOrderOperationDomainEvent() : OrderOperationIntegrationEvent
             HasApprovalConst.StateId_Draft => EnumOperationState.Draft,
             HasApprovalConst.StateId_UnderApproving => EnumOperationState.UnderApproving,
             HasApprovalConst.StateId_Cancelled => EnumOperationState.Cancelled,
+            HasApprovalConst.StateId_Closed => EnumOperationState.Closed,
             _ => instance.operationRecordState,
         };
 

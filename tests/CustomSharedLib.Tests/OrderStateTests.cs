@@ -269,4 +269,63 @@ public class OrderStateTests : IClassFixture<HostFixture>
         Assert.Equal(order.Items.Select(i => Guid.Parse(i.Id)).Order(), changed.items.Select(i => i.OrderItemId).Order());
         Assert.NotEmpty(Published<CreateOrderToProcessFinanceIntegrationEvent>(e => e is not OrderToProcessFinanceDomainEvent));
     }
+
+    [Fact]
+    public async Task Change_state_hands_back_only_the_stock_event_of_its_own_release()
+    {
+        var released = await Add();
+        var confirmed = await Add();
+        foreach (var state in new[] { "Confirmed", "Under Approving", "Approved" }) await Move(released.Id, state);
+
+        var (stock, later) = await _host.InScope(async sp =>
+        {
+            var orders = sp.GetRequiredService<ICommonOrderGrpcServerHandling<SalesOrder, SalesOrderLine>>();
+            orders.OrderModule = BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations.Enums.EnumOrderModule.Sales;
+            orders.OrderMovementType = EnumOrderMovementTypes.SO;
+            var first = (await orders.ChangeState(new CommonChangeOrderStateRequest { Id = released.Id, StateId = "Released" })).Item3;
+            return (first, (await orders.ChangeState(new CommonChangeOrderStateRequest { Id = confirmed.Id, StateId = "Confirmed" })).Item3);
+        });
+
+        Assert.Equal(released.Id, ((CreateOrderToProcessStockDomainEvent)stock).SourceOrderId);
+        Assert.Null(later);
+    }
+
+    [Fact]
+    public async Task Stock_event_names_the_supplier_of_a_purchase_and_the_customer_of_a_sale()
+    {
+        var order = await Add();
+        var parties = await _host.InScope(async sp =>
+        {
+            var mapper = sp.GetRequiredService<IMapper>();
+            var entity = await sp.GetRequiredService<CustomSharedDbContext>().GetEntityByIdAsync<SalesOrder>(Guid.Parse(order.Id));
+            var result = await sp.GetRequiredService<ICommonOrder>().GetByIdOrder<SalesOrder>(entity.Id);
+            var (helper, inventory, sales) = (new CommonOrderHelper(), BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations.Enums.EnumOrderModule.Inventory,
+                BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations.Enums.EnumOrderModule.Sales);
+            return new[]
+            {
+                helper.getProcessStockDomainEvent(result, [], EnumOrderMovementTypes.PO, inventory, mapper).PartyType,
+                helper.getProcessStockDomainEvent(result, [], EnumOrderMovementTypes.SO, sales, mapper).PartyType,
+                helper.getProcessStockDomainEvent(entity, new List<SalesOrderLine>(), EnumOrderMovementTypes.PO, inventory, mapper).PartyType,
+                helper.getProcessStockDomainEvent(entity, new List<SalesOrderLine>(), EnumOrderMovementTypes.SO, sales, mapper).PartyType,
+            };
+        });
+
+        Assert.Equal([EnumOrderPartyType.Supplier, EnumOrderPartyType.Customer, EnumOrderPartyType.Supplier, EnumOrderPartyType.Customer], parties);
+    }
+
+    [Fact]
+    public async Task Events_built_from_a_closed_order_entity_carry_the_closed_state()
+    {
+        var order = await Add();
+        var states = await _host.InScope(async sp =>
+        {
+            var entity = await sp.GetRequiredService<CustomSharedDbContext>().GetEntityByIdAsync<SalesOrder>(Guid.Parse(order.Id));
+            entity.IsClosed = true;
+            var module = BuildingBlocks.ServiceContracts.IntegrationEvents.Configurations.Enums.EnumOrderModule.Sales;
+            return (CommonOrderOperationDomainEvent.GetDomainEvent(entity, module, EnumOrderSourceModel.SO, EnumOrderMovementType.Approve, EnumOperationType.StateChanged).operationRecordState,
+                ChangeStateCommonOrderDomainEvent.GetDomainEvent(entity, module, EnumOrderSourceModel.SO, EnumOrderMovementType.Approve, EnumOperationType.StateChanged).operationRecordState);
+        });
+
+        Assert.Equal((EnumOperationState.Closed, EnumOperationState.Closed), states);
+    }
 }

@@ -82,8 +82,8 @@ public class ChangeStateCommonOrderHandler<TOrder, TOrderItem>(
         
         if(result.Item2 && result.Item1.Data.StateId.Equals2(CustomTransactionStatus.UnderApproving.ToString()))
         {
-            // Total converted by exchange rate, e.g. 1000 at rate 4 gives 250.
-            var totalAmountInBaseCurrency = (result.Item1.Data.AmountDetails.TotalAmount ?? 0) / (result.Item1.Data.AmountDetails.ExchangeRate ?? 0);
+            // Total converted by exchange rate, e.g. 1000 at rate 4 gives 250; an unset rate counts as 1.
+            var totalAmountInBaseCurrency = (result.Item1.Data.AmountDetails.TotalAmount ?? 0) / (result.Item1.Data.AmountDetails.ExchangeRate ?? 1);
 
             // Build email body
             var mailBody = new StringBuilder();

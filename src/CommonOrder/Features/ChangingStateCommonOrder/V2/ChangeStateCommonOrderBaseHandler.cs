@@ -86,7 +86,7 @@ public abstract class ChangeStateCommonOrderBaseHandler<TEntity, TItem, TOrder>
         var changeStateResult = await _ordersHasApprovalService.ChangeOrderState<TEntity>(
             Id, r.stateId, entry.FullNo, r.text, canReleasedDirectly: r.canReleasedDirectly);
         var stateChanged = changeStateResult.saveChanges;
-        await afterChangeState(r);
+        await afterChangeState(r, stateChanged);
         var trackedEntry = entry;
         var orderDto = _mapper.Map<CommonOrderResult<TEntity>>(entry);
         
@@ -131,9 +131,8 @@ public abstract class ChangeStateCommonOrderBaseHandler<TEntity, TItem, TOrder>
             }
 
             // Approval is submitted only when the new state is UnderApproving and the caller asked
-            // for it. The state check is run on the mapped DTO, which still reflects the order as
-            // it was loaded before line 103.
-            if (CustomSharedLibExtensions.Equals2(orderDto.StateId, CustomTransactionStatus.UnderApproving.ToString()) && r.sendForApproval)
+            // for it. The state check is run on the order returned by the state change.
+            if (CustomSharedLibExtensions.Equals2(entry.StateId, CustomTransactionStatus.UnderApproving.ToString()) && r.sendForApproval)
             {
                 string approveDefId = null;
                 {

@@ -97,7 +97,7 @@ namespace CustomSharedLib.CommonOrder.Features.SavingCommonOrder.V1
             {
                 // IsConfirmed is set from the state only when adding; an update never changes it
                 // here.
-                if ((r.req.CommonReq.StateId).Equals2(CustomTransactionStatus.Confirmed.ToString()))
+                if ((r.req.CommonReq?.StateId).Equals2(CustomTransactionStatus.Confirmed.ToString()))
                 {
                     commonOrderDto.IsConfirmed = true;
                 }
@@ -291,7 +291,7 @@ namespace CustomSharedLib.CommonOrder.Features.SavingCommonOrder.V1
 
                 // Logged with the original FullNo and key, so the log identifies the record as it
                 // was before the update.
-                await _saveDocumentLogs.RecordUpdated<TEntity, TItem>((Guid)order.Id, order.FullNo, oldOrder, tmpOrder, "", "");
+                await _saveDocumentLogs.RecordUpdated<TEntity, TItem>((Guid)order.Id, oldOrder.FullNo, oldOrder, tmpOrder, "", "");
 
                 return (tmpOrder, items);
             }
