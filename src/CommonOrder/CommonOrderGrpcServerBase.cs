@@ -394,6 +394,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
 
@@ -647,6 +648,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
@@ -734,6 +736,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
             }
             else
             {
+                res.Status = StatusCodes.Status500InternalServerError;
                 res.Errors.Add("ex", ex.Message);
             }
         }
