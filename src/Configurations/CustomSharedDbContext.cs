@@ -65,11 +65,12 @@ namespace CustomSharedLib.Configurations
             // that have no SQL translation.
             var returnEntities = localEntities.Where(cond.Compile()).ToList();
 
+            List<T> deletedEntities = new List<T>();
             if(exceptDeleted)
             {
-                // Entities marked Deleted are still in Local until saved, so they are dropped here
-                // to keep them out of the result.
-                var deletedEntities = this.ChangeTracker.Entries<T>().Where(e => e.State == EntityState.Deleted)
+                // Entities marked Deleted are kept out of the result, here and among the database
+                // rows below, which still hold them until saved.
+                deletedEntities = this.ChangeTracker.Entries<T>().Where(e => e.State == EntityState.Deleted)
                                     .Select(e => e.Entity).ToList();
                 returnEntities = returnEntities.Except(deletedEntities).ToList();
             }
@@ -90,8 +91,8 @@ namespace CustomSharedLib.Configurations
             }
 
             // Local copies win over database rows with the same Id, so unsaved edits are returned
-            // instead of the stored values.
-            var localKeys = returnEntities.Select(GetEntityId).ToHashSet();
+            // instead of the stored values; rows of entities marked Deleted are dropped.
+            var localKeys = returnEntities.Concat(deletedEntities).Select(GetEntityId).ToHashSet();
             var notInLocal = dbEntities.Where(e => !localKeys.Contains(GetEntityId(e))).ToList();
 
             // 合併結果

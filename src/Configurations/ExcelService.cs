@@ -10,7 +10,7 @@ namespace CustomSharedLib.Configurations
 
         /// <summary>
         /// Rewrites the whole file. It creates the file if it is missing and reuses or creates the
-        /// named sheet.
+        /// named sheet, adding the records below the rows it already holds.
         /// </summary>
         public static async Task ExportDataToExcelAsync<TResponse>(string filePath, string sheetName, List<TResponse> lstRecords, CancellationToken stoppingToken) where TResponse : class
         {
@@ -57,10 +57,11 @@ namespace CustomSharedLib.Configurations
                 {
                     headerRow.CreateCell(j).SetCellValue(properties[j].Name);
                 }
+                newRowIndex = 1;
             }
 
-            // Data rows start at 1, directly under the header row.
-            WriteDataToSheet(sheet, lstRecords, properties, 1);
+            // Data rows go below the sheet's last row, or directly under a new header row.
+            WriteDataToSheet(sheet, lstRecords, properties, newRowIndex);
             newRowIndex += lstRecords.Count;
 
             // Sizing runs after the data is written so widths fit the written values.

@@ -120,7 +120,12 @@ namespace CustomSharedLib.LookupConfigs
                     else
                     {
                         // معالجة باقي الأنواع
-                        condition = Expression.Equal(field, Expression.Constant(searchValue));
+                        // The text is converted to the field type; a field it does not convert to
+                        // matches no row.
+                        var converter = System.ComponentModel.TypeDescriptor.GetConverter(field.Type);
+                        condition = converter.IsValid(searchValue)
+                            ? Expression.Equal(field, Expression.Constant(converter.ConvertFromInvariantString(searchValue.ToString()), field.Type))
+                            : Expression.Constant(false);
                     }
 
                     // Conditions are combined with OrElse, so a row matches when any searchable

@@ -67,11 +67,11 @@ namespace CustomSharedLib.LookupConfigs
         /// the search condition. Each Where is ANDed with the earlier ones, while the search terms
         /// are ORed among themselves.
         /// </summary>
-        private static IQueryable<TSource> FilterEntities<TSource, TId>(IDbContext _context, ILogger logger, List<string> ids, 
+        private static IQueryable<TSource> FilterEntities<TSource, TId>(IQueryable<TSource> source, ILogger logger, List<string> ids, 
             IDictionary<string, CommonPropFilterItemDto> filters, Dictionary<string, object> searchFilter, IDictionary<string, CommonPropOrderValue> orders)
             where TSource : Aggregate<TId>
         {
-            IQueryable<TSource> query = _context.Set<TSource>();
+            IQueryable<TSource> query = source;
             ParameterExpression parameter = Expression.Parameter(typeof(TSource), "x");
             Expression condition = null;
 
@@ -104,8 +104,12 @@ namespace CustomSharedLib.LookupConfigs
                     }
                     else
                     {
-                        // Exact match (for integers, booleans, etc.)
-                        orPart = Expression.Equal(property, Expression.Constant(searchValue));
+                        // Exact match (for integers, booleans, etc.), the text converted to the
+                        // property type; a property it does not convert to matches no row.
+                        var converter = System.ComponentModel.TypeDescriptor.GetConverter(property.Type);
+                        orPart = converter.IsValid(searchValue)
+                            ? Expression.Equal(property, Expression.Constant(converter.ConvertFromInvariantString(searchValue.ToString()), property.Type))
+                            : Expression.Constant(false);
                     }
 
                     // Combine the conditions using OR (||)
@@ -136,7 +140,7 @@ namespace CustomSharedLib.LookupConfigs
         }
 
         /// <summary>
-        /// Reads all matching rows and maps each to a lookup item: the id, Text made of the primary
+        /// Reads the source's matching rows and maps each to a lookup item: the id, Text made of the primary
         /// lookup properties joined by '~', and the other lookup properties in Kv, keyed by their
         /// lookup text or else their name.
         /// </summary>
@@ -156,11 +160,10 @@ namespace CustomSharedLib.LookupConfigs
             if (existsColumn)
             {
                 // The enabled filter is only added when the caller passes a dictionary. It goes
-                // into that same dictionary, and Add throws if it already holds the exact key
-                // "IsEnabled".
+                // into that same dictionary; a caller's own "IsEnabled" filter is kept.
                 if (filters != null)
                 {
-                    filters.Add("IsEnabled", new CommonPropFilterItemDto { Value = "true" });
+                    filters.TryAdd("IsEnabled", new CommonPropFilterItemDto { Value = "true" });
                 }
             }
 
@@ -176,7 +179,10 @@ namespace CustomSharedLib.LookupConfigs
                 else if (propertyInfo.Name.ToLower().Equals("id"))
                     dictLookUp.Add(propertyInfo.Name, new IsLookupAttribute(true, null));
 
-                if (Attribute.GetCustomAttribute(propertyInfo, typeof(SearchableAttribute)) != null)
+                // A Searchable property that is not mapped (e.g. a computed one) has no column to
+                // search, so it is left out.
+                if (Attribute.GetCustomAttribute(propertyInfo, typeof(SearchableAttribute)) != null
+                    && Attribute.GetCustomAttribute(propertyInfo, typeof(System.ComponentModel.DataAnnotations.Schema.NotMappedAttribute)) == null)
                     listSearchable.Add(propertyInfo.Name);
             }
 
@@ -201,7 +207,7 @@ namespace CustomSharedLib.LookupConfigs
             var createText = Expression.New(typeof(TSource));
             var selectExpression = Expression.Lambda<Func<TSource, object>>(Expression.MemberInit(createText, bindings), parameter);
 
-            var query = FilterEntities<TSource, TId>(_context, _logger, Ids, filters, filter, orders);
+            var query = FilterEntities<TSource, TId>(source, _logger, Ids, filters, filter, orders);
 
             List<CommonLookupResDto> items = new List<CommonLookupResDto>();
 
@@ -286,8 +292,8 @@ namespace CustomSharedLib.LookupConfigs
                     if (property.Type != searchValue.GetType())
                     {
                         // Converts the value to the property type, for example "5" to 5 for an int
-                        // property. ChangeType throws if the value cannot be converted.
-                        value = Expression.Constant(Convert.ChangeType(searchValue, Nullable.GetUnderlyingType(property.Type) ?? property.Type));
+                        // or int? property. ChangeType throws if the value cannot be converted.
+                        value = Expression.Constant(Convert.ChangeType(searchValue, Nullable.GetUnderlyingType(property.Type) ?? property.Type), property.Type);
                     }
                     comparison = Expression.Equal(property, value);
                 }

@@ -155,4 +155,23 @@ public class InfraTests : IClassFixture<MonitoredHostFixture>
 
         Assert.True(logs.Lines.Any(l => l.StartsWith("Thread #")), string.Join("\n", logs.Lines));
     }
+
+    [Fact]
+    public async Task Excel_export_into_an_existing_sheet_adds_the_records_below_its_rows()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        try
+        {
+            await ExcelService.ExportDataToExcelAsync(path, "Rows", new List<ExportRow> { new("a", 1, 2.5, true), new("b", 2, 3, false) }, default);
+            await ExcelService.ExportDataToExcelAsync(path, "Rows", new List<ExportRow> { new("c", 3, 4, true) }, default);
+
+            using var stream = File.OpenRead(path);
+            var sheet = new XSSFWorkbook(stream).GetSheet("Rows");
+            Assert.Equal(["Name", "a", "b", "c"], Enumerable.Range(0, sheet.LastRowNum + 1).Select(i => sheet.GetRow(i).GetCell(0).StringCellValue));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
 }

@@ -3,7 +3,10 @@ using App.Grpc.Protobuf.Common.v1.DTO;
 using App.Grpc.Protobuf.CustomSharedLib.v1;
 using App.Grpc.Protobuf.CustomSharedLib.v1.DTO;
 using CustomSharedLib.LookupConfigs;
+using BuildingBlocks.Core.Model;
+using CustomSharedLib.Configurations;
 using Host;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -104,5 +107,47 @@ public class LookupTests : IClassFixture<HostFixture>
         var documents = await _host.InScope(sp => sp.GetRequiredService<ICustomEntityLookup>().GetAllDocumentsCanLookup());
         Assert.Contains(documents, d => d.DocCode == "SALESORDER");
         Assert.All(documents, d => Assert.NotNull(d.DocCode));
+    }
+
+    [Fact]
+    public async Task Lookup_search_matches_a_non_text_field_by_its_value()
+    {
+        var ids = await _host.InScope(sp =>
+        {
+            var lookup = (CustomEntityLookup<DbContext>)sp.GetRequiredService<ICustomEntityLookup>();
+            List<Guid> Find(Dictionary<string, object> search) =>
+                lookup.FilterEntities(typeof(SalesOrder), null, null, null, search, null).Cast<SalesOrder>().Select(o => o.Id).ToList();
+            return Task.FromResult((Find(new() { ["OrderNo"] = "0002", ["PaymentTermNumberOfDays"] = "x" }), Find(new() { ["ExchangeRate"] = "1" })));
+        });
+        Assert.Equal([Orders[1]], ids.Item1);
+        Assert.Equal(3, ids.Item2.Count);
+    }
+
+    private record Tagged : Aggregate<Guid>
+    {
+        [Searchable, IsLookup(true)] public string Code { get; set; }
+        [Searchable] public int Rank { get; set; }
+        public int? Level { get; set; }
+        public bool IsEnabled { get; set; }
+    }
+
+    [Fact]
+    public async Task Dynamic_lookup_keeps_the_source_and_the_callers_filters_and_searches_non_text_fields()
+    {
+        var (eur, searched) = await _host.InScope(sp =>
+        {
+            var db = sp.GetRequiredService<HostDbContext>();
+            return Task.FromResult((db.Set<SalesOrder>().Where(o => o.CurrencyId == "EUR").GetCustomLookup<SalesOrder, Guid>(db, NullLogger.Instance, null, null, null, null).ToList(),
+                db.Set<SalesOrder>().GetCustomLookup<SalesOrder, Guid>(db, NullLogger.Instance, null, "0100", null, null).ToList()));
+        });
+        Assert.Equal(Orders[1].ToString(), Assert.Single(eur).Id);
+        Assert.Equal("SO-0100", Assert.Single(searched).Text);
+
+        var rows = new List<Tagged> { new() { Id = Guid.NewGuid(), Code = "a", Rank = 2, Level = 5 }, new() { Id = Guid.NewGuid(), Code = "b2", Rank = 7, IsEnabled = true } }.AsQueryable();
+        List<string> Texts(string search) => rows.GetCustomLookup<Tagged, Guid>(null, NullLogger.Instance, null, search,
+            new Dictionary<string, CommonPropFilterItemDto> { ["IsEnabled"] = new() { Value = "false" } }, null).Select(i => i.Text).ToList();
+        Assert.Equal(["a"], Texts("2"));
+        Assert.Empty(Texts("b"));
+        Assert.Equal("a", Assert.Single(rows.ApplyDynamicFilters(new Dictionary<string, object> { ["Level"] = "5" })).Code);
     }
 }

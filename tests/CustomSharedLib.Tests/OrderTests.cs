@@ -319,4 +319,17 @@ public class OrderTests : IClassFixture<HostFixture>
         Assert.Equal(1, count);
         Assert.NotNull(orders);
     }
+
+    [Fact]
+    public async Task Entities_by_condition_leave_out_one_marked_deleted_before_saved()
+    {
+        var saved = (await Orders.AddAsync(NewOrder((1, 10)))).Data;
+        var list = await _host.InScope(async sp =>
+        {
+            var db = sp.GetRequiredService<CustomSharedDbContext>();
+            db.Remove(await db.GetEntityByIdAsync<SalesOrder>(saved.Id));
+            return await db.GetEntitiesAsync<SalesOrder>(f => f.Series == "SO");
+        });
+        Assert.DoesNotContain(list, o => o.Id.ToString() == saved.Id);
+    }
 }
