@@ -92,7 +92,7 @@ public class DynamicFieldValueTests : IClassFixture<HostFixture>
     [InlineData("Email", "a@b.co", "a@b")]
     [InlineData("Currency", "$1,234.56", "1,23")]
     [InlineData("RadioButtonList", "a", "c")]
-    [InlineData("CheckboxList", "a;c", "c;d")]
+    [InlineData("CheckboxList", "a;b", "a;c")]
     public async Task Values_are_checked_against_the_data_type_and_options(string datatype, string valid, string invalid)
     {
         var field = await Field("T-" + datatype, datatype);

@@ -771,10 +771,10 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                                 if (field.Datatype == "CheckboxList")
                                 {
                                     // A CheckboxList value holds keys separated by ';'. It passes
-                                    // when at least one key matches an option. For example, "a;zz"
-                                    // against options a and b is accepted.
+                                    // when every key matches an option. For example, "a;zz"
+                                    // against options a and b is refused.
                                     var values = item.TheValue.Split(';');
-                                    if (!listItems.Where(f => values.Contains(f.OptionKey)).Any())
+                                    if (values.Any(v => !listItems.Any(f => f.OptionKey == v)))
                                     {
                                         throw new Exceptions.ValidationException("The Value of Field (" + item.TheValue + ") is not in list Options  ");
                                     }
