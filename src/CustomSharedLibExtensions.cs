@@ -2,7 +2,6 @@ using App.Grpc.Protobuf.Common.v1.DTO;
 using Ardalis.GuardClauses;
 using BuildingBlocks.Core;
 using BuildingBlocks.EFCore;
-using BuildingBlocks.EventBus.Extensions;
 using BuildingBlocks.Exceptions.Exceptions;
 using CustomSharedLib.ApprovalMatrixIntegration;
 using CustomSharedLib.CommonOrder;
@@ -71,7 +70,7 @@ namespace CustomSharedLib
             services.AddScoped<ICommonOrder, CommonOrderHandling>();
             services.AddScoped<IDocumentLogQueries, DocumentLogQueries>();
             // The host's MediatR scan also registers the stored-procedure log page handler
-            // (GetPageDocumentLogs.2.cs), so the pieces it takes must resolve.
+            // (GetPageDocumentLogsHandler), so the pieces it takes must resolve.
             services.AddScoped<IDocumentLogManager, DocumentLogManager>();
             services.AddScoped<ApiClientExtension.DataBase.SQLServer.ExecuteCommand.GetDataBaseService>();
             services.AddScoped<DocumentLogInfo.Mappers.DocumentLogMansper>();
@@ -93,28 +92,20 @@ namespace CustomSharedLib
             // throws; the mapper comes from GetService and may be null.
             services.AddTransient(typeof(IDocumentFileService), serviceProvider =>
             {
-                var _context = serviceProvider.GetRequiredService<CustomSharedDbContext>();
+                var context = serviceProvider.GetRequiredService<CustomSharedDbContext>();
                 var mapper = serviceProvider.GetService<IMapper>();
-                var logger = serviceProvider.GetService<ILogger>();
-                var name = serviceProvider.GetGenericTypeName();
                 var genericType = typeof(DocumentFileService<CustomSharedDbContext>);
-                var ModelNames = genericType.GetGenericArguments();
-                var api = Activator.CreateInstance(genericType, new object[] { _context, mapper });
-                return api;
+                return Activator.CreateInstance(genericType, new object[] { context, mapper });
             });
 
             // The object resolved as IDbContext is passed to a lookup closed over DbContext, so it
             // must also be usable as a DbContext constructor argument.
             services.AddTransient(typeof(ICustomEntityLookup), serviceProvider =>
             {
-                var _context = serviceProvider.GetRequiredService<IDbContext>();
+                var context = serviceProvider.GetRequiredService<IDbContext>();
                 var mapper = serviceProvider.GetService<IMapper>();
-                var logger = serviceProvider.GetService<ILogger>();
-                var name = serviceProvider.GetGenericTypeName();
                 var genericType = typeof(CustomEntityLookup<DbContext>);
-                var ModelNames = genericType.GetGenericArguments();
-                var api = Activator.CreateInstance(genericType, new object[] { _context, mapper });
-                return api;
+                return Activator.CreateInstance(genericType, new object[] { context, mapper });
             });
             return services;
         }
@@ -221,7 +212,7 @@ namespace CustomSharedLib
             Dictionary<string, string> result = new Dictionary<string, string>();
             // Properties are read from the static type TEntity, so members that exist only on a
             // derived runtime type are left out.
-            List<PropertyInfo> propertyInfos = GetDeclaredProperties(typeof(TEntity)).Where(p => true).ToList();
+            List<PropertyInfo> propertyInfos = GetDeclaredProperties(typeof(TEntity)).ToList();
 
             if (propertyInfos.Count > 0)
             {
@@ -285,11 +276,9 @@ namespace CustomSharedLib
         public static List<(PropertyInfo prop, TAttribute attr)> GetDeclaredPropertiesWithAttribute<TAttribute>(this System.Type type)
     where TAttribute : Attribute
         {
-            var result = type.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+            return type.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                 .Where(p => p.GetCustomAttribute<TAttribute>() != null)
                 .Select(f => (f, f.GetCustomAttribute<TAttribute>())).ToList();
-
-            return result;
         }
 
         public static string getFieldLable(this string input, bool startWithSmallLetter = false)
@@ -330,7 +319,7 @@ namespace CustomSharedLib
 
             }
             else if (condArr.Length == 1)
-                return condArr[0].ToString().Equals2("true");
+                return condArr[0].Equals2("true");
 
             return false;
         }

@@ -35,20 +35,6 @@ namespace BuildingBlocks.EventBus.Attr
     }
 }
 
-namespace BuildingBlocks.EventBus.Extensions
-{
-    public static class TypeNameExtensions
-    {
-        public static string GetGenericTypeName(this object obj)
-        {
-            var type = obj as Type ?? obj.GetType();
-            return type.IsGenericType
-                ? $"{type.Name[..type.Name.IndexOf('`')]}<{string.Join(",", type.GetGenericArguments().Select(t => t.Name))}>"
-                : type.Name;
-        }
-    }
-}
-
 namespace BuildingBlocks.EventBus
 {
     /// <summary>The integration events published so far (what the bus would have carried to other services).</summary>
