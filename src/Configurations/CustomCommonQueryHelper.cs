@@ -39,45 +39,41 @@ public record CustomCommonQueryHelper : ICustomCommonQueryHelper
     #region 
     public async Task<CustomCommonQueryPageResult<TEntity>> GetAsyncV2<TEntity, TId>(CommonGetPageReqDto grpcReq, bool IsLookup, List<string>? Ids, CancellationToken cancellationToken = default) where TEntity : Aggregate<TId>
     {
-        var res = await GetAsync_Handler<TEntity, TId>(grpcReq, IsLookup, Ids,null, cancellationToken);
-        return res;
+        return await GetAsync_Handler<TEntity, TId>(grpcReq, IsLookup, Ids,null, cancellationToken);
     }
 
     public async Task<CustomCommonQueryPageResult<TResult>> GetAsync<TEntity, TResult>(CommonGetPageReqDto grpcReq, bool IsLookup, List<string>? Ids, Expression<Func<TEntity, bool>>? filter, CancellationToken cancellationToken = default) where TEntity : Aggregate<Guid> where TResult : class, new()
     {
-        var dt_return = await GetAsync_Handler<TEntity, Guid>(grpcReq, IsLookup, Ids, filter, cancellationToken);
+        var pageResult = await GetAsync_Handler<TEntity, Guid>(grpcReq, IsLookup, Ids, filter, cancellationToken);
         // When a page has no items, any TotalItems from the handler is dropped. This happens even
         // when a page past the end has matches before it, because a fresh CommonPageInfoResDto
         // replaces it.
-        if (dt_return != null && dt_return.Items.Count > 0)
+        if (pageResult != null && pageResult.Items.Count > 0)
         {
-            var res = new CustomCommonQueryPageResult<TResult>(dt_return.Items.Select(f => _mapper.Map<TResult>(f)).ToList()
-                        , dt_return.PageInfo!);
-            return res;
+            return new CustomCommonQueryPageResult<TResult>(pageResult.Items.Select(f => _mapper.Map<TResult>(f)).ToList()
+                        , pageResult.PageInfo!);
         }
         return new CustomCommonQueryPageResult<TResult>(new List<TResult>(), new CommonPageInfoResDto());
     }
 
     public async Task<CustomCommonQueryPageResult<TEntity>> GetAsync<TEntity>(CommonGetPageReqDto grpcReq, bool IsLookup, List<string>? Ids, Expression<Func<TEntity, bool>>? filter, CancellationToken cancellationToken = default) where TEntity : Aggregate<Guid>
     {
-        var dt_return = await GetAsync_Handler<TEntity, Guid>(grpcReq, IsLookup,Ids, filter, cancellationToken);
-        if (dt_return != null && dt_return.Items.Count > 0)
+        var pageResult = await GetAsync_Handler<TEntity, Guid>(grpcReq, IsLookup,Ids, filter, cancellationToken);
+        if (pageResult != null && pageResult.Items.Count > 0)
         {
-            var res = new CustomCommonQueryPageResult<TEntity>(dt_return.Items
-                        , dt_return.PageInfo!);
-            return res;
+            return new CustomCommonQueryPageResult<TEntity>(pageResult.Items
+                        , pageResult.PageInfo!);
         }
         return new CustomCommonQueryPageResult<TEntity>(new List<TEntity>(), new CommonPageInfoResDto());
     }
 
     public async Task<CustomCommonQueryPageResult<TResult>> GetAsync<TEntity, TResult, TId>(CommonGetPageReqDto grpcReq, bool IsLookup, List<string>? Ids, CancellationToken cancellationToken = default) where TEntity : Aggregate<TId> where TResult : class, new()
     {
-        var dt_return = await GetAsync_Handler<TEntity, TId>(grpcReq,IsLookup, Ids,null, cancellationToken);
-        if (dt_return != null && dt_return.Items.Count > 0)
+        var pageResult = await GetAsync_Handler<TEntity, TId>(grpcReq,IsLookup, Ids,null, cancellationToken);
+        if (pageResult != null && pageResult.Items.Count > 0)
         {
-            var res = new CustomCommonQueryPageResult<TResult>(dt_return.Items.Select(f => _mapper.Map<TResult>(f)).ToList()
-                        , dt_return.PageInfo!);
-            return res;
+            return new CustomCommonQueryPageResult<TResult>(pageResult.Items.Select(f => _mapper.Map<TResult>(f)).ToList()
+                        , pageResult.PageInfo!);
         }
         return new CustomCommonQueryPageResult<TResult>(new List<TResult>(), new CommonPageInfoResDto());
     }
@@ -199,7 +195,7 @@ public record CustomCommonQueryHelper : ICustomCommonQueryHelper
             // For example, 45 matches with a page size of 20 give 2.25, which rounds up to 3
             // pages. When pageSize is 0 every match is returned and TotalPages stays 1, even with
             // no matches.
-            _TotalPages = ((decimal)_TotalItems / (decimal)pageSize);
+            _TotalPages = ((decimal)_TotalItems / pageSize);
         }
         else
         {
@@ -207,7 +203,7 @@ public record CustomCommonQueryHelper : ICustomCommonQueryHelper
             items = await query.ToListAsync(cancellationToken);
         }
 
-        var result = new CustomCommonQueryPageResult<TEntity>(items ?? new List<TEntity>()
+        return new CustomCommonQueryPageResult<TEntity>(items ?? new List<TEntity>()
             , new CommonPageInfoResDto
             {
                 PageSize = pageSize,
@@ -215,7 +211,6 @@ public record CustomCommonQueryHelper : ICustomCommonQueryHelper
                 TotalItems = _TotalItems,
                 TotalPages = (int)Math.Ceiling(_TotalPages),
             });
-        return result;
     }
     #endregion
 

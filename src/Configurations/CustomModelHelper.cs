@@ -24,7 +24,7 @@ namespace CustomSharedLib.Configurations
         /// </summary>
         public List<Type> GetModelsWithDocCodeAttribute()
         {
-            List<Type> deri2 = new();
+            List<Type> modelTypes = new();
 
             try
             {
@@ -50,7 +50,7 @@ namespace CustomSharedLib.Configurations
                             bool hasParentWithAttribute = allTypes.Any(t => t != type && type.IsSubclassOf(t));
                             
                             if (!hasParentWithAttribute)
-                                deri2.Add(type);
+                                modelTypes.Add(type);
                         }
                     }
                 }
@@ -76,7 +76,7 @@ namespace CustomSharedLib.Configurations
                 Console.WriteLine("Error processing calling assembly: " + ex.Message);
             }
 
-            return deri2;
+            return modelTypes;
         }
 
     }

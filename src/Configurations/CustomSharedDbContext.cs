@@ -96,8 +96,7 @@ namespace CustomSharedLib.Configurations
             var notInLocal = dbEntities.Where(e => !localKeys.Contains(GetEntityId(e))).ToList();
 
             // 合併結果
-            var result = returnEntities.Concat(notInLocal).ToList();
-            return result;
+            return returnEntities.Concat(notInLocal).ToList();
         }
 
         public string GenerateParameterHash(string txt)
@@ -121,9 +120,9 @@ namespace CustomSharedLib.Configurations
             // type name, hashed; so each order (or each day) keeps its own counter.
             string sentHash = GenerateParameterHash((cond == null ? "" : new CapturedValues().Visit(cond).ToString()) + docCode);
 
-            var k = $"{docCode}:{sentHash}";
+            var seriesKey = $"{docCode}:{sentHash}";
 
-            var docCodes = await GetEntitiesAsync<DocumentsMaxNo>(f => f.DocCode == docCode && f.Series == k);
+            var docCodes = await GetEntitiesAsync<DocumentsMaxNo>(f => f.DocCode == docCode && f.Series == seriesKey);
 
             // 從cache中取
             long currentNo = 0;
@@ -161,7 +160,7 @@ namespace CustomSharedLib.Configurations
             await this.SaveDocumentsMaxNoAsync(docCodes.OrderByDescending(f => f.MaxNo).FirstOrDefault() ?? new DocumentsMaxNo()
             {
                 DocCode = docCode,
-                Series = k,
+                Series = seriesKey,
                 MaxNo = currentNo + 1,
                 DocumentId = -1
             }, null, currentNo+1, null);
@@ -188,8 +187,8 @@ namespace CustomSharedLib.Configurations
             int? TheYear = null, string Series = null, string orderType = null, IServiceProvider _sp=null) where TOrder : class
 
         {
-            var propInfo = order.GetType().GetProperty(datePropName);
-            var propInfo2 = order.GetType().GetProperty(noPropName);
+            var datePropInfo = order.GetType().GetProperty(datePropName);
+            var noPropInfo = order.GetType().GetProperty(noPropName);
 
             var docCode = typeof(TOrder).Name;
 
@@ -216,11 +215,11 @@ namespace CustomSharedLib.Configurations
             if (last!= null)
             {
                 _No = last.MaxNo;
-                if (propInfo2 != null)
+                if (noPropInfo != null)
                 {
                     // Raises the stored maximum when the order already carries a higher number,
                     // such as one typed in by hand.
-                    if (long.TryParse(propInfo2.GetValue(order)?.ToString(), out var orderNo) && orderNo > _No)
+                    if (long.TryParse(noPropInfo.GetValue(order)?.ToString(), out var orderNo) && orderNo > _No)
                     {
                         last.MaxNo = orderNo;
                     }
@@ -234,7 +233,7 @@ namespace CustomSharedLib.Configurations
                 this.Add<DocumentsMaxNo>(new DocumentsMaxNo()
                 {
                     Id = Guid.NewGuid(),
-                    MaxNo = long.TryParse(propInfo2?.GetValue(order)?.ToString(), out var orderNo) ? orderNo : 0,
+                    MaxNo = long.TryParse(noPropInfo?.GetValue(order)?.ToString(), out var orderNo) ? orderNo : 0,
                     DocCode = docCode,
                     Series = docSeries,
                     TheYear = TheYear,
@@ -250,7 +249,7 @@ namespace CustomSharedLib.Configurations
 
             // Without a date property the current local time sets the date part and the same-day
             // filter.
-            DateTime searchDateTime = propInfo != null ? (DateTime)propInfo.GetValue(order) : DateTime.Now;
+            DateTime searchDateTime = datePropInfo != null ? (DateTime)datePropInfo.GetValue(order) : DateTime.Now;
 
             var dateStr = Series;
             int Length = 6;
@@ -266,7 +265,7 @@ namespace CustomSharedLib.Configurations
             // The same-day filter as a date range on the date column, which EF Core translates to SQL;
             // a series prefix carries no date, so its numbers run on across days.
             Expression<Func<TOrder, bool>> sameDay = f => true;
-            if (propInfo != null && string.IsNullOrWhiteSpace(Series))
+            if (datePropInfo != null && string.IsNullOrWhiteSpace(Series))
             {
                 var f = Expression.Parameter(typeof(TOrder), "f");
                 var date = Expression.Property(f, datePropName);
@@ -386,10 +385,10 @@ namespace CustomSharedLib.Configurations
 
         public string GetProperty<T>(T entity, string propName)
         {
-            var idProp = entity.GetType().GetProperty(propName);
+            var prop = entity.GetType().GetProperty(propName);
             // A null property value is returned as "0" so that long.Parse in the callers still
             // succeeds.
-            return idProp != null ? (idProp.GetValue(entity) ?? 0).ToString() : "0";
+            return prop != null ? (prop.GetValue(entity) ?? 0).ToString() : "0";
         }
     }
 }
