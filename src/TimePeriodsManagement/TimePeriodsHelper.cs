@@ -18,24 +18,23 @@ public static class TimePeriodsHelper
             case EnumTimeBuckets.day:
                 // Counts whole days of the span and keeps startDate's time of day. Jan 1 to Jan 3
                 // gives 3 periods, each ending 1 ms before the next starts.
-                var dayResult = Enumerable.Range(0, (endDate - startDate).Days + 1)
+                return Enumerable.Range(0, (endDate - startDate).Days + 1)
                     .Select(offset => new
                     {
-                        WeekStart = startDate.AddDays(offset),
-                        WeekEnd = startDate.AddDays(offset + 1).AddMilliseconds(-1)
+                        DayStart = startDate.AddDays(offset),
+                        DayEnd = startDate.AddDays(offset + 1).AddMilliseconds(-1)
                     })
-                    .Select(week => new TimePeriodResult()
+                    .Select(day => new TimePeriodResult()
                     {
-                        PeriodName = week.WeekStart.ToString("yyyy-MM-dd"),
-                        PeriodStartDate = week.WeekStart,
-                        PeriodEndDate = week.WeekEnd
+                        PeriodName = day.DayStart.ToString("yyyy-MM-dd"),
+                        PeriodStartDate = day.DayStart,
+                        PeriodEndDate = day.DayEnd
                     })
-                    .Select(f => f).ToList();
-                return dayResult;
+                    .ToList();
             case EnumTimeBuckets.month:
                 // Counts calendar months only: Nov 2023 to Feb 2024 gives (1 × 12) + 2 − 11 + 1 =
                 // 4. Names use the current culture's short month name, e.g. "2024-Jan".
-                var monthResult = Enumerable.Range(0, (endDate.Year - startDate.Year) * 12 + endDate.Month - startDate.Month + 1)
+                return Enumerable.Range(0, (endDate.Year - startDate.Year) * 12 + endDate.Month - startDate.Month + 1)
                     .Select(offset => new DateTime(startDate.Year, startDate.Month, 1).AddMonths(offset))
                     .Select(month => new TimePeriodResult
                     {
@@ -43,15 +42,14 @@ public static class TimePeriodsHelper
                         PeriodEndDate = new DateTime(month.Year, month.Month, DateTime.DaysInMonth(month.Year, month.Month)),
                         PeriodName = $"{month.Year}-{new DateTime(month.Year, month.Month, 1).ToString("MMM")}"
                     })
-                    .Select(f => f).ToList();
-                return monthResult;
+                    .ToList();
             case EnumTimeBuckets.week:
                 // Start moves back to the culture's first weekday. endDate is not aligned, so the
                 // last week can run past it.
                 startDate = getFirstDayOfWeek(startDate);
                 // With a start moved back 8 days from endDate, 8 / 7 + 1 = 2 weeks. Names are
                 // year, the letter W, then the culture's week number, e.g. "2024W5".
-                var weekResult=Enumerable.Range(0, (endDate - startDate).Days / 7 + 1)
+                return Enumerable.Range(0, (endDate - startDate).Days / 7 + 1)
                     .Select(offset => new
                     {
                         WeekStart = startDate.AddDays(offset * 7),
@@ -63,12 +61,11 @@ public static class TimePeriodsHelper
                         PeriodStartDate = week.WeekStart,
                         PeriodEndDate = week.WeekEnd
                     })
-                    .Select(f => f).ToList();
-                return weekResult;
+                    .ToList();
             case EnumTimeBuckets.quarter:
                 // Quarters are (month − 1) / 3. Feb to Aug 2024 gives 0 + 2 − 0 + 1 = 3 quarters,
                 // starting Jan, Apr and Jul.
-                var quarterResult=Enumerable.Range(0, (endDate.Year - startDate.Year) * 4 + (endDate.Month - 1) / 3 - (startDate.Month - 1) / 3 + 1)
+                return Enumerable.Range(0, (endDate.Year - startDate.Year) * 4 + (endDate.Month - 1) / 3 - (startDate.Month - 1) / 3 + 1)
                     .Select(offset => new DateTime(startDate.Year, ((startDate.Month - 1) / 3) * 3 + 1, 1).AddMonths(offset * 3))
                     .Select(quarter => new TimePeriodResult
                     {
@@ -76,19 +73,17 @@ public static class TimePeriodsHelper
                         PeriodEndDate = quarter.AddMonths(3).AddDays(-1),
                         PeriodName =  $"{quarter.Year}-Q{((quarter.Month - 1) / 3 + 1)}"
                     })
-                  .Select(f => f).ToList();
-                return quarterResult;
+                  .ToList();
             case EnumTimeBuckets.year:
                 // Whole calendar years; months and days of the inputs are ignored.
-                var yearResult= Enumerable.Range(startDate.Year, endDate.Year - startDate.Year + 1)
+                return Enumerable.Range(startDate.Year, endDate.Year - startDate.Year + 1)
                     .Select(year => new TimePeriodResult
                     {
                         PeriodStartDate= new DateTime(year, 1, 1),
                         PeriodEndDate = new DateTime(year, 12, 31),
                         PeriodName = $"{year}"
                     })
-                    .Select(f => f).ToList();
-                return yearResult;;
+                    .ToList();
         }
         return null;
     }
@@ -99,9 +94,7 @@ public static class TimePeriodsHelper
     private static DateTime getFirstDayOfWeek(DateTime startDate)
     {
         CultureInfo ciCurr = CultureInfo.CurrentCulture;
-        Calendar calendar = ciCurr.Calendar;
         DateTimeFormatInfo dateTimeFormat = ciCurr.DateTimeFormat;
-        int wk = calendar.GetWeekOfYear(startDate, dateTimeFormat.CalendarWeekRule, dateTimeFormat.FirstDayOfWeek);
 
         DayOfWeek firstDay = dateTimeFormat.FirstDayOfWeek;
         int delta = (7 + ((int)startDate.DayOfWeek - (int)firstDay)) % 7;
