@@ -38,8 +38,7 @@ namespace CustomSharedLib.Infrastructure
         /// </summary>
         public async Task InitialService(CustomSharedDbContext _context)
         {
-            var x = await _context.Set<Documents>().ToListAsync();
-            _documents = x;
+            _documents = await _context.Set<Documents>().ToListAsync();
         } 
         public async Task<(string orderNo, string orderNoSeries)> GetOrderNo<T>(CustomSharedDbContext _context, T order
             , string datePropName = "OrderDate", string noPropName = "OrderNo", int? TheYear = null, string Series = null, string orderType = null) where T : class
@@ -47,11 +46,8 @@ namespace CustomSharedLib.Infrastructure
             try
             {
                 await _getNoLock.WaitAsync();
-                var e = await _context.GetOrderNoWithSeries<T>(order
+                return await _context.GetOrderNoWithSeries<T>(order
             , datePropName, noPropName, TheYear, Series, orderType);
-
-
-                return (e.orderNo, e.orderNoSeries);
             }
             catch (Exception err)
             {

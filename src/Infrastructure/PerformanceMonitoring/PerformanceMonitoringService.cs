@@ -67,8 +67,8 @@ public class PerformanceMonitoringService : BackgroundService
         _logger.LogInformation("Performance monitoring service started");
         using (var scope = _serviceProvider.CreateScope())
         {
-            var _config = scope.ServiceProvider.GetRequiredService<IConfiguration>();
-            RequestHostDomain = "__tenant__." + _config.GetValue<string>("DefaultDomainName", _config.GetValue<string>("AppOptions:DefaultDomain") ?? "helpdesk.example")!.Replace("https://", "").Replace("http://", "").Split("/").First().Replace(" ", "_").Replace("__tenant__.", "");
+            var configuration = scope.ServiceProvider.GetRequiredService<IConfiguration>();
+            RequestHostDomain = "__tenant__." + configuration.GetValue<string>("DefaultDomainName", configuration.GetValue<string>("AppOptions:DefaultDomain") ?? "helpdesk.example")!.Replace("https://", "").Replace("http://", "").Split("/").First().Replace(" ", "_").Replace("__tenant__.", "");
         }
 
         while (!stoppingToken.IsCancellationRequested)
@@ -104,8 +104,8 @@ public class PerformanceMonitoringService : BackgroundService
     /// </summary>
     private async Task CheckForAllTenants(CancellationToken stoppingToken)
     {
-        using var scope01 = _serviceProvider .CreateScope();
-        var service = scope01.ServiceProvider.GetRequiredService<ILordezoTenantsService>();
+        using var tenantsScope = _serviceProvider .CreateScope();
+        var service = tenantsScope.ServiceProvider.GetRequiredService<ILordezoTenantsService>();
         var tenants = await service.GetAllAsync();
         foreach (var item in tenants)
         {
@@ -202,7 +202,7 @@ public class PerformanceMonitoringService : BackgroundService
         {
             var usage = await CrossPlatformSystemMonitor.GetCpuUsageAsync();
             // A failure or an unsupported OS gives 0, which never raises a CPU alert.
-            return (double)Math.Round(usage, 2);
+            return Math.Round(usage, 2);
         }
         catch
         {
@@ -215,7 +215,7 @@ public class PerformanceMonitoringService : BackgroundService
         try
         {
             var availableMemoryMB = CrossPlatformSystemMonitor.GetAvailableMemoryMB();
-            return (double)Math.Round(availableMemoryMB, 2);
+            return Math.Round(availableMemoryMB, 2);
            
         }
         catch
