@@ -252,13 +252,11 @@ namespace CustomSharedLib.Configurations
             DateTime searchDateTime = datePropInfo != null ? (DateTime)datePropInfo.GetValue(order) : DateTime.Now;
 
             var dateStr = Series;
-            int Length = 6;
             if (dateStr == null || dateStr.Trim() == "")
             {
                 // With no series given the prefix is the order date, e.g. 240315 for 15 March
                 // 2024, giving "240315-<n>".
                 dateStr = searchDateTime.ToString("yyMMdd");
-                Length = 6;
 
             }
 

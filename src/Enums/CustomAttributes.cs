@@ -85,7 +85,7 @@ public class OrderMovementType
     {
         var field = typeof(EnumOrderMovementTypes).GetField(orderType);
         var attribute = field?.GetCustomAttribute<WarehouseCommonOrderTransSeriesAttribute>();
-        return attribute?.Series ?? null;
+        return attribute?.Series;
     }
 
     /// <summary>
