@@ -71,7 +71,7 @@ namespace CustomSharedLib
             services.AddScoped<ICommonOrder, CommonOrderHandling>();
             services.AddScoped<IDocumentLogQueries, DocumentLogQueries>();
             // The host's MediatR scan also registers the stored-procedure log page handler
-            // (GetPageDocumentLogs.2.cs), so the pieces it takes must resolve.
+            // (SqlFacade/GetPageDocumentLogs.cs), so the pieces it takes must resolve.
             services.AddScoped<IDocumentLogManager, DocumentLogManager>();
             services.AddScoped<ApiClientExtension.DataBase.SQLServer.ExecuteCommand.GetDataBaseService>();
             services.AddScoped<DocumentLogInfo.Mappers.DocumentLogMansper>();

@@ -1,4 +1,4 @@
-// The pieces that GetPageDocumentLogs.2.cs (the stored-procedure version of the log page) names.
+// The pieces that SqlFacade/GetPageDocumentLogs.cs (the stored-procedure version of the log page) names.
 // AddCustomSharedLib registers the ones its handler takes, since the host's MediatR scan registers
 // that handler too.
 using CustomSharedLib.ApiClientExtension.DataBase.SQLServer.Factories;
