@@ -131,14 +131,14 @@ public record DocumentLogQueries : IDocumentLogQueries
             }
             // Decimal division keeps the remainder for the ceiling, so 25 items at size 10 give
             // 2.5, which becomes 3 pages.
-            var totalPages1 = (decimal)((decimal)totalItems / (decimal)pageSize1);
+            var totalPages = (decimal)totalItems / (decimal)pageSize1;
 
             return new GetPageDocumentLogRecordResult(result, new CommonPageInfoResDto()
             {
                 PageIndex = pageIndex1,
                 PageSize = pageSize1,
                 TotalItems = totalItems,
-                TotalPages = (int)Math.Ceiling(totalPages1)
+                TotalPages = (int)Math.Ceiling(totalPages)
 
             });
         }

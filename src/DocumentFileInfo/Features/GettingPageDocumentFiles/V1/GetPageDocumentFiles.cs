@@ -59,8 +59,8 @@ public class GetPageDocumentFilesHandler: IQueryHandler<GetPageDocumentFiles, Ge
         _logger.LogInformation("QueryHandler {Query}, Request {Request}", "GetPageDocumentFiles", request);
 
         // A missing grpcReq gives page 1 with 10 items per page.
-        int pageIndex = (int)(request.grpcReq?.PageIndex ?? 1 );
-        int pageSize = (int)(request.grpcReq?.PageSize ?? 10);
+        int pageIndex = request.grpcReq?.PageIndex ?? 1;
+        int pageSize = request.grpcReq?.PageSize ?? 10;
         // Non-positive values are reset rather than rejected, e.g. PageSize 0 becomes 10 and
         // PageIndex -3 becomes 1. This keeps Skip from going negative.
         pageSize = pageSize <= 0 ? 10 : pageSize;
