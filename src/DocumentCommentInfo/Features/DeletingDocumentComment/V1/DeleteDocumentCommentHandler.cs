@@ -25,7 +25,7 @@ public class DeleteDocumentCommentHandler
         if (resEntity == null)
             throw new NotFoundException("RECORD NOT FOUND " + request.Id, 404);
         // Remove marks the entity for deletion in the change tracker.
-        var entit = _context.Set<DocumentsComments>().Remove(resEntity);
+        _context.Set<DocumentsComments>().Remove(resEntity);
         // The event and the returned result are both mapped from the entity's values as they were
         // when it was removed.
         var localEvent = _mapper.Map<DocumentCommentDeletedDomainEvent>(resEntity);

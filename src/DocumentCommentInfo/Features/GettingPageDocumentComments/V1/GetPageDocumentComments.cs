@@ -97,14 +97,13 @@ pageIndex = pageIndex > 0 ? pageIndex : 1;
         // Decimal division keeps the fraction for Ceiling: 25 items at size 10 give 2.5, so 3
         // pages, and 0 items give 0 pages.
         var totalPages = (decimal)totalItems / (decimal)pageSize;
-        var result = new GetPageDocumentCommentsResult(settingsDocs, new CommonPageInfoResDto()
+        return new GetPageDocumentCommentsResult(settingsDocs, new CommonPageInfoResDto()
         {
             PageSize = pageSize,
             PageIndex = pageIndex,
             TotalItems = totalItems,
             TotalPages = (int)Math.Ceiling(totalPages)
         });
-        return result;
     }
 }
 

@@ -66,9 +66,7 @@ public class GetAllDocumentPrintsHandler : IQueryHandler<GetAllDocumentPrints, G
                 .ToListAsync())
             .Select(f =>
             {
-                var res = _mapper.Map<DocumentPrintResult>(f);
-
-                return res;
+                return _mapper.Map<DocumentPrintResult>(f);
             }).ToList();
 
 

@@ -63,9 +63,7 @@ public class GetPageDocumentPrintsHandler : IQueryHandler<GetPageDocumentPrints,
         var Items = (await query.Skip((pageIndex - 1) * pageSize).Take(pageSize).ToListAsync())
             .Select(f =>
             {
-                var res = _mapper.Map<DocumentPrintResult>(f);
-
-                return res;
+                return _mapper.Map<DocumentPrintResult>(f);
             }).ToList();
 
         // Decimal division keeps the fraction for Ceiling: 25 items at size 10 give 2.5, so 3
