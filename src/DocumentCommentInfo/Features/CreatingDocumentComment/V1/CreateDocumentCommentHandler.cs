@@ -45,7 +45,7 @@ public class CreateDocumentCommentHandler
             throw new ConflictException("RECORD ALREADY EXISTS " + request.Id);
 
         // A null notes value is stored as an empty string.
-        var resEntry = new DocumentsComments()
+        var newComment = new DocumentsComments()
         {
             Id = request.Id,
             DocCode = request.docCode,
@@ -54,10 +54,10 @@ public class CreateDocumentCommentHandler
             DocumentId = sourceDocId,
             Notes = (request.notes ?? "")
         };
-        var entit = await _context.Set<DocumentsComments>().AddAsync(resEntry);
+        var entry = await _context.Set<DocumentsComments>().AddAsync(newComment);
         // The event and the result are mapped from the tracked entity returned by AddAsync.
-        var localEvent = _mapper.Map<DocumentCommentCreatedDomainEvent>(entit.Entity);
-        entit.Entity.AddDomainEvent(localEvent);
-        return _mapper.Map<DocumentCommentResult>(entit.Entity);
+        var localEvent = _mapper.Map<DocumentCommentCreatedDomainEvent>(entry.Entity);
+        entry.Entity.AddDomainEvent(localEvent);
+        return _mapper.Map<DocumentCommentResult>(entry.Entity);
     }
 }

@@ -87,7 +87,7 @@ pageIndex = pageIndex > 0 ? pageIndex : 1;
         // Counted before Skip/Take, so the total covers all matches and not just this page.
         var totalItems = await query.CountAsync();
         // Example: pageIndex 3 with pageSize 10 skips 20 rows and returns rows 21 to 30.
-        var settingsDocs = await query.Skip((pageIndex - 1) * pageSize).Take(pageSize).ToListAsync().ThenApply(p =>
+        var comments = await query.Skip((pageIndex - 1) * pageSize).Take(pageSize).ToListAsync().ThenApply(p =>
             p.Select(f =>
             {
                 return _mapper.Map<DocumentCommentResult>(f);
@@ -97,7 +97,7 @@ pageIndex = pageIndex > 0 ? pageIndex : 1;
         // Decimal division keeps the fraction for Ceiling: 25 items at size 10 give 2.5, so 3
         // pages, and 0 items give 0 pages.
         var totalPages = (decimal)totalItems / (decimal)pageSize;
-        return new GetPageDocumentCommentsResult(settingsDocs, new CommonPageInfoResDto()
+        return new GetPageDocumentCommentsResult(comments, new CommonPageInfoResDto()
         {
             PageSize = pageSize,
             PageIndex = pageIndex,
