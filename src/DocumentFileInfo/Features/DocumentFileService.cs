@@ -86,7 +86,7 @@ public record DocumentFileService<TDbContext> : IDocumentFileService
 
         // EF.Property reads "Id" by name, so the query works for any entity type.
         Expression<Func<TEntity, bool>> lambda =
-            predicate => EF.Property<Guid>(predicate, "Id") == recordId;
+            x => EF.Property<Guid>(x, "Id") == recordId;
 
         var entity = await dbSet.FirstOrDefaultAsync(lambda);
 

@@ -92,11 +92,11 @@ public class CreateDocumentFileHandler : ICommandHandler<CreateDocumentFile, Doc
         // has the same record, the same document and the same MD5.
         if (!string.IsNullOrEmpty(request.MD5))
         {
-            var f = _context.Set<DocumentsFiles>()
+            var duplicate = _context.Set<DocumentsFiles>()
                 .Where(f => f.RecordId == request.recordId && f.DocumentId == sourceDocId && f.MD5 == request.MD5)
                 .AsNoTracking()
                 .FirstOrDefault();
-            if (f != null)
+            if (duplicate != null)
             {
                 throw new ValidationException("Duplicated file with the same record", 400);
             }
