@@ -38,31 +38,31 @@ namespace CustomSharedLib.DocumentLogInfo.Features.GettingByIdDocumentLog.V1
         public async Task<DocumentLogResult> Handle(GetByIdDocumentLog request, CancellationToken cancellationToken)
         {
             // The header is loaded first, so the three child queries run only when the log exists.
-            var TracingLogResult
+            var documentLog
                         = await _context.Set<DocumentLogs>()
                             .AsNoTracking()
                             .Where(x => x.Id == request.Id)
                             .FirstOrDefaultAsync();
 
 
-            _logger.LogInformation("{0}", TracingLogResult);
-            if (TracingLogResult != null)
+            _logger.LogInformation("{0}", documentLog);
+            if (documentLog != null)
             {
                 // The mapper call sits in the final Select, so EF Core runs it in memory on each
                 // row after reading. A log with no children gives empty lists, not null.
-                var GetTracingLogDetails
+                var details
                     = _context.Set<DocumentLogDetails>()
                           .AsNoTracking()
                           .Where(x => x.DocumentLogId == request.Id)
                           .Select(f => _mapper.Map<DocumentLogDetailsResult>(f)).ToList();
 
-                var GetTracingLogDetailsJsons
+                var detailsJsons
                     = _context.Set<DocumentLogDetailsJson>()
                             .AsNoTracking()
                             .Where(x => x.DocumentLogId == request.Id)
                             .Select(f => _mapper.Map<DocumentLogDetailsJsonResult>(f)).ToList();
 
-                var GetTracingLogLine
+                var lines
                     = _context.Set<DocumentLogLines>()
                             .AsNoTracking()
                             .Include(x => x.DocumentLogLineDetails)
@@ -71,12 +71,12 @@ namespace CustomSharedLib.DocumentLogInfo.Features.GettingByIdDocumentLog.V1
                             .Select(f => _mapper.Map<DocumentLogLineResult>(f)).ToList();
 
 // Any child lists the mapper puts on the result are overwritten by the lists loaded above.
-var mapTracingLogResult=                _mapper.Map<DocumentLogResult>(TracingLogResult);
-                mapTracingLogResult.DocumentLogDetails = GetTracingLogDetails;
-                mapTracingLogResult.DocumentLogDetailsJson = GetTracingLogDetailsJsons;
-                mapTracingLogResult.DocumentLogLines = GetTracingLogLine;
+                var logResult = _mapper.Map<DocumentLogResult>(documentLog);
+                logResult.DocumentLogDetails = details;
+                logResult.DocumentLogDetailsJson = detailsJsons;
+                logResult.DocumentLogLines = lines;
 
-                return mapTracingLogResult;
+                return logResult;
             }
             else
             {

@@ -41,8 +41,8 @@ public class GetPageDocumentLogsHandler
 
         // True means the record id is missing or empty, and the query is then rejected with status
         // 400.
-        var validRecordId = request.recordId == null || request.recordId == Guid.Empty;
-        if (validRecordId)
+        var missingRecordId = request.recordId == null || request.recordId == Guid.Empty;
+        if (missingRecordId)
             throw new BuildingBlocks.Exceptions.ValidationException("Invalid Record Id", 400);
 
         var dbSet = context.Set<DocumentLogs>();

@@ -60,35 +60,35 @@ namespace CustomSharedLib.DocumentLogInfo.Features.GettingPageDocumentLogs.V1.Sq
             PageInfoResDto PageInfo = new();
             var facade = _GetDataBaseService.GetFacade(SchemaTableNames.DocumentLogTableName);
 
-            var GetPageDocumentLogs = await _GetDataBaseService
+            var rows = await _GetDataBaseService
                                         .QueryDbItems("GetPageStructure",facade, request);
 
             // The last row returned by "GetPageStructure" holds the paging data, and all earlier
             // rows are log items. The query therefore needs at least that one row.
-            var GetPageInfo = GetPageDocumentLogs.Last();
-            var GetItems = GetPageDocumentLogs.SkipLast(1);
+            var pageInfoRow = rows.Last();
+            var itemRows = rows.SkipLast(1);
 
             // The total record count is read from the "TotalCounts" column of the paging row, not
             // counted from the item rows.
-            var GetItemsCount = Convert.ToInt32(GetPageInfo.Filter(x => x.ColumnName.Equals("TotalCounts"))
+            var totalRecords = Convert.ToInt32(pageInfoRow.Filter(x => x.ColumnName.Equals("TotalCounts"))
                       .Select(x => x.ColumnValue)
                        .FirstOrDefault());
                 // For example, with PageNumber 2, PageSize 10 and 25 records: 20 < 25 gives
                 // HasNextPage true, HasPreviousPage is true, and PageCount is Ceiling(2.5) = 3.
                 PageInfo = new()
                 {
-                    TotalRecords = GetItemsCount,
+                    TotalRecords = totalRecords,
                     HasNextPage =
-                                    (request.PageNumber * request.PageSize) < GetItemsCount ? true : false,
+                                    (request.PageNumber * request.PageSize) < totalRecords ? true : false,
                     HasPreviousPage = request.PageNumber <= 1 ? false : true,
                     PageNo = request.PageNumber,
                     PageSize = request.PageSize,
-                    PageCount = (int)Math.Ceiling((Convert.ToSingle(GetItemsCount) / request.PageSize))
+                    PageCount = (int)Math.Ceiling((Convert.ToSingle(totalRecords) / request.PageSize))
                 };
 
             // Only the item rows are mapped, so the paging row never appears in the result list.
             var ResultRecords =
-                   _GetDataBaseService.Map<DocumentLogs, DocumentLogResult>(GetItems);
+                   _GetDataBaseService.Map<DocumentLogs, DocumentLogResult>(itemRows);
 
 
             return new GetPageDocumentLogsResult(ResultRecords, PageInfo);
