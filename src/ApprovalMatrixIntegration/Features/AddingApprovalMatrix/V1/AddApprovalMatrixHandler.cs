@@ -82,7 +82,7 @@ public class AddApprovalMatrixHandler : ICommandHandler<AddApprovalMatrix, Appro
             default:
                 var message = $"Not Found ModelName({request.ModelName}) !";
                 var exception = new ValidationException(message, 400);
-                ((CustomException)exception).Errors = new Dictionary<string, string[]>
+                exception.Errors = new Dictionary<string, string[]>
                 {
                     { "ModelName", new[] { message } }
                 };

@@ -36,7 +36,7 @@ public class DeleteApprovalMatrixHandler : ICommandHandler<DeleteApprovalMatrix,
 
         if ( EntityFounded == null )
         {
-            throw new ValidationException($@"Record is not found ");;
+            throw new ValidationException($@"Record is not found ");
         }
 
         // Mapped before Remove, so the result holds the values of the removed record.
@@ -46,8 +46,7 @@ public class DeleteApprovalMatrixHandler : ICommandHandler<DeleteApprovalMatrix,
 _context.Set<ApprovalModels>().Remove(EntityFounded);
 
 
-        var Response = _mapper.Map<ApprovalMatrixResult>(ReturnedResult);
-        return Response;
+        return _mapper.Map<ApprovalMatrixResult>(ReturnedResult);
     }
 
 }

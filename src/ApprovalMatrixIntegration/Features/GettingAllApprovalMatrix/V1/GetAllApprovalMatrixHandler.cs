@@ -43,7 +43,7 @@ public class GetAllApprovalMatrixHandler : IQueryHandler<GetAllApprovalMatrix, G
         // FiltersV3 is applied first, then the keyed filters, then the orders. A missing Filters
         // or Orders map becomes an empty map, which adds no filter or sort. With no filters at
         // all, the whole set is loaded.
-        var f = await _context.Set<ApprovalModels>()
+        var approvalModels = await _context.Set<ApprovalModels>()
             .ApplyFilters(request?.grpcReq?.FiltersV3)
             .ApplyFilters<ApprovalModels, Guid>(request?.grpcReq?.Filters ?? new MapField<string, CommonPropFilterItemDto>(), _logger)
             .ApplyOrders<ApprovalModels, Guid>(request?.grpcReq?.Orders ?? new MapField<string, CommonPropOrderValue>(), _logger)
@@ -51,7 +51,7 @@ public class GetAllApprovalMatrixHandler : IQueryHandler<GetAllApprovalMatrix, G
 
         // Mapping happens in memory after the query, so the list keeps the order the query
         // returned.
-        return new GetAllApprovalMatrixResult(f.Select(f =>
+        return new GetAllApprovalMatrixResult(approvalModels.Select(f =>
         {
             return _mapper.Map<ApprovalMatrixResult>(f);
         }).ToList());
