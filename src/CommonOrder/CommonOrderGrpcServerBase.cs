@@ -65,7 +65,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
 
         Dictionary<string, string> specDic = [];
@@ -210,12 +210,12 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
         // Update requires a parseable Guid Id. The Id always comes from the request, never from
         // CommonReq, and overwrites commonReq.Id at the step below.
         if (!Guid.TryParse(r.Id, out Guid Id))
-            throw new ValidationException($"Id is invalid format ", (int)StatusCodes.Status400BadRequest);
+            throw new ValidationException($"Id is invalid format ", StatusCodes.Status400BadRequest);
         Dictionary<string, string> specDic = [];
         if (r.SpecificFields != null && r.SpecificFields.Values.Count > 0)
         {
@@ -280,10 +280,10 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
         if (!Guid.TryParse(r.Id, out Guid Id))
-            throw new ValidationException($"Id is invalid format {r.Id}", (int)StatusCodes.Status400BadRequest);
+            throw new ValidationException($"Id is invalid format {r.Id}", StatusCodes.Status400BadRequest);
 
         // Delete publishes no operation event and always saves immediately, unlike Add and Update.
         await _commonOrdr.deleteRecord<TOrder>(Id);
@@ -296,15 +296,15 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
         bool GetHistory = false;
         // History is optional and defaults to false. When present, it must parse as a bool or the
         // request fails with 400.
         if (r.Context.TryGetValue("History", out string? historyReq_s) && !bool.TryParse(historyReq_s, out GetHistory))
-            throw new ValidationException($"History ({historyReq_s}) is invalid format", (int)StatusCodes.Status400BadRequest);
+            throw new ValidationException($"History ({historyReq_s}) is invalid format", StatusCodes.Status400BadRequest);
         if (!Guid.TryParse(r.Id, out Guid Id))
-            throw new ValidationException($"Id is invalid format {r.Id}", (int)StatusCodes.Status400BadRequest);
+            throw new ValidationException($"Id is invalid format {r.Id}", StatusCodes.Status400BadRequest);
         var result = await _commonOrdr.GetByIdOrder<TOrder>(Id, GetHistory);
 
         // Null sub-objects are replaced with empty ones before mapping. Protobuf message fields
@@ -342,7 +342,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
 
         // The lookup and kanban endpoints, and Print, catch every exception and report it inside
@@ -351,10 +351,10 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
         try
         {
             if (!Guid.TryParse(r.Id, out Guid Id))
-                throw new ValidationException($"Id is invalid format {r.Id}", (int)StatusCodes.Status400BadRequest);
+                throw new ValidationException($"Id is invalid format {r.Id}", StatusCodes.Status400BadRequest);
             bool GetHistory = false;
             if (r.Context.TryGetValue("History", out string? historyReq_s) && !bool.TryParse(historyReq_s, out GetHistory))
-                throw new ValidationException($"History ({historyReq_s}) is invalid format", (int)StatusCodes.Status400BadRequest);
+                throw new ValidationException($"History ({historyReq_s}) is invalid format", StatusCodes.Status400BadRequest);
 
 
             var result = await _commonOrdr.GetByIdOrder<TOrder>(Id, GetHistory);
@@ -407,7 +407,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderListResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
         res.Data = new();
         var result = await getQry(r.GetCommonPageReq());
@@ -423,7 +423,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupListResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
 
 
@@ -453,7 +453,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderListResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
         res.Data = new();
         // The Ids restrict the query to those records, and the page settings still come from the
@@ -471,7 +471,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupListResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
 
         var result = await getQry(r.GetCommonPageReq(), true, [.. r.Ids]);
@@ -499,7 +499,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderPageResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
         res.Data = new();
 
@@ -517,7 +517,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupPageResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
 
         var result = await getQry(r);
@@ -542,10 +542,10 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
         if (!Guid.TryParse(r.Id, out Guid Id))
-            throw new ValidationException($"Id is invalid format ", (int)StatusCodes.Status400BadRequest);
+            throw new ValidationException($"Id is invalid format ", StatusCodes.Status400BadRequest);
 
         var result = await _commonOrdr.ChangeState<TOrder>(Id, r.StateId, r.OtherText);
         _event = null;
@@ -591,7 +591,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderKanbanPageResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
 
 
@@ -601,13 +601,13 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
             // Kanban parses the same History, FromDate and ToDate filters as getQry, but hands
             // them to GetPageKanban instead of building the predicate itself.
             if (r.Filters.TryGetValue("History", out var historyReq_s) && !bool.TryParse(historyReq_s.Value, out GetHistory))
-                throw new ValidationException($"History ({historyReq_s.Value}) is invalid format", (int)StatusCodes.Status400BadRequest);
+                throw new ValidationException($"History ({historyReq_s.Value}) is invalid format", StatusCodes.Status400BadRequest);
             var fromDate = DateTime.MinValue;
             if (r.Filters.TryGetValue("FromDate", out var fromDate_s) && !DateTime.TryParse(fromDate_s.Value, out fromDate))
-                throw new ValidationException($"FromDate ({fromDate_s.Value}) is invalid format", (int)StatusCodes.Status400BadRequest);
+                throw new ValidationException($"FromDate ({fromDate_s.Value}) is invalid format", StatusCodes.Status400BadRequest);
             var toDate = DateTime.MaxValue;
             if (r.Filters.TryGetValue("ToDate", out var toDate_s) && !DateTime.TryParse(toDate_s.Value, out toDate))
-                throw new ValidationException($"ToDate ({toDate_s.Value}) is invalid format", (int)StatusCodes.Status400BadRequest);
+                throw new ValidationException($"ToDate ({toDate_s.Value}) is invalid format", StatusCodes.Status400BadRequest);
             var result = await _commonOrdr.GetPageKanban<TOrder, TItem>(null, fromDate, toDate, GetHistory, r);
 
 
@@ -662,10 +662,10 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DocumentRecordLogPageResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
         if (!Guid.TryParse(r.RecordId, out Guid Id))
-            throw new ValidationException($"Id is invalid format {r.RecordId}", (int)StatusCodes.Status400BadRequest);
+            throw new ValidationException($"Id is invalid format {r.RecordId}", StatusCodes.Status400BadRequest);
         var logs = await _documentLogQueries.getRecordLogs<TOrder>(typeof(TOrder).GetCustomAttribute<DocCodeAttribute>()?.Name, Id, r.PageReq);
         res.Data = new() { PageInfo = logs.PageInfo };
         res.Data.Items.AddRange(logs.Items.Select(f => _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DocumentRecordLogResponse>(f)));
@@ -681,7 +681,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
     {
         var res = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.CommonOrderResDtoMessage()
         {
-            Status = (int)StatusCodes.Status200OK
+            Status = StatusCodes.Status200OK
         };
         try
         {
@@ -750,14 +750,14 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
 
         bool GetHistory = false;
         if (r.Filters.TryGetValue("History", out var historyReq_s) && !bool.TryParse(historyReq_s.Value, out GetHistory))
-            throw new ValidationException($"History ({historyReq_s.Value}) is invalid format", (int)StatusCodes.Status400BadRequest);
+            throw new ValidationException($"History ({historyReq_s.Value}) is invalid format", StatusCodes.Status400BadRequest);
 
         var fromDate = DateTime.MinValue;
         if (r.Filters.TryGetValue("FromDate", out var fromDate_s) && !DateTime.TryParse(fromDate_s.Value, out fromDate))
-            throw new ValidationException($"FromDate ({fromDate_s.Value}) is invalid format", (int)StatusCodes.Status400BadRequest);
+            throw new ValidationException($"FromDate ({fromDate_s.Value}) is invalid format", StatusCodes.Status400BadRequest);
         var toDate = DateTime.MaxValue;
         if (r.Filters.TryGetValue("ToDate", out var toDate_s) && !DateTime.TryParse(toDate_s.Value, out toDate))
-            throw new ValidationException($"ToDate ({toDate_s.Value}) is invalid format", (int)StatusCodes.Status400BadRequest);
+            throw new ValidationException($"ToDate ({toDate_s.Value}) is invalid format", StatusCodes.Status400BadRequest);
 
         // Each date bound applies only when the caller supplied it; MinValue and MaxValue mean "no
         // bound". GetHistory flips the set: true returns only closed or cancelled orders, false
@@ -771,9 +771,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
                 : !((x.IsClosed ?? false) || (x.IsCancelled ?? false)));
         // isLookup and ids are passed straight through to the query helper, together with the date
         // and history predicate built above.
-        var result = await _queryHelper.GetAsync<TOrder, CommonOrderResult<TOrder>>(r, isLookup, ids, p2, cancellationToken);
-
-        return result;
+        return await _queryHelper.GetAsync<TOrder, CommonOrderResult<TOrder>>(r, isLookup, ids, p2, cancellationToken);
     }
 
 }

@@ -101,7 +101,7 @@ namespace CustomSharedLib.CommonOrder
 
             // Shallow copy taken before SetValues changes the tracked entity, so the update log
             // gets the values as they were before the edit.
-            var clonedRecord = (TEntity)(entry with { });
+            var clonedRecord = entry with { };
 
 
            

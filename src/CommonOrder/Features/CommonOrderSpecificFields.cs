@@ -74,8 +74,8 @@ namespace CustomSharedLib.CommonOrder.Features
                                 // case, before they are set.
                                 if (!string.IsNullOrEmpty(field.DocCode) && value != null)
                                 {
-                                    var validLookup = await _customEntityLookup.GetCustomLookupByDocCode(field.DocCode, _logger, new List<string>() { value.ToString() });
-                                    if (validLookup == null || !validLookup.Items.Where(f => f.Id.Equals(value.ToString(), StringComparison.InvariantCultureIgnoreCase)).Any())
+                                    var validLookup = await _customEntityLookup.GetCustomLookupByDocCode(field.DocCode, _logger, new List<string>() { value });
+                                    if (validLookup == null || !validLookup.Items.Where(f => f.Id.Equals(value, StringComparison.InvariantCultureIgnoreCase)).Any())
                                         throw new ValidationException($"Field ({field.FieldName}) is invalid value");
                                 }
 
@@ -115,7 +115,7 @@ namespace CustomSharedLib.CommonOrder.Features
             }
             else if (roleBas.Length == 1)
             {
-                return CustomSharedLibExtensions.Equals2(roleBas[0].ToString(), "true");
+                return CustomSharedLibExtensions.Equals2(roleBas[0], "true");
             }
             return false;
         }

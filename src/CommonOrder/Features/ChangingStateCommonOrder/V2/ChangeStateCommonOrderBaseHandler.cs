@@ -110,7 +110,7 @@ public abstract class ChangeStateCommonOrderBaseHandler<TEntity, TItem, TOrder>
                 EnumOrderMovementType.Approve,
                 entry.StateId,
                 EnumOperationType.Updated,
-                r.SpecificFields is not null ? r.SpecificFields : null,
+                r.SpecificFields,
                 items: orderDto.Items
                     .Select(f => _mapper.Map<OrderOperationItemIntegrationDto>(f) with {
                         OrderItemId = f.Id,
@@ -263,24 +263,24 @@ public abstract class ChangeStateCommonOrderBaseHandler<TEntity, TItem, TOrder>
         IDomainEvent stateChangedDomainEvent = CustomTransactionStatus.getStateByName(entity.StateId).State switch
         {
             EnumApprovalStates.Approved => new CommonOrderStateApprovedDomainEvent<TEntity, TItem>(
-                (TEntity)((OrderWithAmountHeaderBase)entity with { }), items ?? new()),
+                entity with { }, items ?? new()),
             EnumApprovalStates.Released => new CommonOrderStateReleasedDomainEvent<TEntity, TItem>(
-                (TEntity)((OrderWithAmountHeaderBase)entity with { }), items ?? new()),
+                entity with { }, items ?? new()),
             EnumApprovalStates.Confirmed => new CommonOrderStateConfirmedDomainEvent<TEntity, TItem>(
-                (TEntity)((OrderWithAmountHeaderBase)entity with { }), items ?? new()),
-            EnumApprovalStates.Rejected => new CommonOrderStateRejectedDomainEvent<TEntity, TItem>((TEntity)((OrderWithAmountHeaderBase)entity with { }),
+                entity with { }, items ?? new()),
+            EnumApprovalStates.Rejected => new CommonOrderStateRejectedDomainEvent<TEntity, TItem>(entity with { },
                 items ?? new()),
             EnumApprovalStates.Cancelled => new CommonOrderStateCancelledDomainEvent<TEntity, TItem>(
-                (TEntity)((OrderWithAmountHeaderBase)entity with { }), items ?? new()),
-            EnumApprovalStates.Closed => new CommonOrderStateClosedDomainEvent<TEntity, TItem>((TEntity)((OrderWithAmountHeaderBase)entity with { }),
+                entity with { }, items ?? new()),
+            EnumApprovalStates.Closed => new CommonOrderStateClosedDomainEvent<TEntity, TItem>(entity with { },
                 items ?? new()),
             EnumApprovalStates.UnderApproving => new CommonOrderStateApprovalRequestedDomainEvent<TEntity, TItem>(
-                (TEntity)((OrderWithAmountHeaderBase)entity with { }), items ?? new()),
+                entity with { }, items ?? new()),
             _ => null
         };
 
         var orderChangedEvent =
-            new CommonOrderStateChangedDomainEvent<TEntity, TItem>((TEntity)((OrderWithAmountHeaderBase)entity with { }), items ?? new());
+            new CommonOrderStateChangedDomainEvent<TEntity, TItem>(entity with { }, items ?? new());
         // The generic changed event is always first in the list, followed by the state-specific
         // one when present.
         var otherEvents = new List<IDomainEvent> { orderChangedEvent };

@@ -60,14 +60,12 @@ public class GetCommonOrderHandler<TEntity>(
                 ? ((x.IsClosed ?? false) || (x.IsCancelled ?? false))
                 : !((x.IsClosed ?? false) || (x.IsCancelled ?? false)));
 
-        var data = await queryHelper.GetAsync<TEntity, CommonOrderResult<TEntity>>(
+        return await queryHelper.GetAsync<TEntity, CommonOrderResult<TEntity>>(
             r.grpcReq,
             r.IsLookup,
             r.Ids,
             expression,
             cancellationToken
             );
-
-        return data;
     }
 }

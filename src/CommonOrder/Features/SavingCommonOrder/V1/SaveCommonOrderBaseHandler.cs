@@ -271,7 +271,7 @@ namespace CustomSharedLib.CommonOrder.Features.SavingCommonOrder.V1
 
                 // Shallow copy of the tracked record taken before SetValues overwrites it, so the
                 // document log can compare the old values with the new ones.
-                var oldOrder = (TEntity)((OrderWithAmountHeaderBase)order with { });
+                var oldOrder = order with { };
 
 
                 var validationResult = await _customOrderValidation.SaveValidate<TEntity, TItem>(_context, orderDto);
@@ -291,7 +291,7 @@ namespace CustomSharedLib.CommonOrder.Features.SavingCommonOrder.V1
 
                 // Logged with the original FullNo and key, so the log identifies the record as it
                 // was before the update.
-                await _saveDocumentLogs.RecordUpdated<TEntity, TItem>((Guid)order.Id, oldOrder.FullNo, oldOrder, tmpOrder, "", "");
+                await _saveDocumentLogs.RecordUpdated<TEntity, TItem>(order.Id, oldOrder.FullNo, oldOrder, tmpOrder, "", "");
 
                 return (tmpOrder, items);
             }
