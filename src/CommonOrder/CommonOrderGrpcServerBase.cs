@@ -138,9 +138,9 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
 
         // The events are built from the response lines rather than the saved entities. Distinct
         // compares whole protobuf messages by value, so only exactly identical lines collapse.
-        var items2 = res.Data.Items.Distinct().Select(f => _mapper.Map<OrderOperationItemIntegrationDto>(f)).ToList();
+        var operationItems = res.Data.Items.Distinct().Select(f => _mapper.Map<OrderOperationItemIntegrationDto>(f)).ToList();
 
-        await sendCommonOrderOperationDomainEvent(result, EnumOrderMovementType.ProcessStock, EnumOperationType.Non, items: items2);
+        await sendCommonOrderOperationDomainEvent(result, EnumOrderMovementType.ProcessStock, EnumOperationType.Non, items: operationItems);
         // The event is dispatched before SaveChangesAsync. With saveChanges false, the caller must
         // save later, which lets several operations share one unit of work.
         if (saveChanges)
@@ -269,8 +269,8 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
 
         // The lines are mapped first and then deduplicated on the mapped DTOs, which is the
         // reverse of the order Add uses.
-        var items2 = _mapper.Map<IEnumerable<OrderOperationItemIntegrationDto>>(res.Data.Items).Distinct().ToList();
-        await sendCommonOrderOperationDomainEvent(result, EnumOrderMovementType.ProcessStock, EnumOperationType.Edited, items: items2);
+        var operationItems = _mapper.Map<IEnumerable<OrderOperationItemIntegrationDto>>(res.Data.Items).Distinct().ToList();
+        await sendCommonOrderOperationDomainEvent(result, EnumOrderMovementType.ProcessStock, EnumOperationType.Edited, items: operationItems);
 
         if (saveChanges) await _commonOrdr.SaveChangesAsync();
         return res;
@@ -577,8 +577,8 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
             }
             // Here the lines are deduplicated by OrderItemId, so two lines for the same item
             // produce one event entry.
-            var items2 = _mapper.Map<IEnumerable<OrderOperationItemIntegrationDto>>(res.Data.Items).DistinctBy(f => f.OrderItemId).ToList();
-            await sendCommonOrderOperationDomainEvent(result.Item1, EnumOrderMovementType.ProcessStock, EnumOperationType.StateChanged, extraFields: eventExtraFields, items: items2);
+            var operationItems = _mapper.Map<IEnumerable<OrderOperationItemIntegrationDto>>(res.Data.Items).DistinctBy(f => f.OrderItemId).ToList();
+            await sendCommonOrderOperationDomainEvent(result.Item1, EnumOrderMovementType.ProcessStock, EnumOperationType.StateChanged, extraFields: eventExtraFields, items: operationItems);
         }
         if (saveChanges) await _commonOrdr.SaveChangesAsync();
         // The third value is the stock-processing event built by sendProcessStockDomainEvent. It
@@ -763,7 +763,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
         // bound". GetHistory flips the set: true returns only closed or cancelled orders, false
         // returns only open ones, with a null flag counted as false. So a page never mixes open
         // and historical orders.
-        Expression<Func<TOrder, bool>> p2 = x =>
+        Expression<Func<TOrder, bool>> predicate = x =>
             (fromDate > DateTime.MinValue ? x.OrderDate >= fromDate : true) &&
             (toDate < DateTime.MaxValue ? x.OrderDate <= toDate : true) &&
             (GetHistory
@@ -771,7 +771,7 @@ public class CommonOrderGrpcServerBase<TOrder, TItem>(
                 : !((x.IsClosed ?? false) || (x.IsCancelled ?? false)));
         // isLookup and ids are passed straight through to the query helper, together with the date
         // and history predicate built above.
-        return await _queryHelper.GetAsync<TOrder, CommonOrderResult<TOrder>>(r, isLookup, ids, p2, cancellationToken);
+        return await _queryHelper.GetAsync<TOrder, CommonOrderResult<TOrder>>(r, isLookup, ids, predicate, cancellationToken);
     }
 
 }

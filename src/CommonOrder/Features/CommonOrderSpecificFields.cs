@@ -96,11 +96,11 @@ namespace CustomSharedLib.CommonOrder.Features
         /// </summary>
         private bool isValidFieldCond<TEntity>(TEntity record, string cond) where TEntity : class
         {
-            var roleBas = cond.Split("=");
+            var condParts = cond.Split("=");
 
-            if (roleBas.Length >= 2)
+            if (condParts.Length >= 2)
             {
-                PropertyInfo proInfo = typeof(TEntity).GetProperty(roleBas[0]);
+                PropertyInfo proInfo = typeof(TEntity).GetProperty(condParts[0]);
 
 
                 if (proInfo != null)
@@ -108,14 +108,14 @@ namespace CustomSharedLib.CommonOrder.Features
                     var value = proInfo.GetValue(record);
                     if (value != null)
                     {
-                        return CustomSharedLibExtensions.Equals2(value.ToString(), roleBas[1]);
+                        return CustomSharedLibExtensions.Equals2(value.ToString(), condParts[1]);
                     }
 
                 }
             }
-            else if (roleBas.Length == 1)
+            else if (condParts.Length == 1)
             {
-                return CustomSharedLibExtensions.Equals2(roleBas[0], "true");
+                return CustomSharedLibExtensions.Equals2(condParts[0], "true");
             }
             return false;
         }

@@ -37,9 +37,8 @@ public class ChangeStateCommonOrderHandler<TOrder, TOrderItem>(
     {
         Guard.Against.Null(request);
 
-        // True when the requested state is Released, despite the variable's name; it gates the
-        // stock branch below.
-        var isUnderApproving = request.CommonReq.StateId.Equals2(CustomTransactionStatus.Released.ToString());
+        // True when the requested state is Released; it gates the stock branch below.
+        var isReleasing = request.CommonReq.StateId.Equals2(CustomTransactionStatus.Released.ToString());
 
         // Item2 gates both branches below and Item3 carries the data mapped into the stock event,
         // built for the request's order type. Nothing is saved before the settings check.
@@ -61,7 +60,7 @@ public class ChangeStateCommonOrderHandler<TOrder, TOrderItem>(
         
         // All three must hold: a party-code delegate was supplied, Item2 is true, and Released was
         // requested.
-        if(request.PartyGetCodeFromEvent is not null && result.Item2 && isUnderApproving)
+        if(request.PartyGetCodeFromEvent is not null && result.Item2 && isReleasing)
         {
             var order = await context.Set<TOrder>().Where(f => f.Id == result.Item1.Data.Id.ToGuidOrNull()).FirstOrDefaultAsync();
             if (order != null)

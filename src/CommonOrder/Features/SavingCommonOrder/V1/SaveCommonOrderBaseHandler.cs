@@ -145,11 +145,11 @@ namespace CustomSharedLib.CommonOrder.Features.SavingCommonOrder.V1
                 {
                     _entity.AddDomainEvent(commonOrderOperationDomainEvent);
                 }
-                List<IDomainEvent>? tmpDomainEvents = await GetDomainEventsAsync(command, _entity, result.Item2, r.isAdd, r.obj);
+                List<IDomainEvent>? extraDomainEvents = await GetDomainEventsAsync(command, _entity, result.Item2, r.isAdd, r.obj);
 
-                if (tmpDomainEvents != null && tmpDomainEvents.Any())
+                if (extraDomainEvents != null && extraDomainEvents.Any())
                 {
-                    foreach (var domainEvent in tmpDomainEvents)
+                    foreach (var domainEvent in extraDomainEvents)
                         _entity.AddDomainEvent(domainEvent);
                 }
                 // A null line list is replaced with an empty one, so event handlers never receive
@@ -251,8 +251,8 @@ namespace CustomSharedLib.CommonOrder.Features.SavingCommonOrder.V1
                 // The DTO hook runs before the entity hook. The entity hook may replace the order,
                 // but the lines always come from validation.
                 await beforeSave(orderDto, orderDto.isAdd, obj);
-                var tmpResult = await beforeSave(order, validationResult.items, orderDto.isAdd, obj);
-                order = tmpResult.Order;
+                var beforeSaveResult = await beforeSave(order, validationResult.items, orderDto.isAdd, obj);
+                order = beforeSaveResult.Order;
                 var items = validationResult.items;
 
                 // AddAsync only starts tracking the new order; nothing in this method commits it.
@@ -275,10 +275,10 @@ namespace CustomSharedLib.CommonOrder.Features.SavingCommonOrder.V1
 
 
                 var validationResult = await _customOrderValidation.SaveValidate<TEntity, TItem>(_context, orderDto);
-                var tmpOrder = validationResult.order;
+                var validatedOrder = validationResult.order;
                 await beforeSave(orderDto, orderDto.isAdd, obj);
-                var tmpResult = await beforeSave(tmpOrder, validationResult.items, orderDto.isAdd, obj);
-                tmpOrder = tmpResult.Order;
+                var beforeSaveResult = await beforeSave(validatedOrder, validationResult.items, orderDto.isAdd, obj);
+                validatedOrder = beforeSaveResult.Order;
                 var items = validationResult.items;
 
 
@@ -287,13 +287,13 @@ namespace CustomSharedLib.CommonOrder.Features.SavingCommonOrder.V1
                 // Copies only the scalar values of the validated order onto the tracked entity,
                 // and EF marks the changed columns as modified. The method returns the validated
                 // instance, not the tracked one.
-                _context.Set<TEntity>().Entry(order).CurrentValues.SetValues(tmpOrder);
+                _context.Set<TEntity>().Entry(order).CurrentValues.SetValues(validatedOrder);
 
                 // Logged with the original FullNo and key, so the log identifies the record as it
                 // was before the update.
-                await _saveDocumentLogs.RecordUpdated<TEntity, TItem>(order.Id, oldOrder.FullNo, oldOrder, tmpOrder, "", "");
+                await _saveDocumentLogs.RecordUpdated<TEntity, TItem>(order.Id, oldOrder.FullNo, oldOrder, validatedOrder, "", "");
 
-                return (tmpOrder, items);
+                return (validatedOrder, items);
             }
             #endregion
         }
