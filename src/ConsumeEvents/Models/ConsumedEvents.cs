@@ -45,8 +45,7 @@ namespace CustomSharedLib.ConsumeEvents.Models
         /// </summary>
         public static async Task<ConsumedEvents> GetConsumedEvent(string recordId, IDbContext _context)
         {
-            var consumedEvent = await _context.Set<ConsumedEvents>().Where(f => f.recordId == recordId).FirstOrDefaultAsync();
-            return consumedEvent;
+            return await _context.Set<ConsumedEvents>().Where(f => f.recordId == recordId).FirstOrDefaultAsync();
         }
 
         /// <summary>
@@ -54,8 +53,7 @@ namespace CustomSharedLib.ConsumeEvents.Models
         /// </summary>
         public static bool ConsumedEventRecordExists(string recordId, string flag, IDbContext _context)
         {
-            var _event = _context.Set<ConsumedEvents>().Where(f => f.recordId == recordId && (!string.IsNullOrEmpty(flag) ? (f.flag ?? "").ToLower().Equals(flag) : true)).Any();
-            return _event;
+            return _context.Set<ConsumedEvents>().Where(f => f.recordId == recordId && (!string.IsNullOrEmpty(flag) ? (f.flag ?? "").ToLower().Equals(flag) : true)).Any();
         }
     }
 }
