@@ -304,7 +304,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                         // A new line takes each warehouse, location and schedule value from the
                         // header when it does not set its own. A schedule date of
                         // DateTime.MinValue counts as not set.
-                        entry = (TItem)(_mapper.Map<TItem>(r.CommonReq) with
+                        entry = _mapper.Map<TItem>(r.CommonReq) with
                         {
                             SchedualDate = (r.CommonReq.SchedualDate ?? DateTime.MinValue) == DateTime.MinValue ? order.SchedualDate : r.CommonReq.SchedualDate,
                             WarehouseId = r.CommonReq.WarehouseId ?? order.WarehouseId,
@@ -316,7 +316,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                             LocationCode = r.CommonReq.LocationCode ?? order.LocationCode,
                             TargetWarehouseCode = r.CommonReq.TargetWarehouseCode ?? order.TargetWarehouseCode,
                             TargetLocationCode = r.CommonReq.TargetLocationCode ?? order.TargetLocationCode
-                        });
+                        };
                         entry.Id = Guid.NewGuid();
                         // The line number is the highest LineNo among this order's lines, stored
                         // or only tracked, plus one. The first line of an empty order gets 1. This
@@ -337,7 +337,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                         // Fields the request leaves null keep their stored values. Location and
                         // target fields are different: they fall back to the order header, not to
                         // the stored line.
-                        entry = (TItem)(data with
+                        entry = data with
                         {
                             ItemId = r.CommonReq.ItemId ?? data.ItemId,
                             Qty = r.CommonReq.Qty ?? data.Qty,
@@ -355,7 +355,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                             UnitCode = r.CommonReq.UnitCode ?? data.UnitCode,
                             TargetWarehouseCode = r.CommonReq.TargetWarehouseCode ?? order.TargetWarehouseCode,
                             TargetLocationCode = r.CommonReq.TargetLocationCode ?? order.TargetLocationCode
-                        });
+                        };
 
                     }
                     // Zero quantity is rejected for every type that does not allow it, before any
@@ -504,7 +504,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             double? SourceDiscountofAmount = 0;
             decimal? discount;
             decimal discountedAmount, amount, NetPrice, VatAmount;
-            discount = (decimal)0;
+            discount = 0;
             discountedAmount = item.Amount;
             amount = item.Amount;
             // From here, amount holds the unit price, not the line amount.
@@ -550,8 +550,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     {
                         throw new ValidationException("The Discount value must be between (0 and 1)", 400);
                     }
-                    var discountedAmountTemp = discountedAmount;
-                    discount = discountedAmountTemp * (decimal?)item.DiscountPercent;
+                    discount = discountedAmount * (decimal?)item.DiscountPercent;
                     SourceDiscountofAmount = item.DiscountPercent;
                 }
                 //if discount present item level
@@ -584,14 +583,14 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             // only when the result is stored.
             discountedAmount = Math.Abs(discountedAmount) - Math.Abs(discount ?? 0);
             VatAmount = (discountedAmount * (decimal)(item.VatPercent ?? 0));
-            var ret = (TItem)(item with
+            var ret = item with
             {
                 Amount = sign * Math.Abs(discountedAmount),
                 DiscountPercent = SourceDiscountofAmount,
                 DiscountAmount = sign * Math.Abs(discount ?? 0),
                 VatAmount = sign * Math.Abs(VatAmount),
                 VatPercent = item.VatPercent
-            });
+            };
             ret.DiscountAmount = (Math.Abs(ret.DiscountAmount ?? 0) == 0) ? 0 : ret.DiscountAmount;
             ret.VatAmount = (Math.Abs(ret.VatAmount ?? 0) == 0) ? 0 : ret.VatAmount;
             return ret;
@@ -739,7 +738,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                 // context. Every field falls back to the stored value when the request sends null,
                 // so a field cannot be cleared through this path. Series, OrderNo and state are
                 // not taken from the request on edit.
-                entry = (TOrder)(r with
+                entry = r with
                 {
                     Notes = orderDto.CommonReq.Notes ?? r.Notes,
                     RepresintativeId = orderDto.CommonReq.RepresintativeId ?? r.RepresintativeId,
@@ -764,7 +763,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     PaymentTermCode = orderDto.CommonReq.PaymentTermCode ?? r.PaymentTermCode,
                     DeliveryTermCode = orderDto.CommonReq.DeliveryTermCode ?? r.DeliveryTermCode
 
-                });
+                };
                 // On edit the future-date rule applies only when the date changes. An unchanged
                 // stored date is not re-checked.
                 if (entry.OrderDate != r.OrderDate)
@@ -1120,12 +1119,11 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                 .Select(val => Convert.ToInt64(val))
                 .DefaultIfEmpty(0)
                 .Max();
-            var max =
+            return
                 Math.Max(
                     FromLocal
                     , FromDb
                     ) + 1;
-            return max;
         }
         /// <summary>
         /// Returns "0" when the property does not exist or holds null.

@@ -58,9 +58,8 @@ public record OrdersHasApprovalService : IOrdersHasApprovalService
             // A missing record raises ServiceDomainException rather than ValidationException.
             throw new ServiceDomainException($"Not Found Record with id({Id}) !");
         }
-        // Snapshot taken before any flag changes, so the log can report the old state. A record's
-        // `with` keeps the runtime type, so the cast back to TEntity holds.
-        TEntity? d = (TEntity)((HasApproval)exist with { });
+        // Snapshot taken before any flag changes, so the log can report the old state.
+        TEntity? d = exist with { };
         // The no-op check trims and ignores case but keeps inner spaces. It runs before the closed
         // and released guards, so asking for the current state never throws and writes no log
         // entry.

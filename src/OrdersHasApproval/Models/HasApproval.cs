@@ -288,8 +288,7 @@ public record HasApproval : CustomParentModel, IAbstractionOrderHasApproval
         // order can still be cancelled, but a released, closed or already cancelled one cannot.
         get
         {
-            var _CanCancel = !(IsApproved ?? false) && !(SentToApprove ?? false) && !(IsClosed ?? false) && !(IsCancelled ?? false) && !(IsReleased ?? false);
-            return _CanCancel;
+            return !(IsApproved ?? false) && !(SentToApprove ?? false) && !(IsClosed ?? false) && !(IsCancelled ?? false) && !(IsReleased ?? false);
         }
     }
 
@@ -307,8 +306,7 @@ public record HasApproval : CustomParentModel, IAbstractionOrderHasApproval
         // cancelled.
         get
         {
-            var _CanClose = (IsApproved ?? false) && !(IsClosed ?? false) && !(IsCancelled ?? false) && (IsReleased ?? false);
-            return _CanClose;
+            return (IsApproved ?? false) && !(IsClosed ?? false) && !(IsCancelled ?? false) && (IsReleased ?? false);
         }
     }
 
@@ -349,8 +347,7 @@ public record HasApproval : CustomParentModel, IAbstractionOrderHasApproval
         // order still reads false.
         get
         {
-            var _CanUnApprove = !(IsClosed ?? false) && (IsApproved ?? false) && !(IsLocked ?? false) && !(IsReleased ?? false) && (this._canUnApprove ?? false);
-            return _CanUnApprove;
+            return !(IsClosed ?? false) && (IsApproved ?? false) && !(IsLocked ?? false) && !(IsReleased ?? false) && (this._canUnApprove ?? false);
         }
         set
         {
