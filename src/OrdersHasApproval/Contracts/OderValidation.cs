@@ -36,8 +36,8 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
     {
         #region fields
 
-        private BuildingBlocks.EFCore.IDbContext _context { get { return ams; } set { ams = value; } }
-        private BuildingBlocks.EFCore.IDbContext ams;
+        private BuildingBlocks.EFCore.IDbContext _context { get { return context; } set { context = value; } }
+        private BuildingBlocks.EFCore.IDbContext context;
         private readonly IMapper _mapper;
         private readonly ILogger<OderValidation> _logger;
         private readonly ICustomEntityLookup _customEntityLookup;
@@ -76,7 +76,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             {
                 docSeries = order.Series;
             }
-            long _NoLen = 0;
+            long maxNo = 0;
             // The counter is kept per document code, series and order year, so each series
             // restarts its numbering every year. TOrder must carry a DocCodeAttribute, or reading
             // Name fails.
@@ -89,7 +89,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                 {
                     DocCode = typeof(TOrder).GetCustomAttribute<DocCodeAttribute>().Name,
                     DocumentId = documentId.Id,
-                    MaxNo = _NoLen,
+                    MaxNo = maxNo,
                     Series = docSeries,
                     TheYear = order.OrderDate.Year
                 })).Entity;
@@ -99,24 +99,24 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             }
             else
             {
-                _NoLen = maxNoConfig.MaxNo;
+                maxNo = maxNoConfig.MaxNo;
             }
-            _NoLen += 1;
-            var _NoStr = generateNoStr(_NoLen, 8);
+            maxNo += 1;
+            var _NoStr = generateNoStr(maxNo, 8);
             // Any order of this type that already holds the candidate number, in any series,
             // pushes the number further. For example, if MaxNo is 41 but "00000042" is taken, the
             // result is "00000043". This check is synchronous and queries once per candidate.
             while (_context.Set<TOrder>().Any(f => f.OrderNo == _NoStr))
             {
-                _NoLen++;
-                _NoStr = generateNoStr(_NoLen, 8);
+                maxNo++;
+                _NoStr = generateNoStr(maxNo, 8);
             }
             //increase orderNo
             if (maxNoConfig != null)
             {
                 // Only the tracked row changes here. The new maximum is written when the context
                 // is next saved.
-                maxNoConfig.MaxNo = _NoLen;
+                maxNoConfig.MaxNo = maxNo;
             }
             else
             {//not reached: the first time, the row is added above
@@ -125,7 +125,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                 {
                     DocCode = typeof(TOrder).GetCustomAttribute<DocCodeAttribute>().Name,
                     DocumentId = documentId.Id,
-                    MaxNo = _NoLen,
+                    MaxNo = maxNo,
                     Series = docSeries,
                     TheYear = order.OrderDate.Year
                 });

@@ -59,7 +59,7 @@ public record OrdersHasApprovalService : IOrdersHasApprovalService
             throw new ServiceDomainException($"Not Found Record with id({Id}) !");
         }
         // Snapshot taken before any flag changes, so the log can report the old state.
-        TEntity? d = exist with { };
+        TEntity? snapshot = exist with { };
         // The no-op check trims and ignores case but keeps inner spaces. It runs before the closed
         // and released guards, so asking for the current state never throws and writes no log
         // entry.
@@ -370,7 +370,7 @@ public record OrdersHasApprovalService : IOrdersHasApprovalService
         }
         // The old name comes from the snapshot and the new name from the modified entity. No save
         // on _context happens in this method itself.
-        await _saveDocumentLogs.RecordStateChanged<TEntity, object>(exist.Id, RecordFlag, exist, d.StateId, exist.StateId, "", "", docCode);
+        await _saveDocumentLogs.RecordStateChanged<TEntity, object>(exist.Id, RecordFlag, exist, snapshot.StateId, exist.StateId, "", "", docCode);
 
         return (IsChanged: true, result: exist);
     }
