@@ -63,7 +63,7 @@ public record DynamicFields : Aggregate<Guid>
 					value = property.GetValue( this )?.ToString();
 				if( value != null && value.Length > maxLengthAttribute.Length )
 				{
-					throw new BuildingBlocks.Exceptions.ValidationException( $"Property {property.Name} exceeds maximum length of {maxLengthAttribute.Length}", 400, null );
+					throw new BuildingBlocks.Exceptions.ValidationException( $"Property {property.Name} exceeds maximum length of {maxLengthAttribute.Length}", StatusCodes.Status400BadRequest, null );
 				}
 			}
 		}

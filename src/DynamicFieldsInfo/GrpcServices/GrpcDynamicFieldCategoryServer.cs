@@ -60,7 +60,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 // normally.
                 var res = new DynamicFieldCategoryResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -117,7 +117,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -129,7 +129,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                     // from the request string.
                     if (! Guid.TryParse(r.Id, out Guid id))
                     {
-                        throw new ValidationException("Id is invalid format ", 400, null);
+                        throw new ValidationException("Id is invalid format ", StatusCodes.Status400BadRequest, null);
                     }
                     
                     var  query = _mapper.Map<UpdateDynamicFieldCategory>(r);
@@ -172,7 +172,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommondEmptyResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -181,7 +181,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                     // a 400 response rather than reaching the handler.
                     if (! Guid.TryParse(r.Id, out Guid id))
                     {
-                        throw new ValidationException("Id is invalid format ", 400, null);
+                        throw new ValidationException("Id is invalid format ", StatusCodes.Status400BadRequest, null);
                     }
                     
                     var  query = new DeleteDynamicFieldCategory (id);
@@ -225,7 +225,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryListResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -279,14 +279,14 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
                 {
                     if (! Guid.TryParse(r.Id, out Guid id))
                     {
-                        throw new ValidationException("Id is invalid format " +r.Id, 400, null);
+                        throw new ValidationException("Id is invalid format " +r.Id, StatusCodes.Status400BadRequest, null);
                     }
                     
                     var  query = new GetByIdDynamicFieldCategory (id);
@@ -331,7 +331,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryPageResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -383,7 +383,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommonLookupPageResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -440,7 +440,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommonLookupListResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -496,7 +496,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryListResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -548,7 +548,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommonLookupListResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -602,14 +602,14 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommonLookupResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
                 {
                     if (!Guid.TryParse(r.Id, out Guid id))
                     {
-                        throw new ValidationException("Id is invalid format " + r.Id, 400, null);
+                        throw new ValidationException("Id is invalid format " + r.Id, StatusCodes.Status400BadRequest, null);
                     }
                     
                     var query = new GetByIdDynamicFieldCategory(id);

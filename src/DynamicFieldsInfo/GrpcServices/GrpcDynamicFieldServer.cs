@@ -58,7 +58,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldResDtoMessage> Add(CreateDynamicFieldRequest r, ServerCallContext context)
         {
             var res = new DynamicFieldResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
 
             try
             {
@@ -146,7 +146,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldResDtoMessage> Update(UpdateDynamicFieldRequest r, ServerCallContext context)
         {
             var res = new DynamicFieldResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
 
             try
             {
@@ -238,7 +238,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommondEmptyResDtoMessage> Delete(CommonActionByIdReqDto r, ServerCallContext context)
         {
             var res = new CommondEmptyResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
 
             try
             {
@@ -296,7 +296,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldListResDtoMessage> GetAll(CommonGetAllReqDto r, ServerCallContext context)
         {
             var res = new DynamicFieldListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 var data = await _mediator.Send(new GetAllDynamicFields() { grpcReq = r });
@@ -355,7 +355,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldResDtoMessage> GetById(CommonActionByIdReqDto r, ServerCallContext context)
         {
             var res = new DynamicFieldResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
 
@@ -422,7 +422,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldPageResDtoMessage> GetPage(CommonGetPageReqDto r, ServerCallContext context)
         {
             var res = new DynamicFieldPageResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             { 
                 var data = await _mediator.Send(new GetPageDynamicFields() { grpcReq = r});
@@ -480,7 +480,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommonLookupPageResDtoMessage> LookupGetPage(CommonGetPageReqDto r, ServerCallContext context)
         {
             var res = new CommonLookupPageResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 var command = new GetPageDynamicFields(search: r.Search) { grpcReq = r };
@@ -545,7 +545,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommonLookupListResDtoMessage> LookupGetAll(CommonGetAllReqDto r, ServerCallContext context)
         {
             var res = new CommonLookupListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 // Passes the search text both to the constructor and through grpcReq, which the
@@ -608,7 +608,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         {
 
             var res = new DynamicFieldListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 // The ids are passed as strings, exactly as received. No Guid check happens at
@@ -666,7 +666,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         {
 
             var res = new CommonLookupListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 var command = new GetAllDynamicFields(Ids: r.Ids.ToList()) { grpcReq = null };
@@ -724,7 +724,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommonLookupResDtoMessage> LookupGetById(CommonActionByIdReqDto r, ServerCallContext context)
         {
             var res = new CommonLookupResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 if (!Guid.TryParse(r.Id, out Guid id))
@@ -787,7 +787,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldWithValueListResDtoMessage> SetDynamicFieldValue(SetDynamicFieldValueRequest r, ServerCallContext context)
         {
             var res = new DynamicFieldWithValueListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
 
@@ -848,7 +848,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldWithValueListResDtoMessage> GetDocumentDynamicFieldWithValues(DocumentDynamicFieldWithValuesRequest r, ServerCallContext context)
         {
             var res = new DynamicFieldWithValueListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
 
@@ -908,7 +908,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommondEmptyResDtoMessage> DeleteRecordDynamicFieldValues(DocumentDynamicFieldWithValuesRequest r, ServerCallContext context)
         {
             var res = new CommondEmptyResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 // The record id must be a valid Guid. Empty or malformed input is rejected as a
