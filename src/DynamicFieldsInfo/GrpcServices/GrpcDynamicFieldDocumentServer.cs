@@ -47,14 +47,14 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             };
             try
             {
-                var x = await _mediator.Send(new GetAllDocuments()
+                var result = await _mediator.Send(new GetAllDocuments()
                 {
                     grpcReq = r
                 });
                 // Data is created only after the query returns, so on failure Data stays unset and
                 // only Status and Errors carry information.
                 res.Data = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldDocumentListResDto();
-                x.Items.ForEach(item =>
+                result.Items.ForEach(item =>
                 {
                     DynamicFieldDocumentResponse d = _mapper.Map<DynamicFieldDocumentResponse>(item);
                     res.Data.Items.Add(d);
@@ -126,14 +126,14 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 // Unlike GetAll, the search text is passed to the query's constructor as well as
                 // through grpcReq, with null in the id-list position, so the lookup filters by
                 // search text without an id list.
-                var x = await _mediator.Send(new GetAllDocuments(null, r.Search)
+                var result = await _mediator.Send(new GetAllDocuments(null, r.Search)
                 {
                     grpcReq = r
                 });
                 res.Data = new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupListResDto();
                 // ToList copies the items before iterating, so ForEach is available whatever
                 // collection type Items has.
-                x.Items.ToList().ForEach(item =>
+                result.Items.ToList().ForEach(item =>
                     {
                         var d = new CommonLookupResDto
                         {
@@ -194,12 +194,12 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 // The id list goes to the query with grpcReq set to null, so paging or search
                 // values from a general request never apply to a fetch by id. An empty Ids list is
                 // passed through unchanged; how the query treats it is decided there.
-                var x = await _mediator.Send(new GetAllDocuments(r.Ids.ToList())
+                var result = await _mediator.Send(new GetAllDocuments(r.Ids.ToList())
                 {
                     grpcReq = null
                 });
                 res.Data = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldDocumentListResDto();
-                x.Items.ForEach(item =>
+                result.Items.ForEach(item =>
                 {
                     DynamicFieldDocumentResponse d = _mapper.Map<DynamicFieldDocumentResponse>(item);
                     res.Data.Items.Add(d);
@@ -255,12 +255,12 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             };
             try
             {
-                var x = await _mediator.Send(new GetAllDocuments(r.Ids.ToList())
+                var result = await _mediator.Send(new GetAllDocuments(r.Ids.ToList())
                 {
                     grpcReq = null
                 });
                 res.Data = new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupListResDto();
-                x.Items.ForEach(item =>
+                result.Items.ForEach(item =>
                 {
                     var d = new CommonLookupResDto
                     {

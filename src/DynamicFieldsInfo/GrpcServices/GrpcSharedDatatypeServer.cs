@@ -47,11 +47,11 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
             // Passing no ids and empty search text, while still handing over the raw request, lets
             // the handler apply paging or filters from it; search text is not used here, unlike in
             // LookupGetAll.
-            var x = await _mediator.Send(new GetAllDataTypes(null, "") { grpcReq = r });
+            var result = await _mediator.Send(new GetAllDataTypes(null, "") { grpcReq = r });
             // Data is only set after the query returns, so a failed call replies with Data left
             // unset and only Errors filled.
             res.Data = new DatatypeListResDto();
-            x.Items.ForEach(item =>
+            result.Items.ForEach(item =>
             {
                 var d = _mapper.Map<DatatypeResponse>(item);
                 res.Data.Items.Add(d);
@@ -106,9 +106,9 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
         {
             // Same query as GetAll, except that r.Search is passed, so only the lookup list is
             // filtered by search text.
-            var x = await _mediator.Send(new GetAllDataTypes(null, r.Search) { grpcReq = r });
+            var result = await _mediator.Send(new GetAllDataTypes(null, r.Search) { grpcReq = r });
             res.Data = new CommonLookupListResDto();
-            x.Items.ToList().ForEach(item =>
+            result.Items.ToList().ForEach(item =>
             {
                 var d = new CommonLookupResDto
                 {
@@ -157,9 +157,9 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
         {
             // Supplies the ids and leaves grpcReq null, so only the id list drives the query; an
             // empty id list is passed through as-is.
-            var x = await _mediator.Send(new GetAllDataTypes(r.Ids.ToList(), "") { grpcReq = null });
+            var result = await _mediator.Send(new GetAllDataTypes(r.Ids.ToList(), "") { grpcReq = null });
             res.Data = new DatatypeListResDto();
-            x.Items.ForEach(item =>
+            result.Items.ForEach(item =>
             {
                 var d = _mapper.Map<DatatypeResponse>(item);
                 res.Data.Items.Add(d);
@@ -204,9 +204,9 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
         {
             // Selecting by ids works as in GetAllByIds, but the items are reduced to id/text
             // pairs.
-            var x = await _mediator.Send(new GetAllDataTypes(r.Ids.ToList(), "") { grpcReq = null });
+            var result = await _mediator.Send(new GetAllDataTypes(r.Ids.ToList(), "") { grpcReq = null });
             res.Data = new CommonLookupListResDto();
-            x.Items.ForEach(item =>
+            result.Items.ForEach(item =>
             {
                 var d = new CommonLookupResDto
                 {
