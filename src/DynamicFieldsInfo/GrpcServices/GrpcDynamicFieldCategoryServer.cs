@@ -238,8 +238,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         res.Data = new DynamicFieldCategoryListResDto();    
                         result.Items.ForEach(item =>
                         {
-                            var temp = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item);
-                        res.Data.Items.Add(temp);
+                            res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item));
                         });
                                                      
                 }
@@ -342,8 +341,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         res.Data = new DynamicFieldCategoryPageResDto() { PageInfo = result.PageInfo};    
                         result.Items.ForEach(item =>
                         {
-                            var temp = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item);
-                        res.Data.Items.Add(temp);
+                            res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item));
                         });
                                                      
                 }
@@ -397,12 +395,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         {
                             // Id is the category id as a string, and Text is the category name.
                             // The ToString call on CategoryName throws if the name is null.
-                            var temp = new CommonLookupResDto()
+                            res.Data.Items.Add(new CommonLookupResDto()
                             {
                                 Id = item.Id.ToString(),
                                 Text = item.CategoryName.ToString()
-                            };
-                            res.Data.Items.Add(temp);
+                            });
                         });
                                                      
                 }
@@ -453,12 +450,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         // compiler warning and does not guard against a null result.
                         result!.Items.ToList().ForEach(item =>
                         {
-                            var temp = new CommonLookupResDto()
+                            res.Data.Items.Add(new CommonLookupResDto()
                             {
                                 Id = item.Id.ToString(),
                                 Text = item.CategoryName.ToString() ?? ""
-                            };
-                            res.Data.Items.Add(temp);
+                            });
                         });
                                                      
                 }
@@ -509,8 +505,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         res.Data = new DynamicFieldCategoryListResDto();    
                         result.Items.ForEach(item =>
                         {
-                            var temp = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item);
-                        res.Data.Items.Add(temp);
+                            res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item));
                         });
                                                      
                 }
@@ -559,12 +554,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         res.Data = new CommonLookupListResDto();  
                         result.Items.ForEach(item =>
                         {
-                            var temp = new CommonLookupResDto()
+                            res.Data.Items.Add(new CommonLookupResDto()
                             {
                                 Id = item.Id.ToString(),
                                 Text = item.CategoryName.ToString()
-                            };
-                            res.Data.Items.Add(temp);
+                            });
                         });
                                                      
                 }

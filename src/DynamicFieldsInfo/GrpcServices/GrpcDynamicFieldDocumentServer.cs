@@ -56,8 +56,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldDocumentListResDto();
                 result.Items.ForEach(item =>
                 {
-                    DynamicFieldDocumentResponse d = _mapper.Map<DynamicFieldDocumentResponse>(item);
-                    res.Data.Items.Add(d);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldDocumentResponse>(item));
                 });
             }
             catch (System.Exception ex)
@@ -135,12 +134,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 // collection type Items has.
                 result.Items.ToList().ForEach(item =>
                     {
-                        var d = new CommonLookupResDto
+                        res.Data.Items.Add(new CommonLookupResDto
                         {
                             Id = item.Id.ToString(),
                             Text = item.DocCode.ToString() ?? ""
-                        };
-                        res.Data.Items.Add(d);
+                        });
                     }
                 );
             }
@@ -201,8 +199,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldDocumentListResDto();
                 result.Items.ForEach(item =>
                 {
-                    DynamicFieldDocumentResponse d = _mapper.Map<DynamicFieldDocumentResponse>(item);
-                    res.Data.Items.Add(d);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldDocumentResponse>(item));
                 });
 
             }
@@ -262,12 +259,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data = new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupListResDto();
                 result.Items.ForEach(item =>
                 {
-                    var d = new CommonLookupResDto
+                    res.Data.Items.Add(new CommonLookupResDto
                     {
                         Id = item.Id.ToString(),
                         Text = item.DocCode.ToString()
-                    };
-                    res.Data.Items.Add(d);
+                    });
                 });
             }
             catch (System.Exception ex)

@@ -82,9 +82,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data.Options.Clear();
                 data?.Options?.ToList().ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldOptionsResponse>(item);
-
-                    res.Data.Options.Add(dto);
+                    res.Data.Options.Add(_mapper.Map<DynamicFieldOptionsResponse>(item));
                 });
 
 
@@ -189,9 +187,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data.Options.Clear();
                 data?.Options?.ToList().ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldOptionsResponse>(item);
-
-                    res.Data.Options.Add(dto);
+                    res.Data.Options.Add(_mapper.Map<DynamicFieldOptionsResponse>(item));
                 });
 
 
@@ -307,9 +303,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 data.Items.ForEach(item =>
                 {
 
-                    var dto = _mapper.Map<DynamicFieldResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldResponse>(item));
                 });
 
             }
@@ -374,9 +368,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data.Options.Clear();
                 data?.Options?.ToList().ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldOptionsResponse>(item);
-
-                    res.Data.Options.Add(dto);
+                    res.Data.Options.Add(_mapper.Map<DynamicFieldOptionsResponse>(item));
                 });
 
             }
@@ -432,9 +424,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 };
                 data.Items.ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldResponse>(item));
                 });
 
             }
@@ -494,13 +484,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 // reported through the catch block.
                 data?.Items.ForEach(item =>
                 {
-                    var dto = new CommonLookupResDto()
+                    res.Data.Items.Add(new CommonLookupResDto()
                     {
                         Id = item.Id.ToString(),
                         Text = item.FieldLabel.ToString(),
-                    };
-
-                    res.Data.Items.Add(dto);
+                    });
                 });
 
             }
@@ -556,13 +544,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data = new CommonLookupListResDto();
                 data.Items.ToList().ForEach(item =>
                 {
-                    var dto = new CommonLookupResDto()
+                    res.Data.Items.Add(new CommonLookupResDto()
                     {
                         Id = item.Id.ToString(),
                         Text = item.FieldLabel.ToString() ?? ""
-                    };
-
-                    res.Data.Items.Add(dto);
+                    });
                 });
 
             }
@@ -619,9 +605,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 data.Items.ForEach(item =>
                 {
 
-                    var dto = _mapper.Map<DynamicFieldResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldResponse>(item));
                 });
 
             }
@@ -674,13 +658,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data = new CommonLookupListResDto();
                 data.Items.ForEach(item =>
                 {
-                    var dto = new CommonLookupResDto()
+                    res.Data.Items.Add(new CommonLookupResDto()
                     {
                         Id = item.Id.ToString(),
                         Text = item.FieldLabel.ToString(),
-                    };
-
-                    res.Data.Items.Add(dto);
+                    });
                 });
 
             }
@@ -800,9 +782,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
 
                 data.Items.ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldWithValueResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldWithValueResponse>(item));
                 });
 
             }
@@ -861,9 +841,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data = new DynamicFieldWithValueListResDto();
                 data.Items.ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldWithValueResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldWithValueResponse>(item));
                 });
 
             }

@@ -53,8 +53,7 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
             res.Data = new DatatypeListResDto();
             result.Items.ForEach(item =>
             {
-                var d = _mapper.Map<DatatypeResponse>(item);
-                res.Data.Items.Add(d);
+                res.Data.Items.Add(_mapper.Map<DatatypeResponse>(item));
             });
         }
         catch (Exception ex)
@@ -110,12 +109,11 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
             res.Data = new CommonLookupListResDto();
             result.Items.ToList().ForEach(item =>
             {
-                var d = new CommonLookupResDto
+                res.Data.Items.Add(new CommonLookupResDto
                 {
                     Id = item.Id.ToString(),
                     Text = item.Datatype.ToString() ?? "",
-                };
-                res.Data.Items.Add(d);
+                });
             });
         }
         catch (Exception ex)
@@ -161,8 +159,7 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
             res.Data = new DatatypeListResDto();
             result.Items.ForEach(item =>
             {
-                var d = _mapper.Map<DatatypeResponse>(item);
-                res.Data.Items.Add(d);
+                res.Data.Items.Add(_mapper.Map<DatatypeResponse>(item));
             });
         }
         catch (Exception ex)
@@ -208,12 +205,11 @@ public class GrpcSharedDatatypeServer : App.Grpc.Protobuf.CustomSharedLib.v1.Grp
             res.Data = new CommonLookupListResDto();
             result.Items.ForEach(item =>
             {
-                var d = new CommonLookupResDto
+                res.Data.Items.Add(new CommonLookupResDto
                 {
                     Id = item.Id.ToString(),
                     Text = item.Datatype.ToString(),
-                };
-                res.Data.Items.Add(d);
+                });
             });
         }
         catch (Exception ex)
