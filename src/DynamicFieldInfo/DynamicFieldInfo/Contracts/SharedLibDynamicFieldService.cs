@@ -243,9 +243,9 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
 
             if (DeletedIds != null && DeletedIds.Count > 0)
             {
-                var exists1 = await _context.Set<DynamicFieldOptions>().AsNoTracking().Where(f => DeletedIds.Contains(f.Id) && f.DynamicFieldId == record.Id).ToListAsync(default);
+                var deletedOptions = await _context.Set<DynamicFieldOptions>().AsNoTracking().Where(f => DeletedIds.Contains(f.Id) && f.DynamicFieldId == record.Id).ToListAsync(default);
                 // The rows were read untracked. RemoveRange attaches them and marks them deleted.
-                _context.Set<DynamicFieldOptions>().RemoveRange(exists1);
+                _context.Set<DynamicFieldOptions>().RemoveRange(deletedOptions);
             }
 
         }
@@ -372,9 +372,9 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
             // A changed label must be unique across all fields, whatever their document.
             if (exists.FieldLabel != entryObj.FieldLabel)
             {
-                var exists2 = await _context.Set<DynamicFields>().AnyAsync(f => f.FieldLabel == entryObj.FieldLabel
+                var labelTaken = await _context.Set<DynamicFields>().AnyAsync(f => f.FieldLabel == entryObj.FieldLabel
                  && f.Id != entryObj.Id);
-                if (exists2)
+                if (labelTaken)
                 {
                     throw new Exceptions.ValidationException("FieldLabel is unavailable ");
                 }
@@ -383,20 +383,20 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
             // within the field's category and document. Both are the values after the merge.
             if (exists.SortNo != entryObj.SortNo || exists.DynamicFieldCategoryId != entryObj.DynamicFieldCategoryId)
             {
-                var exists2 = await _context.Set<DynamicFields>().AnyAsync(f => f.SortNo == entryObj.SortNo && f.DocumentId == entryObj.DocumentId && f.
+                var sortNoTaken = await _context.Set<DynamicFields>().AnyAsync(f => f.SortNo == entryObj.SortNo && f.DocumentId == entryObj.DocumentId && f.
                 DynamicFieldCategoryId == entryObj.DynamicFieldCategoryId
                  && f.Id != entryObj.Id);
-                if (exists2)
+                if (sortNoTaken)
                 {
                     throw new Exceptions.ValidationException("SortNo is unavailable ");
                 }
             }
-            DynamicFieldValues? exists111 = null; ;
+            DynamicFieldValues? existingValue = null;
             // The datatype can only change while no values are stored for the field.
             if (exists.Datatype != entryObj.Datatype)
             {
-                 exists111 = await _context.Set<DynamicFieldValues>().Where(f => f.DynamicFieldId == record.Id).FirstOrDefaultAsync(default);
-                if (exists111 != null)
+                 existingValue = await _context.Set<DynamicFieldValues>().Where(f => f.DynamicFieldId == record.Id).FirstOrDefaultAsync(default);
+                if (existingValue != null)
                 {
                     throw new Exceptions.ValidationException("Could not alter datatype for this field ,because it has values ");
                 }
@@ -438,10 +438,10 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                         }
                         else
                         {
-                            var exists1 = await _context.Set<DynamicFieldOptions>().Where(f => f.DynamicFieldId == entryObj.Id).ToListAsync(default);
-                            if (exists1.Any())
+                            var storedOptions = await _context.Set<DynamicFieldOptions>().Where(f => f.DynamicFieldId == entryObj.Id).ToListAsync(default);
+                            if (storedOptions.Any())
                             {
-                                _context.Set<DynamicFieldOptions>().RemoveRange(exists1);
+                                _context.Set<DynamicFieldOptions>().RemoveRange(storedOptions);
 
                             }
                         }
@@ -450,10 +450,10 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                     }
                 default:
                     {
-                        var exists1 = await _context.Set<DynamicFieldOptions>().Where(f => f.DynamicFieldId == entryObj.Id).ToListAsync(default);
-                        if (exists1.Any())
+                        var storedOptions = await _context.Set<DynamicFieldOptions>().Where(f => f.DynamicFieldId == entryObj.Id).ToListAsync(default);
+                        if (storedOptions.Any())
                         {
-                            _context.Set<DynamicFieldOptions>().RemoveRange(exists1);
+                            _context.Set<DynamicFieldOptions>().RemoveRange(storedOptions);
 
                         }
                         break;
@@ -471,8 +471,8 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
                 throw new Exceptions.ValidationException("Record is not found ");
             }
             // A field with stored values cannot be deleted.
-            var exists2 = await _context.Set<DynamicFieldValues>().AsNoTracking().Where(f => f.DynamicFieldId == recordId).AnyAsync();
-            if (exists2)
+            var hasValues = await _context.Set<DynamicFieldValues>().AsNoTracking().Where(f => f.DynamicFieldId == recordId).AnyAsync();
+            if (hasValues)
             {
                 throw new Exceptions.ValidationException("This Record has related Dynamic Field Values");
             }
@@ -544,7 +544,7 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldInfo.Contracts
             entries = entries.OrderBy(f=> f.CategorySortNo).ThenBy(f=> f.SortNo).ToList();
 
             // For example, 45 items with a page size of 20 give 2.25, which rounds up to 3 pages.
-            decimal count = (decimal)totalCount / (decimal)pageSize;
+            decimal count = (decimal)totalCount / pageSize;
 
             return new GetPageDynamicFieldsResult(entries
                 , new CommonPageInfoResDto
