@@ -164,12 +164,12 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Contracts
 
         public async Task<DynamicFieldCategoryResult?> GetByIdDynamicFieldCategory(Guid Id)
         {
-            var obj = await _context.Set<DynamicFieldCategories>().Where(x => x.Id == Id).FirstOrDefaultAsync();
-            if (obj is null)
+            var category = await _context.Set<DynamicFieldCategories>().Where(x => x.Id == Id).FirstOrDefaultAsync();
+            if (category is null)
             {
                 throw new BuildingBlocks.Exceptions.ValidationException("Record is not found", StatusCodes.Status400BadRequest);
             }
-            return _mapper.Map<DynamicFieldCategoryResult>(obj);
+            return _mapper.Map<DynamicFieldCategoryResult>(category);
         }
 
         public async Task<GetPageDynamicFieldCategoriesResult?> GetPageDynamicFieldCategories(CommonGetPageReqDto grpcReq
@@ -203,25 +203,21 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Contracts
             }
 
             // The total includes the merged shared categories.
-            var totalPageCount = query.Count();
+            var totalItems = query.Count();
             // Without a page size (0, or -1 for all records) the page holds every item.
-            if (pageSize <= 0) pageSize = Math.Max(totalPageCount, 1);
+            if (pageSize <= 0) pageSize = Math.Max(totalItems, 1);
             // For example, page 3 with page size 10 skips 20 items.
             var data = query.Skip((pageIndex - 1) * pageSize)
                             .Take(pageSize)
                             .ToList();
 
-            var doc = data.Select(f =>
-            {
-                var dto = _mapper.Map<DynamicFieldCategoryResult>(f);
-                return dto;
-            }).ToList();
+            var categories = data.Select(f => _mapper.Map<DynamicFieldCategoryResult>(f)).ToList();
 
             // For example, 25 items with page size 10 gives 2.5, which rounds up to 3 pages.
-            var totalPages = (decimal)totalPageCount / pageSize;
+            var totalPages = (decimal)totalItems / pageSize;
 
-            return new GetPageDynamicFieldCategoriesResult(doc,
-                         new CommonPageInfoResDto { PageSize = pageSize, PageIndex = pageIndex, TotalItems = totalPageCount, TotalPages = (int)Math.Ceiling(totalPages) });
+            return new GetPageDynamicFieldCategoriesResult(categories,
+                         new CommonPageInfoResDto { PageSize = pageSize, PageIndex = pageIndex, TotalItems = totalItems, TotalPages = (int)Math.Ceiling(totalPages) });
         }
 
         /// <summary>
@@ -236,14 +232,14 @@ namespace CustomSharedLib.DynamicFieldInfo.DynamicFieldCategoryInfo.Contracts
                                         .ApplyFilters(grpcReq?.Filters ?? new(), _logger)
                                         .ApplyOrders(grpcReq?.Orders ?? new(), _logger)
                                         .ToListAsync();
-            var docs = query.ToList();
+            var categories = query.ToList();
             if (isLookup)
             {
                 var commonData = await _context.Set<DynamicFieldCategories>().Where(f => f.DocumentId == 0).ToListAsync();
-                docs = docs.Concat(_mapper.Map<List<DynamicFieldCategories>>(commonData)).DistinctBy(c => c.Id).ToList();
+                categories = categories.Concat(_mapper.Map<List<DynamicFieldCategories>>(commonData)).DistinctBy(c => c.Id).ToList();
             }
 
-            return docs;
+            return categories;
         }
     }
 }
