@@ -35,8 +35,7 @@ public class GetDocumentDynamicFieldWithValuesValidator
          
 
             logger.LogInformation("QueryHandler {Query}, Request {Request}", nameof(GetDocumentDynamicFieldWithValues), request);
-            int documentId = -1;
-             documentId = request.DocumentId;
+            int documentId = request.DocumentId;
 
             // A positive DocumentId is passed on as given, without a lookup.
             if (documentId <= 0)
@@ -67,10 +66,10 @@ public class GetDocumentDynamicFieldWithValuesValidator
             }
 
 
-            var l = await _dynamicField.GetDocumentDynamicFieldWithValues(null, documentId, request.RecordId);
+            var fieldsWithValues = await _dynamicField.GetDocumentDynamicFieldWithValues(null, documentId, request.RecordId);
 
 
-            return new GetAllDynamicFieldWithValuesResult(l);
+            return new GetAllDynamicFieldWithValuesResult(fieldsWithValues);
         }
     }
     

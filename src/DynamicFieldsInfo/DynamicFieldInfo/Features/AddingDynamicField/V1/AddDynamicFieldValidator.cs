@@ -55,17 +55,17 @@ public class AddDynamicFieldHandler(
 		}
 
 		// 查询文档
-		Documents? d = await _context.Set<Documents>()
+		Documents? document = await _context.Set<Documents>()
 									 .Where( f => docId > 0 ? f.Id == docId : f.DocCode == docCode )
 									 .FirstOrDefaultAsync();
 		// 验证
-		if ( d is null )
+		if ( document is null )
 		{
 			// Shows the request code even when the lookup used the id, so it may be empty.
 			throw new ValidationException( $"Undefined DocCode ({request.DocCode})" );
 		}
 		// 文档ID
-		request.DocumentId = d.Id;
+		request.DocumentId = document.Id;
 		// 调用方法
 		DynamicFields field = await _dynamicField.AddDynamicField(request,cancellationToken);
 
