@@ -77,8 +77,7 @@ public class UpdateDynamicFieldCategoryHandler
         dynamicCategory.AddDomainEvent(createEvents);
         
         // The caller receives the result record, not the entity the service returned.
-        var dynamicCategoryResult = _mapper.Map<DynamicFieldCategoryResult>(dynamicCategory);
-        return dynamicCategoryResult;
+        return _mapper.Map<DynamicFieldCategoryResult>(dynamicCategory);
     }
 }
 
