@@ -60,7 +60,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 // normally.
                 var res = new DynamicFieldCategoryResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -117,7 +117,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -129,7 +129,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                     // from the request string.
                     if (! Guid.TryParse(r.Id, out Guid id))
                     {
-                        throw new ValidationException("Id is invalid format ", 400, null);
+                        throw new ValidationException("Id is invalid format ", StatusCodes.Status400BadRequest, null);
                     }
                     
                     var  query = _mapper.Map<UpdateDynamicFieldCategory>(r);
@@ -172,7 +172,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommondEmptyResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -181,7 +181,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                     // a 400 response rather than reaching the handler.
                     if (! Guid.TryParse(r.Id, out Guid id))
                     {
-                        throw new ValidationException("Id is invalid format ", 400, null);
+                        throw new ValidationException("Id is invalid format ", StatusCodes.Status400BadRequest, null);
                     }
                     
                     var  query = new DeleteDynamicFieldCategory (id);
@@ -225,7 +225,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryListResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -238,8 +238,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         res.Data = new DynamicFieldCategoryListResDto();    
                         result.Items.ForEach(item =>
                         {
-                            var temp = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item);
-                        res.Data.Items.Add(temp);
+                            res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item));
                         });
                                                      
                 }
@@ -279,14 +278,14 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
                 {
                     if (! Guid.TryParse(r.Id, out Guid id))
                     {
-                        throw new ValidationException("Id is invalid format " +r.Id, 400, null);
+                        throw new ValidationException("Id is invalid format " +r.Id, StatusCodes.Status400BadRequest, null);
                     }
                     
                     var  query = new GetByIdDynamicFieldCategory (id);
@@ -331,7 +330,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryPageResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -342,8 +341,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         res.Data = new DynamicFieldCategoryPageResDto() { PageInfo = result.PageInfo};    
                         result.Items.ForEach(item =>
                         {
-                            var temp = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item);
-                        res.Data.Items.Add(temp);
+                            res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item));
                         });
                                                      
                 }
@@ -383,7 +381,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommonLookupPageResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -397,12 +395,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         {
                             // Id is the category id as a string, and Text is the category name.
                             // The ToString call on CategoryName throws if the name is null.
-                            var temp = new CommonLookupResDto()
+                            res.Data.Items.Add(new CommonLookupResDto()
                             {
                                 Id = item.Id.ToString(),
                                 Text = item.CategoryName.ToString()
-                            };
-                            res.Data.Items.Add(temp);
+                            });
                         });
                                                      
                 }
@@ -440,7 +437,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommonLookupListResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -453,12 +450,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         // compiler warning and does not guard against a null result.
                         result!.Items.ToList().ForEach(item =>
                         {
-                            var temp = new CommonLookupResDto()
+                            res.Data.Items.Add(new CommonLookupResDto()
                             {
                                 Id = item.Id.ToString(),
                                 Text = item.CategoryName.ToString() ?? ""
-                            };
-                            res.Data.Items.Add(temp);
+                            });
                         });
                                                      
                 }
@@ -496,7 +492,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new DynamicFieldCategoryListResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -509,8 +505,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         res.Data = new DynamicFieldCategoryListResDto();    
                         result.Items.ForEach(item =>
                         {
-                            var temp = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item);
-                        res.Data.Items.Add(temp);
+                            res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.DynamicFieldCategoryResponse>(item));
                         });
                                                      
                 }
@@ -548,7 +543,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommonLookupListResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
@@ -559,12 +554,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                         res.Data = new CommonLookupListResDto();  
                         result.Items.ForEach(item =>
                         {
-                            var temp = new CommonLookupResDto()
+                            res.Data.Items.Add(new CommonLookupResDto()
                             {
                                 Id = item.Id.ToString(),
                                 Text = item.CategoryName.ToString()
-                            };
-                            res.Data.Items.Add(temp);
+                            });
                         });
                                                      
                 }
@@ -602,14 +596,14 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
             {
                 var res = new CommonLookupResDtoMessage
                 {
-                    Status = 200
+                    Status = StatusCodes.Status200OK
                 };
 
                 try
                 {
                     if (!Guid.TryParse(r.Id, out Guid id))
                     {
-                        throw new ValidationException("Id is invalid format " + r.Id, 400, null);
+                        throw new ValidationException("Id is invalid format " + r.Id, StatusCodes.Status400BadRequest, null);
                     }
                     
                     var query = new GetByIdDynamicFieldCategory(id);

@@ -58,7 +58,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldResDtoMessage> Add(CreateDynamicFieldRequest r, ServerCallContext context)
         {
             var res = new DynamicFieldResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
 
             try
             {
@@ -82,9 +82,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data.Options.Clear();
                 data?.Options?.ToList().ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldOptionsResponse>(item);
-
-                    res.Data.Options.Add(dto);
+                    res.Data.Options.Add(_mapper.Map<DynamicFieldOptionsResponse>(item));
                 });
 
 
@@ -146,7 +144,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldResDtoMessage> Update(UpdateDynamicFieldRequest r, ServerCallContext context)
         {
             var res = new DynamicFieldResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
 
             try
             {
@@ -189,9 +187,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data.Options.Clear();
                 data?.Options?.ToList().ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldOptionsResponse>(item);
-
-                    res.Data.Options.Add(dto);
+                    res.Data.Options.Add(_mapper.Map<DynamicFieldOptionsResponse>(item));
                 });
 
 
@@ -238,7 +234,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommondEmptyResDtoMessage> Delete(CommonActionByIdReqDto r, ServerCallContext context)
         {
             var res = new CommondEmptyResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
 
             try
             {
@@ -296,7 +292,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldListResDtoMessage> GetAll(CommonGetAllReqDto r, ServerCallContext context)
         {
             var res = new DynamicFieldListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 var data = await _mediator.Send(new GetAllDynamicFields() { grpcReq = r });
@@ -307,9 +303,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 data.Items.ForEach(item =>
                 {
 
-                    var dto = _mapper.Map<DynamicFieldResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldResponse>(item));
                 });
 
             }
@@ -355,7 +349,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldResDtoMessage> GetById(CommonActionByIdReqDto r, ServerCallContext context)
         {
             var res = new DynamicFieldResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
 
@@ -374,9 +368,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data.Options.Clear();
                 data?.Options?.ToList().ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldOptionsResponse>(item);
-
-                    res.Data.Options.Add(dto);
+                    res.Data.Options.Add(_mapper.Map<DynamicFieldOptionsResponse>(item));
                 });
 
             }
@@ -422,7 +414,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldPageResDtoMessage> GetPage(CommonGetPageReqDto r, ServerCallContext context)
         {
             var res = new DynamicFieldPageResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             { 
                 var data = await _mediator.Send(new GetPageDynamicFields() { grpcReq = r});
@@ -432,9 +424,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 };
                 data.Items.ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldResponse>(item));
                 });
 
             }
@@ -480,7 +470,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommonLookupPageResDtoMessage> LookupGetPage(CommonGetPageReqDto r, ServerCallContext context)
         {
             var res = new CommonLookupPageResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 var command = new GetPageDynamicFields(search: r.Search) { grpcReq = r };
@@ -494,13 +484,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 // reported through the catch block.
                 data?.Items.ForEach(item =>
                 {
-                    var dto = new CommonLookupResDto()
+                    res.Data.Items.Add(new CommonLookupResDto()
                     {
                         Id = item.Id.ToString(),
                         Text = item.FieldLabel.ToString(),
-                    };
-
-                    res.Data.Items.Add(dto);
+                    });
                 });
 
             }
@@ -545,7 +533,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommonLookupListResDtoMessage> LookupGetAll(CommonGetAllReqDto r, ServerCallContext context)
         {
             var res = new CommonLookupListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 // Passes the search text both to the constructor and through grpcReq, which the
@@ -556,13 +544,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data = new CommonLookupListResDto();
                 data.Items.ToList().ForEach(item =>
                 {
-                    var dto = new CommonLookupResDto()
+                    res.Data.Items.Add(new CommonLookupResDto()
                     {
                         Id = item.Id.ToString(),
                         Text = item.FieldLabel.ToString() ?? ""
-                    };
-
-                    res.Data.Items.Add(dto);
+                    });
                 });
 
             }
@@ -608,7 +594,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         {
 
             var res = new DynamicFieldListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 // The ids are passed as strings, exactly as received. No Guid check happens at
@@ -619,9 +605,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 data.Items.ForEach(item =>
                 {
 
-                    var dto = _mapper.Map<DynamicFieldResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldResponse>(item));
                 });
 
             }
@@ -666,7 +650,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         {
 
             var res = new CommonLookupListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 var command = new GetAllDynamicFields(Ids: r.Ids.ToList()) { grpcReq = null };
@@ -674,13 +658,11 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data = new CommonLookupListResDto();
                 data.Items.ForEach(item =>
                 {
-                    var dto = new CommonLookupResDto()
+                    res.Data.Items.Add(new CommonLookupResDto()
                     {
                         Id = item.Id.ToString(),
                         Text = item.FieldLabel.ToString(),
-                    };
-
-                    res.Data.Items.Add(dto);
+                    });
                 });
 
             }
@@ -724,7 +706,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommonLookupResDtoMessage> LookupGetById(CommonActionByIdReqDto r, ServerCallContext context)
         {
             var res = new CommonLookupResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 if (!Guid.TryParse(r.Id, out Guid id))
@@ -787,7 +769,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldWithValueListResDtoMessage> SetDynamicFieldValue(SetDynamicFieldValueRequest r, ServerCallContext context)
         {
             var res = new DynamicFieldWithValueListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
 
@@ -800,9 +782,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
 
                 data.Items.ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldWithValueResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldWithValueResponse>(item));
                 });
 
             }
@@ -848,7 +828,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<DynamicFieldWithValueListResDtoMessage> GetDocumentDynamicFieldWithValues(DocumentDynamicFieldWithValuesRequest r, ServerCallContext context)
         {
             var res = new DynamicFieldWithValueListResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
 
@@ -861,9 +841,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
                 res.Data = new DynamicFieldWithValueListResDto();
                 data.Items.ForEach(item =>
                 {
-                    var dto = _mapper.Map<DynamicFieldWithValueResponse>(item);
-
-                    res.Data.Items.Add(dto);
+                    res.Data.Items.Add(_mapper.Map<DynamicFieldWithValueResponse>(item));
                 });
 
             }
@@ -908,7 +886,7 @@ namespace CustomSharedLib.DynamicFieldsInfo.GrpcServices
         public override async Task<CommondEmptyResDtoMessage> DeleteRecordDynamicFieldValues(DocumentDynamicFieldWithValuesRequest r, ServerCallContext context)
         {
             var res = new CommondEmptyResDtoMessage();
-            res.Status = 200;
+            res.Status = StatusCodes.Status200OK;
             try
             {
                 // The record id must be a valid Guid. Empty or malformed input is rejected as a
