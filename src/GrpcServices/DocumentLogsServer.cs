@@ -186,13 +186,13 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
     {
         filters.TryGetValue("docCode", out var docCode);
         if (string.IsNullOrEmpty(docCode?.Value))
-            throw new ValidationException("docCode must be given in filters!", 400);
+            throw new ValidationException("docCode must be given in filters!", StatusCodes.Status400BadRequest);
         filters.TryGetValue("recordId", out var recordId);
         return new GetPageDocumentLogs(docCode.Value, recordId?.Value.ToGuidOrNull(), search) { grpcReq = grpcReq };
     }
 
     private static Guid ParseId(string id) =>
-        Guid.TryParse(id, out var guid) ? guid : throw new ValidationException("Id is invalid format " + id, 400);
+        Guid.TryParse(id, out var guid) ? guid : throw new ValidationException("Id is invalid format " + id, StatusCodes.Status400BadRequest);
 
     /// <summary>
     /// Text is the log description, or the log type when there is none.

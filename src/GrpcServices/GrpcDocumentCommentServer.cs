@@ -36,7 +36,7 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
 
     public override async Task<DocumentCommentResDtoMessage> Add(CreateDocumentCommentRequest r, ServerCallContext context)
     {
-        var res = new DocumentCommentResDtoMessage { Status = 200 };
+        var res = new DocumentCommentResDtoMessage { Status = StatusCodes.Status200OK };
         try
         {
             // A RecordId that does not parse as a Guid is rejected before the mediator is called,
@@ -97,7 +97,7 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
 
     public override async Task<DocumentCommentListResDtoMessage> GetAll(CommonGetAllReqDto r, Grpc.Core.ServerCallContext context)
     {
-        var res = new DocumentCommentListResDtoMessage { Status = 200 };
+        var res = new DocumentCommentListResDtoMessage { Status = StatusCodes.Status200OK };
         try
         {
             // docCode is required, and it can come only from the filter map; a missing key and an
@@ -167,7 +167,7 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
 
     public override async Task<DocumentCommentPageResDtoMessage> GetPage(CommonGetPageReqDto r, Grpc.Core.ServerCallContext context)
     {
-        var res = new DocumentCommentPageResDtoMessage { Status = 200 };
+        var res = new DocumentCommentPageResDtoMessage { Status = StatusCodes.Status200OK };
         try
         {
             var docCode = string.Empty;
@@ -237,7 +237,7 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
     /// </summary>
     public override async Task<CommondEmptyResDtoMessage> Delete(CommonActionByIdReqDto r, Grpc.Core.ServerCallContext context)
     {
-        var res = new CommondEmptyResDtoMessage { Status = 200 };
+        var res = new CommondEmptyResDtoMessage { Status = StatusCodes.Status200OK };
         try
         {
             if (!Guid.TryParse(r.Id, out Guid param))

@@ -31,7 +31,7 @@ public class GrpcDocumentFlowStepsServer : App.Grpc.Protobuf.CustomSharedLib.v1.
 
     public override async Task<GetDocumentFlowStepsByDocCodeListResDtoMessage> GetByDocCode(GetDocumentFlowStepsByDocCodeRequest r, ServerCallContext context)
     {
-        var res = new GetDocumentFlowStepsByDocCodeListResDtoMessage { Status = 200 };
+        var res = new GetDocumentFlowStepsByDocCodeListResDtoMessage { Status = StatusCodes.Status200OK };
         try
         {
             var feature = new GetDocumentFlowStepsByDocCode(r.DocCode);

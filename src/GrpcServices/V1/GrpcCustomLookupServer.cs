@@ -32,7 +32,7 @@ namespace CustomSharedLib.GrpcServices.V1
         }
         public override async Task<CommonLookupPageResDtoMessage> LookupByDocCode(LookupByDocCodeRequest r, Grpc.Core.ServerCallContext context)
         {
-            var res = new CommonLookupPageResDtoMessage { Status = 200 };
+            var res = new CommonLookupPageResDtoMessage { Status = StatusCodes.Status200OK };
             try
             {
                 // The second argument is passed as null here; the request's own paging and filter

@@ -31,14 +31,14 @@ namespace CustomSharedLib.GrpcServices.V1
         {
             // Status starts at 200 and is only overwritten in the catch block, so a caller must
             // read Status rather than rely on a gRPC fault to detect failure.
-            var res = new DocumentPrintResDtoMessage { Status = 200 };
+            var res = new DocumentPrintResDtoMessage { Status = StatusCodes.Status200OK };
             try
             {
                 // RecordId arrives as a string; anything Guid.TryParse rejects (including empty)
                 // fails the call with status 400 before any command is sent.
                 if (!Guid.TryParse(r.RecordId, out Guid recordId))
                 {
-                    throw new ValidationException("RecordId is invalid format ", 400);
+                    throw new ValidationException("RecordId is invalid format ", StatusCodes.Status400BadRequest);
                 }
                 // A missing PrintsCount counts as one print, so a request without it records a
                 // single print.
@@ -89,7 +89,7 @@ namespace CustomSharedLib.GrpcServices.V1
         /// </summary>
         public override async Task<DocumentPrintListResDtoMessage> GetAll(CommonGetAllReqDto r, Grpc.Core.ServerCallContext context)
         {
-            var res = new DocumentPrintListResDtoMessage { Status = 200 };
+            var res = new DocumentPrintListResDtoMessage { Status = StatusCodes.Status200OK };
             try
             {
                 var docCode = string.Empty;
@@ -102,7 +102,7 @@ namespace CustomSharedLib.GrpcServices.V1
                 // scoped to one document type.
                 if (string.IsNullOrEmpty(docCode))
                 {
-                    throw new ValidationException("docCode must be given in filters!", 400);
+                    throw new ValidationException("docCode must be given in filters!", StatusCodes.Status400BadRequest);
                 }
                 Guid? recordId = null;
                 CommonPropFilterItemDto? recordIdFilter;
@@ -164,7 +164,7 @@ namespace CustomSharedLib.GrpcServices.V1
         /// </summary>
         public override async Task<DocumentPrintPageResDtoMessage> GetPage(CommonGetPageReqDto r, Grpc.Core.ServerCallContext context)
         {
-            var res = new DocumentPrintPageResDtoMessage { Status = 200 };
+            var res = new DocumentPrintPageResDtoMessage { Status = StatusCodes.Status200OK };
             try
             {
                 var docCode = string.Empty;
@@ -175,7 +175,7 @@ namespace CustomSharedLib.GrpcServices.V1
                 }
                 if (string.IsNullOrEmpty(docCode))
                 {
-                    throw new ValidationException("docCode must be given in filters!", 400);
+                    throw new ValidationException("docCode must be given in filters!", StatusCodes.Status400BadRequest);
                 }
                 Guid? recordId = null;
                 CommonPropFilterItemDto? recordIdFilter;

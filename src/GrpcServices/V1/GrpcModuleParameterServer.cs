@@ -33,7 +33,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
     public override async Task<ModuleParameterListResDtoMessageV1> GetAllModuleParameters(GetAllModuleParametersRequestV1 r, ServerCallContext context)
     {
         // Status starts at 200 and stays there unless the catch block overwrites it.
-        var res = new ModuleParameterListResDtoMessageV1() { Status = 200 };
+        var res = new ModuleParameterListResDtoMessageV1() { Status = StatusCodes.Status200OK };
 
         try
         {
@@ -119,7 +119,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
     public override async Task<ModuleParameterResDtoMessageV1> GetById(CommonActionByIdReqDto r, ServerCallContext context)
     {
-        var res = new ModuleParameterResDtoMessageV1() { Status = 200 };
+        var res = new ModuleParameterResDtoMessageV1() { Status = StatusCodes.Status200OK };
 
         try
         {
@@ -185,7 +185,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
     public override async Task<ModuleParameterResDtoMessageV1> GetByParamIdModuleParameter(GetByParamIdModuleParameterRequestV1 r, ServerCallContext context)
     {
-        var res = new ModuleParameterResDtoMessageV1() { Status = 200 };
+        var res = new ModuleParameterResDtoMessageV1() { Status = StatusCodes.Status200OK };
 
         try
         {
@@ -249,7 +249,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
     public override async Task<CommonLookupResDtoMessage> LookupGetById(CommonActionByIdReqDto r, ServerCallContext context)
     {
-        var res = new CommonLookupResDtoMessage() { Status = 200 };
+        var res = new CommonLookupResDtoMessage() { Status = StatusCodes.Status200OK };
 
         try
         {
@@ -258,7 +258,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             // string goes on to the query. A bad format comes back as status 400.
             if (!Guid.TryParse(r.Id, out var id))
             {
-                throw new ValidationException($"Id is invalid format {r.Id}", 400);
+                throw new ValidationException($"Id is invalid format {r.Id}", StatusCodes.Status400BadRequest);
             }
 
             var query = new GetByIdModuleParameter(r.Id);
@@ -320,7 +320,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
     public override async Task<ModuleParameterResDtoMessageV1> SetValues(SetValueModuleParameterRequestV1 r, ServerCallContext context)
     {
-        var res = new ModuleParameterResDtoMessageV1() { Status = 200 };
+        var res = new ModuleParameterResDtoMessageV1() { Status = StatusCodes.Status200OK };
 
         try
         {
