@@ -242,7 +242,7 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
 
             // RecordId must parse as a Guid; otherwise the forced Value throws, and the catch
             // block reports that exception through the usual error path.
-            var fdd = await _documentLogQueries.getRecordLogs(
+            var logs = await _documentLogQueries.getRecordLogs(
                 request.DocCode,
                 request.RecordId.ToGuidOrNull()!.Value,
                 request.PageReq);
@@ -252,14 +252,13 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
             res.Data.Items.Clear();
             // Each log row is mapped on its own through Mapster into the response item type,
             // keeping the order the query returned.
-            fdd.Items.ForEach(item =>
+            logs.Items.ForEach(item =>
             {
-                var f = _mapper.Map<DocumentRecordLogResponse>(item);
-                res.Data.Items.Add(f);
+                res.Data.Items.Add(_mapper.Map<DocumentRecordLogResponse>(item));
             });
             // Page info is copied straight from the query result, so totals and paging match the
             // items above.
-            res.Data.PageInfo = fdd.PageInfo;
+            res.Data.PageInfo = logs.PageInfo;
         }
         catch (Exception ex)
         {

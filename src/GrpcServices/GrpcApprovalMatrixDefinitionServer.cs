@@ -211,8 +211,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
             res.Data = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixListRes();
             s.Items.ForEach(item =>
             {
-                App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes res_item = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(item);
-                res.Data.Items.Add(res_item);
+                res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(item));
             });
            
         }
@@ -253,8 +252,7 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
             res.Data.PageInfo = s.pageInfo;
             s.Items.ForEach(item =>
             {
-                App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes res_item = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(item);
-                res.Data.Items.Add(res_item);
+                res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(item));
             });
           
         }

@@ -240,13 +240,13 @@ public class GrpcDocumentCommentServer : App.Grpc.Protobuf.CustomSharedLib.v1.Do
         var res = new CommondEmptyResDtoMessage { Status = StatusCodes.Status200OK };
         try
         {
-            if (!Guid.TryParse(r.Id, out Guid param))
+            if (!Guid.TryParse(r.Id, out Guid id))
             {
                 // Unlike Add, this message echoes the rejected value back to the caller.
                 throw new ValidationException("Id is invalid format " + r.Id);
             }
 
-            var feature = new DeleteDocumentComment(param);
+            var feature = new DeleteDocumentComment(id);
             await _mediator.Send(feature);
 
         }

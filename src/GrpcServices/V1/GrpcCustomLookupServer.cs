@@ -41,13 +41,13 @@ namespace CustomSharedLib.GrpcServices.V1
                 {
                     grpcReq = r.GrpcReq
                 };
-                var cmd = await _mediator.Send(command);
+                var result = await _mediator.Send(command);
 
                 res.Data = new CommonLookupPageResDto();
                 // Items are copied as returned by the query, without mapping, because the query
                 // already produces the lookup item type.
-                res.Data.Items.AddRange(cmd.Items);
-                res.Data.PageInfo = cmd.PageInfo;
+                res.Data.Items.AddRange(result.Items);
+                res.Data.PageInfo = result.PageInfo;
             }
             catch (Exception ex)
             {

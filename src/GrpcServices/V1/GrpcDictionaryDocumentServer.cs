@@ -117,8 +117,7 @@ public class GrpcDictionaryDocumentServer
             {
                 // Text holds the document code rather than a display name, and the id is sent as a
                 // string because lookup ids are strings.
-                var _item = new Common.CommonLookupResDto { Id = item.Id.ToString(), Text = item.DocCode.ToString() ?? "" };
-                res.Data.Items.Add(_item);
+                res.Data.Items.Add(new Common.CommonLookupResDto { Id = item.Id.ToString(), Text = item.DocCode.ToString() ?? "" });
             });
         }
         catch (Exception ex)

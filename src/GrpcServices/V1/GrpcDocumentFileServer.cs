@@ -42,14 +42,14 @@ public class GrpcDocumentFileServer
         {
             // RecordId arrives as a string. Any value that will not parse as a Guid is rejected
             // with 400 before anything is sent to the mediator.
-            if (!Guid.TryParse(r.RecordId, out Guid RecordI))
+            if (!Guid.TryParse(r.RecordId, out Guid recordId))
             {
                 throw new ValidationException("RecordId is invalid format ", CommonConstants.StatusCode_400);
             }
 
             // The argument order must match the CreateDocumentFile constructor. Size and checksum
             // are passed through exactly as the client sent them.
-            var _qry = new CreateDocumentFile(r.DocCode, RecordI, r.FileName, r.FileUrl, r.FileType, r.FileSizeKB, r.Notes, r.MD5);
+            var _qry = new CreateDocumentFile(r.DocCode, recordId, r.FileName, r.FileUrl, r.FileType, r.FileSizeKB, r.Notes, r.MD5);
             var _qryRes = await _mediator.Send(_qry);
             res.Data = _mapper.Map<DocumentFileResponse>(_qryRes);
         }

@@ -54,9 +54,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             queryResult.Items.ForEach(item =>
             {
 
-                var x = _mapper.Map<ModuleParameterResponseV1>(item);
-
-                res.Data.Items.Add(x);
+                res.Data.Items.Add(_mapper.Map<ModuleParameterResponseV1>(item));
 
             });
 
@@ -132,8 +130,8 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             // read-only and the mapper cannot assign it.
             res.Data = _mapper.Map<ModuleParameterResponseV1>(queryResult);
             if (queryResult.CustomFields != null)
-                foreach (var r1 in queryResult.CustomFields)
-                    res.Data.CustomFields.Add(r1.Key, r1.Value);
+                foreach (var customField in queryResult.CustomFields)
+                    res.Data.CustomFields.Add(customField.Key, customField.Value);
 
         }
         catch (Exception ex)
@@ -196,8 +194,8 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
             res.Data = _mapper.Map<ModuleParameterResponseV1>(queryResult);
             if (queryResult.CustomFields != null)
-                foreach (var r1 in queryResult.CustomFields)
-                    res.Data.CustomFields.Add(r1.Key, r1.Value);
+                foreach (var customField in queryResult.CustomFields)
+                    res.Data.CustomFields.Add(customField.Key, customField.Value);
 
         }
         catch (Exception ex)
@@ -333,8 +331,8 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             {
                 res.Data = _mapper.Map<ModuleParameterResponseV1>(queryResult);
                 if (queryResult.CustomFields != null)
-                    foreach (var r1 in queryResult.CustomFields)
-                        res.Data.CustomFields.Add(r1.Key, r1.Value);
+                    foreach (var customField in queryResult.CustomFields)
+                        res.Data.CustomFields.Add(customField.Key, customField.Value);
             }
             else if (queryResult != null)
             {
