@@ -297,16 +297,16 @@ namespace CustomSharedLib.LookupConfigs
             // Entity types tagged with DocCodeAttribute are checked first, and only then those
             // with SharedDocCodeAttribute. The first type whose code matches exactly wins.
             var entityType = _context.Model.GetEntityTypes()
-                .Where(esq => esq.ClrType.GetCustomAttributes<DocCodeAttribute>().Any())
-                .Select(esr => new { ModelType = esr.ClrType, DocCode = esr.ClrType.GetCustomAttribute<DocCodeAttribute>().Name })
+                .Where(e => e.ClrType.GetCustomAttributes<DocCodeAttribute>().Any())
+                .Select(e => new { ModelType = e.ClrType, DocCode = e.ClrType.GetCustomAttribute<DocCodeAttribute>().Name })
                 .ToList()
                 .Where(f => f.DocCode == docCode).FirstOrDefault();
             if (entityType == null)
             {
                 //query share entities has not DocCodeAttribute
                 entityType = _context.Model.GetEntityTypes()
-                .Where(ess => ess.ClrType.GetCustomAttributes<SharedDocCodeAttribute>().Any())
-                .Select(est => new { ModelType = est.ClrType, DocCode = est.ClrType.GetCustomAttribute<SharedDocCodeAttribute>().Name })
+                .Where(e => e.ClrType.GetCustomAttributes<SharedDocCodeAttribute>().Any())
+                .Select(e => new { ModelType = e.ClrType, DocCode = e.ClrType.GetCustomAttribute<SharedDocCodeAttribute>().Name })
                 .ToList()
                 .Where(f => f.DocCode == docCode).FirstOrDefault();
             }
@@ -317,7 +317,7 @@ namespace CustomSharedLib.LookupConfigs
             Type? EntityModel = entityType.ModelType;
             //EntityModel model for queryable
 
-            Dictionary<string, IsLookupAttribute> properties2=new Dictionary<string, IsLookupAttribute>();
+            Dictionary<string, IsLookupAttribute> lookupProperties=new Dictionary<string, IsLookupAttribute>();
             List<string>? searchableProps = [];
             // الحصول على الخصائص
             var properties = EntityModel.GetProperties();
@@ -341,13 +341,13 @@ namespace CustomSharedLib.LookupConfigs
                 var isLookupAttr = prop.GetCustomAttribute<IsLookupAttribute>();
                 if (isLookupAttr != null)
                 {
-                    properties2.Add(prop.Name, isLookupAttr);
+                    lookupProperties.Add(prop.Name, isLookupAttr);
                 }
                 else if (prop.Name.ToLower().Equals("id"))
                 {
                     // An Id property without IsLookup is still projected, so every result row gets
                     // its Id filled.
-                    properties2.Add(prop.Name, new IsLookupAttribute(true));
+                    lookupProperties.Add(prop.Name, new IsLookupAttribute(true));
                 }
                 // Only columns of the model can be searched in the database, so a Searchable
                 // property that is not mapped (e.g. a computed one) is left out of the search.
@@ -359,7 +359,7 @@ namespace CustomSharedLib.LookupConfigs
 
             // Without any lookup or Id property there is nothing to project, so the request is
             // rejected.
-            if (!properties2.Any())
+            if (!lookupProperties.Any())
             {
                 throw new ValidationException("the entity has not any lookup property ");
             }
@@ -383,7 +383,7 @@ namespace CustomSharedLib.LookupConfigs
             var parameter = Expression.Parameter(EntityModel, "x");
 
             // إنشاء المعاملات لربط الخصائص
-            var bindings = properties2.Select(propertyName =>
+            var bindings = lookupProperties.Select(propertyName =>
                 Expression.Bind(EntityModel.GetProperty(propertyName.Key), Expression.Property(parameter, propertyName.Key))).ToArray();
 
             // بناء الـ Lambda Expression
@@ -418,16 +418,16 @@ namespace CustomSharedLib.LookupConfigs
             {
                 foreach (var item in result as IEnumerable<object>)
                 {
-                    var obj = new CommonLookupResDto();
-                    obj.Text = "";
-                    foreach (var kvp in properties2)
+                    var lookupItem = new CommonLookupResDto();
+                    lookupItem.Text = "";
+                    foreach (var kvp in lookupProperties)
                     {
                         var propVal = item.GetType().GetProperty(kvp.Key).GetValue(item);
                         if (propVal != null)
                         {
                             if (kvp.Key.ToLower().Equals("id"))
                             {
-                                obj.Id = propVal.ToString();
+                                lookupItem.Id = propVal.ToString();
                             }
                             else
                             {
@@ -437,14 +437,14 @@ namespace CustomSharedLib.LookupConfigs
                                     // '~' separator. The last '~' is stripped below. Example:
                                     // primary values "A01" and "Main Store" give "A01~Main
                                     // Store~", which ends as "A01~Main Store".
-                                    obj.Text = obj.Text + propVal + '~';
+                                    lookupItem.Text = lookupItem.Text + propVal + '~';
                                 }
                                 else
                                 {
                                     // Non-primary values go into Kv under FieldLookupText, or the
                                     // property name when that is null. Null values are skipped
                                     // entirely, so their keys are absent rather than empty.
-                                    obj.Kv.Add(kvp.Value.FieldLookupText ?? kvp.Key, propVal.ToString());
+                                    lookupItem.Kv.Add(kvp.Value.FieldLookupText ?? kvp.Key, propVal.ToString());
                                 }
 
                             }
@@ -453,11 +453,11 @@ namespace CustomSharedLib.LookupConfigs
                     }
                     // This only trims when at least one primary value was appended. With none,
                     // Text stays "".
-                    if (obj.Text.LastIndexOf("~") > -1)
+                    if (lookupItem.Text.LastIndexOf("~") > -1)
                     {
-                        obj.Text = obj.Text.Remove(obj.Text.LastIndexOf('~'), 1);
+                        lookupItem.Text = lookupItem.Text.Remove(lookupItem.Text.LastIndexOf('~'), 1);
                     }
-                    lookUpValues.Add(obj);
+                    lookUpValues.Add(lookupItem);
                 }
             }
             var finalres = lookUpValues.AsQueryable();
@@ -481,7 +481,7 @@ namespace CustomSharedLib.LookupConfigs
                     .Skip((pgIdx - 1) * pgSiz)
                     .Take(pgSiz).ToList();
                 // Decimal division keeps the fraction so Ceiling can round a partial last page up.
-                var totalPages = (decimal)count.Value / (decimal)pgSiz;
+                var totalPages = (decimal)count.Value / pgSiz;
                 return new GetPageCustomLookupResult(pagingData, new CommonPageInfoResDto
                 {
                     PageSize = pgSiz,

@@ -204,8 +204,8 @@ namespace CustomSharedLib.LookupConfigs
                     Expression.Bind(typeof(TSource).GetProperty(propertyName.Key), Expression.Property(parameter, propertyName.Key))
             ).ToArray();
 
-            var createText = Expression.New(typeof(TSource));
-            var selectExpression = Expression.Lambda<Func<TSource, object>>(Expression.MemberInit(createText, bindings), parameter);
+            var newEntity = Expression.New(typeof(TSource));
+            var selectExpression = Expression.Lambda<Func<TSource, object>>(Expression.MemberInit(newEntity, bindings), parameter);
 
             var query = FilterEntities<TSource, TId>(source, _logger, Ids, filters, filter, orders);
 
@@ -219,8 +219,8 @@ namespace CustomSharedLib.LookupConfigs
             {
                 foreach (var entity in filteredEntities)
                 {
-                    CommonLookupResDto rez = new CommonLookupResDto();
-                    rez.Text = "";
+                    CommonLookupResDto lookupItem = new CommonLookupResDto();
+                    lookupItem.Text = "";
 
                     foreach (var propertyName in dictLookUp)
                     {
@@ -232,7 +232,7 @@ namespace CustomSharedLib.LookupConfigs
                         {
                             if (propertyName.Key.ToLower().Equals("id"))
                             {
-                                rez.Id = propertyValue.ToString();
+                                lookupItem.Id = propertyValue.ToString();
                             }
                             else
                             {
@@ -241,18 +241,18 @@ namespace CustomSharedLib.LookupConfigs
                                     // Order follows GetProperties order. For example, Code "A1"
                                     // and Name "Bolt" give "A1~Bolt~", which is trimmed below to
                                     // "A1~Bolt".
-                                    rez.Text = rez.Text + propertyValue.ToString() + "~";
+                                    lookupItem.Text = lookupItem.Text + propertyValue.ToString() + "~";
                                 }
                                 else
                                 {
-                                    rez.Kv.Add(propertyName.Value.FieldLookupText != null ? propertyName.Value.FieldLookupText : propertyName.Key, propertyValue.ToString());
+                                    lookupItem.Kv.Add(propertyName.Value.FieldLookupText != null ? propertyName.Value.FieldLookupText : propertyName.Key, propertyValue.ToString());
                                 }
                             }
                         }
                     }
-                    if (rez.Text.LastIndexOf("~") > -1)
-                        rez.Text = rez.Text.Remove(rez.Text.LastIndexOf('~'), 1);
-                    items.Add(rez);
+                    if (lookupItem.Text.LastIndexOf("~") > -1)
+                        lookupItem.Text = lookupItem.Text.Remove(lookupItem.Text.LastIndexOf('~'), 1);
+                    items.Add(lookupItem);
                 }
             }
             // The list is already in memory, so further operators on this queryable run in memory,
