@@ -40,8 +40,7 @@ public class AlterModuleParameterHandler
         // 2. Update the entity
         targetEntity.CanChange = request.CanChange;
         // 3. Return result
-        var result = mapper.Map<ModuleParameterResult>(targetEntity);
         // Mapped after the update, so the result carries the new CanChange value.
-        return result;
+        return mapper.Map<ModuleParameterResult>(targetEntity);
     }
 }

@@ -171,7 +171,7 @@ public class SetValueModuleParameterHandler(IDbContext context, ILogger<SetValue
                 // changed properties as modified.
                 _context.Set<ModuleParameters>().Entry(exists).CurrentValues.SetValues(revision);                                             
                 
-                res = (revision as ModuleParameters)!;
+                res = revision;
 
             }
                 
