@@ -24,13 +24,12 @@ public class WarningIgnoreService : IWarningIgnoreService
         // Ids are joined in the given order: {"a","b"} gives "a,b", which will not match a record
         // stored as "b,a".
         var transactionIdString = string.Join(",", transactionId);
-        var result = new WarningIgnoreResult
+        return new WarningIgnoreResult
         {
             TransactionId = transactionIdString,
             ModelName = modelName,
             TheValue = validateValue
         };
-        return result;
     }
 
     /// <summary>

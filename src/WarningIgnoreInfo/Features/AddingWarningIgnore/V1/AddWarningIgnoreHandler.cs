@@ -36,7 +36,7 @@ public class AddWarningIgnoreHandler : ICommandHandler<AddWarningIgnore, bool>
             var res = _context.Set<WarningIgnores>().Where(f => f.Id == request.Id).FirstOrDefault();
             if (res != null)
             {
-                throw new ValidationException(message: $"Invalid Id", 400);
+                throw new ValidationException(message: $"Invalid Id", StatusCodes.Status400BadRequest);
             }
 
             // OtherDetails is not stored locally; CreatedAt in UTC decides which match
