@@ -41,8 +41,8 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
             // constructor. It takes ModelName first and Notes last, which differs from the order
             // used by Update.
             var iReq = new CustomSharedLib.ApprovalMatrixIntegration.Features.AddingApprovalMatrix.V1.AddApprovalMatrix(r.ModelName, r.ApprovalDefinitionId, r.Amount, r.Subject, r.Details, r.Url, r.Notes);
-            var s = await _mediator.Send(iReq);
-            res.Data = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(s);
+            var result = await _mediator.Send(iReq);
+            res.Data = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(result);
         }
         catch (Exception ex)
         {
@@ -96,8 +96,8 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
             // UpdateApprovalMatrix constructor, or values silently land in the wrong fields.
             // IsEnabled can be set only through this call.
             var iReq = new CustomSharedLib.ApprovalMatrixIntegration.Features.UpdatingApprovalMatrix.V1.UpdateApprovalMatrix(ID, r.ApprovalDefinitionId, r.Amount, r.Notes, r.Subject, r.Details, r.Url, r.IsEnabled);
-            var s = await _mediator.Send(iReq);
-            res.Data = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(s);
+            var result = await _mediator.Send(iReq);
+            res.Data = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(result);
         }
         catch (Exception ex)
         {
@@ -132,10 +132,10 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
             // delete handler.
             if (!Guid.TryParse(r.Id, out Guid ID)) { throw new BuildingBlocks.Exceptions.ValidationException("Id is invalid format ", StatusCodes.Status400BadRequest); }
             var iReq = new CustomSharedLib.ApprovalMatrixIntegration.Features.DeletingApprovalMatrix.V1.DeleteApprovalMatrix(ID);
-            var s = await _mediator.Send(iReq);
+            var result = await _mediator.Send(iReq);
             // The handler's result is mapped into Data, so a successful delete returns the record
             // in the same shape as GetById.
-            res.Data = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(s);
+            res.Data = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(result);
         }
         catch (Exception ex)
         {
@@ -170,8 +170,8 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
             // whatever the handler returns for an unknown record.
             if (!Guid.TryParse(r.Id, out Guid ID)) { throw new BuildingBlocks.Exceptions.ValidationException("Id is invalid format ", StatusCodes.Status400BadRequest); }
             var iReq = new CustomSharedLib.ApprovalMatrixIntegration.Features.GettingByIdApprovalMatrix.V1.GetByIdApprovalMatrix(ID);
-            var s = await _mediator.Send(iReq);
-            res.Data = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(s);
+            var result = await _mediator.Send(iReq);
+            res.Data = _mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(result);
         }
         catch (Exception ex)
         {
@@ -204,12 +204,12 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
         {
             // The whole gRPC request is passed on as grpcReq, and the handler reads any filter
             // values from it. This method does not inspect the request.
-            var s = await _mediator.Send(new CustomSharedLib.ApprovalMatrixIntegration.Features.GettingAllApprovalMatrix.V1.GetAllApprovalMatrix()
+            var result = await _mediator.Send(new CustomSharedLib.ApprovalMatrixIntegration.Features.GettingAllApprovalMatrix.V1.GetAllApprovalMatrix()
             { grpcReq = r });
             // Data is created before the loop, so an empty result returns an empty Items list
             // rather than no Data.
             res.Data = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixListRes();
-            s.Items.ForEach(item =>
+            result.Items.ForEach(item =>
             {
                 res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(item));
             });
@@ -244,13 +244,13 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
         res.Status = StatusCodes.Status200OK;
         try
         {
-            var s = await _mediator.Send(new CustomSharedLib.ApprovalMatrixIntegration.Features.GettingPageApprovalMatrix.V1.GetPageApprovalMatrix()
+            var result = await _mediator.Send(new CustomSharedLib.ApprovalMatrixIntegration.Features.GettingPageApprovalMatrix.V1.GetPageApprovalMatrix()
             { grpcReq = r });
             res.Data = new App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixPageRes();
             // The paging info from the handler is copied as is. Items holds only the records of
             // the requested page.
-            res.Data.PageInfo = s.pageInfo;
-            s.Items.ForEach(item =>
+            res.Data.PageInfo = result.pageInfo;
+            result.Items.ForEach(item =>
             {
                 res.Data.Items.Add(_mapper.Map<App.Grpc.Protobuf.CustomSharedLib.v1.DTO.ApprovalMatrixRes>(item));
             });
@@ -286,12 +286,12 @@ public class GrpcApprovalMatrixDefinitionServer : ApprovalMatrixDefinitionV1.App
         res.Status = StatusCodes.Status200OK;
         try
         {
-            var s = await _mediator.Send(new CustomSharedLib.ApprovalMatrixIntegration.Features.GettingAllApprovalMatrix.V1.GetAllApprovalMatrix()
+            var result = await _mediator.Send(new CustomSharedLib.ApprovalMatrixIntegration.Features.GettingAllApprovalMatrix.V1.GetAllApprovalMatrix()
             { grpcReq = r });
             res.Data = new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupListResDto();
             // Id is sent as its string form and ModelName is used as the display text. Any change
             // to the record's identity or name fields affects every lookup consumer.
-            res.Data.Items.AddRange(s.Items.Select(item => new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupResDto
+            res.Data.Items.AddRange(result.Items.Select(item => new App.Grpc.Protobuf.Common.v1.DTO.CommonLookupResDto
             {
                 Id = item.Id.ToString(),
                 Text = item.ModelName.ToString() ?? ""
