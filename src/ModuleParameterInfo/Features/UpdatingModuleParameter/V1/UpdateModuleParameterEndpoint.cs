@@ -41,8 +41,8 @@ public class UpdateModuleParameterEndpoint : ServiceControllerBase
         }
 
         // Not-found and locked errors from the handler surface from this call.
-        var presult = await Mediator.Send(request, cancellationToken);
+        var result = await Mediator.Send(request, cancellationToken);
 
-        return Results.Json(presult);
+        return Results.Json(result);
     }
 }
