@@ -186,13 +186,13 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
     {
         filters.TryGetValue("docCode", out var docCode);
         if (string.IsNullOrEmpty(docCode?.Value))
-            throw new ValidationException("docCode must be given in filters!", 400);
+            throw new ValidationException("docCode must be given in filters!", StatusCodes.Status400BadRequest);
         filters.TryGetValue("recordId", out var recordId);
         return new GetPageDocumentLogs(docCode.Value, recordId?.Value.ToGuidOrNull(), search) { grpcReq = grpcReq };
     }
 
     private static Guid ParseId(string id) =>
-        Guid.TryParse(id, out var guid) ? guid : throw new ValidationException("Id is invalid format " + id, 400);
+        Guid.TryParse(id, out var guid) ? guid : throw new ValidationException("Id is invalid format " + id, StatusCodes.Status400BadRequest);
 
     /// <summary>
     /// Text is the log description, or the log type when there is none.
@@ -242,7 +242,7 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
 
             // RecordId must parse as a Guid; otherwise the forced Value throws, and the catch
             // block reports that exception through the usual error path.
-            var fdd = await _documentLogQueries.getRecordLogs(
+            var logs = await _documentLogQueries.getRecordLogs(
                 request.DocCode,
                 request.RecordId.ToGuidOrNull()!.Value,
                 request.PageReq);
@@ -252,14 +252,13 @@ public class DocumentLogsServer : DocumentLogs.DocumentLogsBase
             res.Data.Items.Clear();
             // Each log row is mapped on its own through Mapster into the response item type,
             // keeping the order the query returned.
-            fdd.Items.ForEach(item =>
+            logs.Items.ForEach(item =>
             {
-                var f = _mapper.Map<DocumentRecordLogResponse>(item);
-                res.Data.Items.Add(f);
+                res.Data.Items.Add(_mapper.Map<DocumentRecordLogResponse>(item));
             });
             // Page info is copied straight from the query result, so totals and paging match the
             // items above.
-            res.Data.PageInfo = fdd.PageInfo;
+            res.Data.PageInfo = logs.PageInfo;
         }
         catch (Exception ex)
         {

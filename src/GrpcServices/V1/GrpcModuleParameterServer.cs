@@ -33,7 +33,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
     public override async Task<ModuleParameterListResDtoMessageV1> GetAllModuleParameters(GetAllModuleParametersRequestV1 r, ServerCallContext context)
     {
         // Status starts at 200 and stays there unless the catch block overwrites it.
-        var res = new ModuleParameterListResDtoMessageV1() { Status = 200 };
+        var res = new ModuleParameterListResDtoMessageV1() { Status = StatusCodes.Status200OK };
 
         try
         {
@@ -54,9 +54,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             queryResult.Items.ForEach(item =>
             {
 
-                var x = _mapper.Map<ModuleParameterResponseV1>(item);
-
-                res.Data.Items.Add(x);
+                res.Data.Items.Add(_mapper.Map<ModuleParameterResponseV1>(item));
 
             });
 
@@ -119,7 +117,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
     public override async Task<ModuleParameterResDtoMessageV1> GetById(CommonActionByIdReqDto r, ServerCallContext context)
     {
-        var res = new ModuleParameterResDtoMessageV1() { Status = 200 };
+        var res = new ModuleParameterResDtoMessageV1() { Status = StatusCodes.Status200OK };
 
         try
         {
@@ -132,8 +130,8 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             // read-only and the mapper cannot assign it.
             res.Data = _mapper.Map<ModuleParameterResponseV1>(queryResult);
             if (queryResult.CustomFields != null)
-                foreach (var r1 in queryResult.CustomFields)
-                    res.Data.CustomFields.Add(r1.Key, r1.Value);
+                foreach (var customField in queryResult.CustomFields)
+                    res.Data.CustomFields.Add(customField.Key, customField.Value);
 
         }
         catch (Exception ex)
@@ -185,7 +183,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
     public override async Task<ModuleParameterResDtoMessageV1> GetByParamIdModuleParameter(GetByParamIdModuleParameterRequestV1 r, ServerCallContext context)
     {
-        var res = new ModuleParameterResDtoMessageV1() { Status = 200 };
+        var res = new ModuleParameterResDtoMessageV1() { Status = StatusCodes.Status200OK };
 
         try
         {
@@ -196,8 +194,8 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
             res.Data = _mapper.Map<ModuleParameterResponseV1>(queryResult);
             if (queryResult.CustomFields != null)
-                foreach (var r1 in queryResult.CustomFields)
-                    res.Data.CustomFields.Add(r1.Key, r1.Value);
+                foreach (var customField in queryResult.CustomFields)
+                    res.Data.CustomFields.Add(customField.Key, customField.Value);
 
         }
         catch (Exception ex)
@@ -249,7 +247,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
     public override async Task<CommonLookupResDtoMessage> LookupGetById(CommonActionByIdReqDto r, ServerCallContext context)
     {
-        var res = new CommonLookupResDtoMessage() { Status = 200 };
+        var res = new CommonLookupResDtoMessage() { Status = StatusCodes.Status200OK };
 
         try
         {
@@ -258,7 +256,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             // string goes on to the query. A bad format comes back as status 400.
             if (!Guid.TryParse(r.Id, out var id))
             {
-                throw new ValidationException($"Id is invalid format {r.Id}", 400);
+                throw new ValidationException($"Id is invalid format {r.Id}", StatusCodes.Status400BadRequest);
             }
 
             var query = new GetByIdModuleParameter(r.Id);
@@ -320,7 +318,7 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
 
     public override async Task<ModuleParameterResDtoMessageV1> SetValues(SetValueModuleParameterRequestV1 r, ServerCallContext context)
     {
-        var res = new ModuleParameterResDtoMessageV1() { Status = 200 };
+        var res = new ModuleParameterResDtoMessageV1() { Status = StatusCodes.Status200OK };
 
         try
         {
@@ -333,8 +331,8 @@ public class GrpcModuleParameterServer(ILogger<GrpcModuleParameterServer> logger
             {
                 res.Data = _mapper.Map<ModuleParameterResponseV1>(queryResult);
                 if (queryResult.CustomFields != null)
-                    foreach (var r1 in queryResult.CustomFields)
-                        res.Data.CustomFields.Add(r1.Key, r1.Value);
+                    foreach (var customField in queryResult.CustomFields)
+                        res.Data.CustomFields.Add(customField.Key, customField.Value);
             }
             else if (queryResult != null)
             {
