@@ -169,10 +169,10 @@ namespace CustomSharedLib.CommonOrder
         {
 
             TEntity? exist = await _context.Set<TEntity>().FirstOrDefaultAsync(x => x.Id == Id);
-            if (exist is null) throw new NotFoundException($"Record is not found", 404);
+            if (exist is null) throw new NotFoundException($"Record is not found", StatusCodes.Status404NotFound);
             // Only records whose IsConfirmed is not true can be deleted; a null value counts as a
             // draft. The removal is saved only by SaveChangesAsync.
-            if (exist.IsConfirmed==true) throw new ValidationException("Only draft records can be deleted", 400);
+            if (exist.IsConfirmed==true) throw new ValidationException("Only draft records can be deleted", StatusCodes.Status400BadRequest);
 
             _context.Set<TEntity>().Remove(exist);
         }
@@ -181,10 +181,10 @@ namespace CustomSharedLib.CommonOrder
         public async Task<CommonOrderResult<TEntity>> GetByIdOrder<TEntity>(Guid Id ,bool GetHistory =false)
          where TEntity : OrderWithAmountHeaderBase
         {
-            if(Id==Guid.Empty) throw new ValidationException("Id is required !", 400);
+            if(Id==Guid.Empty) throw new ValidationException("Id is required !", StatusCodes.Status400BadRequest);
 
             var entity = await _context.Set<TEntity>().FirstOrDefaultAsync( f => f.Id == Id);
-            if (entity==null) throw new ValidationException( "Invalid Record Id !", 400);
+            if (entity==null) throw new ValidationException( "Invalid Record Id !", StatusCodes.Status400BadRequest);
             var res = _mapper.Map<CommonOrderResult<TEntity>>(entity);
             var cti = res.Items.Count;
             return res;
@@ -284,7 +284,7 @@ namespace CustomSharedLib.CommonOrder
           where TItem : OrderLineWithAmountBase
         {
 
-            if( OrderId==Guid.Empty) throw new ValidationException("orderId is required to get its items !", 400);
+            if( OrderId==Guid.Empty) throw new ValidationException("orderId is required to get its items !", StatusCodes.Status400BadRequest);
 
             var entityItems = await _context.Set<TItem>().Where(x => x.OrderId == OrderId).ToListAsync();
 
@@ -309,7 +309,7 @@ namespace CustomSharedLib.CommonOrder
             where TEntity : OrderWithAmountHeaderBase
         {
             var exist = await _context.Set<TEntity>().FirstOrDefaultAsync(f => f.Id == Id);
-            if (exist is null) throw new ValidationException("Record is not found", 400);
+            if (exist is null) throw new ValidationException("Record is not found", StatusCodes.Status400BadRequest);
             exist.Prints = (exist.Prints ?? 0) + 1;
             await _context.SaveChangesAsync();
             return _mapper.Map<CommonOrderResult<TEntity>>(exist);

@@ -47,7 +47,7 @@ public record FileValidationService : IFileValidationService
             // This check runs before anything is added, so an unknown target code leaves the
             // context untouched.
             if (targetDoc == null)
-                throw new ValidationException($"Invalid Document ({TargetDocCode})", 400, null);
+                throw new ValidationException($"Invalid Document ({TargetDocCode})", StatusCodes.Status400BadRequest, null);
             foreach (var m in sourceFiles)
                 await _context.Set<DocumentsFiles>().AddAsync(new DocumentsFiles
                 {
@@ -92,9 +92,9 @@ public record FileValidationService : IFileValidationService
         // a reason.
         var rcrd = await _context.Set<TSource>().FirstOrDefaultAsync(f => f.Id == SourceRecordId);
         if (rcrd == null)
-            throw new ValidationException("Invalid Source record", 400, null);
+            throw new ValidationException("Invalid Source record", StatusCodes.Status400BadRequest, null);
         if (!rcrd.IsReleased.GetValueOrDefault())
-            throw new ValidationException("Source record is not released", 400, null);
+            throw new ValidationException("Source record is not released", StatusCodes.Status400BadRequest, null);
 
         // Document codes come from DocCodeAttribute on each entity type, so callers of this
         // overload pass only record ids.

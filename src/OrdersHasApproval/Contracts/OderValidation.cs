@@ -203,7 +203,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     {
                         if (order.WarehouseId == null)
                         {
-                            throw new ValidationException("Warehouse is required", 400);
+                            throw new ValidationException("Warehouse is required", StatusCodes.Status400BadRequest);
                         }
                         item.CommonReq.WarehouseId = order.WarehouseId;
                     }
@@ -231,7 +231,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                         // lines, SaveItems raises the not-found error instead.
                         if (!entries.Where(f => f.Id == item.CommonReq.Id).Any())
                         {
-                            throw new ValidationException($"Item Not Found ({item.CommonReq.Id})", 400);
+                            throw new ValidationException($"Item Not Found ({item.CommonReq.Id})", StatusCodes.Status400BadRequest);
                         }
                     }
                 }
@@ -332,7 +332,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                         TItem data = await _context.Set<TItem>().Where(f => (f.Id == r.CommonReq.Id && f.OrderId == r.CommonReq.orderId)).FirstOrDefaultAsync();
                         if (data == null)
                         {
-                            throw new NotFoundException("Item RECORD NOT FOUND " + r.CommonReq.Id, 404);
+                            throw new NotFoundException("Item RECORD NOT FOUND " + r.CommonReq.Id, StatusCodes.Status404NotFound);
                         }
                         // Fields the request leaves null keep their stored values. Location and
                         // target fields are different: they fall back to the order header, not to
@@ -362,7 +362,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     // price or amount is worked out.
                     if (!ordrTypeDetails.AllowZeroQty && (entry.Qty) == 0)
                     {
-                        throw new ValidationException($"Invalid quantity ({entry.Qty})", 400);
+                        throw new ValidationException($"Invalid quantity ({entry.Qty})", StatusCodes.Status400BadRequest);
                     }
                     if (r.AmountDetials != null && ordrTypeDetails.HasAmount)
                     {
@@ -424,11 +424,11 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     }
                     if (entry.UnitFactor <= 0)
                     {
-                        throw new ValidationException($"Invalid unit factor ({entry.UnitFactor})", 400);
+                        throw new ValidationException($"Invalid unit factor ({entry.UnitFactor})", StatusCodes.Status400BadRequest);
                     }
                     if (ordrTypeDetails.ItemPriceRequired && entry.Price <= 0)
                     {
-                        throw new ValidationException($"Item Price is required", 400);
+                        throw new ValidationException($"Item Price is required", StatusCodes.Status400BadRequest);
                     }
                     // The entry is added by reference, so the changes made below still show in the
                     // returned list.
@@ -442,7 +442,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     }
                     if (ordrTypeDetails.HasAmount && entry.PriceUnitFactor <= 0)
                     {
-                        throw new ValidationException($"Invalid price unit factor ({entry.PriceUnitFactor})", 400);
+                        throw new ValidationException($"Invalid price unit factor ({entry.PriceUnitFactor})", StatusCodes.Status400BadRequest);
                     }
                     if (ordrTypeDetails.SchedualDateIsRequired)
                     {
@@ -452,7 +452,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
 
                         if (entry.SchedualDate == null)
                         {
-                            throw new ValidationException("Schedual date is required", 400);
+                            throw new ValidationException("Schedual date is required", StatusCodes.Status400BadRequest);
                         }
                     }
                     if (!ordrTypeDetails.AllowNegativeQty)
@@ -462,7 +462,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                         // passes this check and is governed by AllowZeroQty.
                         if ((entry.Qty) < 0 && order.IsReturnOrder != true || (entry.Qty) > 0 && order.IsReturnOrder == true)
                         {
-                            throw new ValidationException($"Invalid quantity ({entry.Qty})", 400);
+                            throw new ValidationException($"Invalid quantity ({entry.Qty})", StatusCodes.Status400BadRequest);
                         }
                     }
                     await setDynamicFieldsV2<TItem>(entry, IsNew, r.SpecificFields ?? r.CommonReq.SpecificFields); //should be set before validation
@@ -478,7 +478,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                         TItem entity = await _context.Set<TItem>().Where(f => f.Id == entry.Id).FirstOrDefaultAsync();
                         if (entity == null)
                         {
-                            throw new NotFoundException("Item RECORD NOT FOUND " + r.CommonReq.Id, 404);
+                            throw new NotFoundException("Item RECORD NOT FOUND " + r.CommonReq.Id, StatusCodes.Status404NotFound);
                         }
                         // The `with` copy above is a new, untracked instance. Its values are
                         // copied onto the instance the context tracks, so the edit is written when
@@ -514,19 +514,19 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             {
                 if (item.Qty <= 0)
                 {
-                    throw new ValidationException($"The quantity  must be greate than zero ({item.Qty})", 400);
+                    throw new ValidationException($"The quantity  must be greate than zero ({item.Qty})", StatusCodes.Status400BadRequest);
                 }
             }
             if (sign < 0)
             {
                 if (item.Qty >= 0)
                 {
-                    throw new ValidationException($"quantity must be negative value ({item.Qty})", 400);
+                    throw new ValidationException($"quantity must be negative value ({item.Qty})", StatusCodes.Status400BadRequest);
                 }
             }
             if (item.VatPercent < 0 || item.VatPercent > 1)
             {
-                throw new ValidationException("The Vat value must be between (0 and 1)", 400);
+                throw new ValidationException("The Vat value must be between (0 and 1)", StatusCodes.Status400BadRequest);
             }
             if (order.IsInclusiveTax == true)
             {
@@ -536,7 +536,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             }
             if (item.Price <= 0 || amount < 0)
             {
-                throw new ValidationException($"The price  must be greate than zero ({item.Price})", 400);
+                throw new ValidationException($"The price  must be greate than zero ({item.Price})", StatusCodes.Status400BadRequest);
             }
             discountedAmount = amount * (decimal)item.Qty;
             // A line-level discount applies only when the discount is not set at order level. It
@@ -548,7 +548,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                 {
                     if (item.DiscountPercent < 0 || item.DiscountPercent > 1)
                     {
-                        throw new ValidationException("The Discount value must be between (0 and 1)", 400);
+                        throw new ValidationException("The Discount value must be between (0 and 1)", StatusCodes.Status400BadRequest);
                     }
                     discount = discountedAmount * (decimal?)item.DiscountPercent;
                     SourceDiscountofAmount = item.DiscountPercent;
@@ -562,20 +562,20 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             }
             if (Math.Abs(discount ?? 0) > Math.Abs(discountedAmount))
             {
-                throw new ValidationException("The Discount must be lower than Amount ", 400);
+                throw new ValidationException("The Discount must be lower than Amount ", StatusCodes.Status400BadRequest);
             }
             if (sign > 0)
             {
                 if (discountedAmount <= 0)
                 {
-                    throw new ValidationException($"amount must be greater than zero ({discountedAmount})", 400);
+                    throw new ValidationException($"amount must be greater than zero ({discountedAmount})", StatusCodes.Status400BadRequest);
                 }
             }
             if (sign < 0)
             {
                 if (discountedAmount >= 0)
                 {
-                    throw new ValidationException($"amount must be negative value ({discountedAmount})", 400);
+                    throw new ValidationException($"amount must be negative value ({discountedAmount})", StatusCodes.Status400BadRequest);
                 }
             }
             // Tax is worked out on the discounted amount. For example, price 115 inclusive, VAT
@@ -631,7 +631,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
 
             }
             if (TotalDiscounts > tempSubTotal)
-                throw new ValidationException("The Discount must be lower than Amount ", 400);
+                throw new ValidationException("The Discount must be lower than Amount ", StatusCodes.Status400BadRequest);
             // The total is the subtotal less the discount plus the tax. For example, 200 − 20 + 27
             // = 207.
             tempTotalAmount = tempSubTotal - (TotalDiscounts ?? 0);
@@ -677,7 +677,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
 
                 if (orderDto.CommonReq == null)
                 {
-                    throw new NotFoundException($"Invalid common req param", 404);
+                    throw new NotFoundException($"Invalid common req param", StatusCodes.Status404NotFound);
                 }
 
                 entry = _mapper.Map<TOrder>(orderDto.CommonReq);
@@ -689,7 +689,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     // number is checked across all series instead.
                     if (await _context.Set<TOrder>().Where(f => f.Series == series && f.OrderNo == orderDto.CommonReq.OrderNo).AnyAsync())
                     {
-                        throw new ValidationException($"OrderNo is({series}{orderDto.CommonReq.OrderNo}) exists", 400);
+                        throw new ValidationException($"OrderNo is({series}{orderDto.CommonReq.OrderNo}) exists", StatusCodes.Status400BadRequest);
                     }
                 }
                 else
@@ -708,7 +708,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                 // dated tomorrow fails.
                 if (entry.OrderDate.Date > DateTime.UtcNow.Date)
                 {
-                    throw new ValidationException("You cannot add an order with a future date.", 400);
+                    throw new ValidationException("You cannot add an order with a future date.", StatusCodes.Status400BadRequest);
                 }
 
             }
@@ -717,22 +717,22 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                 var r = await _context.Set<TOrder>().Where(f => f.Id == orderDto.CommonReq.Id).FirstOrDefaultAsync();
                 if (r == null)
                 {
-                    throw new NotFoundException("Record is not found ", 404);
+                    throw new NotFoundException("Record is not found ", StatusCodes.Status404NotFound);
 
                 }
                 // Released, approved and pending-approval orders are read-only here. These checks
                 // come before any merge, so nothing is changed for them.
                 if (r.IsReleased == true)
                 {
-                    throw new ValidationException("This record is released", 400);
+                    throw new ValidationException("This record is released", StatusCodes.Status400BadRequest);
                 }
                 if (r.IsApproved == true)
                 {
-                    throw new ValidationException("This record is approved ", 400);
+                    throw new ValidationException("This record is approved ", StatusCodes.Status400BadRequest);
                 }
                 if (r.SentToApprove == true)
                 {
-                    throw new ValidationException("This record is under approving ", 400);
+                    throw new ValidationException("This record is under approving ", StatusCodes.Status400BadRequest);
                 }
                 // `with` makes a new, untracked copy of the stored order; r stays as loaded in the
                 // context. Every field falls back to the stored value when the request sends null,
@@ -770,7 +770,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                 {
                     if (entry.OrderDate.Date > DateTime.UtcNow.Date)
                     {
-                        throw new ValidationException("You cannot add an order with a future date.", 400);
+                        throw new ValidationException("You cannot add an order with a future date.", StatusCodes.Status400BadRequest);
                     }
                 }
             }
@@ -797,11 +797,11 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     // Without them, the stored values pass unchecked.
                     if (entry.ExchangeRate <= 0)
                     {
-                        throw new ValidationException($"Invalid currency exchange rate ({entry.ExchangeRate})", 400);
+                        throw new ValidationException($"Invalid currency exchange rate ({entry.ExchangeRate})", StatusCodes.Status400BadRequest);
                     }
                     if (string.IsNullOrEmpty(entry.CurrencyId))
                     {
-                        throw new ValidationException($"Currency is required", 400);
+                        throw new ValidationException($"Currency is required", StatusCodes.Status400BadRequest);
                     }
                     //discount
                     if (ordrTypeDetails.HasDiscount)
@@ -885,7 +885,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                         {
                             if (startRecursionDate > RecursionDetails.EndRecurring)
                             {
-                                throw new ValidationException("Invalid endRecurring Date", 400);
+                                throw new ValidationException("Invalid endRecurring Date", StatusCodes.Status400BadRequest);
                             }
                         }
                         entry.StartRecurring = startRecursionDate;
@@ -925,11 +925,11 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                             var referenced = await _context.Set<TOrder>().Where(f => f.Id == entry.ReturnReferenceId.Value).FirstOrDefaultAsync();
                             if (referenced == null)
                             {
-                                throw new ValidationException($"Invalid return reference order", 400);
+                                throw new ValidationException($"Invalid return reference order", StatusCodes.Status400BadRequest);
                             }
                             if (referenced.IsReturnOrder == true)
                             {
-                                throw new ValidationException($"return reference order is return order", 400);
+                                throw new ValidationException($"return reference order is return order", StatusCodes.Status400BadRequest);
                             }
                             entry.ReturnReference = referenced.FullNo;
                             entry.ReturnReferenceId = referenced.Id;
@@ -945,7 +945,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                     // silently dropped.
                     if (ReturnDetails.IsReturnOrder == true)
                     {
-                        throw new ValidationException("this type of order does not support returning ", 400);
+                        throw new ValidationException("this type of order does not support returning ", StatusCodes.Status400BadRequest);
                     }
                 }
                 entry.ReturnReason = null;
@@ -959,14 +959,14 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
             {
                 if (entry.TargetWarehouseId == null)
                 {
-                    throw new ValidationException($"Target warehouse is required", 400);
+                    throw new ValidationException($"Target warehouse is required", StatusCodes.Status400BadRequest);
                 }
             }
             if (ordrTypeDetails.TermsRequired)
             {
                 if (string.IsNullOrEmpty(entry.DeliveryTermsId) || string.IsNullOrEmpty(entry.PaymentTermsId))
                 {
-                    throw new ValidationException("PaymentTerms and deliveryTerms are required ", 400);
+                    throw new ValidationException("PaymentTerms and deliveryTerms are required ", StatusCodes.Status400BadRequest);
                 }
                 // Negative payment term days are clamped to 0.
                 if (entry.PaymentTermNumberOfDays < 0)
@@ -1060,7 +1060,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                             {
                                 if (fieldValue == null || string.IsNullOrEmpty(fieldValue.ToString()))
                                 {
-                                    throw new ValidationException($"Field ({field.Item1.Name}) is required", 400);
+                                    throw new ValidationException($"Field ({field.Item1.Name}) is required", StatusCodes.Status400BadRequest);
                                 }
                             }
                         }
@@ -1071,7 +1071,7 @@ namespace CustomSharedLib.OrdersHasApproval.Contracts
                                 var res = await _customEntityLookup.GetCustomLookupByDocCode(field.Item2.SourceDocCode, _logger, new List<string> { fieldValue.ToString() });
                                 if (res == null || !res.Items.Where(f => f.Id.Equals(fieldValue.ToString(), StringComparison.InvariantCultureIgnoreCase)).Any())
                                 {
-                                    throw new ValidationException($"Field ({field.Item1.Name}) is invalid value", 400);
+                                    throw new ValidationException($"Field ({field.Item1.Name}) is invalid value", StatusCodes.Status400BadRequest);
                                 }
                             }
                         }

@@ -81,7 +81,7 @@ public class AddApprovalMatrixHandler : ICommandHandler<AddApprovalMatrix, Appro
             // "ModelName" so the client can show it against that field.
             default:
                 var message = $"Not Found ModelName({request.ModelName}) !";
-                var exception = new ValidationException(message, 400);
+                var exception = new ValidationException(message, StatusCodes.Status400BadRequest);
                 exception.Errors = new Dictionary<string, string[]>
                 {
                     { "ModelName", new[] { message } }
@@ -91,13 +91,13 @@ public class AddApprovalMatrixHandler : ICommandHandler<AddApprovalMatrix, Appro
 
         // Zero is accepted, and only negative amounts are rejected.
         if (request.Amount < 0)
-            throw new ValidationException($"Invalid Amount ({request.Amount})", 400);
+            throw new ValidationException($"Invalid Amount ({request.Amount})", StatusCodes.Status400BadRequest);
 
         // An explicit Url wins over the default. When the Url is null or empty, the URL comes from
         // the static model map, and a model missing from that map is a 404.
         string url = request.Url ?? "";
         if (string.IsNullOrEmpty(request.Url) && !ApprovalMatrixHelper._ModelUrl.TryGetValue(enumModel.ToString(), out url))
-            throw new NotFoundException($"The model '{enumModel}' is not defined", 404);
+            throw new NotFoundException($"The model '{enumModel}' is not defined", StatusCodes.Status404NotFound);
 
         // The duplicate check compares ApprovalDefinitionId as well, so one model may be
         // registered once per approval definition.
@@ -105,7 +105,7 @@ public class AddApprovalMatrixHandler : ICommandHandler<AddApprovalMatrix, Appro
             .Where(x => x.DocCode == docCode && x.ModelName == request.ModelName && x.ApprovalDefinitionId == request.ApprovalDefinitionId)
             .AnyAsync();
         if (exists)
-            throw new ValidationException($"The model '{enumModel}' already exists with the same approval definition", 400);
+            throw new ValidationException($"The model '{enumModel}' already exists with the same approval definition", StatusCodes.Status400BadRequest);
 
         // The module is always PurchaseModule, whatever the model's area. Null Notes are stored as
         // an empty string.

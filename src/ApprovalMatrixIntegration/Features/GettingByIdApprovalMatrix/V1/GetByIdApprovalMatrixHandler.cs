@@ -22,7 +22,7 @@ public class GetByIdApprovalMatrixHandler(
         // A missing record raises NotFoundException with 404 instead of returning null.
         if (result == default)
         {
-            throw new NotFoundException("RECORD NOT FOUND " + request.Id, 404);
+            throw new NotFoundException("RECORD NOT FOUND " + request.Id, StatusCodes.Status404NotFound);
         }
 
         return mapper.Map<ApprovalMatrixResult>(result);

@@ -48,7 +48,7 @@ public class UpdateApprovalMatrixHandler(IDbContext context, ILogger<UpdateAppro
         // is omitted.
         if (newApprovalMatrix.Amount < 0)
         {
-           throw new ValidationException($"Invalid Amount ({newApprovalMatrix.Amount})", 400);
+           throw new ValidationException($"Invalid Amount ({newApprovalMatrix.Amount})", StatusCodes.Status400BadRequest);
         }
 
         // set domain events and return result

@@ -31,7 +31,7 @@ public class CreateDocumentCommentHandler
         int sourceDocId = 0;
         if (docResult == null)
         {
-            throw new ValidationException("This docCode is invalid", 400);
+            throw new ValidationException("This docCode is invalid", StatusCodes.Status400BadRequest);
         }
         else
         {

@@ -23,7 +23,7 @@ public class DeleteDocumentCommentHandler
         // NotFoundException.
         var resEntity = await _context.Set<DocumentsComments>().FindAsync(new object[] { request.Id }, cancellationToken);
         if (resEntity == null)
-            throw new NotFoundException("RECORD NOT FOUND " + request.Id, 404);
+            throw new NotFoundException("RECORD NOT FOUND " + request.Id, StatusCodes.Status404NotFound);
         // Remove marks the entity for deletion in the change tracker.
         _context.Set<DocumentsComments>().Remove(resEntity);
         // The event and the returned result are both mapped from the entity's values as they were

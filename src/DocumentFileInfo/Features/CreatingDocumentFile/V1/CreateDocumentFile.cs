@@ -83,7 +83,7 @@ public class CreateDocumentFileHandler : ICommandHandler<CreateDocumentFile, Doc
         int sourceDocId = 0;
         if (doc == null)
         {
-            throw new ValidationException("This docCode is invalid", 400);
+            throw new ValidationException("This docCode is invalid", StatusCodes.Status400BadRequest);
         }
 
         sourceDocId = doc.Id;
@@ -98,7 +98,7 @@ public class CreateDocumentFileHandler : ICommandHandler<CreateDocumentFile, Doc
                 .FirstOrDefault();
             if (duplicate != null)
             {
-                throw new ValidationException("Duplicated file with the same record", 400);
+                throw new ValidationException("Duplicated file with the same record", StatusCodes.Status400BadRequest);
             }
         }
 

@@ -43,7 +43,7 @@ public class GetPageDocumentLogsHandler
         // 400.
         var missingRecordId = request.recordId == null || request.recordId == Guid.Empty;
         if (missingRecordId)
-            throw new BuildingBlocks.Exceptions.ValidationException("Invalid Record Id", 400);
+            throw new BuildingBlocks.Exceptions.ValidationException("Invalid Record Id", StatusCodes.Status400BadRequest);
 
         var dbSet = context.Set<DocumentLogs>();
         var ret = dbSet.Where(x =>

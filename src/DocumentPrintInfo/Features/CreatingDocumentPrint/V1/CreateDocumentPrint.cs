@@ -58,7 +58,7 @@ namespace CustomSharedLib.DocumentPrintInfo.Features.CreatingDocumentPrint.V1;
             // An unknown docCode ends the request with a 400 before anything is added, so
             // sourceDocId is only read after a successful lookup.
             if (document == null)
-                throw new BuildingBlocks.Exceptions.ValidationException($"This docCode is invalid", 400);
+                throw new BuildingBlocks.Exceptions.ValidationException($"This docCode is invalid", StatusCodes.Status400BadRequest);
             else
                 sourceDocId = document.Id;
 
