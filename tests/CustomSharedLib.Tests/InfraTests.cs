@@ -229,13 +229,15 @@ public class PerformanceAlertTests : IClassFixture<MonitoredHostFixture>
     public async Task Performance_monitoring_reads_current_process_figures_and_alerts_on_a_failed_database_check()
     {
         _ = _host.Services;
-        var first = InfraTests.Threads(await InfraTests.WaitForLine(_host.Logs, 0, l => l.StartsWith("Performance Metrics:")));
-        var release = InfraTests.BlockThreads(30);
+        var first = InfraTests.Threads(await InfraTests.WaitForLine(_host.Logs, _host.Logs.Lines.Count, l => l.StartsWith("Performance Metrics:")));
+        var release = InfraTests.BlockThreads(50);
         try
         {
             await _host.InScope(sp => sp.GetRequiredService<Host.HostDbContext>().Database.ExecuteSqlRawAsync("ALTER TABLE \"tblDocuments\" RENAME TO \"tblDocuments_off\""));
             var skip = _host.Logs.Lines.Count;
             await InfraTests.WaitForLine(_host.Logs, skip, l => l.StartsWith("Performance Alert: Database check failed"));
+            // The pass that alerted may have read its figures before the threads started: read the next pass.
+            skip = _host.Logs.Lines.Count;
             Assert.True(InfraTests.Threads(await InfraTests.WaitForLine(_host.Logs, skip, l => l.StartsWith("Performance Metrics:"))) > first + 20);
         }
         finally
